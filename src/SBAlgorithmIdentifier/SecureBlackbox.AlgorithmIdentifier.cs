@@ -1,0 +1,29 @@
+namespace SBAlgorithmIdentifier
+{
+	using SBASN1Tree;
+	using SBRDN;
+	using SBAsymmetricCrypto;
+	using Classes;
+	using SysUtils;
+	
+	using SBConstants;
+	
+	
+	using SBUtils;
+	
+	//type
+	
+	public class EElAlgorithmIdentifierError : SBUtils.ESecureBlackboxError
+	{
+		public EElAlgorithmIdentifierError(string Message) : base(Message)
+		{
+		}
+		
+		/// <summary>
+		/// Code and Fake go straight to the base error type.
+		/// </summary>
+		public EElAlgorithmIdentifierError(string Message, int Code, [System.Runtime.InteropServices.DefaultParameterValue(0)] int Fake) : base(Message, Code, Fake)
+		{
+		}
+	}
+}

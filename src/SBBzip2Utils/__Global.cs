@@ -1,0 +1,49 @@
+using System;
+#if !UNIX
+using System.Runtime.InteropServices;
+#else
+using Mono.Unix;
+using Mono.Unix.Native;
+#endif
+
+namespace SBBzip2Utils
+{
+	using TIfThenFunc = SBUtils.TIfThenFunc;
+
+
+	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+	public class __Global
+	{
+        public static int IfThenInt(bool AValue, int ATrue, int AFalse)
+        {
+            if (AValue)
+                return ATrue;
+            else
+                return AFalse;
+        }
+
+        public static long IfThenInt64(bool AValue, long ATrue, long AFalse)
+        {
+            if (AValue)
+                return ATrue;
+            else
+                return AFalse;
+        }
+
+        public static Double IfThenDouble(bool AValue, Double ATrue, Double AFalse)
+        {
+            if (AValue)
+                return ATrue;
+            else
+                return AFalse;
+        }
+
+        public static uint IfThenLongword(bool AValue, uint ATrue, uint AFalse)
+        {
+            if (AValue)
+                return ATrue;
+            else
+                return AFalse;
+        }
+	}
+}

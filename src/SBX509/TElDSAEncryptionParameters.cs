@@ -1,0 +1,141 @@
+namespace SBX509
+{
+	using System;
+	using System.Runtime.InteropServices;
+
+	using SBUtils;
+	using SBConstants;
+	using SBASN1Tree;
+	using SBASN1;
+	using SBAlgorithmIdentifier;
+	using SBX509Ext;
+
+	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+	public class TElDSAEncryptionParameters : TElEncryptionParameters
+	{
+		internal byte[] FP;
+		internal byte[] FQ;
+		internal byte[] FG;
+		internal byte[] FY;
+		internal byte[] FX;
+
+		/// <summary>
+		/// The public key must be exactly one INTEGER, which becomes Y; any other form raises an
+		/// error.
+		/// </summary>
+		protected internal override void LoadPublicKey(TElASN1ConstrainedTag Tag)
+		{
+			if (Tag.Count == 1 && Tag.GetField(0).CheckType(2, false))
+				FY = (byte[])((TElASN1SimpleTag)(Tag.GetField(0) as TElASN1SimpleTag)).Content;
+			else
+				throw new EElCertificateError("Invalid certificate data");
+		}
+		/// <summary>
+		/// Copies each DSA array into a new array of the same length, so this object does not share
+		/// buffers with Source; a null source array gives an empty one here.
+		/// </summary>
+		public override void Assign(TElEncryptionParameters Source)
+		{
+			base.Assign(Source);
+			if (Source is TElDSAEncryptionParameters)
+			{
+				SBUtils.__Global.SetLength(ref FP, ((byte[])((TElDSAEncryptionParameters)Source).FP) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FP).Length : 0);
+				if (((byte[])FP != null ? ((byte[])FP).Length : 0) > 0)
+					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FP), 0, (Array)FP, 0, (byte[])FP != null ? ((byte[])FP).Length : 0);
+				SBUtils.__Global.SetLength(ref FQ, ((byte[])((TElDSAEncryptionParameters)Source).FQ) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FQ).Length : 0);
+				if (((byte[])FQ != null ? ((byte[])FQ).Length : 0) > 0)
+					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FQ), 0, (Array)FQ, 0, (byte[])FQ != null ? ((byte[])FQ).Length : 0);
+				SBUtils.__Global.SetLength(ref FG, ((byte[])((TElDSAEncryptionParameters)Source).FG) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FG).Length : 0);
+				if (((byte[])FG != null ? ((byte[])FG).Length : 0) > 0)
+					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FG), 0, (Array)FG, 0, (byte[])FG != null ? ((byte[])FG).Length : 0);
+				SBUtils.__Global.SetLength(ref FY, ((byte[])((TElDSAEncryptionParameters)Source).FY) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FY).Length : 0);
+				if (((byte[])FY != null ? ((byte[])FY).Length : 0) > 0)
+					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FY), 0, (Array)FY, 0, (byte[])FY != null ? ((byte[])FY).Length : 0);
+				SBUtils.__Global.SetLength(ref FX, ((byte[])((TElDSAEncryptionParameters)Source).FX) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FX).Length : 0);
+				if (((byte[])FX != null ? ((byte[])FX).Length : 0) > 0)
+					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FX), 0, (Array)FX, 0, (byte[])FX != null ? ((byte[])FX).Length : 0);
+			}
+		}
+
+        /// <summary>
+        /// Only the domain parameters are passed on, as copies; any other identifier type raises an
+        /// error.
+        /// </summary>
+        public override void CopyTo(TElAlgorithmIdentifier Dest)
+        {
+            if (Dest is TElDSAAlgorithmIdentifier)
+            {
+                ((TElDSAAlgorithmIdentifier)Dest).P = SBUtils.__Global.CloneArray(P);
+                ((TElDSAAlgorithmIdentifier)Dest).Q = SBUtils.__Global.CloneArray(Q);
+                ((TElDSAAlgorithmIdentifier)Dest).G = SBUtils.__Global.CloneArray(G);
+            }
+            else
+                throw new EElX509Error("Invalid parameter");
+        }
+
+		public TElDSAEncryptionParameters() : base()
+		{
+		}
+
+		public byte[] P
+		{
+			get
+			{
+				return FP;
+			}
+			set
+			{
+				FP = value;
+			}
+		}
+
+		public byte[] Q
+		{
+			get
+			{
+				return FQ;
+			}
+			set
+			{
+				FQ = value;
+			}
+		}
+
+		public byte[] G
+		{
+			get
+			{
+				return FG;
+			}
+			set
+			{
+				FG = value;
+			}
+		}
+
+		public byte[] Y
+		{
+			get
+			{
+				return FY;
+			}
+			set
+			{
+				FY = value;
+			}
+		}
+
+
+		public byte[] X
+		{
+			get
+			{
+				return FX;
+			}
+			set
+			{
+				FX = value;
+			}
+		}
+	}
+}
