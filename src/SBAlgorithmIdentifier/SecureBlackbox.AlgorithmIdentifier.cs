@@ -1,15 +1,8 @@
 namespace SBAlgorithmIdentifier
 {
-	using SBASN1Tree;
-	using SBRDN;
-	using SBAsymmetricCrypto;
-	using Classes;
-	using SysUtils;
-	
-	using SBConstants;
 	
 	
-	using SBUtils;
+	
 	
 	//type
 	

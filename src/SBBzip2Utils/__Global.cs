@@ -1,15 +1,8 @@
 using System;
-#if !UNIX
 using System.Runtime.InteropServices;
-#else
-using Mono.Unix;
-using Mono.Unix.Native;
-#endif
 
 namespace SBBzip2Utils
 {
-	using TIfThenFunc = SBUtils.TIfThenFunc;
-
 
 	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 	public class __Global

@@ -1,4 +1,3 @@
-using SBLicenseManager;
 using System.Runtime.InteropServices;
 
 namespace SBLicenseManager

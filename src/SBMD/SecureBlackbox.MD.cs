@@ -1,6 +1,5 @@
 namespace SBMD
 {
-	using SBUtils;
 	
 	//type
 	

@@ -1,15 +1,4 @@
 using System.Runtime.InteropServices;
-using SBAlgorithmIdentifier;
-using SBASN1;
-using SBConstants;
-using SBConstantsSynced;
-using SBCustomCertStorage;
-using SBHashFunction;
-using SBRDN;
-using SBSymmetricCrypto;
-using SBSymmetricCryptoConsts;
-using SBUtils;
-using SBX509;
 
 namespace SBPKCS7Utils
 {

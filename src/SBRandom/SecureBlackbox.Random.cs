@@ -1,7 +1,5 @@
 namespace SBRandom
 {
-	using SysUtils;
-	using SBUtils;
 	
 	//type
 	

@@ -1,8 +1,3 @@
-using SBConstants;
-using SBUtils;
-using SBStrUtils;
-using SBTypes;
-using SBStreams;
 
 namespace SBTar
 {

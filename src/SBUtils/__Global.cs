@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace SBUtils
 {
@@ -358,7 +357,7 @@ namespace SBUtils
 				Result = SB_CERT_ALGORITHM_RSASIGNATURE_RIPEMD160;
 			else if (CompareContent(OID, SBConstants.__Global.SB_OID_DSA.Data))
 				Result = 4;
-			else if (CompareContent(OID, SBConstants.__Global.SB_OID_DSA_SHA1.Data))
+			else if (CompareContent(OID, SBConstants.__Global.SB_OID_SHA1_DSA.Data))
 				Result = 5;
 			else if (CompareContent(OID, SBConstants.__Global.SB_OID_ECDSA_SHA1.Data))
 				Result = SB_CERT_ALGORITHM_SHA1_ECDSA;

@@ -1,0 +1,6 @@
+namespace SBPKCS7Utils
+{
+	public class __Global
+	{
+	}
+}

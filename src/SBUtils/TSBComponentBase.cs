@@ -1,0 +1,9 @@
+namespace SBUtils
+{
+	public class TSBComponentBase : System.ComponentModel.Component
+	{
+		public TSBComponentBase() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace SBUtils
+{
+	public class TSBControlBase : TSBComponentBase
+	{
+		public TSBControlBase() : base()
+		{
+		}
+	}
+}

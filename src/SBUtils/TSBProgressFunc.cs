@@ -1,0 +1,4 @@
+namespace SBUtils
+{
+	public delegate bool TSBProgressFunc(long Total, long Current, object Data);
+}

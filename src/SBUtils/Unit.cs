@@ -1,0 +1,6 @@
+namespace SBUtils
+{
+	public class Unit : __Global
+	{
+	}
+}

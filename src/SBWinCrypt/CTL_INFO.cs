@@ -1,0 +1,6 @@
+namespace SBWinCrypt
+{
+	public struct CTL_INFO
+	{
+	}
+}
