@@ -1,25 +1,5 @@
 namespace SBCMS
 {
-	using SBAESCommon;
-	using SysUtils;
-	using System.Collections;
-	using System.ComponentModel;
-	
-	
-	using SBConstants;
-	
-	
-	using SBASN1;
-	
-	
-	using SBRDN;
-	
-	
-	using SBASN1Tree;
-	
-	
-	using SBUtils;
-	
 	//type
 	
 	public class TElCMSCertificateRefs : TElCMSProperty

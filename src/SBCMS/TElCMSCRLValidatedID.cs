@@ -1,6 +1,4 @@
-using SBCMS;
 using SBUtils;
-using System;
 using System.Runtime.InteropServices;
 
 namespace SBCMS
@@ -38,7 +36,7 @@ namespace SBCMS
 
 		protected override void Dispose(bool Disposing)
 		{
-			if (eg)
+			if (IsDisposed)
 			{
 				return;
 			}

@@ -1,16 +1,11 @@
 namespace SBCMS
 {
-	using System;
     using System.Collections;
     using System.ComponentModel;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
 
-	using SBConstants;
-    using SBUtils;
     using SBASN1Tree;
-    using SBASN1;
-    using SBX509;
     using SBCRL;
     using SBOCSPClient;
 
@@ -312,7 +307,7 @@ namespace SBCMS
 		/// </summary>
 		protected override void Dispose(bool Disposing)
 		{
-            if (!eg)
+            if (!IsDisposed)
             {
                 try
                 {

@@ -1,16 +1,12 @@
 namespace SBCRL
 {
-	using System;
 	using System.Collections;
 	using System.ComponentModel;
 	using System.Runtime.CompilerServices;
 	using System.Runtime.InteropServices;
 	
-	using SBConstants;
 	using SBUtils;
 	using SBASN1Tree;
-	using SBASN1;
-	using SBX509;
 	using SBX509Ext;
 
 	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
@@ -206,7 +202,7 @@ namespace SBCRL
 
 		protected override void Dispose(bool Disposing)
 		{
-            if (!eg)
+            if (!IsDisposed)
             {
 				try
                 {

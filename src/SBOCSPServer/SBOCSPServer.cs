@@ -449,7 +449,7 @@ namespace SBCMS
 
 		protected override void Dispose(bool Disposing)
 		{
-			if (!FDisposed)
+			if (!IsDisposed)
 			{
 				try
 				{

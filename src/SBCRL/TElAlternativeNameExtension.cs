@@ -1,0 +1,16 @@
+namespace SBCRL
+{
+	/// <summary>
+	/// An alternative-name extension; its OID is set by the user of the object, which serves
+	/// other names than the issuer's too.
+	/// </summary>
+	public class TElAlternativeNameExtension : SBX509Ext.TElCustomExtension
+	{
+		protected internal bool FIssuerAltName;
+
+		public TElAlternativeNameExtension(bool IssuerAltName) : base()
+		{
+			FIssuerAltName = IssuerAltName;
+		}
+	}
+}
