@@ -1,13 +1,5 @@
 namespace SBASN1Tree
 {
-	using System.IO;
-	using SBASN1;
-	using SBAESCommon;
-	using SysUtils;
-	
-	using SBConstants;
-	using SBUtils;
-	
 	//type
 	
 	public class TElASN1SimpleTag : TElASN1CustomTag

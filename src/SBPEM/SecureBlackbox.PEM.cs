@@ -1,12 +1,5 @@
 namespace SBPEM
 {
-	using System;
-	using SBStrUtils;
-	using SBConvert;
-	using SBASN1;
-	using SBUtils;
-	using SBMD5;
-	
 	//type
 	
 	public class TElPEMProcessor : SBUtils.TSBComponentBase
