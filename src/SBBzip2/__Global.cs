@@ -41,6 +41,9 @@ namespace SBBzip2 {
 			int OutSize;
 			int n;
 			
+			// An empty chunk would give a zero-byte output window, which the loop below never leaves.
+			if (InSize == 0)
+				return;
 
 			// The output window is the same size as the input chunk, so large output is drained
 			// over several passes of the loop below.
@@ -50,8 +53,6 @@ namespace SBBzip2 {
 			src = new SBBzip2Utils.TSBByteArrayPointer(dest, "source");
 			dst = new SBBzip2Utils.TSBByteArrayPointer(source, "dest");
 			try {
-				// InSize is unsigned; with InSize of zero, InSize - 1 wraps to UInt32.MaxValue,
-				// which casts to -1 and leaves the loop empty.
 				for(n = 0; n <= (int)(InSize - 1); n++)
 					dest.SetData(InBuffer[n + InStartIndex], n);
 			
@@ -117,6 +118,8 @@ namespace SBBzip2 {
 			int n, ret;
 			byte[] Buffer = null;
 
+			if (InSize == 0)
+				return;
 
 			OutSize = (int)InSize;
 			dest = new SBBzip2Utils.TSBByteArray(OutSize);

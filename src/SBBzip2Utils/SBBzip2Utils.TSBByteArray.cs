@@ -1,6 +1,3 @@
-using System;
-using SBUtils;
-
 namespace SBBzip2Utils
 {
 	/// <summary>

@@ -1,8 +1,5 @@
 namespace SBBzip2Utils
 {
-	using SysUtils;
-	using SBUtils;
-	
 	//type
 	
 	public class TSBUInt32ArrayPointer : TSBArrayPointer

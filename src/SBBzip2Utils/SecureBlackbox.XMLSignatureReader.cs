@@ -1,9 +1,5 @@
 namespace SBBzip2Utils
 {
-	using System;
-	using SysUtils;
-	using SBUtils;
-	
 	//type
 	
 	public class TSBInt16Array : TSBDataArray

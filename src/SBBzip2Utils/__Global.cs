@@ -8,8 +8,6 @@ using Mono.Unix.Native;
 
 namespace SBBzip2Utils
 {
-	using TIfThenFunc = SBUtils.TIfThenFunc;
-
 
 	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 	public class __Global
