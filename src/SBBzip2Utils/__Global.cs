@@ -1,10 +1,5 @@
 using System;
-#if !UNIX
 using System.Runtime.InteropServices;
-#else
-using Mono.Unix;
-using Mono.Unix.Native;
-#endif
 
 namespace SBBzip2Utils
 {
