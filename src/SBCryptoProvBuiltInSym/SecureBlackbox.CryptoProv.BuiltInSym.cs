@@ -1,18 +1,5 @@
 namespace SBCryptoProvBuiltInSym
 {
-	using SysUtils;
-	using SBCryptoProv;
-	using SBRandom;
-	using SBAsymmetricCrypto;
-	
-	
-	using SBDES;
-	using SBRC;
-	
-	
-	using SBConstants;
-	using SBUtils;
-	
 	//type
 	
 	public class TElBuiltInIdentitySymmetricCrypto : TElBuiltInSymmetricCrypto

@@ -1,22 +1,5 @@
 using System.Runtime.InteropServices;
-using SBAES;
-using SBBlowfish;
-using SBDES;
-using SBMARS;
-using SBProvOpenSSLCommon;
-using SBProvOpenSSLUtils;
-using SBRC2;
-using SBRC5;
-using SBSerpent;
-using SBIdea;
-using SBUtils;
 using SBCryptoProv;
-using SBConstants;
-using SBStrUtils;
-using SBTypes;
-using SBWinCrypt;
-using SBCryptoProvManager;
-using SBCryptoProvUtils;
 
 namespace SBSymmetricCrypto
 {

@@ -1,0 +1,6 @@
+namespace SBCryptoProv
+{
+	public abstract class TElCustomCryptoKeyStorage
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace SBRC4
+{
+	public struct TRC4Context
+	{
+		public byte[] S;
+		public byte I;
+		public byte J;
+	}
+}

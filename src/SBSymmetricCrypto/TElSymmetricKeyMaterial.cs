@@ -1,0 +1,26 @@
+namespace SBSymmetricCrypto
+{
+	public class TElSymmetricKeyMaterial
+	{
+		protected SBCryptoProv.TElCustomCryptoProvider FCryptoProvider;
+		protected byte[] FKey;
+		protected byte[] FIV;
+
+		public TElSymmetricKeyMaterial(SBCryptoProv.TElCustomCryptoProvider CryptoProvider)
+		{
+			FCryptoProvider = CryptoProvider;
+		}
+
+		public byte[] Key
+		{
+			get { return FKey; }
+			set { FKey = SBUtils.__Global.CloneBuffer(value); }
+		}
+
+		public byte[] IV
+		{
+			get { return FIV; }
+			set { FIV = SBUtils.__Global.CloneBuffer(value); }
+		}
+	}
+}

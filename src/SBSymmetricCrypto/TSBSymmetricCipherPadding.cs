@@ -1,0 +1,8 @@
+namespace SBSymmetricCrypto
+{
+	public enum TSBSymmetricCipherPadding
+	{
+		cpNone = 0,
+		cpPKCS5 = 1
+	}
+}

@@ -1,0 +1,7 @@
+namespace SBSymmetricCrypto
+{
+	public enum TSBSymmetricCryptoMode
+	{
+		cmDefault = 0
+	}
+}
