@@ -16,6 +16,7 @@ namespace SBCryptoProvBuiltIn
 		public TElBuiltInCryptoContext(TElCustomCryptoProvider CryptoProvider, int Algorithm, SBRDN.TElRelativeDistinguishedName Params) : base(CryptoProvider)
 		{
 			FAlgorithm = Algorithm;
+			// SB_CTXPROP_HASH_FUNC_OID is not read: .NET takes the MGF1 hash from the main hash.
 			for (int i = 0; Params != null && i < Params.Count; i++)
 			{
 				byte[] OID = Params.get_OIDs(i);
