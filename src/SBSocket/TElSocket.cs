@@ -179,8 +179,8 @@ namespace SBSocket
 					// stream. They are pushed back into the receive buffer so the next Receive
 					// returns them first. For example, with headers ending at 60 and WasRead 80,
 					// the 16 bytes from 64 to 79 are returned.
-					ReadLen = SBUtils.__Global.SBPos(SBUtils.__Global.CRLFCRLFByteArray, RemBuf, 0);
-					if ((ReadLen >= 0) && (ReadLen < WasRead - 5))
+					ReadLen = SBUtils.__Global.SBPos(CRLFCRLFByteArray, RemBuf, 0);
+					if ((ReadLen >= 0) && (ReadLen + 4 < WasRead))
 						ReturnData(Buf, ReadLen + 4, WasRead - (ReadLen + 4));
 				}
 			}
@@ -199,11 +199,14 @@ namespace SBSocket
 			// ReturnData puts Data in front of any bytes that are still unread. The old tail moves
 			// to offset DataLen first, and then Data is copied to offset 0. This way
 			// earlier-arrived proxy leftovers are read before buffered data.
-			SBUtils.__Global.SetLength(ref FBuffer, DataLen + (FBufLen - FBufStart));
-			SBUtils.__Global.Move(FBuffer, FBufStart, FBuffer, DataLen, FBufLen - FBufStart);
+			// FBuffer only grows: Receive takes its size as the cutoff for direct reads.
+			int Keep = FBufLen - FBufStart;
+			if (((FBuffer != null) ? FBuffer.Length : 0) < DataLen + Keep)
+				SBUtils.__Global.SetLength(ref FBuffer, DataLen + Keep);
+			SBUtils.__Global.Move(FBuffer, FBufStart, FBuffer, DataLen, Keep);
 			SBUtils.__Global.Move(Data, Start, FBuffer, 0, DataLen);
 			FBufStart = 0;
-			FBufLen = (FBuffer != null) ? FBuffer.Length : 0;
+			FBufLen = DataLen + Keep;
 		}
 		
 		/// <summary>
@@ -531,7 +534,7 @@ namespace SBSocket
 				}
 				catch (SocketException E)
 				{
-					__Global.LastNetError = E.ErrorCode;
+					__Global.LastNetError = (int)E.SocketErrorCode;
 					Sel = -1;
 				}
 				catch (Exception E)
@@ -573,7 +576,7 @@ namespace SBSocket
 				}
 				catch (SocketException E)
 				{
-					__Global.LastNetError = E.ErrorCode;
+					__Global.LastNetError = (int)E.SocketErrorCode;
 					Sel = -1;
 				}
 				if ((0 != Sel) && (Sel != -1))
@@ -641,13 +644,14 @@ namespace SBSocket
 				if (Dest == null)
 					Dest = Dns.Resolve(Address).AddressList[0];
 				// A host name resolves to its first address only. Literal IPs skip DNS.
+				// Set first: the callback may fail and record its error before BeginConnect returns.
+				__Global.LastNetError = 10035;
 				FSocket.BeginConnect(new IPEndPoint(Dest, Port), OnSocketConnectCallback, this);
 				StartAsyncConnectRet = -1;
-				__Global.LastNetError = 10035;
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				StartAsyncConnectRet = __Global.LastNetError;
 				FState = 2;
 			}
@@ -680,7 +684,7 @@ namespace SBSocket
 					{
 						// State 6 means the connect is still pending. AsyncConnectEx waits while
 						// the state is 6, and the callback moves it to 4.
-						if (FState != 4)
+						if (FState == 1)
 							FState = 6;
 					}
 				}
@@ -706,12 +710,19 @@ namespace SBSocket
 				t.FSocket.EndConnect(ar);
 				Monitor.Enter(t);
 				// Completion is signalled only through FState, under the same lock that
-				// StartAsyncConnect takes. If EndConnect throws, the state is left unchanged.
+				// StartAsyncConnect takes. A failed connect goes back to state 2 with its error.
 				t.FState = 4;
 				Monitor.Exit(t);
 			}
-			catch
+			catch (Exception E)
 			{
+				Monitor.Enter(this);
+				if ((FState == 1) || (FState == 6))
+				{
+					__Global.LastNetError = (E is SocketException) ? (int)(E as SocketException).SocketErrorCode : -1;
+					FState = 2;
+				}
+				Monitor.Exit(this);
 			}
 		}
 		
@@ -789,7 +800,7 @@ namespace SBSocket
 						// 0x2740 is the WinSock "address in use" code. Only that error, and only
 						// in range mode, moves on to the next port. Any other error, or a fixed
 						// port, is rethrown and becomes the return code.
-						if (E.ErrorCode == 0x2740)
+						if ((int)E.SocketErrorCode == 0x2740)
 						{
 							if (!Outgoing)
 							{
@@ -799,7 +810,7 @@ namespace SBSocket
 								// When the range end is 0 or negative, probing continues up to
 								// 65535. Otherwise it stops after PortRangeTo. For example, From
 								// 5000 and To 5002 tries 5000, 5001 and 5002, then fails.
-								if ((FListenPortRangeTo <= 0 && Port > 65535) || (Port > FListenPortRangeTo))
+								if ((FListenPortRangeTo <= 0) ? (Port > 65535) : (Port > FListenPortRangeTo))
 									throw;
 							}
 							else
@@ -807,7 +818,7 @@ namespace SBSocket
 								if ((FLocalBinding.Port != 0) || ((FLocalBinding.PortRangeFrom == 0) && (FLocalBinding.PortRangeTo == 0)))
 									throw;
 								Port++;
-								if ((FLocalBinding.PortRangeTo <= 0 && Port > 65535) || (Port > FLocalBinding.PortRangeTo))
+								if ((FLocalBinding.PortRangeTo <= 0) ? (Port > 65535) : (Port > FLocalBinding.PortRangeTo))
 									throw;
 							}
 						}
@@ -822,7 +833,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				BindRet = __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -835,7 +846,7 @@ namespace SBSocket
 			return BindRet;
 		}
 		
-		protected internal override void Dispose(bool Disposing)
+		protected override void Dispose(bool Disposing)
 		{
 			if (!FDisposed)
 			{
@@ -947,7 +958,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				AsyncConnectRet = __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -994,7 +1005,7 @@ namespace SBSocket
 								{
 									// A failure to set keep-alive is ignored. The socket is still
 									// usable without it.
-									FSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.KeepAlive, 1);
+									FSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, 1);
 								}
 								catch
 								{
@@ -1007,7 +1018,7 @@ namespace SBSocket
 					}
 					catch (SocketException E)
 					{
-						__Global.LastNetError = E.ErrorCode;
+						__Global.LastNetError = (int)E.SocketErrorCode;
 						InitRet = __Global.LastNetError;
 						FState = 0;
 					}
@@ -1101,7 +1112,8 @@ namespace SBSocket
 					// set, the recursion can read a full FBuffer (16 KB) at once.
 					if (Delay > (((FBuffer != null) ? FBuffer.Length : 0)))
 					{
-						Delay = (int)SBUtils.__Global.Min(FSocket.Available, Delay);
+						if (FSocket.Available > 0)
+							Delay = (int)SBUtils.__Global.Min(FSocket.Available, Delay);
 						ReceiveRet = FSocket.Receive(Data, Delay, SocketFlags.None);
 						FblLastRecvSize += ReceiveRet;
 					}
@@ -1126,7 +1138,7 @@ namespace SBSocket
 				catch (SocketException E)
 				{
 					Received = 0;
-					__Global.LastNetError = E.ErrorCode;
+					__Global.LastNetError = (int)E.SocketErrorCode;
 					ReceiveRet = -1;
 				}
 				catch (Exception E)
@@ -1196,7 +1208,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				SendRet = -1;
 			}
 			catch (Exception E)
@@ -1249,7 +1261,7 @@ namespace SBSocket
 				catch (SocketException E)
 				{
 					Received = 0;
-					__Global.LastNetError = E.ErrorCode;
+					__Global.LastNetError = (int)E.SocketErrorCode;
 					ReceiveFromRet = __Global.LastNetError;
 				}
 			}
@@ -1293,7 +1305,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				return __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -1312,7 +1324,7 @@ namespace SBSocket
 			{
 				string tmpBindAddress = BindAddress;
 				if (((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0)))
-					BindAddr = "255.255.255.255";
+					BindAddr = "0.0.0.0";
 				else
 					BindAddr = BindAddress;
 				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(GroupAddress), IPAddress.Parse(BindAddr)));
@@ -1320,7 +1332,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				return __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -1343,7 +1355,7 @@ namespace SBSocket
 					LoopOpt = 0;
 				string tmpBindAddress = BindAddress;
 				if ((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0))
-					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse("255.255.255.255").Address);
+					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse("0.0.0.0").Address);
 				else
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse(BindAddress).Address);
 				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, (Int32)TTL);
@@ -1352,7 +1364,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				return __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -1403,7 +1415,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				CanReceiveRet = false;
 			}
 			return CanReceiveRet;
@@ -1431,7 +1443,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				CanSendRet = true;
 			}
 			catch (Exception E)
@@ -1452,7 +1464,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				return false;
 			}
 		}
@@ -1488,7 +1500,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				return __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -1525,7 +1537,7 @@ namespace SBSocket
 			}
 			catch (SocketException E)
 			{
-				__Global.LastNetError = E.ErrorCode;
+				__Global.LastNetError = (int)E.SocketErrorCode;
 				AcceptRet = __Global.LastNetError;
 			}
 			catch (Exception E)
@@ -1615,7 +1627,7 @@ namespace SBSocket
 				}
 				catch (SocketException E)
 				{
-					__Global.LastNetError = E.ErrorCode;
+					__Global.LastNetError = (int)E.SocketErrorCode;
 					Sel = -1;
 				}
 				catch (Exception E)
@@ -1633,7 +1645,7 @@ namespace SBSocket
 						Close(true);
 						return AsyncConnectExRet;
 					}
-					if (ft(SecondarySocket.FSocket, C) || ft(SecondarySocket.FSocket, W))
+					if ((SecondarySocket != null) && (ft(SecondarySocket.FSocket, C) || ft(SecondarySocket.FSocket, W)))
 					{
 						ConnectSecCond = 0;
 						if (ft(SecondarySocket.FSocket, C))
@@ -1676,10 +1688,10 @@ namespace SBSocket
 
 			if (State != 4)
 			{
+				// 0x274C is the WinSock timed-out code. It is returned when the loop ends with the
+				// connect still pending; a connect that failed returns the error its callback recorded.
+				AsyncConnectExRet = (FState == 6) ? 0x274c : __Global.LastNetError;
 				FState = 2;
-				// 0x274C is the WinSock timed-out code. It is returned when the loop ends without
-				// reaching state 4.
-				AsyncConnectExRet = 0x274c;
 			}
 			else
 				AsyncConnectExRet = 0;
