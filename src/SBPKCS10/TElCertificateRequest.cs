@@ -4,9 +4,7 @@ using SBUtils;
 using SBCryptoProv;
 using SBX509Ext;
 using SBHashFunction;
-using SBConstants;
 using SBX509;
-using SBASN1;
 using SBRDN;
 using SBPublicKeyCrypto;
 using SBASN1Tree;
@@ -241,6 +239,7 @@ namespace SBPKCS10
 					TempLength1 = 0;
 				}
 				SetLength(ref Lst, TempLength1 + 1);
+				SetLength(ref ValuesLst, 1);
 				WriteExtensions(TmpLst, ValuesLst, Lst);
 			}
 
@@ -649,6 +648,7 @@ namespace SBPKCS10
 				Size = Buffer != null ? Buffer.Length : 0;
 				SetLength(ref BinaryBuf, Size);
 				Base64UnicodeDecode(Buffer, ref BinaryBuf, ref Size);
+				SetLength(ref BinaryBuf, Size);
 			}
 			else
 			{
@@ -657,6 +657,7 @@ namespace SBPKCS10
 					Size = Buffer != null ? Buffer.Length : 0;
 					SetLength(ref BinaryBuf, Size);
 					Base64Decode(Buffer, ref BinaryBuf, ref Size);
+					SetLength(ref BinaryBuf, Size);
 				}
 				else
 				{
