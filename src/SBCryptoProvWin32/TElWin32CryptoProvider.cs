@@ -46,7 +46,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         SBRDN.TElRelativeDistinguishedName Params = null) {
         SBCryptoProv.TElCustomCryptoKey Result;
         Result = new TElWin32CryptoKey(this);
-        (Result as TElWin32CryptoKey).FAlgorithm = (int)(SBUtils.__Global.GetAlgorithmByOID(AlgOID, false));
+        (Result as TElWin32CryptoKey).FAlgorithm = (int)(SBUtils.__Global.GetAlgorithmByOID(AlgOID, true));
         FLock.WaitToWrite();
         try {
             FKeys.Add(Result);
@@ -297,7 +297,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         SBCryptoProv.TElCustomCryptoKey Result;
         if (IsAlgorithmSupported(AlgOID, AlgParams, 0)) {
             Result = new TElWin32CryptoKey(this);
-            (Result as TElWin32CryptoKey).FAlgorithm = SBUtils.__Global.GetAlgorithmByOID(AlgOID, false);
+            (Result as TElWin32CryptoKey).FAlgorithm = SBUtils.__Global.GetAlgorithmByOID(AlgOID, true);
             FLock.WaitToWrite();
             try {
                 FKeys.Add(Result);
@@ -951,7 +951,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_USE_ALGORITHM_PREFIX, SBCryptoProvUtils.__Global.GetBufferFromBool(true), 0);
         Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_HASH_ALGORITHM, SBUtils.__Global.GetOIDByAlgorithm(WinCtx.FHashAlgorithm)
                 , 0);
-        Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_USE_ALGORITHM_PREFIX,
+        Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_INPUT_IS_HASH,
                 SBCryptoProvUtils.__Global.GetBufferFromBool(WinCtx.FInputIsHash), 0);
         Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_HASH_FUNC_OID, WinCtx.FHashFuncOID, 0);
         Pars.Add(SBCryptoProv.__Global.SB_CTXPROP_ALGORITHM_SCHEME, SBCryptoProvWin32.__Global.SB_ALGSCHEME_OAEP, 0);
