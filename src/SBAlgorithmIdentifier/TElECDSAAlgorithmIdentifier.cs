@@ -1,24 +1,5 @@
-using System;
-using System.Linq;
 using System.Runtime.InteropServices;
-using SBASN1;
 using SBASN1Tree;
-using SBRDN;
-using SBRSA;
-using SBSubjectPublicKeyInfo;
-using SBStreams;
-using SBDSA;
-using SBUtils;
-using SBPublicKeyCrypto;
-using SBDiffieHellman;
-using SBRSASSAPKCS15;
-using SBRSAES;
-using SBSymmetricCryptoConsts;
-using SBSymmetricCrypto;
-using SBDSSCommon;
-using SBX509;
-using SBDigestInfo;
-using SBECPubKeyInfo;
 
 namespace SBAlgorithmIdentifier
 {
@@ -33,27 +14,33 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
       {
 	      if (Tag.Count < 2)
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
-        if (Tag.GetField(1).CheckType((byte)(SBASN1Tree.__Global.SB_ASN1_OBJECT), false))
+        if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_OID), false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(Tag.GetField(1))).Content);
-        else if (Tag.GetField(1).CheckType((byte)(SBASN1Tree.__Global.SB_ASN1_SEQUENCE), true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType((byte)(SBASN1Tree.__Global.SB_ASN1_OBJECT), false))
+        else if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_SEQUENCE), true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType((byte)(SBASN1.__Global.SB_ASN1_OID), false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content);
         else
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
 			} 
-      else if (Tag.Count == 2 && !Tag.GetField(1).CheckType((byte)(SBASN1Tree.__Global.SB_ASN1_NULL), false))
+      else if (Tag.Count == 2 && !Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_NULL), false))
 				throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
 	}
 	
 	internal override void SaveParameters(TElASN1ConstrainedTag Tag)
 	{
-      Tag.AddField(false);
       if (SBUtils.__Global.CompareContent(FAlgorithmOID, SBConstants.__Global.SB_OID_ECDSA_SPECIFIED))
       {
-        Tag.GetField(1).TagId = (byte)(SBASN1Tree.__Global.SB_ASN1_OBJECT);
-        ((TElASN1SimpleTag)(Tag.GetField(1))).Content = SBUtils.__Global.GetOIDByHashAlgorithm(FHashAlgorithm);
+        // The parameter is a HashAlgorithm SEQUENCE (RFC 3279), which ReadAlgorithmIdentifier requires.
+        Tag.AddField(true);
+        Tag.GetField(1).TagId = (byte)(SBASN1.__Global.SB_ASN1_SEQUENCE);
+        ((TElASN1ConstrainedTag)(Tag.GetField(1))).AddField(false);
+        ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).TagId = (byte)(SBASN1.__Global.SB_ASN1_OID);
+        ((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content = SBUtils.__Global.GetOIDByHashAlgorithm(FHashAlgorithm);
       } 
       else 
-			  Tag.GetField(1).TagId = (byte)(SBASN1Tree.__Global.SB_ASN1_NULL);
+      {
+        Tag.AddField(false);
+			  Tag.GetField(1).TagId = (byte)(SBASN1.__Global.SB_ASN1_NULL);
+      }
 	}
 	
 	internal override bool CheckAlgorithmOID(byte[] OID)
