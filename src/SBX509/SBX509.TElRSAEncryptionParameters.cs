@@ -1,4 +1,3 @@
-using SBUtils;
 using SBASN1Tree;
 using SBAlgorithmIdentifier;
 

@@ -1,5 +1,3 @@
-using SBUtils;
-using SBASN1Tree;
 using SBAlgorithmIdentifier;
 
 namespace SBX509

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace SBX509
 {
-	using TDHVendor 						= SBAlgorithmIdentifier.TDHVendor;
-
     /// <summary>
     ///  Base for algorithm-specific encryption parameters classes.
     /// </summary>
@@ -74,10 +72,11 @@ namespace SBX509
             else if (Source is SBAlgorithmIdentifier.TElECDSAAlgorithmIdentifier)
             {
 				// An ECDSA identifier carries only a hash algorithm here. Curve, field and point
-				// values stay at their defaults, unlike the generic EC branch below.
+				// values stay at their defaults, unlike the generic EC branch below. The field is
+				// set directly: ecdsa-with-Recommended has no hash, which the setter refuses.
 				Result = new TElECParameters();
 				Result.FAlgorithm = Source.Algorithm;
-				(Result as TElECParameters).HashAlgorithm = (Source as SBAlgorithmIdentifier.TElECDSAAlgorithmIdentifier).HashAlgorithm;
+				(Result as TElECParameters).FHashAlgorithm = (Source as SBAlgorithmIdentifier.TElECDSAAlgorithmIdentifier).HashAlgorithm;
             }
             else if (Source is SBAlgorithmIdentifier.TElECAlgorithmIdentifier)
             {
@@ -189,7 +188,7 @@ namespace SBX509
         {
             // The public key must be a sequence of exactly one INTEGER. Its raw content bytes
             // become Y without being copied, so later edits to the tag's content also change Y.
-            if (Tag.Count == 1 && Tag.GetField(0).CheckType(SBUtils.Unit.SB_ASN1_INTEGER, false))
+            if (Tag.Count == 1 && Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
                 FY = (Tag.GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content;
             else
                 throw new SBX509Ext.EElCertificateError("Invalid certificate data");

@@ -3,10 +3,7 @@ namespace SBX509
 	using System;
 	using System.Runtime.InteropServices;
 
-	using SBUtils;
-	using SBConstants;
 	using SBASN1Tree;
-	using SBASN1;
 	using SBAlgorithmIdentifier;
 	using SBX509Ext;
 

@@ -1,7 +1,4 @@
-using SBASN1Tree;
 using SBAlgorithmIdentifier;
-using SBUtils;
-using System;
 using System.Runtime.InteropServices;
 
 namespace SBX509

@@ -1,0 +1,12 @@
+namespace SBPKIAsync
+{
+	public class __Global
+	{
+		private static readonly TElPublicKeyAsyncCalculator FCalculator = new TElPublicKeyAsyncCalculator();
+
+		public static TElPublicKeyAsyncCalculator GetGlobalAsyncCalculator()
+		{
+			return FCalculator;
+		}
+	}
+}
