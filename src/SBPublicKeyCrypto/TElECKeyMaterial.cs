@@ -65,10 +65,12 @@ namespace SBPublicKeyCrypto
 				else
 				{
 					FCurve.CurveType = ECCurve.ECCurveType.PrimeShortWeierstrass;
-					FCurve.Prime = Pad(EC.P, EC.A.Length);
+					FCurve.Prime = EC.P;
 				}
-				FCurve.A = EC.A;
-				FCurve.B = EC.B;
+				// Encoders may drop the leading zeros of A and B; .NET wants field-sized values.
+				int Length = EC.FieldType == 0x6002 ? (EC.M + 7) / 8 : EC.P.Length;
+				FCurve.A = Pad(EC.A, Length);
+				FCurve.B = Pad(EC.B, Length);
 				FCurve.Order = EC.N;
 				FCurve.Cofactor = BigInteger.ValueOf(EC.H).ToByteArrayUnsigned();
 				FCurve.Seed = EC.Seed.Length > 0 ? EC.Seed : null;

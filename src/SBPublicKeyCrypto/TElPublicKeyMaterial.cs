@@ -140,12 +140,10 @@ namespace SBPublicKeyCrypto
 				get { return FInstance; }
 			}
 
-			/// <summary>
-			/// The provider's limit in bits; without a provider the built-in options apply.
-			/// </summary>
+			// The provider's limit in bits; no provider means the built-in one.
 			public int GetMaxPublicKeySize(TElCustomCryptoProvider CryptoProvider)
 			{
-				return (CryptoProvider != null ? CryptoProvider.Options : new TElCustomCryptoProviderOptions()).MaxPublicKeySize;
+				return (CryptoProvider ?? SBCryptoProvBuiltIn.__Global.BuiltInCryptoProvider()).Options.MaxPublicKeySize;
 			}
 		}
 	}
