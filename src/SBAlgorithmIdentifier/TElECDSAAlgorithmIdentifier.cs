@@ -14,9 +14,9 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
       {
 	      if (Tag.Count < 2)
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
-        if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_OID), false))
+        if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_OBJECT), false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(Tag.GetField(1))).Content);
-        else if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_SEQUENCE), true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType((byte)(SBASN1.__Global.SB_ASN1_OID), false))
+        else if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_SEQUENCE), true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType((byte)(SBASN1.__Global.SB_ASN1_OBJECT), false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content);
         else
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
@@ -33,7 +33,7 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
         Tag.AddField(true);
         Tag.GetField(1).TagId = (byte)(SBASN1.__Global.SB_ASN1_SEQUENCE);
         ((TElASN1ConstrainedTag)(Tag.GetField(1))).AddField(false);
-        ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).TagId = (byte)(SBASN1.__Global.SB_ASN1_OID);
+        ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).TagId = (byte)(SBASN1.__Global.SB_ASN1_OBJECT);
         ((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content = SBUtils.__Global.GetOIDByHashAlgorithm(FHashAlgorithm);
       } 
       else 
