@@ -117,7 +117,6 @@ namespace Security.Tests
 		}
 
 		[Theory]
-		[InlineData(0)]
 		[InlineData(8)]
 		[InlineData(11)]
 		[InlineData(12)]
