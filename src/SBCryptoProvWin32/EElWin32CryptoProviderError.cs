@@ -1,5 +1,3 @@
-using System;
-
 namespace SBCryptoProvWin32 {
 
 public class EElWin32CryptoProviderError : SBCryptoProv.EElCryptoProviderError {
