@@ -8,7 +8,8 @@
  * for blobs, signatures and ciphertexts. Handles are indexes into fixed tables. On failure a
  * call returns 0 and sets errno, which .NET reports as Marshal.GetLastWin32Error().
  *
- * Built by build.sh into bin/libadvapi32.dll.so, which DllImport("advapi32.dll") finds on Linux.
+ * Built by build.sh into libadvapi32.dll.so beside the test binaries, where DllImport("advapi32.dll")
+ * finds it on Linux.
  */
 #include <errno.h>
 #include <pthread.h>
