@@ -1,6 +1,4 @@
 using SBASN1Tree;
-using SBConstants;
-using SBUtils;
 using System;
 using System.Runtime.InteropServices;
 

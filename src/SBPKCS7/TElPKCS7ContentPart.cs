@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using SBUtils;
 
 namespace SBPKCS7
 {
@@ -43,8 +41,8 @@ namespace SBPKCS7
 				int ContentLength = FContent == null ? 0 : FContent.Length;
 				// Copies at most the bytes left after StartOffset, so a length of 10 with
 				// StartOffset 4 and Count 8 copies 6.
-				Result = (int)__Global.Min((long)Count, (long)(ContentLength - StartOffset));
-				__Global.Move(FContent, StartOffset, Buffer, StartIndex, Result);
+				Result = (int)SBUtils.__Global.Min((long)Count, (long)(ContentLength - StartOffset));
+				SBUtils.__Global.Move(FContent, StartOffset, Buffer, StartIndex, Result);
 			}
 			else
 			{

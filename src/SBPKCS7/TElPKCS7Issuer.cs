@@ -3,10 +3,7 @@ namespace SBPKCS7
 	using System;
 	using System.Runtime.InteropServices;
 
-	using SBPKCS7;
 	using SBRDN;
-	using SBUtils;
-	using SBConstants;
 
 	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 	public class TElPKCS7Issuer : IDisposable

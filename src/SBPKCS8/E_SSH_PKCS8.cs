@@ -1,5 +1,3 @@
-using SBUtils;
-using System;
 using System.Runtime.InteropServices;
 
 namespace SBPKCS8

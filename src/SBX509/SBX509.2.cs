@@ -1,14 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 using SBPublicKeyCrypto;
-using SBUtils;
-using SBASN1;
 using SBASN1Tree;
 using SBX509Ext;
 
 namespace SBX509 {
 [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
-public class __Global 
+public partial class __Global : SBUtils.__Global
 {
 	
 	/// <summary>

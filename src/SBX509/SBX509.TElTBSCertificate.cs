@@ -1,4 +1,3 @@
-using SBUtils;
 using SBAlgorithmIdentifier;
 using SBStringList;
 
@@ -35,7 +34,7 @@ namespace SBX509
 		{
 			// A second call during teardown returns early so the owned objects are not freed
 			// twice.
-			if (IsDestroying)
+			if (IsDisposed)
 				return;
 			
 			try 

@@ -1,50 +1,5 @@
-using System;
-using System.Collections;
-
-
-using SBUtils;
-using SBConstants;
-using SBProviderInterface;
-using SBCustomCertStorage;
-using SBAlgorithmIdentifier;
-using SBRDN;
 using SBPublicKeyCrypto;
-using SBPKCS10;
-using SBAttributeConverter;
-using SBPK7Structures;
-using SBCryptoProv;
-using SBPEM;
-using SBX509;
-using SBX509Ext;
-using SBRevocationCommon;
-using SBOCSPCommon;
-using SBCMSCertUtils;
-using SBDES;
-using SBRC4;
-using SBAES;
-using SBPrivateKeyCrypto;
-using SBEncryptedPK7Structures;
-using SBHMAC;
-using SBIdea;
-using SBPK5Structures;
-using SBPK12;
-using SBKDF;
-using SBPBES2;
-using SBPBES1;
-using SBPK8;
-using SBAES_NI;
-using SBRSA;
-using SBDH;
-using SBPublicKeyFormats;
-using SBPKCS1;
-using SBDSA;
-using SBDigestAlgorithmIdentifier;
 using SBASN1Tree;
-using SBPKCS5;
-using SBMD5;
-using SBASN1;
-using ElSymmetricCrypt = SBSymmetricCrypto.TElSymmetricCrypto;
-using System.Windows.Forms;
 
 namespace SBX509
 {
@@ -90,9 +45,9 @@ namespace SBX509
             SBUtils.__Global.SetLength(ref buffers, 3);
             p = ((FKeyMaterial as SBPublicKeyCrypto.TElDHKeyMaterial).P);
             g = ((FKeyMaterial as SBPublicKeyCrypto.TElDHKeyMaterial).G);
-            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
-            buffers[1] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
-            buffers[2] = SBASN1.__Global.WriteInteger(SBUtils.__Global.GetByteArrayFromByte(2), (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
+            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[1] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[2] = SBASN1.__Global.WriteInteger(SBUtils.__Global.GetByteArrayFromByte(2), (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
             return SBASN1.__Global.WriteSequence(buffers);
         }
 
@@ -123,9 +78,9 @@ namespace SBX509
             q = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).Q);
             g = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).G);
             buffers = new byte[3][];
-            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
-            buffers[1] = SBASN1.__Global.WriteInteger(q, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
-            buffers[2] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
+            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[1] = SBASN1.__Global.WriteInteger(q, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[2] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
             return SBASN1.__Global.WriteSequence(buffers);
         }
 
@@ -140,7 +95,7 @@ namespace SBX509
             }
             
             y = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).Y);
-            result = SBASN1.__Global.WriteInteger(y, (byte) ((byte)SBConstants.__Global.SB_ASN1_INTEGER));
+            result = SBASN1.__Global.WriteInteger(y, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
             return SBASN1.__Global.WriteBitString(result);
         }
 
@@ -158,32 +113,32 @@ namespace SBX509
                 {
                     try {
                         tag = new TElASN1ConstrainedTag();
-                        tag.TagId = (ushort) 48;
+                        tag.TagId = (byte) 48;
                         tag.AddField(false);
                         SBASN1Tree.__Global.ASN1WriteInteger(tag.GetField(0) as TElASN1SimpleTag, 1);
                         tag.AddField(true);
                         curveTag = tag.GetField(1) as TElASN1ConstrainedTag;
-                        curveTag.TagId = (ushort) 48;
+                        curveTag.TagId = (byte) 48;
                         curveTag.AddField(false);
-                        (curveTag.GetField(0) as TElASN1SimpleTag).TagId = (ushort) 6;
+                        (curveTag.GetField(0) as TElASN1SimpleTag).TagId = (byte) 6;
                         if (keymat.FieldType == 24577)
                         {
                         
                             (curveTag.GetField(0) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_TYPE_FP;
                             curveTag.AddField(false);
-                            (curveTag.GetField(1) as TElASN1SimpleTag).TagId = (ushort) 2;
+                            (curveTag.GetField(1) as TElASN1SimpleTag).TagId = (byte) 2;
                             (curveTag.GetField(1) as TElASN1SimpleTag).Content = keymat.P;
                         }
                         else if (keymat.FieldType == 24578)
                         {
                             (curveTag.GetField(0) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_TYPE_F2M;
                             curveTag.AddField(true);
-                            curveTag.GetField(1).TagId = (ushort)SBConstants.__Global.SB_ASN1_SEQUENCE;
+                            curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
                             curveTag = curveTag.GetField(1) as TElASN1ConstrainedTag;
                             curveTag.AddField(false);
                             SBASN1Tree.__Global.ASN1WriteInteger(curveTag.GetField(0) as TElASN1SimpleTag, keymat.M);
                             curveTag.AddField(false);
-                            curveTag.GetField(1).TagId = (ushort)SBConstants.__Global.SB_ASN1_OBJECT_IDENTIFIER;
+                            curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_OID;
                             if (keymat.K2 == 0 || keymat.K3 == 0)
                             {
                                 (curveTag.GetField(1) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_BASIS_T;                            
@@ -194,7 +149,7 @@ namespace SBX509
                             {
                                 (curveTag.GetField(1) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_BASIS_P;
                                 curveTag.AddField(true);
-                                curveTag.GetField(2).TagId = (ushort)SBConstants.__Global.SB_ASN1_SEQUENCE;
+                                curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
                                 curveTag = curveTag.GetField(2) as TElASN1ConstrainedTag;
                                 curveTag.AddField(false);
                                 curveTag.AddField(false);
@@ -208,25 +163,25 @@ namespace SBX509
                             return result;
                         
                         tag.AddField(true);
-                        tag.GetField(2).TagId = (ushort) 48;
+                        tag.GetField(2).TagId = (byte) 48;
                         curveTag = tag.GetField(2) as TElASN1ConstrainedTag;
                         curveTag.AddField(false);
-                        curveTag.GetField(0).TagId = (ushort)SBConstants.__Global.SB_ASN1_OCTET_STRING;
+                        curveTag.GetField(0).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (curveTag.GetField(0) as TElASN1SimpleTag).Content = keymat.A;
                         curveTag.AddField(false);
-                        curveTag.GetField(1).TagId = (ushort)SBConstants.__Global.SB_ASN1_OCTET_STRING;
+                        curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (curveTag.GetField(1) as TElASN1SimpleTag).Content = keymat.B;
                         if (FECParams.Seed != null && FECParams.Seed.Length > 0)
                         {
                             curveTag.AddField(false);
-                            curveTag.GetField(2).TagId = (ushort)SBConstants.__Global.SB_ASN1_OCTET_STRING;
+                            curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
                             (curveTag.GetField(2) as TElASN1SimpleTag).Content = keymat.Seed;
                         }
                         tag.AddField(false);
-                        (tag.GetField(3) as TElASN1SimpleTag).TagId = (ushort)SBConstants.__Global.SB_ASN1_OCTET_STRING;
+                        (tag.GetField(3) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (tag.GetField(3) as TElASN1SimpleTag).Content = keymat.Base;
                         tag.AddField(false);
-                        (tag.GetField(4) as TElASN1SimpleTag).TagId = (ushort)SBConstants.__Global.SB_ASN1_INTEGER;
+                        (tag.GetField(4) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_INTEGER;
                         (tag.GetField(4) as TElASN1SimpleTag).Content = keymat.N;
                         if (keymat.H > 0)
                         {
@@ -235,13 +190,13 @@ namespace SBX509
                         }
                         if (keymat.HashAlgorithm != 32767)
                         {
-                            tag.AddField(true);
-                            (tag.GetField(6) as TElASN1ConstrainedTag).TagId = (ushort)SBConstants.__Global.SB_ASN1_SEQUENCE;
-                            (tag.GetField(6) as TElASN1ConstrainedTag).AddField(false);
-                            (tag.GetField(6) as TElASN1ConstrainedTag).AddField(false);
-                            ((tag.GetField(6) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).TagId = (ushort)SBConstants.__Global.SB_ASN1_OBJECT_IDENTIFIER;
-                            ((tag.GetField(6) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).Content = SBUtils.__Global.CloneBuffer(SBUtils.__Global.GetOIDByHashAlgorithm(keymat.HashAlgorithm));
-                            ((tag.GetField(6) as TElASN1ConstrainedTag).GetField(1) as TElASN1SimpleTag).TagId = (ushort)SBConstants.__Global.SB_ASN1_NULL;
+                            int hashIdx = tag.AddField(true);
+                            (tag.GetField(hashIdx) as TElASN1ConstrainedTag).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
+                            (tag.GetField(hashIdx) as TElASN1ConstrainedTag).AddField(false);
+                            (tag.GetField(hashIdx) as TElASN1ConstrainedTag).AddField(false);
+                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_OID;
+                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).Content = SBUtils.__Global.CloneBuffer(SBUtils.__Global.GetOIDByHashAlgorithm(keymat.HashAlgorithm));
+                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(1) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_NULL;
                         }
                         int size = 0;
                         tag.SaveToBuffer(ref result, ref size);
@@ -283,7 +238,7 @@ namespace SBX509
             }
 
             y = (FKeyMaterial as TElDHKeyMaterial).Y;
-            result = SBASN1.__Global.WriteInteger(y, (byte)SBConstants.__Global.SB_ASN1_INTEGER);
+            result = SBASN1.__Global.WriteInteger(y, (byte)SBASN1.__Global.SB_ASN1_INTEGER);
             return SBASN1.__Global.WriteBitString(result);
         }
 
@@ -316,7 +271,7 @@ namespace SBX509
             if (P.CPSURI != null && P.CPSURI.Length > 0)
             {
                 cpsText.Add(SBASN1.__Global.WriteOID(SBConstants.__Global.SB_POLQUAL_CPSURI));
-                cpsText.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBConstants.__Global.SB_ASN1_IA5_STRING, P.CPSURI));
+                cpsText.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.CPSURI));
             }
             
             qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
@@ -326,10 +281,10 @@ namespace SBX509
             System.Collections.ArrayList nums = new System.Collections.ArrayList();
             try {
                 cpsText.Add(SBASN1.__Global.WriteOID(SBConstants.__Global.SB_POLQUAL_USERNOTICE));
-                noticeRef.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBConstants.__Global.SB_ASN1_IA5_STRING, P.UserNotice.Organization));
+                noticeRef.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.UserNotice.Organization));
                 for (int i = 0; i <= P.UserNotice.NoticeNumbersCount - 1; i++)
                 {
-                    nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], (byte)SBConstants.__Global.SB_ASN1_INTEGER));
+                    nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], (byte)SBASN1.__Global.SB_ASN1_INTEGER));
                 }
                 
                 noticeRef.Add(SBASN1.__Global.WriteSequence(nums));
@@ -556,14 +511,14 @@ namespace SBX509
             result = tag.LoadFromBuffer(ss);
             if (result)
             {
-                if ((tag.Count != 1 || !(tag.GetField(0).IsConstrained)) || tag.GetField(0).TagId != (ushort) SBConstants.__Global.SB_ASN1_SEQUENCE)
+                if ((tag.Count != 1 || !(tag.GetField(0).IsConstrained)) || tag.GetField(0).TagId != (ushort) SBASN1.__Global.SB_ASN1_SEQUENCE)
                 {
                     result = false;
                 }
                 else
                 {
                     SBASN1Tree.TElASN1ConstrainedTag tmpSeq = tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag;
-                    if ((tmpSeq.Count != 2 || tmpSeq.GetField(0).IsConstrained || tmpSeq.GetField(1).IsConstrained) || (tmpSeq.GetField(0).TagId != (ushort)SBConstants.__Global.SB_ASN1_INTEGER) || tmpSeq.GetField(1).TagId != (ushort)SBConstants.__Global.SB_ASN1_INTEGER)
+                    if ((tmpSeq.Count != 2 || tmpSeq.GetField(0).IsConstrained || tmpSeq.GetField(1).IsConstrained) || (tmpSeq.GetField(0).TagId != (ushort)SBASN1.__Global.SB_ASN1_INTEGER) || tmpSeq.GetField(1).TagId != (ushort)SBASN1.__Global.SB_ASN1_INTEGER)
                     {
                         result = false;
                     }

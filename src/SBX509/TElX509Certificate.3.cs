@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using SBASN1Tree;
-using SBConstants;
 using SBCustomCertStorage;
 using SBPKCS7;
 using SBPublicKeyCrypto;
@@ -406,7 +405,7 @@ namespace SBX509
 				Root = Obj as TElASN1ConstrainedTag;
 			}
 
-			gn(Password, Salt, t, 24, ref Pass);
+			DeriveKeyPBKDF2(Password, Salt, t, 24, ref Pass);
 			SetLength(ref Un, 8);
 			SetLength(ref Tmp, 8);
 			SetLength(ref Key, 8);
@@ -415,12 +414,12 @@ namespace SBX509
 			// is bytes 24..31 and Tmp is bytes 32..39.
 			Move(Nn, Nn.Length - 16, Un, 0, 8);
 			Move(Nn, Nn.Length - 8, Tmp, 0, 8);
-			go(Pass, Un, Tmp, 0, 8, ref Key, 0, false);
-			go(Pass, Key, Nn, 0, Nn.Length - 8, ref Unwrapped, 0, false);
+			DecryptTripleDES(Pass, Un, Tmp, 0, 8, ref Key, 0, false);
+			DecryptTripleDES(Pass, Key, Nn, 0, Nn.Length - 8, ref Unwrapped, 0, false);
 			// The last 8 bytes of Unwrapped are taken from Key, and the first Nn.Length - 8 bytes
 			// come from the call above.
 			Move(Key, 0, Unwrapped, Nn.Length - 8, 8);
-			go(Pass, Iv, Unwrapped, 0, Unwrapped.Length, ref Nn, 0, false);
+			DecryptTripleDES(Pass, Iv, Unwrapped, 0, Unwrapped.Length, ref Nn, 0, false);
 			// At least 28 bytes are needed because a 24-byte key is copied from offset 4 below.
 			if (Nn == null || Nn.Length < 28)
 				throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
@@ -436,7 +435,7 @@ namespace SBX509
 			SetLength(ref Key, 24);
 			Move(Nn, 4, Key, 0, 24);
 			SetLength(ref Content, OctetStr.Length);
-			i = go(Key, Vn, OctetStr, 0, OctetStr.Length, ref Content, 0, true);
+			i = DecryptTripleDES(Key, Vn, OctetStr, 0, OctetStr.Length, ref Content, 0, true);
 			// i is the length of the produced content, and Content is trimmed to it before
 			// parsing.
 			SetLength(ref Content, i);

@@ -1,30 +1,13 @@
-using System;
 using System.Runtime.InteropServices;
 
 using SBAlgorithmIdentifier;
-using SBCryptoProv;
 using SBPublicKeyCrypto;
-using SBSymmetricCrypto;
 using SBX509Ext;
-using SBT61Certificate;
-using SBASN1;
-using SBHashFunction;
-using SBRDN;
-using SBRandom;
 using SBUtils;
-using SBWinCrypt;
-using SBPFX;
-using SBPSS;
-using SBPEM;
-using SBASN1Tree;
-using SBMSKeyBlob;
 using SBPKCS7;
 using SBPKCS10;
 using SBPKCS12;
 using SBPKIAsync;
-using SBKeyProvider;
-using SBSharedResource;
-using SBConstants;
 using System.IO;
 
 using static SBUtils.__Global;
@@ -258,9 +241,9 @@ namespace SBX509
                 if (FGenPublicKeyAlgorithm is TElRSAAlgorithmIdentifier
                     || FGenPublicKeyAlgorithm is TElRSAOAEPAlgorithmIdentifier
                     || FGenPublicKeyAlgorithm is TElRSAPSSAlgorithmIdentifier)
-                    LoadRSAKeyFromGenerationToken();
+                    CompleteRSAGeneration();
                 else if (FGenPublicKeyAlgorithm is TElDSAAlgorithmIdentifier)
-                    LoadDSAKeyFromGenerationToken();
+                    CompleteDSAGeneration();
                 else throw new EElX509Error("Invalid public key algorithm");
             }
             finally
@@ -748,7 +731,7 @@ namespace SBX509
                     Size = PVKLen;
                     return 20487;
                 }
-                EncSalt = GenerateSaltPVK();
+                EncSalt = GenerateSalt();
                 byte[] Key = __Global.PVK_DeriveKey(BytesOfString(Password), EncSalt, !(UseStrongEncryption));
 
                 byte[] TmpBuff = new byte[0];
@@ -758,7 +741,7 @@ namespace SBX509
 			    SetLength(ref TmpBuff, MsKeyLen - 8);
                 Move(NetKey, 8, TmpBuff, 0, TmpBuff.Length);
 
-				RC4TransformBytes(Key, ref TmpBuff);
+				RC4Crypt(Key, ref TmpBuff);
                 Move(TmpBuff, 0, NetKey, 8, MsKeyLen - 8);
 
 				Header.encrypted = 1;

@@ -1,12 +1,10 @@
 namespace SBX509 {
-    using System;
     using SBUtils;
     using SBPublicKeyCrypto;
     using SBMessages;
     using SBAlgorithmIdentifier;
     using SBX509Ext;
     using SBCustomCertStorage;
-    using SBCryptoProv;
      
     /* TElX509Certificate */
 	public partial class TElX509Certificate : TSBControlBase {
@@ -542,7 +540,7 @@ namespace SBX509 {
                         Verifier.Verify(Signature, ref unpackedSignature, ref unpackedSignatureSize);
                         __Global.SetLength(ref unpackedSignature, unpackedSignatureSize);
                         result = (Verifier.Verify(Signature, ref unpackedSignature, ref unpackedSignatureSize) == 0) &&
-                            (((InBuffer != null ? InBuffer.Length : 0) == unpackedSignatureSize) && __Global.CompareMem(InBuffer, unpackedSignature));
+                            (((InBuffer != null ? InBuffer.Length : 0) == unpackedSignatureSize) && __Global.CompareMem(InBuffer, 0, unpackedSignature, 0));
                     }
                 }
                 finally

@@ -1,36 +1,4 @@
-using System;
-using System.Windows.Forms;
-using SBUtils;
-using SBRDN;
-using SBConstants;
-using SBStrUtils;
-using SBX509;
 using SBX509Ext;
-using SBCustomCertStorage;
-using SBPublicKeyCrypto;
-using SBASN1Tree;
-using SBAlgorithmIdentifier;
-using SBASN1;
-using SBX509Builder;
-using SBMessageDigest;
-using SBMD;
-using SBRSA;
-using SBDSA;
-using SBDH;
-using SBSHA;
-using SBCryptoProv;
-using SBPKIAppInfoAccess;
-using SBPKIBiometricInfo;
-using SBPKIDistributionPoints;
-using SBPKIFreshestCRL;
-using SBPKIQualifiedStatement;
-using SBPKIReserved;
-using SBPKISubjectInfoAccess;
-using SBPKIPolicyInformation;
-using SBPKIIssuingDistributionPoint;
-using SBPKINetscapeCertificateType;
-using SBEC;
-using SBCrypto;
 
 namespace SBX509
 {

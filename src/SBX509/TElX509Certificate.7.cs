@@ -98,8 +98,8 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		// Validity must hold exactly two times, notBefore first and notAfter second.
 		if ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count != 2)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		FtbsCertificate.Validity.NotBefore = ReadValidityTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0));
-		FtbsCertificate.Validity.NotAfter = ReadValidityTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1));
+		FtbsCertificate.Validity.NotBefore = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0));
+		FtbsCertificate.Validity.NotAfter = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1));
 
 		curTag++;
 		
@@ -121,7 +121,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		ReadPublicKeyInfo(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
+		ReadSubjectPublicKeyInfo(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 
 		curTag++;
 
@@ -139,7 +139,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		{
 			FtbsCertificate.FIssuerUniqueID = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1SimpleTag).Content);
 			if ((((((FtbsCertificate.FIssuerUniqueID != null)?((FtbsCertificate.FIssuerUniqueID.Length)):(0))) > 0)) && (FtbsCertificate.FIssuerUniqueID[0] == 0))
-				FtbsCertificate.FIssuerUniqueID = SBUtils.__Global.Copy(FtbsCertificate.FIssuerUniqueID, 2, ((FtbsCertificate.FIssuerUniqueID != null)?((FtbsCertificate.FIssuerUniqueID.Length)):(0))-1);
+				FtbsCertificate.FIssuerUniqueID = SBUtils.__Global.CloneBuffer(FtbsCertificate.FIssuerUniqueID, 1, ((FtbsCertificate.FIssuerUniqueID != null)?((FtbsCertificate.FIssuerUniqueID.Length)):(0))-1);
 			curTag++;
 		}
 		
@@ -151,7 +151,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		{
 			FtbsCertificate.FSubjectUniqueID = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1SimpleTag).Content);
 			if ((((((FtbsCertificate.FSubjectUniqueID != null)?((FtbsCertificate.FSubjectUniqueID.Length)):(0))) > 0)) && (FtbsCertificate.FSubjectUniqueID[0] == 0))
-				FtbsCertificate.FSubjectUniqueID = SBUtils.__Global.Copy(FtbsCertificate.FSubjectUniqueID, 2, ((FtbsCertificate.FSubjectUniqueID != null)?((FtbsCertificate.FSubjectUniqueID.Length)):(0))-1);
+				FtbsCertificate.FSubjectUniqueID = SBUtils.__Global.CloneBuffer(FtbsCertificate.FSubjectUniqueID, 1, ((FtbsCertificate.FSubjectUniqueID != null)?((FtbsCertificate.FSubjectUniqueID.Length)):(0))-1);
 			curTag++;
 		}
 
@@ -504,6 +504,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 
 						try
 						{
+							TempStream.Position = 0;
 							Cert.LoadKeyFromStream(TempStream, 0);
 							return 1;
 						}

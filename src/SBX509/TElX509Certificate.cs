@@ -50,6 +50,230 @@ namespace SBX509
         protected internal int FBelongsTo;
         protected internal string FStorageName;
         protected internal TElX509CertificateChain FChain;
+        private IntPtr FCertHandle;
+
+        public TElX509Certificate() : this(null)
+        {
+        }
+
+        public TElX509Certificate(SBUtils.TSBComponentBase Owner) : base()
+        {
+            FtbsCertificate = new TElTBSCertificate();
+            FIssuerRDN = new SBRDN.TElRelativeDistinguishedName();
+            FSubjectRDN = new SBRDN.TElRelativeDistinguishedName();
+            FCertificateExtensions = new SBX509Ext.TElCertificateExtensions();
+            FPSSParams = new TElRSAPSSSignParameters();
+            FOAEPParams = new TElRSAOAEPEncryptionParameters();
+            FECParams = new TElECParameters();
+            FPData = SBUtils.__Global.EmptyBuffer;
+        }
+
+        public void LoadFromBuffer(byte[] Buffer)
+        {
+            LoadFromBuffer(Buffer, 0, (Buffer != null) ? Buffer.Length : 0);
+        }
+
+        /// <summary>
+        /// Loads a DER certificate; the other formats have their own loaders.
+        /// </summary>
+        public void LoadFromBuffer(byte[] Buffer, int StartIndex, int Count)
+        {
+            if (Count <= 0)
+                RaiseInvalidCertificateException();
+            ClearData();
+            FCertificateExtensions.ClearExtensions();
+            FPData = SBUtils.__Global.CloneBuffer(Buffer, StartIndex, Count);
+            FAllSize = Count;
+            ReadCertificate();
+        }
+
+        public int LoadFromBufferPEM(byte[] Buffer, string PassPhrase)
+        {
+            byte[] Data = null;
+            int Size = 0;
+            string Header = "";
+            int Result = SBPEM.__Global.Decode(Buffer, ref Data, PassPhrase, ref Size, ref Header);
+            if (Result == 7427)
+            {
+                SBUtils.__Global.SetLength(ref Data, Size);
+                Result = SBPEM.__Global.Decode(Buffer, ref Data, PassPhrase, ref Size, ref Header);
+            }
+            if (Result == 0)
+                LoadFromBuffer(Data, 0, Size);
+            return Result;
+        }
+
+        /// <summary>
+        /// Loads the certificate that has a private key, or else the first one, from a PFX.
+        /// </summary>
+        public int LoadFromBufferPFX(byte[] Buffer, string Password)
+        {
+            SBPKCS12.TElPKCS12Message Message = new SBPKCS12.TElPKCS12Message();
+            try
+            {
+                Message.Password = Password;
+                int Result = Message.LoadFromBuffer(Buffer);
+                if (Result != 0)
+                    return Result;
+                if (Message.Certificates.Count == 0)
+                    return 7954;
+                TElX509Certificate Cert = Message.Certificates[0];
+                for (int i = 0; i < Message.Certificates.Count; i++)
+                    if (Message.Certificates[i].PrivateKeyExists)
+                    {
+                        Cert = Message.Certificates[i];
+                        break;
+                    }
+                Cert.Clone(this, true);
+                return 0;
+            }
+            finally
+            {
+                object MessageObject = Message;
+                SBUtils.__Global.FreeAndNil(ref MessageObject);
+            }
+        }
+
+        public void LoadKeyFromBuffer(byte[] Buffer)
+        {
+            LoadKeyFromBuffer(Buffer, 0, (Buffer != null) ? Buffer.Length : 0);
+        }
+
+        /// <summary>
+        /// The key goes into the key material of the loaded certificate. Without a certificate each
+        /// kind of key material is tried in turn. An empty buffer loads nothing: a certificate
+        /// generated for a request's public key saves no private key.
+        /// </summary>
+        public void LoadKeyFromBuffer(byte[] Buffer, int StartIndex, int Count)
+        {
+            if (Count <= 0)
+                return;
+            if (FKeyMaterial != null)
+            {
+                FKeyMaterial.LoadSecret(Buffer, StartIndex, Count);
+                return;
+            }
+            for (int i = 0; (i < 4) && (FKeyMaterial == null); i++)
+            {
+                SBPublicKeyCrypto.TElPublicKeyMaterial KeyMaterial;
+                if (i == 0)
+                    KeyMaterial = new SBPublicKeyCrypto.TElRSAKeyMaterial(FCryptoProvider);
+                else if (i == 1)
+                    KeyMaterial = new SBPublicKeyCrypto.TElDSAKeyMaterial(FCryptoProvider);
+                else if (i == 2)
+                    KeyMaterial = new SBPublicKeyCrypto.TElECKeyMaterial(FCryptoProvider);
+                else
+                    KeyMaterial = new SBPublicKeyCrypto.TElDHKeyMaterial(FCryptoProvider);
+                try
+                {
+                    KeyMaterial.LoadSecret(Buffer, StartIndex, Count);
+                    if (KeyMaterial.SecretKey)
+                        FKeyMaterial = KeyMaterial;
+                }
+                catch
+                {
+                }
+                if (FKeyMaterial == null)
+                {
+                    object KeyObject = KeyMaterial;
+                    SBUtils.__Global.FreeAndNil(ref KeyObject);
+                }
+            }
+            if (FKeyMaterial == null)
+                throw new EElX509Error("No private key found");
+        }
+
+        public int LoadKeyFromBufferPEM(byte[] Buffer, string PassPhrase)
+        {
+            byte[] Data = null;
+            int Size = 0;
+            string Header = "";
+            int Result = SBPEM.__Global.Decode(Buffer, ref Data, PassPhrase, ref Size, ref Header);
+            if (Result == 7427)
+            {
+                SBUtils.__Global.SetLength(ref Data, Size);
+                Result = SBPEM.__Global.Decode(Buffer, ref Data, PassPhrase, ref Size, ref Header);
+            }
+            if (Result == 0)
+                LoadKeyFromBuffer(Data, 0, Size);
+            return Result;
+        }
+
+        /// <summary>
+        /// Loads the certificate into Dest; the private key goes along as a copy.
+        /// </summary>
+        public void Clone(TElX509Certificate Dest, bool CopyPrivateKey)
+        {
+            Dest.LoadFromBuffer(FPData, 0, FAllSize);
+            if (CopyPrivateKey && PrivateKeyExists)
+            {
+                object KeyObject = Dest.FKeyMaterial;
+                SBUtils.__Global.FreeAndNil(ref KeyObject);
+                Dest.FKeyMaterial = FKeyMaterial.Clone() as SBPublicKeyCrypto.TElPublicKeyMaterial;
+            }
+        }
+
+        /// <summary>
+        /// Builds the public key material from the subject public key info just read.
+        /// </summary>
+        protected void SetupKeyMaterial()
+        {
+            if (FKeyMaterial != null)
+            {
+                object KeyObject = FKeyMaterial;
+                SBUtils.__Global.FreeAndNil(ref KeyObject);
+                FKeyMaterial = null;
+            }
+            SBAlgorithmIdentifier.TElAlgorithmIdentifier Algorithm = FtbsCertificate.FSubjectPublicKeyInfo.FAlgorithm;
+            if ((Algorithm is SBAlgorithmIdentifier.TElRSAAlgorithmIdentifier) || (Algorithm is SBAlgorithmIdentifier.TElRSAPSSAlgorithmIdentifier) || (Algorithm is SBAlgorithmIdentifier.TElRSAOAEPAlgorithmIdentifier))
+            {
+                FKeyMaterial = new SBPublicKeyCrypto.TElRSAKeyMaterial(FCryptoProvider);
+                (FKeyMaterial as SBPublicKeyCrypto.TElRSAKeyMaterial).RawPublicKey = true;
+            }
+            else if (Algorithm is SBAlgorithmIdentifier.TElDSAAlgorithmIdentifier)
+                FKeyMaterial = new SBPublicKeyCrypto.TElDSAKeyMaterial(FCryptoProvider);
+            else if (Algorithm is SBAlgorithmIdentifier.TElECAlgorithmIdentifier)
+                FKeyMaterial = new SBPublicKeyCrypto.TElECKeyMaterial(FCryptoProvider);
+            else if (Algorithm is SBAlgorithmIdentifier.TElDHAlgorithmIdentifier)
+                FKeyMaterial = new SBPublicKeyCrypto.TElDHKeyMaterial(FCryptoProvider);
+            if (FKeyMaterial != null)
+            {
+                FKeyMaterial.LoadParameters(Algorithm);
+                FKeyMaterial.LoadPublic(FPublicKeyBlob, 0, (FPublicKeyBlob != null) ? FPublicKeyBlob.Length : 0);
+            }
+        }
+
+        /// <summary>
+        /// The CA becomes the issuer; its key identifier is the one its SubjectKeyIdentifier
+        /// carries, else the SHA-1 of its public key, as for our own identifier.
+        /// </summary>
+        protected void AdjustCACertificateProperties()
+        {
+            FIssuerRDN.Assign(FCACert.SubjectRDN);
+            if ((FCACert.Extensions.Included & 2) == 2)
+                FCAKeyIdentifier = SBUtils.__Global.CloneBuffer(FCACert.Extensions.SubjectKeyIdentifier.KeyIdentifier);
+            else
+            {
+                byte[] PubKeyBuf = null;
+                int PubKeyLen = 0;
+                FCACert.KeyMaterial.SavePublic(ref PubKeyBuf, 0, ref PubKeyLen);
+                SBUtils.__Global.SetLength(ref PubKeyBuf, PubKeyLen);
+                FCACert.KeyMaterial.SavePublic(ref PubKeyBuf, 0, ref PubKeyLen);
+                SBUtils.__Global.SetLength(ref PubKeyBuf, PubKeyLen);
+                FCAKeyIdentifier = SBUtils.__Global.DigestToBinary160(SBSHA.__Global.HashSHA1(PubKeyBuf));
+            }
+        }
+
+        protected IntPtr GetCertHandle()
+        {
+            return FCertHandle;
+        }
+
+        protected void SetCertHandle(IntPtr Value)
+        {
+            FCertHandle = Value;
+        }
+
 
         protected bool GetCertificateSelfSigned()
         {
@@ -85,15 +309,15 @@ namespace SBX509
             {
                 if (!Tag.LoadFromBuffer(FPData, 0, FAllSize))
                     throw new SBX509Ext.EElCertificateError("Invalid certificate data");
-                if ((Tag.Count < 1) || (!Tag.GetField(0).CheckType(SBConstants.__Global.SB_ASN1_SEQUENCE, true)))
+                if ((Tag.Count < 1) || (!Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)))
                     throw new SBX509Ext.EElCertificateError("Invalid certificate data");
                 // The outer SEQUENCE must hold exactly three children: tbsCertificate and
                 // signatureAlgorithm as SEQUENCEs, then the signature value as a BIT STRING. Any
                 // other shape is rejected before any field is read.
                 if (((Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).Count != 3) ||
-                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBConstants.__Global.SB_ASN1_SEQUENCE, true)) ||
-                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1).CheckType(SBConstants.__Global.SB_ASN1_SEQUENCE, true)) ||
-                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(2).CheckType(SBConstants.__Global.SB_ASN1_BIT_STRING, false)))
+                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)) ||
+                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)) ||
+                    (!(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(2).CheckType(SBASN1.__Global.SB_ASN1_BITSTRING, false)))
                     throw new SBX509Ext.EElCertificateError("Invalid certificate data");
                 ReadTBSCertificate(((Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag));
                 ReadSignatureAlgorithm(((Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1) as SBASN1Tree.TElASN1ConstrainedTag));
@@ -123,12 +347,12 @@ namespace SBX509
             // Tags other than BMPString and UTF8String are taken byte for byte. BMPString is
             // decoded as big-endian UTF-16.
             string Field = SBUtils.__Global.StringOfBytes(Content);
-            if (Tag == SBConstants.__Global.SB_ASN1_BMPSTRING)
+            if (Tag == SBASN1.__Global.SB_ASN1_BMPSTRING)
             {
                 Field = Encoding.BigEndianUnicode.GetString(Content, 0, (Content != null) ? Content.Length : 0);
             }
             else
-                if (Tag == SBConstants.__Global.SB_ASN1_UTF8STRING)
+                if (Tag == SBASN1.__Global.SB_ASN1_UTF8STRING)
             {
                 Field = Encoding.UTF8.GetString(Content, 0, (Content != null) ? Content.Length : 0);
             }
@@ -348,6 +572,8 @@ namespace SBX509
                         FECParams.Curve = (byte[])SBConstants.__Global.SB_OID_EC_SECP384R1;
                     else
                         FECParams.Curve = (byte[])SBConstants.__Global.SB_OID_EC_SECP521R1;
+                    // SetupAlgorithmIdentifiers copied FECParams before the curve was chosen here.
+                    (FGenPublicKeyAlgorithm as SBAlgorithmIdentifier.TElECAlgorithmIdentifier).Curve = FECParams.Curve;
                 }
                 FGenKeyMaterial = new SBPublicKeyCrypto.TElECKeyMaterial(FCryptoProvider);
                 FGenKeyMaterial.LoadParameters(FGenPublicKeyAlgorithm);
@@ -397,7 +623,7 @@ namespace SBX509
                 FKeyMaterial.SavePublic(ref PubKeyBuf, 0, ref pubkeylen);
                 // The SHA-1 of the encoded public key becomes this certificate's key identifier,
                 // 20 bytes long.
-                SBHashFunction.TElHashFunction Hasher = new SBHashFunction.TElHashFunction(SBConstants.__Global.SB_ALGORITHM_HSH_SHA1, (SBCryptoProv.TElCustomCryptoProvider)null);
+                SBHashFunction.TElHashFunction Hasher = new SBHashFunction.TElHashFunction(SBConstants.__Global.SB_ALGORITHM_DGST_SHA1, (SBCryptoProv.TElCustomCryptoProvider)null);
                 try
                 {
                     Hasher.Update(PubKeyBuf, 0, pubkeylen);
@@ -633,7 +859,7 @@ namespace SBX509
                 FtbsCertificate.FVersion = 1;
             if (FtbsCertificate.FVersion > 4)
                 FtbsCertificate.FVersion = 4;
-            return SBASN1.__Global.WriteExplicit(SBASN1.__Global.WriteInteger(FtbsCertificate.FVersion - 1, SBConstants.__Global.SB_ASN1_INTEGER));
+            return SBASN1.__Global.WriteExplicit(SBASN1.__Global.WriteInteger(FtbsCertificate.FVersion - 1, SBASN1.__Global.SB_ASN1_INTEGER));
         }
 
         protected internal byte[] WriteSignature()
@@ -696,7 +922,7 @@ namespace SBX509
             // The OID TLV is assembled by hand: the tag byte, then the encoded length, then the
             // content bytes. For example, a 9-byte OID with a 1-byte length gives 11 bytes.
             byte[] OIDBuf = new byte[1 + SizeBuf.Length + AlgorithmLength];
-            OIDBuf[0] = (byte)SBConstants.__Global.SB_ASN1_OBJECT;
+            OIDBuf[0] = (byte)SBASN1.__Global.SB_ASN1_OBJECT;
             Array.Copy(SizeBuf, 0, OIDBuf, 1, SizeBuf.Length);
             if (AlgorithmLength > 0)
                 Array.Copy(Algorithm, 0, OIDBuf, 1 + SizeBuf.Length, AlgorithmLength);

@@ -1,5 +1,3 @@
-using SBX509;
-using SBUtils;
 using SBASN1Tree;
 
 

@@ -1,13 +1,5 @@
 namespace SBX509Ext
 {
-	using SBX509;
-	using SBASN1Tree;
-	using SysUtils;
-	
-	
-	using SBConstants;
-	using SBUtils;
-	
 	//type
 	
 	public class TElNetscapeCAPolicy : TElNetscapeString
@@ -18,5 +10,33 @@ namespace SBX509Ext
 		public TElNetscapeCAPolicy() : base()
 		{
 		}
+	}
+
+	public class TElNetscapeBaseURL : TElNetscapeString
+	{
+	}
+
+	public class TElNetscapeRevokeURL : TElNetscapeString
+	{
+	}
+
+	public class TElNetscapeCARevokeURL : TElNetscapeString
+	{
+	}
+
+	public class TElNetscapeRenewalURL : TElNetscapeString
+	{
+	}
+
+	public class TElNetscapeServerName : TElNetscapeString
+	{
+	}
+
+	public class TElNetscapeComment : TElNetscapeString
+	{
+	}
+
+	public class TElCommonName : TElNetscapeString
+	{
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Net.Sockets;
 
 namespace SBX509Ext
 {
@@ -37,8 +36,8 @@ namespace SBX509Ext
                 {
                     if ((tag.Count == 1) && (!tag.GetField(0).IsConstrained) && 
                         ((tag.GetField(0).TagId == 26) ||
-                            (tag.GetField(0).TagId == SBUtils.Unit.SB_ASN1_IA5STRING) || 
-                            (tag.GetField(0).TagId == SBUtils.Unit.SB_ASN1_PRINTABLESTRING)   
+                            (tag.GetField(0).TagId == SBASN1.__Global.SB_ASN1_IA5STRING) || 
+                            (tag.GetField(0).TagId == SBASN1.__Global.SB_ASN1_PRINTABLESTRING)   
                         ) )
                             FContent = SBUtils.__Global.StringOfBytes((tag.GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content);
                 }
@@ -61,7 +60,7 @@ namespace SBX509Ext
         {
             base.Clear();
             // Resets the text to empty after the base state is cleared.
-            SBUtils.__Global.SetLength(ref FContent, 0);
+            FContent = "";
         }
 
 

@@ -1,0 +1,6 @@
+namespace SBPKCS7
+{
+	public class TElPKCS7EncryptedContent
+	{
+	}
+}

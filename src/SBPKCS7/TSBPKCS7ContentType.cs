@@ -1,0 +1,7 @@
+namespace SBPKCS7
+{
+	public enum TSBPKCS7ContentType
+	{
+		ctSignedData
+	}
+}

@@ -1,0 +1,6 @@
+namespace SBX509
+{
+	public class TElBaseCertStorage
+	{
+	}
+}

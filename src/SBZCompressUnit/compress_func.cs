@@ -1,0 +1,4 @@
+namespace SBZCompressUnit
+{
+	public delegate int compress_func(object s, int flush);
+}
