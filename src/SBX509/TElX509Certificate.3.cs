@@ -577,7 +577,7 @@ namespace SBX509
 			byte[] Buf = null;
 			SetLength(ref Buf, Count);
 			Stream.Read(Buf, 0, Buf == null ? 0 : (int)(Buf.Length));
-			return LoadFromBufferSPC(Buf);
+			return LoadFromBufferSPC(Buf, 0, Count);
 		}
 
 		public int LoadKeyFromStreamMS(Stream Stream, [DefaultParameterValue(0)] int Count) {
