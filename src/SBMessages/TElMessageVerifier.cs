@@ -1,4 +1,5 @@
 using System;
+using System.Formats.Asn1;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
@@ -23,18 +24,26 @@ namespace SBMessages
 		{
 		}
 
+		/// <summary>
+		/// True when the SignedData's encapContentInfo carries no eContent.
+		/// </summary>
 		public static bool IsSignatureDetached(byte[] Signature)
 		{
-			SignedCms Cms = new SignedCms();
 			try
 			{
-				Cms.Decode(Signature);
+				AsnReader ContentInfo = new AsnReader(Signature, AsnEncodingRules.BER).ReadSequence();
+				ContentInfo.ReadObjectIdentifier();
+				AsnReader SignedData = ContentInfo.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)).ReadSequence();
+				SignedData.ReadInteger();
+				SignedData.ReadSetOf();
+				AsnReader EncapContentInfo = SignedData.ReadSequence();
+				EncapContentInfo.ReadObjectIdentifier();
+				return !EncapContentInfo.HasData;
 			}
 			catch (Exception)
 			{
 				return false;
 			}
-			return Cms.Detached;
 		}
 
 		public int VerifyDetached(byte[] InBuffer, byte[] Signature)

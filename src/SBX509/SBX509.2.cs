@@ -6,7 +6,7 @@ using SBX509Ext;
 
 namespace SBX509 {
 [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
-public partial class __Global : SBUtils.__Global
+public class __Global : SBUtils.__Global
 {
 	
 	/// <summary>

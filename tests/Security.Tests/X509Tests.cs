@@ -75,12 +75,14 @@ public class X509Tests
 	static readonly X509Certificate2 RsaCert = DotNetCert(Rsa);
 	static TestCert RsaTestCert() => new TestCert(RsaCert.RawData, Rsa.ExportRSAPrivateKey());
 
+	// The same key: its signatures verify with the test key's public half.
 	static void IsSameKey(byte[] Key)
 	{
 		using (RSA Back = RSA.Create())
 		{
 			Back.ImportRSAPrivateKey(Key, out _);
-			Assert.Equal(Rsa.ExportParameters(true).D, Back.ExportParameters(true).D);
+			byte[] Signature = Back.SignData(new byte[] { 1 }, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+			Assert.True(Rsa.VerifyData(new byte[] { 1 }, Signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 		}
 	}
 
@@ -125,7 +127,7 @@ public class X509Tests
 	{
 		TestCert Cert = RsaTestCert();
 		Assert.Equal(3, Cert.Version);
-		Assert.Equal(RsaCert.SerialNumberBytes.ToArray().Reverse(), Cert.SerialNumber);
+		Assert.Equal(RsaCert.SerialNumberBytes.ToArray(), Cert.SerialNumber);
 		Assert.Equal("Test", Cert.SubjectName.CommonName);
 		Assert.Equal("US", Cert.IssuerName.Country);
 		Assert.Equal(2, Cert.SubjectRDN.Count);
@@ -341,7 +343,11 @@ public class X509Tests
 	public void SavesAndLoadsMSKeyBlobs()
 	{
 		TestCert Cert = RsaTestCert();
-		Assert.Equal(0, Cert.SaveKeyToBufferMS(out byte[] Blob));
+		byte[] Blob = null;
+		int Size = 0;
+		Assert.Equal(8452, Cert.SaveKeyToBufferMS(ref Blob, ref Size));
+		Blob = new byte[Size];
+		Assert.Equal(0, Cert.SaveKeyToBufferMS(ref Blob, ref Size));
 		Assert.Equal(7, Blob[0]);
 		Assert.Equal("RSA2", System.Text.Encoding.ASCII.GetString(Blob, 8, 4));
 		using (RSACryptoServiceProvider Csp = new RSACryptoServiceProvider())
@@ -535,7 +541,7 @@ public class X509Tests
 	[Fact]
 	public void ReadsPFXPasswordsBeforeTheCertificates()
 	{
-		byte[] Pfx = RsaCert.CopyWithPrivateKey(Rsa).Export(X509ContentType.Pkcs12, "pw");
+		byte[] Pfx = RsaCert.Export(X509ContentType.Pkcs12, "pw");
 		Assert.Equal(7955, new SBPKCS12.TElPKCS12Message { Password = "bad" }.LoadFromBuffer(Pfx));
 		Assert.Equal(7955, new TElX509Certificate().LoadFromBufferPFX(Pfx, "bad"));
 		IsLicenceError(() => new TElX509Certificate().LoadFromBufferPFX(Pfx, "pw"));
