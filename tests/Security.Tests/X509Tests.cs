@@ -360,89 +360,38 @@ public class X509Tests
 		}
 	}
 
-	// RFC 3211 key wrap: length, check bytes and key, padded, then CBC-encrypted twice.
+	static byte[] T(int Tag, params byte[][] Parts) => SBASN1.__Global.WritePrimitive((byte)Tag, Parts.SelectMany(P => P).ToArray());
+	static byte[] Oid(TBufferTypeConst Oid) => SBASN1.__Global.WriteOID(Oid);
+	static byte[] Int(byte[] Value) => SBASN1.__Global.WriteInteger(Value, 2);
+	static byte[] Oct(byte[] Value) => SBASN1.__Global.WriteOctetString(Value);
+
+	// A PKCS#15 token with a password recipient: RFC 3211 wrap of the content key (length, check
+	// bytes and key, padded, CBC-encrypted twice) and the content encrypted under it.
 	static byte[] Pkcs15(string Password, byte[] Salt, int Iterations, byte[] Content)
 	{
 		byte[] Cek = RandomNumberGenerator.GetBytes(24), Iv = RandomNumberGenerator.GetBytes(8), ContentIv = RandomNumberGenerator.GetBytes(8);
-		byte[] Kek = Rfc2898DeriveBytes.Pbkdf2(Password, Salt, Iterations, HashAlgorithmName.SHA1, 24);
 		byte[] Block = new byte[] { 24, (byte)~Cek[0], (byte)~Cek[1], (byte)~Cek[2] }.Concat(Cek).Concat(new byte[4]).ToArray();
-		byte[] Wrapped;
-		byte[] Encrypted;
+		byte[] Wrapped, Encrypted;
 		using (TripleDES Des = TripleDES.Create())
 		{
-			Des.Key = Kek;
+			Des.Key = Rfc2898DeriveBytes.Pbkdf2(Password, Salt, Iterations, HashAlgorithmName.SHA1, 24);
 			byte[] First = Des.EncryptCbc(Block, Iv, PaddingMode.None);
 			Wrapped = Des.EncryptCbc(First, First.Skip(First.Length - 8).ToArray(), PaddingMode.None);
 			Des.Key = Cek;
 			Encrypted = Des.EncryptCbc(Content, ContentIv, PaddingMode.PKCS7);
 		}
-		AsnWriter W = new AsnWriter(AsnEncodingRules.DER);
-		Asn1Tag C0 = new Asn1Tag(TagClass.ContextSpecific, 0, true);
-		using (W.PushSequence())
-		{
-			W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_PKCS15));
-			using (W.PushSequence(C0))
-			using (W.PushSequence())
-			{
-				W.WriteInteger(0);
-				using (W.PushSequence())
-				using (W.PushSequence(C0))
-				using (W.PushSequence(C0))
-				using (W.PushSequence())
-				using (W.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1, true)))
-				using (W.PushSequence())
-				using (W.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 2, true)))
-				{
-					W.WriteInteger(2);
-					using (W.PushSetOf())
-					using (W.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 3, true)))
-					{
-						W.WriteInteger(0);
-						using (W.PushSequence(C0))
-						{
-							W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_PBKDF2));
-							using (W.PushSequence())
-							{
-								W.WriteOctetString(Salt);
-								W.WriteInteger(Iterations);
-							}
-						}
-						using (W.PushSequence())
-						{
-							W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_PWRI_KEK));
-							using (W.PushSequence())
-							{
-								W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_DES_EDE3_CBC));
-								W.WriteOctetString(Iv);
-							}
-						}
-						W.WriteOctetString(Wrapped);
-					}
-					using (W.PushSequence())
-					{
-						W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_DATA));
-						using (W.PushSequence())
-						{
-							W.WriteObjectIdentifier(SBUtils.__Global.OIDToStr(SBConstants.__Global.SB_OID_DES_EDE3_CBC));
-							W.WriteOctetString(ContentIv);
-						}
-						W.WriteOctetString(Encrypted, new Asn1Tag(TagClass.ContextSpecific, 0));
-					}
-				}
-			}
-		}
-		return W.Encode();
+		byte[] Recipient = T(0xA3, Int(new byte[] { 0 }), T(0xA0, Oid(SBConstants.__Global.SB_OID_PBKDF2), T(0x30, Oct(Salt), Int(BitConverter.GetBytes(Iterations).Reverse().ToArray()))),
+			T(0x30, Oid(SBConstants.__Global.SB_OID_PWRI_KEK), T(0x30, Oid(SBConstants.__Global.SB_OID_DES_EDE3_CBC), Oct(Iv))), Oct(Wrapped));
+		byte[] EncryptedContent = T(0x30, Oid(SBConstants.__Global.SB_OID_DATA), T(0x30, Oid(SBConstants.__Global.SB_OID_DES_EDE3_CBC), Oct(ContentIv)), T(0x80, Encrypted));
+		return T(0x30, Oid(SBConstants.__Global.SB_OID_PKCS15), T(0xA0, T(0x30, Int(new byte[] { 0 }), T(0x30, T(0xA0, T(0xA0, T(0x30, T(0xA1, T(0x30,
+			T(0xA2, Int(new byte[] { 2 }), T(0x31, Recipient), EncryptedContent))))))))));
 	}
 
 	[Fact]
 	public void LoadsPKCS15Keys()
 	{
 		RSAParameters P = Rsa.ExportParameters(true);
-		AsnWriter W = new AsnWriter(AsnEncodingRules.DER);
-		using (W.PushSequence())
-			foreach (byte[] N in new[] { P.P, P.Q, P.DP, P.DQ, P.InverseQ })
-				W.WriteIntegerUnsigned(N);
-		byte[] Data = Pkcs15("pw", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 100, W.Encode());
+		byte[] Data = Pkcs15("pw", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 100, T(0x30, Int(P.P), Int(P.Q), Int(P.DP), Int(P.DQ), Int(P.InverseQ)));
 
 		TestCert Cert = new TestCert(RsaCert.RawData);
 		Cert.LoadKeyFromBufferPKCS15(Data, "pw");
