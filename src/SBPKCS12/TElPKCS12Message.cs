@@ -68,7 +68,7 @@ namespace SBPKCS12
 					{
 						if ((Bag is Pkcs12CertBag) && (Bag as Pkcs12CertBag).IsX509Certificate)
 						{
-							Certs.Add((Bag as Pkcs12CertBag).EncodedCertificate.ToArray());
+							Certs.Add((Bag as Pkcs12CertBag).GetCertificate().RawData);
 							CertIds.Add(GetLocalKeyId(Bag));
 						}
 						else if (Bag is Pkcs12ShroudedKeyBag)
