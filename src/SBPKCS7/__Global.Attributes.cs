@@ -33,6 +33,7 @@ namespace SBPKCS7
 					byte[] Value = null;
 					int Size = 0;
 					Values.GetField(j).SaveToBuffer(ref Value, ref Size);
+					SBUtils.__Global.SetLength(ref Value, Size);
 					Values.GetField(j).SaveToBuffer(ref Value, ref Size);
 					Attributes.get_Values(Index).Add(Value);
 				}
