@@ -52,7 +52,10 @@ namespace SBMSKeyBlob
 			{
 				return false;
 			}
-			if (Blob == null || BlobSize < Result.Length || Blob.Length < Result.Length)
+			// A size of -1 asks for the blob to be allocated here.
+			if (BlobSize == -1)
+				Blob = new byte[Result.Length];
+			else if (Blob == null || BlobSize < Result.Length || Blob.Length < Result.Length)
 			{
 				BlobSize = Result.Length;
 				return false;
@@ -85,7 +88,7 @@ namespace SBMSKeyBlob
 						KeylenBits = Rsa.KeySize;
 					}
 				}
-				else if (Magic == "DSS2")
+				else if (Magic == "DSS2" || Magic == "DSS4")
 				{
 					using (DSACryptoServiceProvider Csp = new DSACryptoServiceProvider())
 					{

@@ -142,6 +142,24 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void MSKeyBlobDSARoundTripWithAllocatedBlob()
+		{
+			using DSA Dsa = DSA.Create(1024);
+			DSAParameters P = Dsa.ExportParameters(true);
+			System.Formats.Asn1.AsnWriter W = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
+			W.PushSequence();
+			W.WriteInteger(0);
+			foreach (byte[] V in new[] { P.P, P.Q, P.G, P.Y, P.X })
+				W.WriteIntegerUnsigned(V);
+			W.PopSequence();
+			byte[] Key = W.Encode(), Blob = null, Back = new byte[Key.Length + 16];
+			int Size = -1, BackSize = Back.Length;
+			Assert.True(SBMSKeyBlob.__Global.WriteMSKeyBlob(Key, ref Blob, ref Size, 2));
+			Assert.Equal(0, SBMSKeyBlob.__Global.ParseMSKeyBlob(Blob, ref Back, ref BackSize, out _));
+			Assert.Equal(Key, Back[..BackSize]);
+		}
+
+		[Fact]
 		public void LicenceCheckRefusesEvenAfterAKeyIsSet()
 		{
 			Assert.Throws<ESecureBlackboxError>(() => SBUtils.__Global.CheckLicenseKey());
