@@ -1,50 +1,39 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 
 namespace SBPKCS7Utils
 {
 	/// <summary>
-	/// PKCS#7/PKCS#10 attributes: an OID per attribute, and its values, each kept as a full DER
-	/// element so it can be written back inside a SET unchanged.
+	/// A list of PKCS#7 / PKCS#9 attributes: each an OID with the DER encodings of its values.
 	/// </summary>
 	public class TElPKCS7Attributes : IDisposable
 	{
-		protected ArrayList FAttributes = new ArrayList();
-		protected ArrayList FValues = new ArrayList();
-
-		public TElPKCS7Attributes()
-		{
-		}
+		protected internal List<byte[]> FAttributes = new List<byte[]>();
+		protected internal List<ArrayList> FValues = new List<ArrayList>();
 
 		public ArrayList get_Values(int Index)
 		{
-			return (ArrayList)FValues[Index];
+			return FValues[Index];
 		}
 
-		public byte[] this[int Index]
+		public virtual void Dispose()
 		{
-			get
-			{
-				return (byte[])FAttributes[Index];
-			}
-			set
-			{
-				FAttributes[Index] = SBUtils.__Global.CloneBuffer(value);
-			}
+			Count = 0;
 		}
 
+		/// <summary>
+		/// Setting Count truncates the list or appends attributes with no OID and no values.
+		/// </summary>
 		public int Count
 		{
-			get
-			{
-				return FAttributes.Count;
-			}
+			get { return FAttributes.Count; }
 			set
 			{
-				if (value < FAttributes.Count)
+				while (FAttributes.Count > value)
 				{
-					FAttributes.RemoveRange(value, FAttributes.Count - value);
-					FValues.RemoveRange(value, FValues.Count - value);
+					FAttributes.RemoveAt(FAttributes.Count - 1);
+					FValues.RemoveAt(FValues.Count - 1);
 				}
 				while (FAttributes.Count < value)
 				{
@@ -54,9 +43,10 @@ namespace SBPKCS7Utils
 			}
 		}
 
-		public void Dispose()
+		public byte[] this[int Index]
 		{
-			Count = 0;
+			get { return FAttributes[Index]; }
+			set { FAttributes[Index] = value; }
 		}
 	}
 }
