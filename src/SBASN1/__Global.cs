@@ -22,6 +22,7 @@ namespace SBASN1
 		public const byte SB_ASN1_IA5STRING = 0x16;
 		public const byte SB_ASN1_BMPSTRING = 0x1E;
 		public const byte SB_ASN1_SEQUENCE = 0x30;
+		public const byte SB_ASN1_SET = 0x31;
 		public const byte SB_ASN1_A0 = 0xA0;
 		
 		/// <summary>

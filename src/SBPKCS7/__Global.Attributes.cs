@@ -6,8 +6,6 @@ namespace SBPKCS7
 {
 	public partial class __Global
 	{
-		private const int SB_ASN1_SET = 0x31;
-
 		/// <summary>
 		/// Reads a SET OF Attribute (RFC 2986 [0] attributes) into Attributes, appending each
 		/// OID and the full DER of each of its values; elements of another shape are skipped.
