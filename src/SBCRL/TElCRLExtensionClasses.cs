@@ -1,20 +1,13 @@
 namespace SBCRL
 {
-	// Each class has a fixed OID, so setting one is ignored.
-
-	public class TElAuthorityKeyIdentifierCRLExtension : SBX509Ext.TElCustomExtension
+	/// <summary>
+	/// The same extension as in certificates.
+	/// </summary>
+	public class TElAuthorityKeyIdentifierCRLExtension : SBX509Ext.TElAuthorityKeyIdentifierExtension
 	{
-		protected internal override byte[] GetOID()
-		{
-			return __Global.SB_OID_EXT_AUTHORITYKEYIDENTIFIER;
-		}
-
-		protected internal override void SetOID(byte[] Value)
-		{
-		}
-
-		public TElAuthorityKeyIdentifierCRLExtension() : base() {}
 	}
+
+	// Each of the others has a fixed OID, so setting one is ignored.
 
 	public class TElCRLNumberCRLExtension : SBX509Ext.TElCustomExtension
 	{

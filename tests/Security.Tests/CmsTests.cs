@@ -168,6 +168,7 @@ namespace Security.Tests
 			Assert.Equal(new X500DistinguishedName("CN=Test CA").RawData, SBOCSPServer.__Global.WriteName(CRL.Issuer));
 			Assert.Equal(1 | 4, CRL.Extensions.Included);
 			Assert.Equal(new byte[] { 2, 1, 3 }, CRL.Extensions.CRLNumber.Value);
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, CRL.Extensions.AuthorityKeyIdentifier.KeyIdentifier);
 		}
 
 		[Theory]
@@ -188,7 +189,8 @@ namespace Security.Tests
 			foreach (string OID in OIDs)
 			{
 				Order.Add(new DerObjectIdentifier(OID));
-				Extensions[Order[Order.Count - 1]] = new X509Extension(OID == "1.2.3.4", new DerOctetString(new DerInteger(OID.Length).GetDerEncoded()));
+				byte[] Value = OID == "2.5.29.35" ? Convert.FromHexString("300480020102") : new DerInteger(OID.Length).GetDerEncoded();
+				Extensions[Order[Order.Count - 1]] = new X509Extension(OID == "1.2.3.4", new DerOctetString(Value));
 			}
 			byte[] Inner = new X509Extensions(Order, Extensions).GetDerEncoded();
 			SBASN1Tree.TElASN1ConstrainedTag Tag = new SBASN1Tree.TElASN1ConstrainedTag();
@@ -237,6 +239,10 @@ namespace Security.Tests
 			AlgorithmIdentifier Algorithm = AlgorithmIdentifier.GetInstance(SBOCSPServer.__Global.WriteHashAlgorithm(Convert.FromHexString("2B0E03021A"), null));
 			Assert.Equal(Sha1Oid, Algorithm.Algorithm);
 			Assert.Equal(DerNull.Instance, Algorithm.Parameters);
+			// RSASSA-PSS takes its parameters from the key; these are all the defaults.
+			Algorithm = AlgorithmIdentifier.GetInstance(Asn1Object.FromByteArray(SBOCSPServer.__Global.WriteHashAlgorithm(
+				Convert.FromHexString("2A864886F70D01010A"), new SBPublicKeyCrypto.TElRSAKeyMaterial())));
+			Assert.Equal(new DerSequence(), Algorithm.Parameters);
 		}
 
 		[Fact]
