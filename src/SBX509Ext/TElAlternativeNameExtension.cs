@@ -1,10 +1,10 @@
-namespace SBCRL
+namespace SBX509Ext
 {
 	/// <summary>
 	/// An alternative-name extension; its OID is set by the user of the object, which serves
 	/// other names than the issuer's too.
 	/// </summary>
-	public class TElAlternativeNameExtension : SBX509Ext.TElCustomExtension
+	public class TElAlternativeNameExtension : TElCustomExtension
 	{
 		protected internal bool FIssuerAltName;
 
