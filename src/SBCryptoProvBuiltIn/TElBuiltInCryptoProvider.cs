@@ -27,12 +27,12 @@ namespace SBCryptoProvBuiltIn
 
 		private static EElCryptoProviderError Unsupported()
 		{
-			return new EElCryptoProviderError("Unsupported operation");
+			return new EElBuiltInCryptoProviderError("Unsupported operation");
 		}
 
 		private static EElCryptoProviderError TooSmall()
 		{
-			return new EElCryptoProviderError("Buffer too small");
+			return new EElBuiltInCryptoProviderError("Buffer too small");
 		}
 
 		private static TElBuiltInSymmetricCrypto.MetaClass FindSymmetric(int Algorithm)
@@ -163,14 +163,14 @@ namespace SBCryptoProvBuiltIn
 		public override TElCustomCryptoKey CreateKey(int Algorithm, int Mode, RDN Params = null)
 		{
 			if (!IsAlgorithmSupported(Algorithm, Mode))
-				throw new EElCryptoProviderError(string.Format("Unsupported algorithm ({0})", Algorithm));
+				throw new EElBuiltInCryptoProviderError(string.Format("Unsupported algorithm ({0})", Algorithm));
 			return new TElBuiltInCryptoKey(this, Algorithm);
 		}
 
 		public override TElCustomCryptoKey CreateKey(byte[] AlgOID, byte[] AlgParams, RDN Params = null)
 		{
 			if (!IsAlgorithmSupported(AlgOID, AlgParams, 0))
-				throw new EElCryptoProviderError(string.Format("Unsupported algorithm ({0})", SBUtils.__Global.OIDToStr(AlgOID)));
+				throw new EElBuiltInCryptoProviderError(string.Format("Unsupported algorithm ({0})", SBUtils.__Global.OIDToStr(AlgOID)));
 			return new TElBuiltInCryptoKey(this, SBUtils.__Global.GetAlgorithmByOID(AlgOID, true));
 		}
 
@@ -213,7 +213,7 @@ namespace SBCryptoProvBuiltIn
 		{
 			TElBuiltInCryptoKey K = Key as TElBuiltInCryptoKey;
 			if (K == null || K.FRSA == null)
-				throw new EElCryptoProviderError("Invalid key material");
+				throw new EElBuiltInCryptoProviderError("Invalid key material");
 			TElBuiltInCryptoContext Result = new TElBuiltInCryptoContext(this, Algorithm, Params);
 			Result.FKey = K;
 			return Result;
@@ -283,7 +283,7 @@ namespace SBCryptoProvBuiltIn
 		{
 			HashAlgorithmName Name;
 			if (!GetHashName(C.FHashAlgorithm, out Name))
-				throw new EElCryptoProviderError(string.Format("Unsupported hash algorithm ({0})", C.FHashAlgorithm));
+				throw new EElBuiltInCryptoProviderError(string.Format("Unsupported hash algorithm ({0})", C.FHashAlgorithm));
 			return Name;
 		}
 

@@ -129,22 +129,22 @@ namespace SBCryptoProvBuiltInSym
 			if (!Padded)
 			{
 				if (FTail.Length != 0)
-					throw new SBCryptoProv.EElCryptoProviderError("Invalid ciphertext length");
+					throw new SBCryptoProvBuiltIn.EElBuiltInCryptoProviderError("Invalid ciphertext length");
 				OutSize = 0;
 				return true;
 			}
 			if (FTail.Length != FBlockSize)
-				throw new SBCryptoProv.EElCryptoProviderError("Invalid symmetric cipher padding");
+				throw new SBCryptoProvBuiltIn.EElBuiltInCryptoProviderError("Invalid symmetric cipher padding");
 			byte[] Block = new byte[FBlockSize];
 			DecryptBlock(FTail, 0, ref Block, 0, FBlockSize);
 			for (int k = 0; k < FBlockSize; k++)
 				Block[k] = (byte)(Block[k] ^ FVector[k]);
 			int Pad = Block[FBlockSize - 1];
 			if (Pad == 0 || Pad > FBlockSize)
-				throw new SBCryptoProv.EElCryptoProviderError("Invalid symmetric cipher padding");
+				throw new SBCryptoProvBuiltIn.EElBuiltInCryptoProviderError("Invalid symmetric cipher padding");
 			for (int k = FBlockSize - Pad; k < FBlockSize; k++)
 				if (Block[k] != Pad)
-					throw new SBCryptoProv.EElCryptoProviderError("Invalid symmetric cipher padding");
+					throw new SBCryptoProvBuiltIn.EElBuiltInCryptoProviderError("Invalid symmetric cipher padding");
 			if (OutSize < FBlockSize - Pad)
 			{
 				OutSize = FBlockSize - Pad;
@@ -176,7 +176,7 @@ namespace SBCryptoProvBuiltInSym
 
 			public virtual object @new(TSBBuiltInSymmetricCryptoMode Mode)
 			{
-				throw new SBCryptoProv.EElCryptoProviderError("Cannot create an instance of an abstract class");
+				throw new SBCryptoProvBuiltIn.EElBuiltInCryptoProviderError("Cannot create an instance of an abstract class");
 			}
 
 			public virtual object @new(byte[] AlgOID, TSBBuiltInSymmetricCryptoMode Mode)

@@ -84,7 +84,7 @@ namespace Security.Tests
 				Cipher = T.EncryptCbc(new byte[16], IV8, PaddingMode.None)[..Length];
 			}
 			byte[] Out;
-			Assert.Throws<EElCryptoProviderError>(() => Decrypt3DES(Cipher, Padding, out Out));
+			Assert.ThrowsAny<EElCryptoProviderError>(() => Decrypt3DES(Cipher, Padding, out Out));
 		}
 
 		[Fact]
