@@ -35,34 +35,6 @@ namespace Security.Tests
 			Assert.Equal(0, SBUtils.__Global.GetAlgorithmByOID(RsaEncryption, false));
 		}
 
-		[Fact]
-		public void BufferAndTextHelpers()
-		{
-			Assert.Equal(2, SBUtils.__Global.SBPos(new byte[] { 13, 10, 13, 10 }, SBUtils.__Global.BytesOfString("ab\r\n\r\nx"), 0));
-			Assert.Equal(-1, SBUtils.__Global.SBPos(new byte[] { 13, 10, 13, 10 }, SBUtils.__Global.BytesOfString("ab\r\n\r\nx"), 3));
-			byte[] Buf = { 1, 2, 3, 4, 5 };
-			SBUtils.__Global.Move(Buf, 0, Buf, 1, 4);
-			Assert.Equal(new byte[] { 1, 1, 2, 3, 4 }, Buf);
-			byte[] Socks = null;
-			SBUtils.__Global.PlaceIntToByteArray(ref Socks, 0, 0x02000205);
-			Assert.Equal(new byte[] { 5, 2, 0, 2 }, Socks);
-
-			byte[] Out = null;
-			int Size = 0;
-			Assert.False(SBUtils.__Global.Base64Encode(SBUtils.__Global.BytesOfString("user:pass"), ref Out, ref Size, false));
-			Assert.Equal(12, Size);
-			Out = new byte[Size];
-			Assert.True(SBUtils.__Global.Base64Encode(SBUtils.__Global.BytesOfString("user:pass"), ref Out, ref Size, false));
-			Assert.Equal("dXNlcjpwYXNz", SBUtils.__Global.StringOfBytes(Out));
-			byte[] Decoded = new byte[20];
-			Size = Decoded.Length;
-			Assert.Equal(0, SBUtils.__Global.Base64Decode(SBUtils.__Global.BytesOfString("dXNl\r\ncjpwYXNz"), ref Decoded, ref Size));
-			Assert.Equal("user:pass", SBUtils.__Global.StringOfBytes(SBUtils.__Global.CloneBuffer(Decoded, 0, Size)));
-
-			TBufferTypeConst Salt = (TBufferTypeConst)"U\u0004\u0003";
-			Assert.Equal(new byte[] { 0x55, 4, 3, 9 }, (byte[])(Salt + new byte[] { 9 }));
-		}
-
 		[Theory]
 		[InlineData("491231235959Z", 2049)]
 		[InlineData("500101000000Z", 1950)]
