@@ -264,11 +264,6 @@ namespace SBCryptoProv
 			{
 			}
 
-			public static MetaClass Instance
-			{
-				get { return instance; }
-			}
-
 			public virtual System.Type ActualType
 			{
 				get { return typeof(TElCustomCryptoProvider); }

@@ -1,4 +1,3 @@
-using System;
 using System.Security.Cryptography;
 using SBCryptoProv;
 using SBCryptoProvBuiltInSym;
@@ -351,35 +350,6 @@ namespace SBCryptoProvBuiltIn
 			object Obj = Context;
 			SBUtils.__Global.FreeAndNil(ref Obj);
 			Context = null;
-		}
-
-		public override TElCustomCryptoProvider.MetaClass GetMetaClass()
-		{
-			return TElBuiltInCryptoProvider.MetaClass.instance;
-		}
-
-		public new class MetaClass : TElCustomCryptoProvider.MetaClass
-		{
-			internal static readonly new MetaClass instance = new MetaClass();
-
-			protected internal MetaClass() : base()
-			{
-			}
-
-			public static new MetaClass Instance
-			{
-				get { return instance; }
-			}
-
-			public override Type ActualType
-			{
-				get { return typeof(TElBuiltInCryptoProvider); }
-			}
-
-			public override object @new()
-			{
-				return new TElBuiltInCryptoProvider();
-			}
 		}
 	}
 }

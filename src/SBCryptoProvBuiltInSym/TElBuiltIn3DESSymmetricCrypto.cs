@@ -16,14 +16,6 @@ namespace SBCryptoProvBuiltInSym
 			FBlockSize = 8;
 		}
 
-		public TElBuiltIn3DESSymmetricCrypto(int AlgID, TSBBuiltInSymmetricCryptoMode Mode) : this(Mode)
-		{
-		}
-
-		public TElBuiltIn3DESSymmetricCrypto(byte[] AlgOID, TSBBuiltInSymmetricCryptoMode Mode) : this(Mode)
-		{
-		}
-
 		protected override void SetKeyMaterial(SBCryptoProv.TElCustomCryptoKey Material)
 		{
 			FKeyMaterial = Material;
@@ -53,16 +45,6 @@ namespace SBCryptoProvBuiltInSym
 
 			protected internal MetaClass() : base()
 			{
-			}
-
-			public static new TElBuiltIn3DESSymmetricCrypto.MetaClass Instance
-			{
-				get { return instance; }
-			}
-
-			public override Type ActualType
-			{
-				get { return typeof(TElBuiltIn3DESSymmetricCrypto); }
 			}
 
 			public override object @new(TSBBuiltInSymmetricCryptoMode Mode)

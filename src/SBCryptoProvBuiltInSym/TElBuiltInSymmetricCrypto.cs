@@ -164,11 +164,6 @@ namespace SBCryptoProvBuiltInSym
 			{
 			}
 
-			public static MetaClass Instance
-			{
-				get { return instance; }
-			}
-
 			public virtual System.Type ActualType
 			{
 				get { return typeof(TElBuiltInSymmetricCrypto); }

@@ -14,8 +14,6 @@ public class TElWin32CryptoContext : SBCryptoProv.TElCustomCryptoContext {
 
     internal TSBWin32CryptoContextType FContextType;
 
-    internal TSBWin32CryptoContextOperation FOperation;
-
     internal SBCryptoProv.TElCustomCryptoKey FKey;
 
     internal byte[] FSpool;
@@ -37,7 +35,6 @@ public class TElWin32CryptoContext : SBCryptoProv.TElCustomCryptoContext {
         SBRDN.TElRelativeDistinguishedName Params) : base(Prov) {
         FAlgorithm = Algorithm;
         FContextType = ((Algorithm == 29697) || (Algorithm == 29698)) ? TSBWin32CryptoContextType.cctPKICrypto : TSBWin32CryptoContextType.cctSymCrypto;
-        FOperation = Operation;
         FKey = Key;
         FInputIsHash = false;
         FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;

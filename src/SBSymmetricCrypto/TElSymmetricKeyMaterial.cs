@@ -2,13 +2,11 @@ namespace SBSymmetricCrypto
 {
 	public class TElSymmetricKeyMaterial
 	{
-		protected SBCryptoProv.TElCustomCryptoProvider FCryptoProvider;
 		protected byte[] FKey;
 		protected byte[] FIV;
 
 		public TElSymmetricKeyMaterial(SBCryptoProv.TElCustomCryptoProvider CryptoProvider)
 		{
-			FCryptoProvider = CryptoProvider;
 		}
 
 		public byte[] Key

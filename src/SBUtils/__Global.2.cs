@@ -118,11 +118,6 @@ namespace SBUtils
 			return Math.Max(A, B);
 		}
 
-		public static long Max(long A, long B)
-		{
-			return Math.Max(A, B);
-		}
-
 		public static byte[] GetByteArrayFromByte(byte B)
 		{
 			return new byte[] { B };

@@ -3,7 +3,7 @@
  *
  * It implements only the calls SBCryptoProvWin32 and SBWinCrypt make: acquire/release a
  * context, import/export an RSA PRIVATEKEYBLOB, create a hash and set its value, sign it
- * (PKCS#1 v1.5), decrypt (PKCS#1 v1.5, or OAEP with CRYPT_OAEP), destroy keys and hashes.
+ * (PKCS#1 v1.5), decrypt (PKCS#1 v1.5), destroy keys and hashes.
  * The RSA work is done by OpenSSL's libcrypto, with the CryptoAPI's little-endian byte order
  * for blobs, signatures and ciphertexts. Handles are indexes into fixed tables. On failure a
  * call returns 0 and sets errno, which .NET reports as Marshal.GetLastWin32Error().
@@ -30,8 +30,6 @@
 
 #define PRIVATEKEYBLOB     7
 #define CRYPT_EXPORTABLE   1
-#define CRYPT_NOHASHOID    1
-#define CRYPT_OAEP         0x40
 #define HP_HASHVAL         2
 #define CALG_RSA_KEYX      0xA400
 #define CALG_RSA_SIGN      0x2400
@@ -355,7 +353,7 @@ int CryptSignHashW(uint32_t hHash, uint32_t spec, const uint16_t *desc, uint32_t
 	ctx = EVP_PKEY_CTX_new(k->pkey, NULL);
 	if (!ctx || EVP_PKEY_sign_init(ctx) <= 0
 		|| EVP_PKEY_CTX_set_rsa_padding(ctx, RSA_PKCS1_PADDING) <= 0
-		|| (!(flags & CRYPT_NOHASHOID) && EVP_PKEY_CTX_set_signature_md(ctx, md_of(hs->alg)) <= 0)
+		|| EVP_PKEY_CTX_set_signature_md(ctx, md_of(hs->alg)) <= 0
 		|| EVP_PKEY_sign(ctx, sig, &n, hs->value, hs->len) <= 0)
 		FAIL(NTE_BAD_DATA);
 	reverse(sig, n);
@@ -383,7 +381,7 @@ int CryptDecrypt(uint32_t hKey, uint32_t hHash, int final, uint32_t flags, unsig
 	reverse(data, n);
 	ctx = EVP_PKEY_CTX_new(k->pkey, NULL);
 	if (!ctx || EVP_PKEY_decrypt_init(ctx) <= 0
-		|| EVP_PKEY_CTX_set_rsa_padding(ctx, (flags & CRYPT_OAEP) ? RSA_PKCS1_OAEP_PADDING : RSA_PKCS1_PADDING) <= 0
+		|| EVP_PKEY_CTX_set_rsa_padding(ctx, RSA_PKCS1_PADDING) <= 0
 		|| EVP_PKEY_decrypt(ctx, buf, &outlen, data, n) <= 0)
 		FAIL(NTE_BAD_DATA);
 	memcpy(data, buf, outlen);
