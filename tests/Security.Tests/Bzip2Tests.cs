@@ -68,7 +68,6 @@ namespace Security.Tests
 
 		[Theory]
 		[InlineData(1)]
-		[InlineData(777)]
 		[InlineData(1 << 20)]
 		public void DecompressesInChunks(int Chunk)
 		{

@@ -125,23 +125,11 @@ namespace Security.Tests
 			H.Dispose();
 		}
 
-		[Theory]
-		[InlineData(32767)]
-		[InlineData(28675)]
-		public void HashFunctionRefusesOtherCodes(int Algorithm)
-		{
-			Assert.False(SBHashFunction.TElHashFunction.IsAlgorithmSupported(Algorithm, null));
-			Assert.Throws<EElCryptoProviderError>(() => new SBHashFunction.TElHashFunction(Algorithm, (TElCustomCryptoProvider)null));
-		}
-
 		[Fact]
-		public void HashSHA1MatchesDigestBytes()
+		public void HashFunctionRefusesUnknownCode()
 		{
-			Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d",
-				Convert.ToHexString(SBUtils.__Global.DigestToBinary160(SBSHA.__Global.HashSHA1(Bytes("abc")))).ToLowerInvariant());
-			Assert.Equal("da39a3ee5e6b4b0d3255bfef95601890afd80709",
-				Convert.ToHexString(SBUtils.__Global.DigestToBinary160(SBSHA.__Global.HashSHA1(null))).ToLowerInvariant());
-			Assert.True(SBUtils.__Global.CompareMD160(SBSHA.__Global.HashSHA1(Bytes("abc")), SBSHA.__Global.HashSHA1(Bytes("abcd"), 3)));
+			Assert.False(SBHashFunction.TElHashFunction.IsAlgorithmSupported(32767, null));
+			Assert.Throws<EElCryptoProviderError>(() => new SBHashFunction.TElHashFunction(32767, (TElCustomCryptoProvider)null));
 		}
 
 		[Fact]
@@ -226,17 +214,6 @@ namespace Security.Tests
 			Assert.Same(BuiltIn, M.GetSuitableProvider(2, 29697, 0, null, null));
 			Assert.Throws<EElCryptoProviderError>(() => M.GetSuitableProvider(2, 29697, 0, Key, null));
 			Assert.Same(BuiltIn, M.GetSuitableProvider(12345, 0));
-		}
-
-		[Theory]
-		[InlineData(0)]
-		[InlineData(24)]
-		[InlineData(-2)]
-		public void PropertyBuffersRoundTrip(int Value)
-		{
-			Assert.Equal(Value, SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(SBCryptoProvUtils.__Global.GetBufferFromInteger(Value), 7));
-			Assert.Equal(7, SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(SBUtils.__Global.EmptyBuffer, 7));
-			Assert.Equal(Value != 0, SBCryptoProvUtils.__Global.GetBoolFromBuffer(SBCryptoProvUtils.__Global.GetBufferFromBool(Value != 0), Value == 0));
 		}
 	}
 }

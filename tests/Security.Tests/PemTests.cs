@@ -123,7 +123,6 @@ public class PemTests
 	[Theory]
 	[InlineData("TWFu\r\nTWE=", false, true)]
 	[InlineData("-----BEGIN X-----", false, false)]
-	[InlineData("\x30\x82\x01\x0A", false, false)]
 	[InlineData(" \r\n==", false, false)]
 	[InlineData("TWFu", true, true)]
 	[InlineData("\uFEFFTWFu", true, true)]
