@@ -45,11 +45,6 @@ namespace SBAlgorithmIdentifier
 				SBASN1.__Global.WriteInteger(FQ, SBASN1.__Global.SB_ASN1_INTEGER) }));
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return true;
-		}
-
 		public byte[] P
 		{
 			get { return FP; }

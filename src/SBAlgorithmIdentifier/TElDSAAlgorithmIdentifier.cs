@@ -55,11 +55,6 @@ namespace SBAlgorithmIdentifier
 			return FAlgorithm == 5;
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return FAlgorithm == 4;
-		}
-
 		internal override int GetSignatureHashAlgorithm()
 		{
 			return SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;

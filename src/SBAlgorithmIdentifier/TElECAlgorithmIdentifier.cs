@@ -159,11 +159,6 @@ namespace SBAlgorithmIdentifier
 				SBASN1.__Global.WriteOID(SBUtils.__Global.GetOIDByHashAlgorithm(FHashAlgorithm)), SBASN1.__Global.WriteNULL() }) : null });
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return true;
-		}
-
 		public byte[] Curve
 		{
 			get { return FCurve; }

@@ -47,16 +47,6 @@ namespace SBAlgorithmIdentifier
 			return FAlgorithm != 0;
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return FAlgorithm == 0;
-		}
-
-		internal override bool GetIsEncryptionAlgorithm()
-		{
-			return FAlgorithm == 0;
-		}
-
 		internal override int GetSignatureHashAlgorithm()
 		{
 			return HashAlgorithm;

@@ -45,16 +45,6 @@ namespace SBAlgorithmIdentifier
 			AddEncodedField(Tag, TElRSAKeyMaterial.MetaClass.Instance.WriteOAEPParams(FHashAlgorithm, FMGFHashAlgorithm, FStrLabel));
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return true;
-		}
-
-		internal override bool GetIsEncryptionAlgorithm()
-		{
-			return true;
-		}
-
 		public int HashAlgorithm
 		{
 			get { return FHashAlgorithm; }

@@ -53,11 +53,6 @@ namespace SBAlgorithmIdentifier
 			return true;
 		}
 
-		internal override bool GetIsPublicKeyAlgorithm()
-		{
-			return true;
-		}
-
 		internal override int GetSignatureHashAlgorithm()
 		{
 			return FHashAlgorithm;
