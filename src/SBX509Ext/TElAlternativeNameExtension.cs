@@ -6,11 +6,8 @@ namespace SBX509Ext
 	/// </summary>
 	public class TElAlternativeNameExtension : TElCustomExtension
 	{
-		protected internal bool FIssuerAltName;
-
 		public TElAlternativeNameExtension(bool IssuerAltName) : base()
 		{
-			FIssuerAltName = IssuerAltName;
 		}
 	}
 }
