@@ -1,21 +1,19 @@
 namespace SBCRL
 {
 	/// <summary>
-	/// A CRL (RFC 5280 CertificateList), kept as loaded; the issuer, the issue time and the
-	/// extensions are read from it.
+	/// A CRL (RFC 5280 CertificateList), kept as loaded; the issuer and the issue time are read
+	/// from it.
 	/// </summary>
 	public class TElCertificateRevocationList : SBUtils.TSBControlBase
 	{
 		private byte[] FSource;
 		private SBRDN.TElRelativeDistinguishedName FIssuer;
 		private System.DateTime FThisUpdate;
-		private TElCRLExtensions FExtensions;
 
 		public TElCertificateRevocationList(SBUtils.TSBComponentBase Owner) : base()
 		{
 			FSource = SBUtils.__Global.EmptyBuffer;
 			FIssuer = new SBRDN.TElRelativeDistinguishedName();
-			FExtensions = new TElCRLExtensions();
 		}
 
 		/// <summary>
@@ -44,17 +42,8 @@ namespace SBCRL
 				Issuer.LoadFromTag((SBASN1Tree.TElASN1ConstrainedTag)TBS.GetField(i + 1), false);
 				string S = SBUtils.__Global.StringOfBytes(((SBASN1Tree.TElASN1SimpleTag)Time).Content);
 				System.DateTime ThisUpdate = Time.TagId == 0x17 ? SBUtils.__Global.UTCTimeToDateTime(S, false) : SBUtils.__Global.GeneralizedTimeToDateTime(S);
-				TElCRLExtensions Extensions = new TElCRLExtensions();
-				SBASN1Tree.TElASN1CustomTag Last = TBS.GetField(TBS.Count - 1);
-				if (Last.CheckType(0xA0, true))
-				{
-					int Result = Extensions.LoadFromTag((SBASN1Tree.TElASN1ConstrainedTag)Last);
-					if (Result != 0)
-						return Result;
-				}
 				FIssuer = Issuer;
 				FThisUpdate = ThisUpdate;
-				FExtensions = Extensions;
 				FSource = SBUtils.__Global.CloneBuffer(Buffer);
 				return 0;
 			}
@@ -85,11 +74,6 @@ namespace SBCRL
 		public System.DateTime ThisUpdate
 		{
 			get { return FThisUpdate; }
-		}
-
-		public TElCRLExtensions Extensions
-		{
-			get { return FExtensions; }
 		}
 	}
 }

@@ -166,9 +166,6 @@ namespace Security.Tests
 			Assert.Equal(Data, SaveCRL(CRL));
 			Assert.Equal(IssueTime.UtcDateTime, CRL.ThisUpdate);
 			Assert.Equal(new X500DistinguishedName("CN=Test CA").RawData, SBOCSPServer.__Global.WriteName(CRL.Issuer));
-			Assert.Equal(1 | 4, CRL.Extensions.Included);
-			Assert.Equal(new byte[] { 2, 1, 3 }, CRL.Extensions.CRLNumber.Value);
-			Assert.Equal(new byte[] { 1, 2, 3, 4 }, CRL.Extensions.AuthorityKeyIdentifier.KeyIdentifier);
 		}
 
 		[Theory]
