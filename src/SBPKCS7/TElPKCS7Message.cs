@@ -34,8 +34,6 @@ namespace SBPKCS7
 			{
 				return __Global.SB_PKCS7_ERROR_INVALID_ASN_DATA;
 			}
-			FContentType = TSBPKCS7ContentType.ctSignedData;
-			FSignedData.FVersion = Cms.Version;
 			foreach (X509Certificate2 Certificate in Cms.Certificates)
 			{
 				TElX509Certificate Cert = new TElX509Certificate((SBUtils.TSBComponentBase)null);
