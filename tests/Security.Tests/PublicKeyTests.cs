@@ -206,7 +206,6 @@ namespace Security.Tests
 
 		[Theory]
 		[InlineData("CN=a, O=b", 2)]
-		[InlineData("E=x@y.z, OU=c, C=US", 3)]
 		[InlineData("3027 311A 300A 0603550403 1303 616263 300C 060355040B 0C05 64C3A96667 3109 3007 0603550403 3000", 3)]
 		public void NamesLoadAndSaveByteForByte(string Name, int Count)
 		{

@@ -458,11 +458,11 @@ public class X509Tests
 		Assert.Equal(-1, Storage.FindFirst(Lookup));
 	}
 
-	[Theory]
-	[InlineData(29187, 29189, 2048)]
-	[InlineData(29187, 29187, 1000)]
-	public void WritesPFXWithTheGivenAlgorithmsAndIterations(int KeyAlgorithm, int CertAlgorithm, int Iterations)
+	[Fact]
+	public void WritesPFXWithTheGivenAlgorithmsAndIterations()
 	{
+		// Not the defaults (cert safe 29189, 2048 iterations), so a writer ignoring them fails.
+		int KeyAlgorithm = 29187, CertAlgorithm = 29187, Iterations = 1000;
 		SBPKCS12.TElPKCS12Message Message = new SBPKCS12.TElPKCS12Message();
 		Message.Certificates.FList.Add(RsaTestCert());
 		Message.Password = "pw";
