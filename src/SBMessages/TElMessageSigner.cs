@@ -10,7 +10,7 @@ namespace SBMessages
 	/// Makes a PKCS#7 SignedData with the first certificate of CertStorage that has a private key.
 	/// The signing itself is .NET's SignedCms.
 	/// </summary>
-	public class TElMessageSigner : IDisposable
+	public class TElMessageSigner
 	{
 		private const int SB_MESSAGE_ERROR_NO_SIGNING_CERTIFICATE = 8193;
 		private const int SB_MESSAGE_ERROR_SIGNING_FAILED = 8194;
@@ -23,10 +23,6 @@ namespace SBMessages
 		protected internal bool FIncludeCertificates = true;
 
 		public TElMessageSigner(SBUtils.TSBComponentBase Owner)
-		{
-		}
-
-		public virtual void Dispose()
 		{
 		}
 

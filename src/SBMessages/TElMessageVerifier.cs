@@ -9,7 +9,7 @@ namespace SBMessages
 	/// Checks PKCS#7 SignedData signatures (.NET's SignedCms) with the certificates of the message
 	/// and of CertStorage.
 	/// </summary>
-	public class TElMessageVerifier : IDisposable
+	public class TElMessageVerifier
 	{
 		private const int SB_MESSAGE_ERROR_INVALID_SIGNATURE = 8196;
 		private const int SB_MESSAGE_ERROR_BUFFER_TOO_SMALL = 8195;
@@ -17,10 +17,6 @@ namespace SBMessages
 		protected internal SBCustomCertStorage.TElMemoryCertStorage FCertStorage;
 
 		public TElMessageVerifier(SBUtils.TSBComponentBase Owner)
-		{
-		}
-
-		public virtual void Dispose()
 		{
 		}
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -7,7 +6,7 @@ namespace SBPKCS7Utils
 	/// <summary>
 	/// A list of PKCS#7 / PKCS#9 attributes: each an OID with the DER encodings of its values.
 	/// </summary>
-	public class TElPKCS7Attributes : IDisposable
+	public class TElPKCS7Attributes
 	{
 		protected internal List<byte[]> FAttributes = new List<byte[]>();
 		protected internal List<ArrayList> FValues = new List<ArrayList>();
@@ -15,11 +14,6 @@ namespace SBPKCS7Utils
 		public ArrayList get_Values(int Index)
 		{
 			return FValues[Index];
-		}
-
-		public virtual void Dispose()
-		{
-			Count = 0;
 		}
 
 		/// <summary>

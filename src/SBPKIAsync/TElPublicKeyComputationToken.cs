@@ -6,7 +6,7 @@ namespace SBPKIAsync
 	/// <summary>
 	/// A key generation running in the background; its result is the key's SaveSecret output.
 	/// </summary>
-	public class TElPublicKeyComputationToken : IDisposable
+	public class TElPublicKeyComputationToken
 	{
 		internal Task<byte[]> FTask;
 		internal bool FCancelled;
@@ -20,10 +20,6 @@ namespace SBPKIAsync
 		public void Cancel()
 		{
 			FCancelled = true;
-		}
-
-		public void Dispose()
-		{
 		}
 
 		public bool Finished

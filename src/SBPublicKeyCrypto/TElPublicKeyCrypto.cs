@@ -1,4 +1,3 @@
-using System;
 using SBCryptoProv;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
@@ -9,7 +8,7 @@ namespace SBPublicKeyCrypto
 	/// Signs and verifies with a key material. SignDetached follows the two-call rule; the size
 	/// it reports before signing is an upper bound, the size after signing the real one.
 	/// </summary>
-	public abstract class TElPublicKeyCrypto : IDisposable
+	public abstract class TElPublicKeyCrypto
 	{
 		protected TElCustomCryptoProvider FCryptoProvider;
 		protected TElPublicKeyMaterial FKeyMaterial;
@@ -62,10 +61,6 @@ namespace SBPublicKeyCrypto
 			{
 				return TSBPublicKeyVerificationResult.pkvrInvalidSignature;
 			}
-		}
-
-		public void Dispose()
-		{
 		}
 
 		internal static IDigest CreateDigest(int HashAlgorithm)

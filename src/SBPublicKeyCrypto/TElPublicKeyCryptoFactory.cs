@@ -3,17 +3,13 @@ using SBCryptoProv;
 
 namespace SBPublicKeyCrypto
 {
-	public class TElPublicKeyCryptoFactory : IDisposable
+	public class TElPublicKeyCryptoFactory
 	{
 		protected TElCustomCryptoProvider FCryptoProvider;
 
 		public TElPublicKeyCryptoFactory(TElCustomCryptoProvider CryptoProvider)
 		{
 			FCryptoProvider = CryptoProvider;
-		}
-
-		public void Dispose()
-		{
 		}
 
 		/// <summary>
