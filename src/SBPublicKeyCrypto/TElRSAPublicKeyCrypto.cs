@@ -7,9 +7,9 @@ using Org.BouncyCastle.Crypto.Signers;
 namespace SBPublicKeyCrypto
 {
 	/// <summary>
-	/// RSA signatures: PKCS#1 v1.5, with or without the DigestInfo prefix, and PSS with the
-	/// salt, MGF hash and trailer of the key material. BouncyCastle does both, since .NET has
-	/// neither raw RSA nor PSS with another salt length.
+	/// RSA signatures: PKCS#1 v1.5 over the DigestInfo, and PSS with the salt, MGF hash and
+	/// trailer of the key material. BouncyCastle does both, since .NET has neither raw RSA nor
+	/// PSS with another salt length.
 	/// </summary>
 	public class TElRSAPublicKeyCrypto : TElPublicKeyCrypto
 	{
@@ -73,9 +73,7 @@ namespace SBPublicKeyCrypto
 				Signer.BlockUpdate(Digest, 0, Digest.Length);
 				return Signer.GenerateSignature();
 			}
-			byte[] Block = GetDigest(InBuffer, InStartIndex, InSize, HashAlgorithm);
-			if (FUseAlgorithmPrefix)
-				Block = WriteDigestInfo(HashAlgorithm, Block);
+			byte[] Block = WriteDigestInfo(HashAlgorithm, GetDigest(InBuffer, InStartIndex, InSize, HashAlgorithm));
 			Pkcs1Encoding Encoding = new Pkcs1Encoding(new RsaBlindedEngine());
 			Encoding.Init(true, Key.GetPrivateKeyParameters());
 			return TElPublicKeyMaterial.Pad(Encoding.ProcessBlock(Block, 0, Block.Length), GetSignatureBound());
@@ -95,8 +93,6 @@ namespace SBPublicKeyCrypto
 			Pkcs1Encoding Encoding = new Pkcs1Encoding(new RsaBlindedEngine());
 			Encoding.Init(false, Key.GetPublicKeyParameters());
 			byte[] Block = Encoding.ProcessBlock(Signature, 0, Signature.Length);
-			if (!FUseAlgorithmPrefix)
-				return SBUtils.__Global.CompareContent(Block, GetDigest(InBuffer, InStartIndex, InSize, HashAlgorithm));
 			// Without a known hash, the one named in the recovered DigestInfo is used.
 			if (HashAlgorithm == SBConstants.__Global.SB_ALGORITHM_UNKNOWN)
 			{

@@ -421,13 +421,6 @@ namespace Security.Tests
 			Crypto.HashAlgorithm = 28933;
 			Crypto.InputIsHash = true;
 			Assert.Equal(TSBPublicKeyVerificationResult.pkvrSuccess, Verify(Crypto, SHA384.HashData(Data), Signature));
-			// Without the prefix the input itself is signed.
-			Crypto.UseAlgorithmPrefix = false;
-			byte[] Raw = Sign(Crypto, Data);
-			Assert.Equal(TSBPublicKeyVerificationResult.pkvrSuccess, Verify(Crypto, Data, Raw));
-			Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding Decoder = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new RsaEngine());
-			Decoder.Init(false, DotNetUtilities.GetRsaPublicKey(Rsa.ExportParameters(false)));
-			Assert.Equal(Data, Decoder.ProcessBlock(Raw, 0, Raw.Length));
 		}
 
 		[Theory]
