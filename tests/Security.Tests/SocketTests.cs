@@ -14,6 +14,13 @@ namespace Security.Tests
 {
 	public class SocketTests
 	{
+		// The servers below and the socket's connect callback run on pool threads; other test
+		// classes running meanwhile can hold the pool's threads for seconds.
+		static SocketTests()
+		{
+			ThreadPool.SetMinThreads(32, 32);
+		}
+
 		class TestSocket : TElSocket
 		{
 			public Socket Raw { get { return FSocket; } }
