@@ -66,14 +66,14 @@ namespace Security.Tests
 		{
 			SBSharedResource.TElSharedResource Res = new SBSharedResource.TElSharedResource();
 			Res.WaitToWrite();
-			Task Other = Task.Run(() => { Res.WaitToRead(); Res.Done(); });
+			Task Other = Task.Factory.StartNew(() => { Res.WaitToRead(); Res.Done(); }, TaskCreationOptions.LongRunning);
 			Assert.False(Other.Wait(200));
 			Res.Done();
 			Assert.True(Other.Wait(5000));
 
 			Res.Enabled = false;
 			Res.WaitToWrite();
-			Assert.True(Task.Run(() => Res.WaitToWrite()).Wait(5000));
+			Assert.True(Task.Factory.StartNew(() => Res.WaitToWrite(), TaskCreationOptions.LongRunning).Wait(5000));
 		}
 
 		[Fact]
