@@ -5,9 +5,11 @@ using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using SBPEM;
 using Xunit;
@@ -82,14 +84,16 @@ public class PemTests
 	[InlineData("AES-256-CBC")]
 	public void DecodesKeysEncryptedByOpenSslRules(string Cipher)
 	{
-		using RSA Rsa = RSA.Create(1024);
-		byte[] Key = Rsa.ExportRSAPrivateKey();
-		// A seeded generator fixes the IV, so the wrong passphrase below fails the padding
-		// check every time.
+		// A seeded generator fixes the key and the IV, so the wrong passphrase below fails the
+		// padding check every time.
 		SecureRandom Random = new SecureRandom(new DigestRandomGenerator(new Sha256Digest()));
 		Random.SetSeed(new byte[] { 1, 2, 3 });
+		RsaKeyPairGenerator Generator = new RsaKeyPairGenerator();
+		Generator.Init(new KeyGenerationParameters(Random, 1024));
+		AsymmetricKeyParameter Private = Generator.GenerateKeyPair().Private;
+		byte[] Key = PrivateKeyInfoFactory.CreatePrivateKeyInfo(Private).ParsePrivateKey().GetEncoded();
 		StringWriter Writer = new StringWriter();
-		new PemWriter(Writer).WriteObject(new MiscPemGenerator(PrivateKeyFactory.CreateKey(Rsa.ExportPkcs8PrivateKey()), Cipher, "secret".ToCharArray(), Random));
+		new PemWriter(Writer).WriteObject(new MiscPemGenerator(Private, Cipher, "secret".ToCharArray(), Random));
 		byte[] Pem = Encoding.ASCII.GetBytes(Writer.ToString());
 
 		TElPEMProcessor Proc = new TElPEMProcessor { Passphrase = "secret" };
