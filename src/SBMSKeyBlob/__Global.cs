@@ -98,7 +98,7 @@ namespace SBMSKeyBlob
 						W.PushSequence();
 						W.WriteInteger(0);
 						foreach (byte[] V in new byte[][] { P.P, P.Q, P.G, P.Y, P.X })
-							W.WriteIntegerUnsigned(V);
+							W.WriteInteger(new BigInteger(V, true, true));
 						W.PopSequence();
 						Result = W.Encode();
 						KeylenBits = P.P.Length * 8;

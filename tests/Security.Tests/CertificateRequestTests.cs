@@ -334,7 +334,7 @@ namespace Security.Tests
 			{
 				W.WriteInteger(0);
 				foreach (byte[] V in new[] { D.P, D.Q, D.G, D.Y, D.X })
-					W.WriteIntegerUnsigned(V);
+					W.WriteInteger(new System.Numerics.BigInteger(V, true, true));
 			}
 			using TElCertificateRequest R = WithKey(W.Encode());
 			Assert.Equal(4, R.PublicKeyAlgorithm);
@@ -344,7 +344,8 @@ namespace Security.Tests
 			for (int i = 0; i < 4; i++)
 				B[i] = new byte[S[i]];
 			Assert.True(R.GetDSAParams(ref B[0], ref S[0], ref B[1], ref S[1], ref B[2], ref S[2], ref B[3], ref S[3]));
-			Assert.Equal(new[] { D.P, D.Q, D.G, D.Y }, B);
+			// .NET pads G and Y to the length of P; compare the numbers.
+			Assert.Equal(new[] { D.P, D.Q, D.G, D.Y }.Select(V => new System.Numerics.BigInteger(V, true, true)), B.Select(V => new System.Numerics.BigInteger(V, true, true)));
 		}
 	}
 }

@@ -402,7 +402,7 @@ namespace Security.Tests
 			W.PushSequence();
 			W.WriteInteger(0);
 			foreach (byte[] V in new[] { P.P, P.Q, P.G, P.Y, P.X })
-				W.WriteIntegerUnsigned(V);
+				W.WriteInteger(new System.Numerics.BigInteger(V, true, true));
 			W.PopSequence();
 			return W.Encode();
 		}
