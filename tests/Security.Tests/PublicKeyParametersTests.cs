@@ -29,28 +29,7 @@ namespace Security.Tests
 		[InlineData(22)]
 		public void ParametersCarryTheIdentifierValues(int Code)
 		{
-			TElAlgorithmIdentifier Id = TElAlgorithmIdentifier.CreateByAlgorithm(Code);
-			switch (Id)
-			{
-				case TElRSAPSSAlgorithmIdentifier Pss:
-					(Pss.HashAlgorithm, Pss.SaltSize, Pss.MGFHashAlgorithm) = (28934, 48, 28932);
-					break;
-				case TElRSAOAEPAlgorithmIdentifier Oaep:
-					(Oaep.HashAlgorithm, Oaep.MGFHashAlgorithm, Oaep.StrLabel) = (28932, 28933, "label");
-					break;
-				case TElDSAAlgorithmIdentifier Dsa:
-					(Dsa.P, Dsa.Q, Dsa.G) = (new byte[] { 0x80, 1 }, new byte[] { 3 }, new byte[] { 2 });
-					break;
-				case TElDHAlgorithmIdentifier Dh:
-					(Dh.P, Dh.Q, Dh.G) = (new byte[] { 0xF1, 7 }, new byte[] { 5 }, new byte[] { 2 });
-					break;
-				case TElECAlgorithmIdentifier Ec:
-					Ec.Curve = SBConstants.__Global.SB_OID_EC_SECP256R1;
-					break;
-				case TElECDSAAlgorithmIdentifier Ecdsa when Code == 22:
-					Ecdsa.HashAlgorithm = 28933;
-					break;
-			}
+			TElAlgorithmIdentifier Id = PublicKeyTests.Filled(Code);
 			byte[] Der = null;
 			int Size = 0;
 			Id.SaveToBuffer(ref Der, ref Size);

@@ -116,16 +116,8 @@ namespace Security.Tests
 			Assert.Throws<EElAlgorithmIdentifierError>(() => TElAlgorithmIdentifier.CreateFromTag(Element(Convert.FromHexString("300506032A0304"))));
 		}
 
-		[Theory]
-		[InlineData(8)]
-		[InlineData(11)]
-		[InlineData(12)]
-		[InlineData(4)]
-		[InlineData(6)]
-		[InlineData(21)]
-		[InlineData(16)]
-		[InlineData(22)]
-		public void IdentifiersKeepEveryFieldThroughSaveAndLoad(int Code)
+		// An identifier of the kind Code names, with every field it carries set to a value other than its default.
+		internal static TElAlgorithmIdentifier Filled(int Code)
 		{
 			TElAlgorithmIdentifier Id = TElAlgorithmIdentifier.CreateByAlgorithm(Code);
 			switch (Id)
@@ -149,6 +141,21 @@ namespace Security.Tests
 					Ecdsa.HashAlgorithm = 28933;
 					break;
 			}
+			return Id;
+		}
+
+		[Theory]
+		[InlineData(8)]
+		[InlineData(11)]
+		[InlineData(12)]
+		[InlineData(4)]
+		[InlineData(6)]
+		[InlineData(21)]
+		[InlineData(16)]
+		[InlineData(22)]
+		public void IdentifiersKeepEveryFieldThroughSaveAndLoad(int Code)
+		{
+			TElAlgorithmIdentifier Id = Filled(Code);
 			TElAlgorithmIdentifier Back = TElAlgorithmIdentifier.CreateFromTag(Element(Save(Id)));
 			Assert.IsType(Id.GetType(), Back);
 			foreach (var Property in Id.GetType().GetProperties())
