@@ -1,8 +1,7 @@
 namespace SBASN1Tree
 {
 	/// <summary>
-	/// Holds a simple tag's content by reference: ToBuffer returns the array given to Init,
-	/// uncopied.
+	/// Holds its own copy of a simple tag's content, so a caller may reuse the array it gave Init.
 	/// </summary>
 	public class TElASN1DataSource
 	{
@@ -10,7 +9,7 @@ namespace SBASN1Tree
 		
 		public void  Init(byte[] Value)
 		{
-			FValue = Value;
+			FValue = SBUtils.__Global.CloneBuffer(Value);
 		}
 		
 		public byte[] ToBuffer()

@@ -140,6 +140,10 @@ namespace Security.Tests
 			Assert.Equal(1, Values.OCSPResponseCount);
 			Assert.Equal(CRL, SaveCRL(Values[0]));
 			Assert.Equal(CRL2, SaveCRL(Values[1]));
+			CertificateList[] Written = RevocationValues.GetInstance(Asn1Object.FromByteArray(Values.GetValue())).GetCrlVals();
+			Assert.Equal(2, Written.Length);
+			Assert.Equal(CRL, Written[0].GetEncoded());
+			Assert.Equal(CRL2, Written[1].GetEncoded());
 		}
 
 		[Fact]
