@@ -1203,7 +1203,11 @@ namespace SBPKCS10
 		public bool ValidateSignature()
 		{
 			CheckLicenseKey();
+			return CheckSignature();
+		}
 
+		protected bool CheckSignature()
+		{
 			if (FSignatureAlgorithmIdentifier == null)
 				return false;
 
@@ -1268,6 +1272,8 @@ namespace SBPKCS10
 					if (Crypt is TElRSAPublicKeyCrypto)
 						(Crypt as TElRSAPublicKeyCrypto).UseAlgorithmPrefix = true;
 					Crypt.KeyMaterial = FKeyMaterial;
+					if (FSignatureAlgorithmIdentifier is TElRSAPSSAlgorithmIdentifier)
+						FKeyMaterial.LoadParameters(FSignatureAlgorithmIdentifier);
 					Result = Crypt.VerifyDetached(Hash, 0, Hash != null ? Hash.Length : 0, FSignature, 0, FSignature != null ? FSignature.Length : 0) == TSBPublicKeyVerificationResult.pkvrSuccess;
 				}
 				else

@@ -207,10 +207,11 @@ namespace SBPublicKeyCrypto
 			get { return SecretKey ? FKey.ExportParameters(true).D : SBUtils.__Global.EmptyBuffer; }
 		}
 
+		// MGF1 takes the hash set here too, as openssl and .NET sign PSS.
 		public int HashAlgorithm
 		{
 			get { return FHashAlgorithm; }
-			set { FHashAlgorithm = value; }
+			set { FHashAlgorithm = value; FMGFHashAlgorithm = value; }
 		}
 
 		public int SaltSize

@@ -45,6 +45,8 @@ namespace Security.Tests
 				AdjustAlgorithmValues();
 			}
 
+			public bool Validate() => CheckSignature();
+
 			public byte[] Write(int SignatureAlgorithm)
 			{
 				typeof(TElCertificateRequest).GetField("FSignatureAlgorithmIdentifier", Priv).SetValue(this,
@@ -114,6 +116,20 @@ namespace Security.Tests
 			using Req R = new Req();
 			R.Parse(DotNetRequest(Rsa, new byte[20]));
 			Assert.True(Rsa.VerifyData((byte[])R.Field("FTBS"), (byte[])R.Field("FSignature"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+		}
+
+		[Fact]
+		public void ValidatesAPssRequestDotNetMade()
+		{
+			using RSA Rsa = RSA.Create(2048);
+			CertificateRequest N = new CertificateRequest("CN=T", Rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+			byte[] Der = N.CreateSigningRequest(X509SignatureGenerator.CreateForRSA(Rsa, RSASignaturePadding.Pss));
+			using Req R = new Req();
+			R.Parse(Der);
+			Assert.True(R.Validate());
+			Der[Der.Length - 1] ^= 1;
+			R.Parse(Der);
+			Assert.False(R.Validate());
 		}
 
 		[Theory]

@@ -276,6 +276,13 @@ public class X509Tests
 		Cert.Data[Cert.Data.Length - 5] ^= 1;
 		Cert.Load(Cert.Data);
 		Assert.False(Cert.ValidateWithCA(Cert));
+		// RSASSA-PSS over SHA-256, with MGF1 over SHA-256 and a 32-byte salt
+		TestCert Pss = new TestCert(new CertificateRequest("CN=Pss", Rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)
+			.CreateSelfSigned(Now.AddDays(-1), Now.AddDays(30)).RawData);
+		Assert.True(Pss.ValidateWithCA(Pss));
+		Pss.Data[Pss.Data.Length - 5] ^= 1;
+		Pss.Load(Pss.Data);
+		Assert.False(Pss.ValidateWithCA(Pss));
 	}
 
 	[Fact]
