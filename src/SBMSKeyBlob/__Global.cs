@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Formats.Asn1;
 using System.Numerics;
 using System.Security.Cryptography;
@@ -33,17 +34,24 @@ namespace SBMSKeyBlob
 				{
 					AsnReader Seq = new AsnReader(Key, AsnEncodingRules.BER).ReadSequence();
 					Seq.ReadInteger();
-					DSAParameters P = new DSAParameters();
-					P.P = Unsigned(Seq.ReadInteger());
-					P.Q = Unsigned(Seq.ReadInteger(), 20);
-					P.G = Unsigned(Seq.ReadInteger(), P.P.Length);
-					P.Y = Unsigned(Seq.ReadInteger(), P.P.Length);
-					P.X = Unsigned(Seq.ReadInteger(), P.Q.Length);
-					using (DSACryptoServiceProvider Csp = new DSACryptoServiceProvider())
+					BigInteger P = Seq.ReadInteger(), Q = Seq.ReadInteger(), G = Seq.ReadInteger();
+					Seq.ReadInteger();
+					BigInteger X = Seq.ReadInteger();
+					int Len = Unsigned(P).Length;
+					// The CryptoAPI's version-2 DSS blob: BLOBHEADER, "DSS2", the bit length, p, q, g
+					// and x little-endian, then a DSSSEED whose counter 0xFFFFFFFF says there is no seed.
+					Result = new byte[80 + 2 * Len];
+					new byte[] { 7, 2, 0, 0, 0, 0x22, 0, 0, 0x44, 0x53, 0x53, 0x32 }.CopyTo(Result, 0);
+					BinaryPrimitives.WriteInt32LittleEndian(Result.AsSpan(12), Len * 8);
+					int Offset = 16;
+					foreach ((BigInteger V, int Size) in new[] { (P, Len), (Q, 20), (G, Len), (X, 20) })
 					{
-						Csp.ImportParameters(P);
-						Result = Csp.ExportCspBlob(true);
+						byte[] B = Unsigned(V, Size);
+						Array.Reverse(B);
+						B.CopyTo(Result, Offset);
+						Offset += Size;
 					}
+					Array.Fill(Result, (byte)0xFF, Offset, 24);
 				}
 				else
 					return false;
@@ -88,26 +96,25 @@ namespace SBMSKeyBlob
 						KeylenBits = Rsa.KeySize;
 					}
 				}
-				else if (Magic == "DSS2" || Magic == "DSS4")
+				else if (Magic == "DSS2")
 				{
-					using (DSACryptoServiceProvider Csp = new DSACryptoServiceProvider())
-					{
-						Csp.ImportCspBlob(Blob);
-						DSAParameters P = Csp.ExportParameters(true);
-						AsnWriter W = new AsnWriter(AsnEncodingRules.DER);
-						W.PushSequence();
-						W.WriteInteger(0);
-						foreach (byte[] V in new byte[][] { P.P, P.Q, P.G, P.Y, P.X })
-							W.WriteInteger(new BigInteger(V, true, true));
-						W.PopSequence();
-						Result = W.Encode();
-						KeylenBits = P.P.Length * 8;
-					}
+					int Len = BinaryPrimitives.ReadInt32LittleEndian(Blob.AsSpan(12)) / 8;
+					BigInteger P = new BigInteger(Blob.AsSpan(16, Len), true), Q = new BigInteger(Blob.AsSpan(16 + Len, 20), true),
+						G = new BigInteger(Blob.AsSpan(36 + Len, Len), true), X = new BigInteger(Blob.AsSpan(36 + 2 * Len, 20), true);
+					AsnWriter W = new AsnWriter(AsnEncodingRules.DER);
+					W.PushSequence();
+					W.WriteInteger(0);
+					// The blob holds no public value: y is g^x mod p.
+					foreach (BigInteger V in new[] { P, Q, G, BigInteger.ModPow(G, X, P), X })
+						W.WriteInteger(V);
+					W.PopSequence();
+					Result = W.Encode();
+					KeylenBits = Len * 8;
 				}
 				else
 					return SB_MSKEYBLOB_ERROR_INVALID_FORMAT;
 			}
-			catch (CryptographicException)
+			catch (Exception e) when (e is CryptographicException || e is ArgumentException)
 			{
 				return SB_MSKEYBLOB_ERROR_INVALID_FORMAT;
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -114,21 +115,33 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void MSKeyBlobDSARoundTripWithAllocatedBlob()
+		public void MSKeyBlobDSAIsTheVersion2Blob()
 		{
 			using DSA Dsa = DSA.Create(1024);
 			DSAParameters P = Dsa.ExportParameters(true);
+			System.Numerics.BigInteger[] Numbers = new[] { P.P, P.Q, P.G, P.Y, P.X }.Select(V => new System.Numerics.BigInteger(V, true, true)).ToArray();
 			System.Formats.Asn1.AsnWriter W = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
 			W.PushSequence();
 			W.WriteInteger(0);
-			foreach (byte[] V in new[] { P.P, P.Q, P.G, P.Y, P.X })
-				W.WriteInteger(new System.Numerics.BigInteger(V, true, true));
+			foreach (System.Numerics.BigInteger V in Numbers)
+				W.WriteInteger(V);
 			W.PopSequence();
-			byte[] Key = W.Encode(), Blob = null, Back = new byte[Key.Length + 16];
+			// BLOBHEADER (private key, version 2, CALG_DSS_SIGN), "DSS2", 1024 bits, p, q, g, x
+			// little-endian, and a DSSSEED with no seed, as openssl and the CryptoAPI write it.
+			byte[] Expected = Convert.FromHexString("07020000002200004453533200040000").Concat(P.P.Reverse()).Concat(P.Q.Reverse())
+				.Concat(P.G.Reverse()).Concat(P.X.Reverse()).Concat(Enumerable.Repeat((byte)0xFF, 24)).ToArray();
+			byte[] Blob = null, Back = new byte[1024];
 			int Size = -1, BackSize = Back.Length;
-			Assert.True(SBMSKeyBlob.__Global.WriteMSKeyBlob(Key, ref Blob, ref Size, 2));
-			Assert.Equal(0, SBMSKeyBlob.__Global.ParseMSKeyBlob(Blob, ref Back, ref BackSize, out _));
-			Assert.Equal(Key, Back[..BackSize]);
+			Assert.True(SBMSKeyBlob.__Global.WriteMSKeyBlob(W.Encode(), ref Blob, ref Size, 2));
+			Assert.Equal(Expected, Blob);
+
+			Assert.Equal(0, SBMSKeyBlob.__Global.ParseMSKeyBlob(Expected, ref Back, ref BackSize, out int Bits));
+			Assert.Equal(1024, Bits);
+			System.Formats.Asn1.AsnReader Seq = new System.Formats.Asn1.AsnReader(Back[..BackSize], System.Formats.Asn1.AsnEncodingRules.DER).ReadSequence();
+			Assert.Equal(0, Seq.ReadInteger());
+			foreach (System.Numerics.BigInteger V in Numbers)
+				Assert.Equal(V, Seq.ReadInteger());
+			Assert.NotEqual(0, SBMSKeyBlob.__Global.ParseMSKeyBlob(Expected[..100], ref Back, ref BackSize, out _));
 		}
 
 		[Fact]

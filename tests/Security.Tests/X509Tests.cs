@@ -75,6 +75,18 @@ public class X509Tests
 	static readonly X509Certificate2 RsaCert = DotNetCert(Rsa);
 	static TestCert RsaTestCert() => new TestCert(RsaCert.RawData, Rsa.ExportRSAPrivateKey());
 
+	static TestCert DsaTestCert()
+	{
+		TestCert Cert = new TestCert();
+		Cert.SetSubject(new TName { CommonName = "Dsa" });
+		Cert.SetIssuer(new TName { CommonName = "Dsa" });
+		Cert.SerialNumber = new byte[] { 1 };
+		Cert.ValidFrom = Now.UtcDateTime;
+		Cert.ValidTo = Now.UtcDateTime.AddDays(1);
+		Cert.GenerateBehindCheck(4, 5, 1024);
+		return Cert;
+	}
+
 	// The same key: its signatures verify with the test key's public half.
 	static void IsSameKey(byte[] Key)
 	{
@@ -365,6 +377,21 @@ public class X509Tests
 			Assert.True(Back.SaveKeyToBuffer(out byte[] Key));
 			IsSameKey(Key);
 		}
+
+		// DSA goes as the CryptoAPI's version-2 blob, alone and in an unencrypted PVK.
+		TestCert Dsa = DsaTestCert();
+		Assert.True(Dsa.SaveKeyToBuffer(out byte[] DsaKey));
+		Assert.Equal(0, Dsa.SaveKeyToBufferMS(out byte[] DsaBlob));
+		Assert.Equal("DSS2", System.Text.Encoding.ASCII.GetString(DsaBlob, 8, 4));
+		Assert.Equal(0, Dsa.SaveKeyToBufferPVK(out byte[] DsaPvk, "", true));
+		Assert.Equal(DsaBlob, DsaPvk.Skip(24));
+		TElX509Certificate FromBlob = new TElX509Certificate(), FromPvk = new TElX509Certificate();
+		Assert.Equal(0, FromBlob.LoadKeyFromBufferMS(DsaBlob));
+		Assert.Equal(0, FromPvk.LoadKeyFromBufferPVK(DsaPvk, ""));
+		Assert.True(FromBlob.SaveKeyToBuffer(out byte[] KeyFromBlob));
+		Assert.True(FromPvk.SaveKeyToBuffer(out byte[] KeyFromPvk));
+		Assert.Equal(DsaKey, KeyFromBlob);
+		Assert.Equal(DsaKey, KeyFromPvk);
 	}
 
 	static byte[] T(int Tag, params byte[][] Parts) => SBASN1.__Global.WritePrimitive((byte)Tag, Parts.SelectMany(P => P).ToArray());
