@@ -45,6 +45,28 @@ namespace SBPKCS12
 
 		public int LoadFromBuffer(byte[] Buffer)
 		{
+			List<byte[]> Certs = new List<byte[]>(), CertIds = new List<byte[]>(), Keys = new List<byte[]>(), KeyIds = new List<byte[]>();
+			int Result = ReadBags(Buffer, Certs, CertIds, Keys, KeyIds);
+			if (Result != 0)
+				return Result;
+			for (int i = 0; i < Certs.Count; i++)
+			{
+				TElX509Certificate Cert = new TElX509Certificate((SBUtils.TSBComponentBase)null);
+				FCertificates.FList.Add(Cert);
+				Cert.LoadFromBuffer(Certs[i]);
+				int KeyIndex = KeyIds.FindIndex(Id => SBUtils.__Global.CompareContent(Id, CertIds[i]));
+				if (KeyIndex >= 0)
+					Cert.LoadKeyFromBuffer(Keys[KeyIndex]);
+			}
+			return 0;
+		}
+
+		/// <summary>
+		/// Decrypts the certificates and keys of the PFX, each with its localKeyId; the keys in the
+		/// form LoadKeyFromBuffer reads.
+		/// </summary>
+		protected internal int ReadBags(byte[] Buffer, List<byte[]> Certs, List<byte[]> CertIds, List<byte[]> Keys, List<byte[]> KeyIds)
+		{
 			Pkcs12Info Info;
 			try
 			{
@@ -56,7 +78,6 @@ namespace SBPKCS12
 			}
 			if ((Info.IntegrityMode == Pkcs12IntegrityMode.Password) && !Info.VerifyMac(FPassword))
 				return __Global.SB_PKCS12_ERROR_INVALID_PASSWORD;
-			List<byte[]> Certs = new List<byte[]>(), CertIds = new List<byte[]>(), Keys = new List<byte[]>(), KeyIds = new List<byte[]>();
 			try
 			{
 				foreach (Pkcs12SafeContents Safe in Info.AuthenticatedSafe)
@@ -72,7 +93,7 @@ namespace SBPKCS12
 						}
 						else if (Bag is Pkcs12ShroudedKeyBag)
 						{
-							Keys.Add(Pkcs8PrivateKeyInfo.DecryptAndDecode(FPassword, (Bag as Pkcs12ShroudedKeyBag).EncryptedPkcs8PrivateKey, out _).PrivateKeyBytes.ToArray());
+							Keys.Add(ReadPrivateKey(Pkcs8PrivateKeyInfo.DecryptAndDecode(FPassword, (Bag as Pkcs12ShroudedKeyBag).EncryptedPkcs8PrivateKey, out _)));
 							KeyIds.Add(GetLocalKeyId(Bag));
 						}
 					}
@@ -82,16 +103,32 @@ namespace SBPKCS12
 			{
 				return __Global.SB_PKCS12_ERROR_INVALID_DATA;
 			}
-			for (int i = 0; i < Certs.Count; i++)
-			{
-				TElX509Certificate Cert = new TElX509Certificate((SBUtils.TSBComponentBase)null);
-				FCertificates.FList.Add(Cert);
-				Cert.LoadFromBuffer(Certs[i]);
-				int KeyIndex = KeyIds.FindIndex(Id => SBUtils.__Global.CompareContent(Id, CertIds[i]));
-				if (KeyIndex >= 0)
-					Cert.LoadKeyFromBuffer(Keys[KeyIndex]);
-			}
 			return 0;
+		}
+
+		// PKCS#8 keeps the EC curve and the DSA p, q and g in the algorithm parameters; the
+		// certificate reads the ECPrivateKey with its curve, the DSA SEQUENCE {0, p, q, g, y, x}
+		// and PKCS#1.
+		private static byte[] ReadPrivateKey(Pkcs8PrivateKeyInfo Info)
+		{
+			if (Info.AlgorithmId.Value == X9ObjectIdentifiers.IdECPublicKey.Id)
+				using (ECDsa Key = ECDsa.Create())
+				{
+					Key.ImportPkcs8PrivateKey(Info.Encode(), out _);
+					return Key.ExportECPrivateKey();
+				}
+			if (Info.AlgorithmId.Value == X9ObjectIdentifiers.IdDsa.Id)
+				using (DSA Key = DSA.Create())
+				{
+					Key.ImportPkcs8PrivateKey(Info.Encode(), out _);
+					DSAParameters P = Key.ExportParameters(true);
+					return SBPublicKeyCrypto.TElPublicKeyMaterial.WriteIntegers(new byte[1], P.P, P.Q, P.G, P.Y, P.X);
+				}
+			using (RSA Key = RSA.Create())
+			{
+				Key.ImportPkcs8PrivateKey(Info.Encode(), out _);
+				return Key.ExportRSAPrivateKey();
+			}
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
@@ -519,6 +520,45 @@ public class X509Tests
 			Org.BouncyCastle.Asn1.Asn1OctetString.GetInstance(Parsed.AuthSafe.Content).GetOctets()).GetContentInfo()[0];
 		Assert.Equal(SBUtils.__Global.OIDToStr(SBUtils.__Global.GetOIDByPBEAlgorithm(CertAlgorithm)),
 			Org.BouncyCastle.Asn1.Pkcs.EncryptedData.GetInstance(Safe.Content).EncryptionAlgorithm.Algorithm.Id);
+	}
+
+	[Fact]
+	public void ReadsECAndDSAKeysOfAPFX()
+	{
+		// .NET's EC PFX keeps the curve in the PKCS#8 parameters; the DSA one is the library's own.
+		using ECDsa EC = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+		byte[] ECPfx = DotNetCert(EC).Export(X509ContentType.Pkcs12, "pw"), DsaPfx = null;
+		SBPKCS12.TElPKCS12Message Writer = new SBPKCS12.TElPKCS12Message { Password = "pw" };
+		Writer.Certificates.FList.Add(DsaTestCert());
+		int Size = 0;
+		Writer.SaveToBuffer(ref DsaPfx, ref Size);
+		DsaPfx = new byte[Size];
+		Assert.Equal(0, Writer.SaveToBuffer(ref DsaPfx, ref Size));
+		byte[] Data = { 1, 2, 3 };
+		foreach (byte[] Pfx in new[] { ECPfx, DsaPfx })
+		{
+			List<byte[]> Certs = new List<byte[]>(), CertIds = new List<byte[]>(), Keys = new List<byte[]>(), KeyIds = new List<byte[]>();
+			Assert.Equal(0, new SBPKCS12.TElPKCS12Message { Password = "pw" }.ReadBags(Pfx, Certs, CertIds, Keys, KeyIds));
+			SBCustomCertStorage.TElMemoryCertStorage Storage = new SBCustomCertStorage.TElMemoryCertStorage(null);
+			Storage.FList.Add(new TestCert(Certs[0], Keys[0]));
+			byte[] Sig = null;
+			Size = 0;
+			new SBMessages.TElMessageSigner(null) { CertStorage = Storage }.Sign(Data, ref Sig, ref Size, true);
+			Sig = new byte[Size];
+			Assert.Equal(0, new SBMessages.TElMessageSigner(null) { CertStorage = Storage }.Sign(Data, ref Sig, ref Size, true));
+			SignedCms Cms = new SignedCms(new ContentInfo(Data), true);
+			Cms.Decode(Sig.AsSpan(0, Size));
+			Cms.CheckSignature(new X509Certificate2Collection(X509CertificateLoader.LoadCertificate(Certs[0])), true);
+		}
+
+		// A key that does not parse gives the bad-data code.
+		Pkcs12SafeContents Safe = new Pkcs12SafeContents();
+		Safe.AddSafeBag(new Pkcs12ShroudedKeyBag(new Pkcs8PrivateKeyInfo(new Oid("1.2.840.10045.2.1"), null, new byte[] { 4, 1, 0 })
+			.Encrypt("pw", new PbeParameters(PbeEncryptionAlgorithm.Aes128Cbc, HashAlgorithmName.SHA256, 1))));
+		Pkcs12Builder Builder = new Pkcs12Builder();
+		Builder.AddSafeContentsUnencrypted(Safe);
+		Builder.SealWithMac("pw", HashAlgorithmName.SHA1, 1);
+		Assert.Equal(7939, new SBPKCS12.TElPKCS12Message { Password = "pw" }.LoadFromBuffer(Builder.Encode()));
 	}
 
 	[Fact]
