@@ -101,14 +101,9 @@ namespace SBMSKeyBlob
 					int Len = BinaryPrimitives.ReadInt32LittleEndian(Blob.AsSpan(12)) / 8;
 					BigInteger P = new BigInteger(Blob.AsSpan(16, Len), true), Q = new BigInteger(Blob.AsSpan(16 + Len, 20), true),
 						G = new BigInteger(Blob.AsSpan(36 + Len, Len), true), X = new BigInteger(Blob.AsSpan(36 + 2 * Len, 20), true);
-					AsnWriter W = new AsnWriter(AsnEncodingRules.DER);
-					W.PushSequence();
-					W.WriteInteger(0);
 					// The blob holds no public value: y is g^x mod p.
-					foreach (BigInteger V in new[] { P, Q, G, BigInteger.ModPow(G, X, P), X })
-						W.WriteInteger(V);
-					W.PopSequence();
-					Result = W.Encode();
+					Result = SBPublicKeyCrypto.TElPublicKeyMaterial.WriteIntegers(new byte[1], Unsigned(P), Unsigned(Q), Unsigned(G),
+						Unsigned(BigInteger.ModPow(G, X, P)), Unsigned(X));
 					KeylenBits = Len * 8;
 				}
 				else

@@ -541,11 +541,12 @@ public class X509Tests
 			Assert.Equal(0, new SBPKCS12.TElPKCS12Message { Password = "pw" }.ReadBags(Pfx, Certs, CertIds, Keys, KeyIds));
 			SBCustomCertStorage.TElMemoryCertStorage Storage = new SBCustomCertStorage.TElMemoryCertStorage(null);
 			Storage.FList.Add(new TestCert(Certs[0], Keys[0]));
+			SBMessages.TElMessageSigner Signer = new SBMessages.TElMessageSigner(null) { CertStorage = Storage };
 			byte[] Sig = null;
 			Size = 0;
-			new SBMessages.TElMessageSigner(null) { CertStorage = Storage }.Sign(Data, ref Sig, ref Size, true);
+			Signer.Sign(Data, ref Sig, ref Size, true);
 			Sig = new byte[Size];
-			Assert.Equal(0, new SBMessages.TElMessageSigner(null) { CertStorage = Storage }.Sign(Data, ref Sig, ref Size, true));
+			Assert.Equal(0, Signer.Sign(Data, ref Sig, ref Size, true));
 			SignedCms Cms = new SignedCms(new ContentInfo(Data), true);
 			Cms.Decode(Sig.AsSpan(0, Size));
 			Cms.CheckSignature(new X509Certificate2Collection(X509CertificateLoader.LoadCertificate(Certs[0])), true);
