@@ -47,6 +47,8 @@ namespace SBMSKeyBlob
 					foreach ((BigInteger V, int Size) in new[] { (P, Len), (Q, 20), (G, Len), (X, 20) })
 					{
 						byte[] B = Unsigned(V, Size);
+						if (B.Length > Size)
+							return false;
 						Array.Reverse(B);
 						B.CopyTo(Result, Offset);
 						Offset += Size;

@@ -117,22 +117,31 @@ namespace Security.Tests
 		[Fact]
 		public void MSKeyBlobDSAIsTheVersion2Blob()
 		{
-			using DSA Dsa = DSA.Create(1024);
-			DSAParameters P = Dsa.ExportParameters(true);
-			System.Numerics.BigInteger[] Numbers = new[] { P.P, P.Q, P.G, P.Y, P.X }.Select(V => new System.Numerics.BigInteger(V, true, true)).ToArray();
-			System.Formats.Asn1.AsnWriter W = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
-			W.PushSequence();
-			W.WriteInteger(0);
-			foreach (System.Numerics.BigInteger V in Numbers)
-				W.WriteInteger(V);
-			W.PopSequence();
+			System.Numerics.BigInteger[] Numbers = null;
+			DSAParameters P = default;
+			byte[] Encode(int Bits)
+			{
+				using DSA Dsa = DSA.Create(Bits);
+				P = Dsa.ExportParameters(true);
+				Numbers = new[] { P.P, P.Q, P.G, P.Y, P.X }.Select(V => new System.Numerics.BigInteger(V, true, true)).ToArray();
+				System.Formats.Asn1.AsnWriter W = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
+				W.PushSequence();
+				W.WriteInteger(0);
+				foreach (System.Numerics.BigInteger V in Numbers)
+					W.WriteInteger(V);
+				W.PopSequence();
+				return W.Encode();
+			}
+			byte[] Blob = null, Back = new byte[1024];
+			int Size = -1, BackSize = Back.Length;
+			// The version-2 blob has 20 bytes for q and x: a 256-bit q does not fit.
+			Assert.False(SBMSKeyBlob.__Global.WriteMSKeyBlob(Encode(2048), ref Blob, ref Size, 2));
+			byte[] Key = Encode(1024);
 			// BLOBHEADER (private key, version 2, CALG_DSS_SIGN), "DSS2", 1024 bits, p, q, g, x
 			// little-endian, and a DSSSEED with no seed, as openssl and the CryptoAPI write it.
 			byte[] Expected = Convert.FromHexString("07020000002200004453533200040000").Concat(P.P.Reverse()).Concat(P.Q.Reverse())
 				.Concat(P.G.Reverse()).Concat(P.X.Reverse()).Concat(Enumerable.Repeat((byte)0xFF, 24)).ToArray();
-			byte[] Blob = null, Back = new byte[1024];
-			int Size = -1, BackSize = Back.Length;
-			Assert.True(SBMSKeyBlob.__Global.WriteMSKeyBlob(W.Encode(), ref Blob, ref Size, 2));
+			Assert.True(SBMSKeyBlob.__Global.WriteMSKeyBlob(Key, ref Blob, ref Size, 2));
 			Assert.Equal(Expected, Blob);
 
 			Assert.Equal(0, SBMSKeyBlob.__Global.ParseMSKeyBlob(Expected, ref Back, ref BackSize, out int Bits));
