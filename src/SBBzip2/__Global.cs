@@ -213,6 +213,11 @@ namespace SBBzip2 {
 							}
 						}
 
+					// After BZ_STREAM_END the stream is finished, so it is not called again even if
+					// the window was filled.
+					if (ret == SBBzlib.__Global.BZ_STREAM_END)
+						break ;
+
 				} while (Context.strm.avail_out == 0);
  
 				// The stream is ended and released only when the loop completes; if an exception

@@ -29,7 +29,7 @@ namespace SBBzlib
 		}
 
 		// Unlike libbzip2, a call with nothing to do is not an error, and a finished stream keeps
-		// answering BZ_STREAM_END: the callers call again whenever the output window was filled.
+		// answering BZ_STREAM_END.
 		public static int BZ2_bzCompress(bz_stream strm, int action)
 		{
 			if (strm.compressor != null)

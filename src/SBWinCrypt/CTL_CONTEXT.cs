@@ -10,7 +10,7 @@ namespace SBWinCrypt
 		public uint dwMsgAndCertEncodingType;
 		public IntPtr pbCtlEncoded;
 		public uint cbCtlEncoded;
-		public CTL_INFO pCtlInfo;
+		public IntPtr pCtlInfo;
 		public IntPtr hCertStore;
 		public IntPtr hCryptMsg;
 		public IntPtr pbCtlContent;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using SBCryptoProv;
 using SBCryptoProvWin32;
@@ -195,6 +196,19 @@ namespace Security.Tests
 			};
 			foreach (Action Call in Calls)
 				Assert.Throws<EElWin32CryptoProviderError>(Call);
+		}
+
+		[Fact]
+		public void CtlContextMarshalsWithCryptoApiLayout()
+		{
+			// CryptoAPI's CTL_CONTEXT: four DWORDs and four pointers, each in a pointer-sized slot.
+			IntPtr Native = Marshal.AllocHGlobal(8 * IntPtr.Size);
+			for (int i = 0; i < 8; i++)
+				Marshal.WriteIntPtr(Native, i * IntPtr.Size, (IntPtr)(i + 1));
+			SBWinCrypt.CTL_CONTEXT Ctl = Marshal.PtrToStructure<SBWinCrypt.CTL_CONTEXT>(Native);
+			Marshal.FreeHGlobal(Native);
+			Assert.Equal((IntPtr)5, Ctl.hCertStore);
+			Assert.Equal(8u, Ctl.cbCtlContent);
 		}
 	}
 }

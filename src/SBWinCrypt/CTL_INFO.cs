@@ -1,6 +1,0 @@
-namespace SBWinCrypt
-{
-	public struct CTL_INFO
-	{
-	}
-}
