@@ -158,6 +158,8 @@ namespace SBCMS
             byte[] Buffer = null;
             // Existing entries are cleared first so the parse does not append to old data.
             Clear();
+            FOtherRevType = null;
+            FOtherRevValues = null;
             base.SetValue(Value);
             
             Wrapper = new TElASN1ConstrainedTag();

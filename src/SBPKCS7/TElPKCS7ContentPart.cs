@@ -50,9 +50,9 @@ namespace SBPKCS7
 				try
 				{
 					// StartOffset counts from the start of this part's region, so the part's own
-					// offset within the stream is added.
+					// offset within the stream is added; as above, the read stops at the region's end.
 					FStream.Position = (long)(StartOffset + FOffset);
-					Result = FStream.Read(Buffer, StartIndex, Count);
+					Result = FStream.Read(Buffer, StartIndex, (int)SBUtils.__Global.Min((long)Count, (long)(FSize - StartOffset)));
 				}
 				finally
 				{

@@ -144,6 +144,25 @@ namespace Security.Tests
 			Assert.Equal(2, Written.Length);
 			Assert.Equal(CRL, Written[0].GetEncoded());
 			Assert.Equal(CRL2, Written[1].GetEncoded());
+
+			// A value without the other-revocation part drops the one read before.
+			Values.SetValue(new RevocationValues(null, null, new OtherRevVals(Sha1Oid, new DerInteger(1))).GetDerEncoded());
+			Values.SetValue(new byte[] { 0x30, 0x00 });
+			Assert.Null(Values.OtherRevType);
+			Assert.Equal(new byte[] { 0x30, 0x00 }, Values.GetValue());
+		}
+
+		[Fact]
+		public void StreamContentPartReadsOnlyItsRegion()
+		{
+			SBPKCS7.TElPKCS7ContentPart Part = new SBPKCS7.TElPKCS7ContentPart();
+			System.Reflection.BindingFlags Priv = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			typeof(SBPKCS7.TElPKCS7ContentPart).GetField("FStream", Priv).SetValue(Part, new MemoryStream(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }));
+			typeof(SBPKCS7.TElPKCS7ContentPart).GetField("FOffset", Priv).SetValue(Part, 2);
+			typeof(SBPKCS7.TElPKCS7ContentPart).GetField("FSize", Priv).SetValue(Part, 4);
+			byte[] Buffer = new byte[8];
+			Assert.Equal(3, Part.Read(ref Buffer, 0, 8, 1));
+			Assert.Equal(new byte[] { 3, 4, 5, 0, 0, 0, 0, 0 }, Buffer);
 		}
 
 		[Fact]
