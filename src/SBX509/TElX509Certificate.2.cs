@@ -174,8 +174,11 @@ namespace SBX509
                         if (FECParams.Seed != null && FECParams.Seed.Length > 0)
                         {
                             curveTag.AddField(false);
-                            curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
-                            (curveTag.GetField(2) as TElASN1SimpleTag).Content = keymat.Seed;
+                            curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_BITSTRING;
+                            // The seed is a BIT STRING, whose content opens with its count of unused bits.
+                            byte[] seed = new byte[keymat.Seed.Length + 1];
+                            SBUtils.__Global.Move(keymat.Seed, 0, seed, 1, keymat.Seed.Length);
+                            (curveTag.GetField(2) as TElASN1SimpleTag).Content = seed;
                         }
                         tag.AddField(false);
                         (tag.GetField(3) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
@@ -272,31 +275,40 @@ namespace SBX509
             {
                 cpsText.Add(SBASN1.__Global.WriteOID(SBConstants.__Global.SB_POLQUAL_CPSURI));
                 cpsText.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.CPSURI));
+                qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
             }
             
-            qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
             cpsText.Clear();
             System.Collections.ArrayList noticeText = new System.Collections.ArrayList();
             System.Collections.ArrayList noticeRef = new System.Collections.ArrayList();
             System.Collections.ArrayList nums = new System.Collections.ArrayList();
             try {
                 cpsText.Add(SBASN1.__Global.WriteOID(SBConstants.__Global.SB_POLQUAL_USERNOTICE));
-                noticeRef.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.UserNotice.Organization));
-                for (int i = 0; i <= P.UserNotice.NoticeNumbersCount - 1; i++)
+                // RFC 5280: noticeRef needs an organization, and both parts of a notice are optional.
+                if (P.UserNotice.Organization != null && P.UserNotice.Organization.Length > 0)
                 {
-                    nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], (byte)SBASN1.__Global.SB_ASN1_INTEGER));
+                    noticeRef.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.UserNotice.Organization));
+                    for (int i = 0; i <= P.UserNotice.NoticeNumbersCount - 1; i++)
+                    {
+                        nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], (byte)SBASN1.__Global.SB_ASN1_INTEGER));
+                    }
+                    
+                    noticeRef.Add(SBASN1.__Global.WriteSequence(nums));
+                    noticeText.Add(SBASN1.__Global.WriteSequence(noticeRef));
                 }
-                
-                noticeRef.Add(SBASN1.__Global.WriteSequence(nums));
-                noticeText.Add(SBASN1.__Global.WriteSequence(noticeRef));
-                noticeText.Add(SBASN1.__Global.WriteVisibleString(P.UserNotice.ExplicitText));
-                cpsText.Add(SBASN1.__Global.WriteSequence(noticeText));
+                if (P.UserNotice.ExplicitText != null && P.UserNotice.ExplicitText.Length > 0)
+                    noticeText.Add(SBASN1.__Global.WriteVisibleString(P.UserNotice.ExplicitText));
+                if (noticeText.Count > 0)
+                    cpsText.Add(SBASN1.__Global.WriteSequence(noticeText));
             }            
             finally {object obj = (object)(noticeText);SBUtils.__Global.FreeAndNil(ref obj);noticeText = obj as System.Collections.ArrayList;
                 obj = (object)(noticeRef);SBUtils.__Global.FreeAndNil(ref obj);noticeRef = obj as System.Collections.ArrayList;
                 obj = (object)(nums);SBUtils.__Global.FreeAndNil(ref obj);nums = obj as System.Collections.ArrayList;}
-            qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
-            sequence.Add(SBASN1.__Global.WriteSequence(qualifiers));
+            if (cpsText.Count > 1)
+                qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
+            // policyQualifiers is optional and, when present, holds at least one qualifier.
+            if (qualifiers.Count > 0)
+                sequence.Add(SBASN1.__Global.WriteSequence(qualifiers));
             return SBASN1.__Global.WriteSequence(sequence);
         }
 

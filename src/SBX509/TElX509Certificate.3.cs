@@ -582,7 +582,9 @@ namespace SBX509
 
 		public int LoadKeyFromStreamMS(Stream Stream, [DefaultParameterValue(0)] int Count) {
 			if (Count == 0)
-				Count = (int)(Stream.Length);
+				Count = (int)(Stream.Length - Stream.Position);
+			else
+				Count = (int)(Min((long)(int)(Count), (long)(Stream.Length - Stream.Position)));
 
 			byte[] Buf = null;
 			SetLength(ref Buf, Count);

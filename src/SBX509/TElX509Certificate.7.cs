@@ -506,7 +506,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 						{
 							TempStream.Position = 0;
 							Cert.LoadKeyFromStream(TempStream, 0);
-							return 1;
+							// An empty stream loads nothing and raises nothing.
+							if (Cert.PrivateKeyExists)
+								return 1;
 						}
 						catch {}
 						break;

@@ -33,6 +33,8 @@ public class X509Tests
 
 		public byte[] Data => FPData;
 
+		public SBPublicKeyCrypto.TElPublicKeyMaterial KeyMaterial { set => FKeyMaterial = value; }
+
 		/// <summary>
 		/// Generates as Generate does; FinishGeneration meets the check when it reloads what it
 		/// wrote, and the test goes on behind it with the bytes and key it had made.
@@ -216,6 +218,18 @@ public class X509Tests
 		Fresh.SetSubject(new TName { CommonName = "A", EMailAddress = "a@b.c" });
 		Assert.Equal("E=a@b.c, CN=A", new X500DistinguishedName(Fresh.WriteSubject()).Name);
 		Assert.Throws<EElCertificateError>(() => Fresh.WriteIssuer());
+
+		// RFC 5280 leaves out the qualifiers and a notice's parts that have nothing to say.
+		TElSinglePolicyInformation Policy = new TElSinglePolicyInformation { PolicyIdentifier = new byte[] { 0x2A, 3 } };
+		Assert.Null(Org.BouncyCastle.Asn1.X509.PolicyInformation.GetInstance(Fresh.WritePolicyInformation(Policy)).PolicyQualifiers);
+		Policy.CPSURI = "http://a";
+		Policy.UserNotice.ExplicitText = "t";
+		Org.BouncyCastle.Asn1.Asn1Sequence Qualifiers = Org.BouncyCastle.Asn1.X509.PolicyInformation.GetInstance(Fresh.WritePolicyInformation(Policy)).PolicyQualifiers;
+		Assert.Equal("http://a", Org.BouncyCastle.Asn1.X509.PolicyQualifierInfo.GetInstance(Qualifiers[0]).Qualifier.ToString());
+		Org.BouncyCastle.Asn1.X509.UserNotice Notice = Org.BouncyCastle.Asn1.X509.UserNotice.GetInstance(
+			Org.BouncyCastle.Asn1.X509.PolicyQualifierInfo.GetInstance(Qualifiers[1]).Qualifier);
+		Assert.Null(Notice.NoticeRef);
+		Assert.Equal("t", Notice.ExplicitText.GetString());
 	}
 
 	[Theory]
@@ -263,6 +277,27 @@ public class X509Tests
 		Assert.True(Cert.ValidateWithCA(CA));
 		Assert.False(Cert.ValidateWithCA(Cert));
 		Assert.False(Cert.SelfSigned);
+	}
+
+	[Fact]
+	public void WritesExplicitECParametersWithoutACofactor()
+	{
+		ECCurve Curve = ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportExplicitParameters(false).Curve;
+		// With no cofactor the hash still follows the order; the seed goes as a BIT STRING.
+		Curve.Cofactor = new byte[0];
+		TestCert Cert = new TestCert { KeyMaterial = new SBPublicKeyCrypto.TElECKeyMaterial { FCurve = Curve, FHashAlgorithm = 28929 } };
+		Cert.ECParams.Seed = Curve.Seed;
+		AsnReader Params = new AsnReader(Cert.WriteECParams(), AsnEncodingRules.DER).ReadSequence();
+		Params.ReadEncodedValue();
+		Params.ReadEncodedValue();
+		AsnReader CurveParts = Params.ReadSequence();
+		CurveParts.ReadOctetString();
+		CurveParts.ReadOctetString();
+		Assert.Equal(Curve.Seed, CurveParts.ReadBitString(out _));
+		Params.ReadEncodedValue();
+		Params.ReadEncodedValue();
+		Assert.Equal("1.3.14.3.2.26", Params.ReadSequence().ReadObjectIdentifier());
+		Assert.False(Params.HasData);
 	}
 
 	[Fact]
@@ -447,6 +482,7 @@ public class X509Tests
 		Assert.Equal(2, TElX509Certificate.DetectKeyFileFormat(new MemoryStream(Pem), ""));
 		Assert.Equal(4, TElX509Certificate.DetectKeyFileFormat(new MemoryStream(Pvk), "pw"));
 		Assert.Equal(0, TElX509Certificate.DetectKeyFileFormat(new MemoryStream(new byte[] { 1, 2, 3, 4 }), ""));
+		Assert.Equal(0, TElX509Certificate.DetectKeyFileFormat(new MemoryStream(new byte[0]), ""));
 		Assert.Equal(0, TElX509Certificate.DetectKeyFileFormat("/nonexistent/key.der", ""));
 	}
 
