@@ -65,7 +65,7 @@ namespace SBCRL
 			int Result = 8705;
 			if (Tag.TagId != 160)
 				return Result;
-			if (Tag.Count != 1 || !Tag.GetField(0).IsConstrained)
+			if (Tag.Count != 1)
 				return Result;
 			Tag = Tag.GetField(0) as TElASN1ConstrainedTag;
 			for (i = 0; i <= Tag.Count - 1; i++)
