@@ -582,7 +582,8 @@ namespace SBSocket
 				if ((0 != Sel) && (Sel != -1))
 				{
 					SBUtils.__Global.SetLength(ref Request, readBufSize);
-					if (0 != Receive(ref Request, readBufSize, ref Received))
+					// Nothing read from a readable socket: the proxy has closed the connection.
+					if ((0 != Receive(ref Request, readBufSize, ref Received)) || (Received == 0))
 						return false;
 					SBUtils.__Global.Move(Request, 0, readBuf, ReadPos, Received);
 					ReadPos += Received;
@@ -1695,8 +1696,9 @@ namespace SBSocket
 			}
 			else
 				AsyncConnectExRet = 0;
+			// A connect that the callback completed has not yet recorded its local end point.
 			if (FState == 4)
-				DoAfterConnect();
+				FinishAsyncConnect();
 			return AsyncConnectExRet;
 		}
 		

@@ -359,13 +359,21 @@ namespace Security.Tests
 			S.SocksPassword = "wrong";
 			Assert.Equal(-1, S.Connect(5000));
 			Assert.Equal(0, S.State);
+			// A proxy that closes without a reply refuses too.
+			S = Client("127.0.0.1", ClosedPort());
+			S.UseSocks = true;
+			S.SocksServer = "127.0.0.1";
+			S.SocksPort = Serve(T => T.Receive(new byte[16]));
+			Assert.Equal(-1, S.Connect(5000));
 		}
 
 		// Bytes after the reply belong to the tunnel: a single one, and more than the 1 KB the reply is read with.
+		// A reply cut off by the proxy before its blank line fails at once, not at the timeout.
 		[Theory]
 		[InlineData(1, "HTTP/1.1 200 Connection established\r\n\r\n", 1, 0, 200)]
 		[InlineData(0, "HTTP/1.0 200 OK\r\nProxy-agent: t\r\n\r\n", 1500, 0, 200)]
 		[InlineData(0, "HTTP/1.1 403 Forbidden\r\n\r\n", 0, -1, 403)]
+		[InlineData(0, "HTTP/1.1 403 Forbidden\r\n", 0, -1, 0)]
 		public void HttpConnect(int Auth, string Reply, int Early, int Ret, int Result)
 		{
 			int Target = Echo();
@@ -379,7 +387,9 @@ namespace Security.Tests
 			S.WebTunnelAuthentication = Auth;
 			S.WebTunnelUserId = "user";
 			S.WebTunnelPassword = "pass";
+			var W = Stopwatch.StartNew();
 			Assert.Equal(Ret, S.Connect(5000));
+			Assert.InRange(W.ElapsedMilliseconds, 0, 4000);
 			Assert.Equal(Result, S.ProxyResult);
 			Assert.StartsWith("CONNECT 127.0.0.1:" + Target + " HTTP/1.1\r\n", Log[0]);
 			Assert.Equal(Auth == 1, Log[0].Contains("\r\nProxy-Authorization: Basic dXNlcjpwYXNz\r\n"));
@@ -425,11 +435,15 @@ namespace Security.Tests
 			var S = Client("127.0.0.1", Echo());
 			Assert.Equal(0, S.AsyncConnectEx(5000, Sec, false, true, (object Sender, TElSocket Socket, int State, ref bool Cancel) => States.Add(State)));
 			Assert.Equal(4, S.State);
+			Assert.Equal(((IPEndPoint)S.Raw.LocalEndPoint).Port, S.BoundPort);
 			Assert.All(States, St => Assert.Equal(0, St));
 			SendStr(S, "abc");
 			Assert.Equal("abc", Recv(S, 3));
 			var Refused = Client("127.0.0.1", ClosedPort());
-			Assert.Equal(10061, Refused.AsyncConnectEx(5000, null, false, false, null));
+			// Timeout 0 waits without limit, so only the failed connect itself can end the wait.
+			var T = Task.Run(() => Refused.AsyncConnectEx(0, null, false, false, null));
+			Assert.True(T.Wait(5000));
+			Assert.Equal(10061, T.Result);
 			Assert.NotEqual(4, Refused.State);
 		}
 	}
