@@ -1,12 +1,5 @@
 namespace SBPublicKeyCrypto
 {
-	public enum TSBPublicKeyVerificationResult
-	{
-		pkvrSuccess,
-		pkvrInvalidSignature,
-		pkvrFailure
-	}
-
 	public enum TSBRSAPublicKeyCryptoType
 	{
 		rsapktPKCS1,

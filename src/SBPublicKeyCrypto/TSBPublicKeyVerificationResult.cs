@@ -1,0 +1,9 @@
+namespace SBPublicKeyCrypto
+{
+	public enum TSBPublicKeyVerificationResult
+	{
+		pkvrSuccess,
+		pkvrInvalidSignature,
+		pkvrFailure
+	}
+}
