@@ -549,49 +549,49 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
                     OutSize = InSize;
                     return;
                 }
-                uint PInSize;
+                uint DataLen;
                 System.Runtime.InteropServices.GCHandle InBufPin;
-                uint tempInSize;
-                PInSize = (uint)InSize;
+                uint Decrypted;
+                DataLen = (uint)InSize;
                 InBufPin = System.Runtime.InteropServices.GCHandle.Alloc(InBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
                 try {
                     // CryptDecrypt decrypts InBuffer in place and writes the plaintext length back
-                    // into PInSize, which is why the input buffer is pinned and why it is read
+                    // into DataLen, which is why the input buffer is pinned and why it is read
                     // again afterwards as plaintext. The final flag is zero, so CryptoAPI itself
                     // leaves the padding in place.
-                    tempInSize = SBWinCrypt.__Global.CryptDecrypt(
+                    Decrypted = SBWinCrypt.__Global.CryptDecrypt(
                             (WinCtx.FKey as TElWin32CryptoKey).FHandle, 0, 0, 0,
                             SBUtils.__Global.UnsafeAddrOfPinnedByteArrayElement(InBufPin, InStartIndex),
-                            ref PInSize);
+                            ref DataLen);
                 }
                 finally {
                     InBufPin.Free();
                 }
-                if (tempInSize != 0) {
+                if (Decrypted != 0) {
                     // CompRes is how many plaintext bytes can be released now: everything held
                     // plus what was just decrypted, minus one block that is kept back so
                     // DecryptFinal can still check and strip the padding. Example: with BlockSize
                     // 16, an empty spool and 32 decrypted bytes give CompRes 16; 16 bytes go out
                     // and 16 stay in the spool.
-                    CompRes = ((WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length) + (int)PInSize - WinCtx.BlockSize;
-                    int spoolIndex = 0;
+                    CompRes = ((WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length) + (int)DataLen - WinCtx.BlockSize;
+                    int Released = 0;
                     CacheSiz = (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length;
                     I = (int)SBUtils.__Global.Min(CompRes, CacheSiz);
                     SBUtils.__Global.Move(WinCtx.FSpool, 0, OutBuffer, OutStartIndex, I);
                     SBUtils.__Global.Move(WinCtx.FSpool, I, WinCtx.FSpool, 0, CacheSiz - I);
                     SBUtils.__Global.SetLength(ref WinCtx.FSpool, CacheSiz - I);
-                    spoolIndex += I;
+                    Released += I;
                     CompRes -= I;
-                    SBUtils.__Global.Move(InBuffer, InStartIndex, OutBuffer, OutStartIndex + spoolIndex, CompRes);
-                    spoolIndex += CompRes;
+                    SBUtils.__Global.Move(InBuffer, InStartIndex, OutBuffer, OutStartIndex + Released, CompRes);
+                    Released += CompRes;
                     CacheSiz = (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length;
-                    // The decrypted bytes that were not released, PInSize minus CompRes, are added
+                    // The decrypted bytes that were not released, DataLen minus CompRes, are added
                     // to the spool behind what is already held, so it always keeps the newest
                     // block for the final padding check.
-                    SBUtils.__Global.SetLength(ref WinCtx.FSpool, CacheSiz + (int)PInSize - CompRes);
-                    SBUtils.__Global.Move(InBuffer, InStartIndex + CompRes, WinCtx.FSpool, CacheSiz, (int)PInSize - CompRes);
+                    SBUtils.__Global.SetLength(ref WinCtx.FSpool, CacheSiz + (int)DataLen - CompRes);
+                    SBUtils.__Global.Move(InBuffer, InStartIndex + CompRes, WinCtx.FSpool, CacheSiz, (int)DataLen - CompRes);
                     
-                    OutSize = spoolIndex;
+                    OutSize = Released;
                 }
                 else {
                     throw new EElWin32CryptoProviderError(string.Format("CryptoAPI error {0}", (
@@ -661,7 +661,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         object ProgressData = null) {
         
         TElWin32CryptoContext WinCtx;
-        int StrSz;
+        int NeededSize;
         int i;
         int j;
         byte[] NormalSpool = null;
@@ -670,20 +670,20 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         }
         WinCtx = (Context as TElWin32CryptoContext);
         if ((Context as TElWin32CryptoContext).FContextType == TSBWin32CryptoContextType.cctPKICrypto) {
-            StrSz = 0;
+            NeededSize = 0;
             // The first DecryptPKI call passes a null output and a zero size only to learn the
-            // plaintext length into StrSz; the real decryption happens below once the caller's
+            // plaintext length into NeededSize; the real decryption happens below once the caller's
             // buffer is known to be large enough.
             DecryptPKI(
-                    WinCtx, WinCtx.FSpool, 0, (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length, ref NormalSpool, 0, ref StrSz);
+                    WinCtx, WinCtx.FSpool, 0, (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length, ref NormalSpool, 0, ref NeededSize);
             if (Buffer == null) {
-                Size = StrSz;
+                Size = NeededSize;
                 if (Size == 0) {
                     Size = 1;
                 }
             }
             else {
-                if (Size < StrSz) {
+                if (Size < NeededSize) {
                     throw new EElWin32CryptoProviderError("Buffer too small");
                 }
                 if (!DecryptPKI(WinCtx, WinCtx.FSpool, 0, (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length, ref Buffer, StartIndex, ref Size)) {
@@ -734,7 +734,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         SBUtils.TSBProgressFunc ProgressFunc = null,
         object ProgressData = null) {
         TElWin32CryptoContext WinCtx;
-        int StrSz;
+        int NeededSize;
         byte[] NormalSpool = null;
         byte[] DigestData;
         if (!(Context is TElWin32CryptoContext)) {
@@ -761,21 +761,21 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
                     WinCtx.FSignSource = DigestData;
                 }
             }
-            StrSz = 0;
-            // This first SignPKI call only measures the signature length into StrSz; the caller's
+            NeededSize = 0;
+            // This first SignPKI call only measures the signature length into NeededSize; the caller's
             // buffer is filled only by the second call.
-            SignPKI(WinCtx, WinCtx.FSignSource, 0, (WinCtx.FSignSource == null) ? 0 : WinCtx.FSignSource.Length, ref NormalSpool, 0, ref StrSz
+            SignPKI(WinCtx, WinCtx.FSignSource, 0, (WinCtx.FSignSource == null) ? 0 : WinCtx.FSignSource.Length, ref NormalSpool, 0, ref NeededSize
                 );
             // A null Buffer asks only for the size. Zero is raised to 1 so that a caller who
             // allocates the reported size still passes a real buffer.
             if (Buffer == null) {
-                Size = StrSz;
+                Size = NeededSize;
                 if (Size == 0) {
                     Size = 1;
                 }
             }
             else {
-                if (Size < StrSz) {
+                if (Size < NeededSize) {
                     throw new EElWin32CryptoProviderError("Buffer too small");
                 }
                 if (!SignPKI(WinCtx, WinCtx.FSignSource, 0, (WinCtx.FSignSource == null) ? 0 : WinCtx.FSignSource.Length, ref Buffer, StartIndex, ref
