@@ -46,7 +46,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         SBRDN.TElRelativeDistinguishedName Params = null) {
         SBCryptoProv.TElCustomCryptoKey Result;
         Result = new TElWin32CryptoKey(this);
-        (Result as TElWin32CryptoKey).FAlgorithm = (int)(SBUtils.__Global.GetAlgorithmByOID(AlgOID, true));
+        (Result as TElWin32CryptoKey).FAlgorithm = SBUtils.__Global.GetAlgorithmByOID(AlgOID, true);
         FLock.WaitToWrite();
         try {
             FKeys.Add(Result);
@@ -201,7 +201,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
     }
     
     public override bool IsAlgorithmSupported(byte[] AlgOID, byte[] AlgParams, int Mode) {
-        return IsAlgorithmSupported((int)(SBUtils.__Global.GetAlgorithmByOID(AlgOID, true)), Mode);
+        return IsAlgorithmSupported(SBUtils.__Global.GetAlgorithmByOID(AlgOID, true), Mode);
     }
     
     public override bool IsOperationSupported(int Operation, int Algorithm,
@@ -217,7 +217,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
         byte[] AlgParams, int Mode, SBCryptoProv.TElCustomCryptoKey Key,
         SBRDN.TElRelativeDistinguishedName Params) {
         // The mode is always passed as zero here, whatever the caller gave.
-        return IsOperationSupported(Operation, (int)(SBUtils.__Global.GetAlgorithmByOID(AlgOID, true)), 0, Key, Params);
+        return IsOperationSupported(Operation, SBUtils.__Global.GetAlgorithmByOID(AlgOID, true), 0, Key, Params);
     }
     
     public override byte[] GetAlgorithmProperty(int Algorithm, int Mode,
@@ -576,7 +576,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
                     CompRes = ((WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length) + (int)DataLen - WinCtx.BlockSize;
                     int Released = 0;
                     CacheSiz = (WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length;
-                    I = (int)SBUtils.__Global.Min(CompRes, CacheSiz);
+                    I = SBUtils.__Global.Min(CompRes, CacheSiz);
                     SBUtils.__Global.Move(WinCtx.FSpool, 0, OutBuffer, OutStartIndex, I);
                     SBUtils.__Global.Move(WinCtx.FSpool, I, WinCtx.FSpool, 0, CacheSiz - I);
                     SBUtils.__Global.SetLength(ref WinCtx.FSpool, CacheSiz - I);
@@ -595,7 +595,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
                 }
                 else {
                     throw new EElWin32CryptoProviderError(string.Format("CryptoAPI error {0}", (
-                                System.Convert.ToInt32(System.Runtime.InteropServices.Marshal.GetLastWin32Error()))));
+                                System.Runtime.InteropServices.Marshal.GetLastWin32Error())));
                 }
             }
             else {
@@ -704,7 +704,7 @@ public partial class TElWin32CryptoProvider : SBCryptoProv.TElExternalCryptoProv
                     // ending in 04 04 04 04 yields Size 12. A count larger than the spool throws,
                     // and a count of zero leaves all bytes as data.
                     if (((WinCtx.FSpool == null) ? 0 : WinCtx.FSpool.Length) > 0) {
-                        i = (int)(WinCtx.FSpool[WinCtx.FSpool.Length - 1]);
+                        i = WinCtx.FSpool[WinCtx.FSpool.Length - 1];
                         j = WinCtx.FSpool.Length;
                         if (i > j) {
                             throw new EElWin32CryptoProviderError("Invalid symmetric cipher padding");
