@@ -54,7 +54,7 @@ namespace SBRandom
 				
 				// An empty seed throws here on Seed[0]; unlike Seed, this overload has no empty
 				// check.
-				if ( j >= ((System.Array) Seed).Length )
+				if ( j >= Seed.Length )
 					j = 0;
 				I++;
 			}
@@ -118,7 +118,7 @@ namespace SBRandom
 				// Output byte is S[(S[i]+S[j]) mod 256] after the swap, e.g. S[CI]=200, S[CJ]=100
 				// gives index 44.
 				I = (ushort)((S[CI] + S[CJ]) % 256);
-				Buffer[J] = S[(int) I];
+				Buffer[J] = S[I];
 				J++;
 				Count--;
 			};
@@ -143,7 +143,7 @@ namespace SBRandom
 			byte[] Seed = new byte[256];
 			ushort j;
 			
-			if ( Buffer == null || ((System.Array) Buffer).Length == 0 )
+			if ( Buffer == null || Buffer.Length == 0 )
 				return ;
 			
 			ushort I = 0;
@@ -160,7 +160,7 @@ namespace SBRandom
 					B = 0;
 				}
 				
-				if ( j >= ((System.Array) Buffer).Length )
+				if ( j >= Buffer.Length )
 					j = 0;
 				I++;
 			}
@@ -182,8 +182,8 @@ namespace SBRandom
 		{
 			byte[] comp = new byte[Count];
 			
-			Generate(ref comp, ((System.Array) comp).Length);
-			Stream.Write(comp, 0, ((System.Array) comp).Length);
+			Generate(ref comp, comp.Length);
+			Stream.Write(comp, 0, comp.Length);
 		}
 	}
 }
