@@ -126,10 +126,10 @@ namespace SBRandom
 		
 		public void  Generate(byte[] Buffer, int Offset, int Count)
 		{
-			byte[] comp = new byte[Count];
+			byte[] Buf = new byte[Count];
 			
-			Generate(ref comp, Count);
-			SBUtils.__Global.Move(comp, 0, Buffer, Offset, Count);
+			Generate(ref Buf, Count);
+			SBUtils.__Global.Move(Buf, 0, Buffer, Offset, Count);
 		}
 		
 		/// <summary>
@@ -180,10 +180,10 @@ namespace SBRandom
 		
 		public void  Generate(System.IO.Stream Stream, int Count)
 		{
-			byte[] comp = new byte[Count];
+			byte[] Buf = new byte[Count];
 			
-			Generate(ref comp, comp.Length);
-			Stream.Write(comp, 0, comp.Length);
+			Generate(ref Buf, Buf.Length);
+			Stream.Write(Buf, 0, Buf.Length);
 		}
 	}
 }
