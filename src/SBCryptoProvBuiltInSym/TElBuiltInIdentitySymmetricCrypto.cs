@@ -42,7 +42,7 @@ namespace SBCryptoProvBuiltInSym
 		public TElBuiltInIdentitySymmetricCrypto([System.Runtime.InteropServices.DefaultParameterValue(TSBBuiltInSymmetricCryptoMode.cmDefault)] TSBBuiltInSymmetricCryptoMode Mode) : base(Mode)
 		{
 			FKeySize = 0;
-			FBlockSize = 1;;
+			FBlockSize = 1;
 		}
 		
 		public override void  InitializeEncryption()

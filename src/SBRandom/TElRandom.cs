@@ -93,7 +93,7 @@ namespace SBRandom
 		
 		public byte[] Generate(int Count)
 		{
-			byte[] Result = new byte[Count]; ;
+			byte[] Result = new byte[Count];
 			
 			Generate(ref Result, Count);
 			return Result;
@@ -121,7 +121,7 @@ namespace SBRandom
 				Buffer[J] = S[I];
 				J++;
 				Count--;
-			};
+			}
 		}
 		
 		public void  Generate(byte[] Buffer, int Offset, int Count)
