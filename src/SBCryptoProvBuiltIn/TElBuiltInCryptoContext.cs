@@ -9,7 +9,7 @@ namespace SBCryptoProvBuiltIn
 		internal TElBuiltInCryptoKey FKey;
 		internal byte[] FSpool = SBUtils.__Global.EmptyBuffer;
 		internal byte[] FScheme;
-		internal int FHashAlgorithm = 28929;
+		internal int FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
 		internal bool FInputIsHash;
 		internal int FPadding;
 

@@ -59,7 +59,7 @@ namespace SBCryptoProvBuiltIn
 			foreach (int H in new int[] { 28929, 28930, 28932, 28933, 28934, 28935, 28937 })
 				if (SBUtils.__Global.GetHMACAlgorithmByHashAlgorithm(H) == Algorithm)
 					return H;
-			return 32767;
+			return SBConstants.__Global.SB_ALGORITHM_UNKNOWN;
 		}
 
 		private static bool GetHashName(int Algorithm, out HashAlgorithmName Name)

@@ -58,7 +58,7 @@ namespace SBPublicKeyCrypto
 				int DecodedSize = 0;
 				string Header = "";
 				int Result = SBPEM.__Global.Decode(Key, ref Decoded, Passphrase, ref DecodedSize, ref Header);
-				if (Result == 7427)
+				if (Result == SBPEM.__Global.PEM_DECODE_RESULT_NOT_ENOUGH_SPACE)
 				{
 					SBUtils.__Global.SetLength(ref Decoded, DecodedSize);
 					Result = SBPEM.__Global.Decode(Key, ref Decoded, Passphrase, ref DecodedSize, ref Header);

@@ -81,7 +81,7 @@ namespace SBRDN
 				if (I == 0 || FGroups[I] != FGroups[I - 1])
 				{
 					RDN = (TElASN1ConstrainedTag)Tag.GetField(Tag.AddField(true));
-					RDN.TagId = 0x31;
+					RDN.TagId = SBASN1.__Global.SB_ASN1_SET;
 				}
 				TElASN1ConstrainedTag Attr = (TElASN1ConstrainedTag)RDN.GetField(RDN.AddField(true));
 				Attr.TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
@@ -128,7 +128,7 @@ namespace SBRDN
 			for (int I = 0; I < Tag.Count; I++)
 			{
 				TElASN1ConstrainedTag RDN = Tag.GetField(I) as TElASN1ConstrainedTag;
-				if (RDN == null || !RDN.CheckType(0x31, true))
+				if (RDN == null || !RDN.CheckType(SBASN1.__Global.SB_ASN1_SET, true))
 					return false;
 				for (int K = 0; K < RDN.Count; K++)
 				{
