@@ -18,9 +18,9 @@ public class TElSymmetricCryptoFactory
         if (FCryptoProvider != null)
             Provider = FCryptoProvider;
         else
-            Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(OID, SBUtils.__Global.EmptyBuffer, (int)(__Global.ConvertSymmetricCryptoMode(Mode)));
+            Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(OID, SBUtils.__Global.EmptyBuffer, __Global.ConvertSymmetricCryptoMode(Mode));
 
-        if (Provider.IsAlgorithmSupported(OID, SBUtils.__Global.EmptyBuffer, (int)(__Global.ConvertSymmetricCryptoMode(Mode))))
+        if (Provider.IsAlgorithmSupported(OID, SBUtils.__Global.EmptyBuffer, __Global.ConvertSymmetricCryptoMode(Mode)))
             return new TElSymmetricCrypto(OID, Mode, FCryptoProvider);
         else
             return null;
@@ -32,9 +32,9 @@ public class TElSymmetricCryptoFactory
         if (FCryptoProvider != null)
             Provider = FCryptoProvider;
         else
-            Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(Alg, (int)(__Global.ConvertSymmetricCryptoMode(Mode)));
+            Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(Alg, __Global.ConvertSymmetricCryptoMode(Mode));
 
-        if (Provider.IsAlgorithmSupported(Alg, (int)(__Global.ConvertSymmetricCryptoMode(Mode))))
+        if (Provider.IsAlgorithmSupported(Alg, __Global.ConvertSymmetricCryptoMode(Mode)))
             return new TElSymmetricCrypto(Alg, Mode, FCryptoProvider);
         else
             return null;
@@ -64,8 +64,8 @@ public class TElSymmetricCryptoFactory
         else
             Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(Alg, 0);
 
-        KeyLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(Alg, 0, (byte[])(SBCryptoProv.__Global.SB_ALGPROP_DEFAULT_KEY_SIZE)), 0);
-        BlockLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(Alg, 0, (byte[])(SBCryptoProv.__Global.SB_ALGPROP_BLOCK_SIZE)), 0);
+        KeyLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(Alg, 0, SBCryptoProv.__Global.SB_ALGPROP_DEFAULT_KEY_SIZE), 0);
+        BlockLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(Alg, 0, SBCryptoProv.__Global.SB_ALGPROP_BLOCK_SIZE), 0);
         return true;
     }
 
@@ -79,8 +79,8 @@ public class TElSymmetricCryptoFactory
             Provider = SBCryptoProvManager.__Global.CryptoProviderManager().GetSuitableProvider(OID, SBUtils.__Global.EmptyBuffer, 0);
         }
 
-        KeyLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(OID, SBUtils.__Global.EmptyBuffer, 0, (byte[])(SBCryptoProv.__Global.SB_ALGPROP_DEFAULT_KEY_SIZE)), 0);
-        BlockLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(OID, SBUtils.__Global.EmptyBuffer, 0, (byte[])(SBCryptoProv.__Global.SB_ALGPROP_BLOCK_SIZE)), 0);
+        KeyLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(OID, SBUtils.__Global.EmptyBuffer, 0, SBCryptoProv.__Global.SB_ALGPROP_DEFAULT_KEY_SIZE), 0);
+        BlockLen = SBCryptoProvUtils.__Global.GetIntegerPropFromBuffer(Provider.GetAlgorithmProperty(OID, SBUtils.__Global.EmptyBuffer, 0, SBCryptoProv.__Global.SB_ALGPROP_BLOCK_SIZE), 0);
 
         return true;
     }
