@@ -14,14 +14,14 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
       {
 	      if (Tag.Count < 2)
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
-        if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_OBJECT), false))
+        if (Tag.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_OBJECT, false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(Tag.GetField(1))).Content);
-        else if (Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_SEQUENCE), true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType((byte)(SBASN1.__Global.SB_ASN1_OBJECT), false))
+        else if (Tag.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true) && ((TElASN1ConstrainedTag)(Tag.GetField(1))).Count == 1 && ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_OBJECT, false))
           FHashAlgorithm = SBUtils.__Global.GetHashAlgorithmByOID(((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content);
         else
           throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
 			} 
-      else if (Tag.Count == 2 && !Tag.GetField(1).CheckType((byte)(SBASN1.__Global.SB_ASN1_NULL), false))
+      else if (Tag.Count == 2 && !Tag.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_NULL, false))
 				throw new EElAlgorithmIdentifierError("Invalid algorithm identifier parameters");
 	}
 	
@@ -31,15 +31,15 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
       {
         // The parameter is a HashAlgorithm SEQUENCE (RFC 3279), which ReadAlgorithmIdentifier requires.
         Tag.AddField(true);
-        Tag.GetField(1).TagId = (byte)(SBASN1.__Global.SB_ASN1_SEQUENCE);
+        Tag.GetField(1).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
         ((TElASN1ConstrainedTag)(Tag.GetField(1))).AddField(false);
-        ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).TagId = (byte)(SBASN1.__Global.SB_ASN1_OBJECT);
+        ((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0).TagId = SBASN1.__Global.SB_ASN1_OBJECT;
         ((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(1))).GetField(0))).Content = SBUtils.__Global.GetOIDByHashAlgorithm(FHashAlgorithm);
       } 
       else 
       {
         Tag.AddField(false);
-			  Tag.GetField(1).TagId = (byte)(SBASN1.__Global.SB_ASN1_NULL);
+			  Tag.GetField(1).TagId = SBASN1.__Global.SB_ASN1_NULL;
       }
 	}
 	
@@ -60,25 +60,25 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
         switch (Algorithm)
         {
             case 15:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
                 break;
             case 17:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA224;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA224;
                 break;
             case 18:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA256;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA256;
                 break;
             case 19:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA384;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA384;
                 break;
             case 20:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA512;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA512;
                 break;
             case 22:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
                 break;
             default:
-                FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_UNKNOWN;
+                FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_UNKNOWN;
                 break;
         }
 	}
@@ -89,23 +89,23 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
       if (Algorithm != 22)
         switch (FHashAlgorithm)
         {
-          case (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA1):
+          case SBConstants.__Global.SB_ALGORITHM_DGST_SHA1:
               Algorithm = 15;
               break;
-          case (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA224):
+          case SBConstants.__Global.SB_ALGORITHM_DGST_SHA224:
               Algorithm = 17;
               break;
-          case (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA256):
+          case SBConstants.__Global.SB_ALGORITHM_DGST_SHA256:
               Algorithm = 18;
               break;
-          case (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA384):
+          case SBConstants.__Global.SB_ALGORITHM_DGST_SHA384:
               Algorithm = 19;
               break;
-          case (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA512):
+          case SBConstants.__Global.SB_ALGORITHM_DGST_SHA512:
               Algorithm = 20;
               break;
           default:
-              FHashAlgorithm = (int)SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
+              FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
               AlgorithmOID = (byte[])(SBConstants.__Global.SB_OID_ECDSA_SHA1);
               break;
         }
@@ -134,7 +134,7 @@ public class TElECDSAAlgorithmIdentifier : TElAlgorithmIdentifier
   public TElECDSAAlgorithmIdentifier() : base()
   {
       AlgorithmOID = (byte[])(SBConstants.__Global.SB_OID_ECDSA_SHA1);
-      FHashAlgorithm = (int)(SBConstants.__Global.SB_ALGORITHM_DGST_SHA1);
+      FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
   }
   
   public override void Assign(TElAlgorithmIdentifier Source)
