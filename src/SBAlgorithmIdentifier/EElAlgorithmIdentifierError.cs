@@ -4,7 +4,6 @@ namespace SBAlgorithmIdentifier
 	
 	
 	
-	//type
 	
 	public class EElAlgorithmIdentifierError : SBUtils.ESecureBlackboxError
 	{

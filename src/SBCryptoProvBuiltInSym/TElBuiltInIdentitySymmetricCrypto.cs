@@ -1,6 +1,5 @@
 namespace SBCryptoProvBuiltInSym
 {
-	//type
 	
 	public class TElBuiltInIdentitySymmetricCrypto : TElBuiltInSymmetricCrypto
 	{
@@ -83,7 +82,6 @@ namespace SBCryptoProvBuiltInSym
 			return TElBuiltInIdentitySymmetricCrypto.MetaClass.instance.GetIsStreamCipher();
 		}
 		
-		//type
 		
 		public class MetaClass : TElBuiltInSymmetricCrypto.MetaClass
 		{

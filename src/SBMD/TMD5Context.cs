@@ -1,7 +1,6 @@
 namespace SBMD
 {
 	
-	//type
 	
 	public struct TMD5Context
 	{

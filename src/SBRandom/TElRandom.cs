@@ -1,7 +1,6 @@
 namespace SBRandom
 {
 	
-	//type
 	
 	public class TElRandom
 	{
