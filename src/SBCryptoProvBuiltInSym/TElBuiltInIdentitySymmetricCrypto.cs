@@ -1,6 +1,5 @@
 namespace SBCryptoProvBuiltInSym
 {
-	//type
 	
 	public class TElBuiltInIdentitySymmetricCrypto : TElBuiltInSymmetricCrypto
 	{
@@ -42,7 +41,7 @@ namespace SBCryptoProvBuiltInSym
 		public TElBuiltInIdentitySymmetricCrypto([System.Runtime.InteropServices.DefaultParameterValue(TSBBuiltInSymmetricCryptoMode.cmDefault)] TSBBuiltInSymmetricCryptoMode Mode) : base(Mode)
 		{
 			FKeySize = 0;
-			FBlockSize = 1;;
+			FBlockSize = 1;
 		}
 		
 		public override void  InitializeEncryption()
@@ -83,7 +82,6 @@ namespace SBCryptoProvBuiltInSym
 			return TElBuiltInIdentitySymmetricCrypto.MetaClass.instance.GetIsStreamCipher();
 		}
 		
-		//type
 		
 		public class MetaClass : TElBuiltInSymmetricCrypto.MetaClass
 		{

@@ -1,7 +1,6 @@
 namespace SBRandom
 {
 	
-	//type
 	
 	public class TElRandom
 	{
@@ -54,7 +53,7 @@ namespace SBRandom
 				
 				// An empty seed throws here on Seed[0]; unlike Seed, this overload has no empty
 				// check.
-				if ( j >= ((System.Array) Seed).Length )
+				if ( j >= Seed.Length )
 					j = 0;
 				I++;
 			}
@@ -93,7 +92,7 @@ namespace SBRandom
 		
 		public byte[] Generate(int Count)
 		{
-			byte[] Result = new byte[Count]; ;
+			byte[] Result = new byte[Count];
 			
 			Generate(ref Result, Count);
 			return Result;
@@ -118,18 +117,18 @@ namespace SBRandom
 				// Output byte is S[(S[i]+S[j]) mod 256] after the swap, e.g. S[CI]=200, S[CJ]=100
 				// gives index 44.
 				I = (ushort)((S[CI] + S[CJ]) % 256);
-				Buffer[J] = S[(int) I];
+				Buffer[J] = S[I];
 				J++;
 				Count--;
-			};
+			}
 		}
 		
 		public void  Generate(byte[] Buffer, int Offset, int Count)
 		{
-			byte[] comp = new byte[Count];
+			byte[] Buf = new byte[Count];
 			
-			Generate(ref comp, Count);
-			SBUtils.__Global.Move(comp, 0, Buffer, Offset, Count);
+			Generate(ref Buf, Count);
+			SBUtils.__Global.Move(Buf, 0, Buffer, Offset, Count);
 		}
 		
 		/// <summary>
@@ -143,7 +142,7 @@ namespace SBRandom
 			byte[] Seed = new byte[256];
 			ushort j;
 			
-			if ( Buffer == null || ((System.Array) Buffer).Length == 0 )
+			if ( Buffer == null || Buffer.Length == 0 )
 				return ;
 			
 			ushort I = 0;
@@ -160,7 +159,7 @@ namespace SBRandom
 					B = 0;
 				}
 				
-				if ( j >= ((System.Array) Buffer).Length )
+				if ( j >= Buffer.Length )
 					j = 0;
 				I++;
 			}
@@ -180,10 +179,10 @@ namespace SBRandom
 		
 		public void  Generate(System.IO.Stream Stream, int Count)
 		{
-			byte[] comp = new byte[Count];
+			byte[] Buf = new byte[Count];
 			
-			Generate(ref comp, ((System.Array) comp).Length);
-			Stream.Write(comp, 0, ((System.Array) comp).Length);
+			Generate(ref Buf, Buf.Length);
+			Stream.Write(Buf, 0, Buf.Length);
 		}
 	}
 }
