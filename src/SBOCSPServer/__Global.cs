@@ -1,5 +1,3 @@
-using System;
-
 namespace SBOCSPServer
 {
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
@@ -54,37 +52,36 @@ namespace SBOCSPServer
 			return Buffer;
 		}
 
-		internal static byte[] WriteResponse(int rs, byte[] b)
+		internal static byte[] WriteResponse(int Status, byte[] BasicResponse)
 		{
 			byte[][] Elements = default(byte[][]);
 			SBUtils.__Global.SetLength(ref Elements, 2);
 			byte[] ResponseStatus = default(byte[]);
 			SBUtils.__Global.SetLength(ref ResponseStatus, 3);
 			// These three bytes form a DER ENUMERATED of length one (tag 0x0A, length 0x01)
-			// holding the status; rs is cut to its low byte, so only 0..255 can be encoded.
+			// holding the status; Status is cut to its low byte, so only 0..255 can be encoded.
 			ResponseStatus[0] = 0x0A;
 			ResponseStatus[1] = 0x01;
-			ResponseStatus[2] = (byte)rs;
-			byte[] tempVar = b;
-			int tempVar2;
-			if (b != null)
+			ResponseStatus[2] = (byte)Status;
+			int BasicResponseLength;
+			if (BasicResponse != null)
 			{
-				tempVar2 = ((Array) tempVar).Length;
+				BasicResponseLength = BasicResponse.Length;
 			}
 
 			else
 			{
-				tempVar2 = 0;
+				BasicResponseLength = 0;
 			}
 
-			byte[] rb = default(byte[]);
-			// The response bytes are added only when b is non-empty; a null or empty b gives a
-			// reply holding just the status.
-			if (tempVar2 > 0)
+			byte[] ResponseBytes = default(byte[]);
+			// The response bytes are added only when BasicResponse is non-empty; a null or empty
+			// one gives a reply holding just the status.
+			if (BasicResponseLength > 0)
 			{
 				Elements[0] = SBASN1.__Global.WriteOID((byte[])SBOCSPCommon.__Global.SB_OCSP_OID_BASIC_RESPONSE);
-				Elements[1] = SBASN1.__Global.WriteOctetString(b);
-				rb = SBASN1.__Global.WriteExplicit(SBASN1.__Global.WriteSequence(Elements));
+				Elements[1] = SBASN1.__Global.WriteOctetString(BasicResponse);
+				ResponseBytes = SBASN1.__Global.WriteExplicit(SBASN1.__Global.WriteSequence(Elements));
 				// Emptying Elements before resizing to one slot keeps the OID from surviving into
 				// slot 0 ahead of the status.
 				SBUtils.__Global.SetLength(ref Elements, 0);
@@ -92,23 +89,11 @@ namespace SBOCSPServer
 
 			SBUtils.__Global.SetLength(ref Elements, 1);
 			Elements[0] = ResponseStatus;
-			byte[] tempVar3 = b;
-			int tempVar4;
-			if (b != null)
-			{
-				tempVar4 = ((Array) tempVar3).Length;
-			}
-
-			else
-			{
-				tempVar4 = 0;
-			}
-
-			// Same length test as above, so rb is placed only when it was built.
-			if (tempVar4 > 0)
+			// Same length test as above, so ResponseBytes is placed only when it was built.
+			if (BasicResponseLength > 0)
 			{
 				SBUtils.__Global.SetLength(ref Elements, 2);
-				Elements[1] = rb;
+				Elements[1] = ResponseBytes;
 			}
 
 			return SBASN1.__Global.WriteSequence(Elements);
@@ -137,7 +122,7 @@ namespace SBOCSPServer
 				Elements[1] = SBASN1.__Global.WriteSequence(DSA_Params);
 			}
 
-			else if (SBUtils.__Global.GetSigAlgorithmByOID(Hash_Oid) == 11)
+			else if (SBUtils.__Global.GetSigAlgorithmByOID(Hash_Oid) == SBUtils.__Global.SB_CERT_ALGORITHM_ID_RSAPSS)
 				Elements[1] = ((SBPublicKeyCrypto.TElRSAKeyMaterial.MetaClass) ((SBPublicKeyCrypto.TElRSAKeyMaterial) KeyMaterial).GetMetaClass())
 					.WritePSSParams(((SBPublicKeyCrypto.TElRSAKeyMaterial) KeyMaterial).HashAlgorithm,
 						((SBPublicKeyCrypto.TElRSAKeyMaterial) KeyMaterial).SaltSize,
