@@ -132,9 +132,9 @@ namespace SBCMS
                 }
                 finally
                 {
-					object tempRef_Wrapper = Wrapper;
-                    SBUtils.__Global.FreeAndNil(ref tempRef_Wrapper);
-					Wrapper = tempRef_Wrapper as TElASN1ConstrainedTag;
+					object TempObject = Wrapper;
+                    SBUtils.__Global.FreeAndNil(ref TempObject);
+					Wrapper = TempObject as TElASN1ConstrainedTag;
                 }
 
                 // The cache keeps its own copy so that callers changing the returned array cannot
@@ -194,21 +194,21 @@ namespace SBCMS
                             Tag1.GetField(I).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
 
-                            int tempVar = AddCRL();
-							bool tempVar2;
+                            int Index = AddCRL();
+							bool Failed;
                             try
                             {
                                 // A non-zero load result or an exception counts as failure, and
                                 // the entry just added is removed, so bad CRLs are skipped rather
                                 // than failing the whole attribute.
-                                tempVar2 = this[tempVar].LoadFromBuffer(Buffer) != 0;
+                                Failed = this[Index].LoadFromBuffer(Buffer) != 0;
                             }
                             catch
                             {
-                                tempVar2 = true;
+                                Failed = true;
                             }
-                            if (tempVar2)
-                                RemoveCRL(tempVar);
+                            if (Failed)
+                                RemoveCRL(Index);
                         }
                     }
                     // The index advances past [0] even when its inner SEQUENCE is malformed and
@@ -234,16 +234,16 @@ namespace SBCMS
                             Tag1.GetField(I).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
 
-                            int tempVar3 = AddOCSPResponse();
+                            int Index = AddOCSPResponse();
                             try
                             {
                                 // An OCSP response that fails to load is dropped the same way;
                                 // others are still read.
-                                get_OCSPResponses(tempVar3).Load(Buffer, 0, S);
+                                get_OCSPResponses(Index).Load(Buffer, 0, S);
                             }
                             catch
                             {
-                                RemoveOCSPResponse(tempVar3);
+                                RemoveOCSPResponse(Index);
                             }
                         }
                     }
@@ -278,9 +278,9 @@ namespace SBCMS
             }
             finally
             {
-                object tempRef_Wrapper = Wrapper;
-                SBUtils.__Global.FreeAndNil(ref tempRef_Wrapper);
-                Wrapper = tempRef_Wrapper as TElASN1ConstrainedTag;
+                object TempObject = Wrapper;
+                SBUtils.__Global.FreeAndNil(ref TempObject);
+                Wrapper = TempObject as TElASN1ConstrainedTag;
             }
             // The parsed input becomes the cached value, so GetValue returns it unchanged until
             // something is modified.
@@ -317,13 +317,13 @@ namespace SBCMS
                     {
                         ClearCRLs();
                         ClearOCSPResponses();
-                        object tempRef_FCRLs = FCRLs;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FCRLs);
-                        FCRLs = tempRef_FCRLs as ArrayList;
+                        object TempObject = FCRLs;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FCRLs = TempObject as ArrayList;
 
-                        tempRef_FCRLs = FOCSPResponses;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FCRLs);
-                        FOCSPResponses = tempRef_FCRLs as ArrayList;
+                        TempObject = FOCSPResponses;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FOCSPResponses = TempObject as ArrayList;
                     }
                 }
                 finally {

@@ -209,25 +209,25 @@ namespace SBCRL
                     if (Disposing)
                     {
                         ClearList();
-                        object tempRef_FIssuerAlternativeName = FIssuerAlternativeName;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FIssuerAlternativeName);
-                        FIssuerAlternativeName = tempRef_FIssuerAlternativeName as TElAlternativeNameExtension;
+                        object TempObject = FIssuerAlternativeName;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FIssuerAlternativeName = TempObject as TElAlternativeNameExtension;
 
-                        tempRef_FIssuerAlternativeName = FAuthorityKeyIdentifier;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FIssuerAlternativeName);
-                        FAuthorityKeyIdentifier = tempRef_FIssuerAlternativeName as TElAuthorityKeyIdentifierCRLExtension;
+                        TempObject = FAuthorityKeyIdentifier;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FAuthorityKeyIdentifier = TempObject as TElAuthorityKeyIdentifierCRLExtension;
 
-                        tempRef_FIssuerAlternativeName = FCRLNumber;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FIssuerAlternativeName);
-                        FCRLNumber = tempRef_FIssuerAlternativeName as TElCRLNumberCRLExtension;
+                        TempObject = FCRLNumber;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FCRLNumber = TempObject as TElCRLNumberCRLExtension;
 
-                        tempRef_FIssuerAlternativeName = FDeltaCRLIndicator;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FIssuerAlternativeName);
-                        FDeltaCRLIndicator = tempRef_FIssuerAlternativeName as TElDeltaCRLIndicatorCRLExtension;
+                        TempObject = FDeltaCRLIndicator;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FDeltaCRLIndicator = TempObject as TElDeltaCRLIndicatorCRLExtension;
 
-                        tempRef_FIssuerAlternativeName = FOtherExtensions;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FIssuerAlternativeName);
-                        FOtherExtensions = tempRef_FIssuerAlternativeName as ArrayList;
+                        TempObject = FOtherExtensions;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FOtherExtensions = TempObject as ArrayList;
                     }
 				}
 				finally {

@@ -32,9 +32,9 @@ namespace SBPKCS7
 		{
 			if (!FDisposed)
 			{
-				object tempRef_FIssuer = FIssuer;
-				SBUtils.__Global.FreeAndNil(ref tempRef_FIssuer);
-				FIssuer = tempRef_FIssuer as TElRelativeDistinguishedName;
+				object TempObject = FIssuer;
+				SBUtils.__Global.FreeAndNil(ref TempObject);
+				FIssuer = TempObject as TElRelativeDistinguishedName;
 				FDisposed = true;
 			}
 		}
