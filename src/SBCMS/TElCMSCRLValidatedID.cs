@@ -60,26 +60,24 @@ namespace SBCMS
 
 		public void Import(SBCRL.TElCertificateRevocationList CRL, [DefaultParameterValue((short)28929)] int HashAlgorithm)
 		{
-			int num = default(int);
-			num = HashAlgorithm;
-			FCRLHash.FHashAlgorithm = num;
+			FCRLHash.FHashAlgorithm = HashAlgorithm;
 			FCRLHash.FHashAlgorithmParams = SBUtils.__Global.EmptyBuffer;
-			int num2 = 0;
-			byte[] array = default(byte[]);
-			CRL.SaveToBuffer(ref array, ref num2);
-			SBUtils.__Global.SetLength(ref array, num2);
-			CRL.SaveToBuffer(ref array, ref num2);
-			SBHashFunction.TElHashFunction tElHashFunction = new SBHashFunction.TElHashFunction(num, (SBCryptoProv.TElCustomCryptoProvider)null);
+			int Size = 0;
+			byte[] Buffer = default(byte[]);
+			CRL.SaveToBuffer(ref Buffer, ref Size);
+			SBUtils.__Global.SetLength(ref Buffer, Size);
+			CRL.SaveToBuffer(ref Buffer, ref Size);
+			SBHashFunction.TElHashFunction HashFunction = new SBHashFunction.TElHashFunction(HashAlgorithm, (SBCryptoProv.TElCustomCryptoProvider)null);
 			try
 			{
-				tElHashFunction.Update(array, 0, num2);
-				FCRLHash.FHashValue = tElHashFunction.Finish();
+				HashFunction.Update(Buffer, 0, Size);
+				FCRLHash.FHashValue = HashFunction.Finish();
 			}
 			finally
 			{
-				object obj = tElHashFunction;
+				object obj = HashFunction;
 				SBUtils.__Global.FreeAndNil(ref obj);
-				tElHashFunction = obj as SBHashFunction.TElHashFunction;
+				HashFunction = obj as SBHashFunction.TElHashFunction;
 			}
 			FCRLIdentifier.FIssuer.Assign(CRL.Issuer);
 			FCRLIdentifier.FTime = CRL.ThisUpdate;
@@ -103,20 +101,20 @@ namespace SBCMS
 				CRL.SaveToBuffer(ref Buffer, ref Position);
 				SBUtils.__Global.SetLength(ref Buffer, Position);
 				CRL.SaveToBuffer(ref Buffer, ref Position);
-				SBHashFunction.TElHashFunction tElHashFunction = new SBHashFunction.TElHashFunction(FCRLHash.FHashAlgorithm, (SBCryptoProv.TElCustomCryptoProvider)null);
-				byte[] array;
+				SBHashFunction.TElHashFunction HashFunction = new SBHashFunction.TElHashFunction(FCRLHash.FHashAlgorithm, (SBCryptoProv.TElCustomCryptoProvider)null);
+				byte[] Hash;
 				try
 				{
-					tElHashFunction.Update(Buffer, 0, Position);
-					array = tElHashFunction.Finish();
+					HashFunction.Update(Buffer, 0, Position);
+					Hash = HashFunction.Finish();
 				}
 				finally
 				{
-					object obj = tElHashFunction;
+					object obj = HashFunction;
 					SBUtils.__Global.FreeAndNil(ref obj);
-					tElHashFunction = obj as SBHashFunction.TElHashFunction;
+					HashFunction = obj as SBHashFunction.TElHashFunction;
 				}
-				result = (SBUtils.__Global.CompareContent(array, FCRLHash.FHashValue) && FCRLIdentifier.FTime == CRL.ThisUpdate);
+				result = (SBUtils.__Global.CompareContent(Hash, FCRLHash.FHashValue) && FCRLIdentifier.FTime == CRL.ThisUpdate);
 			}
 			catch
 			{
