@@ -1,5 +1,4 @@
 using SBASN1Tree;
-using System;
 using System.Runtime.InteropServices;
 
 namespace SBPKCS12
@@ -113,60 +112,59 @@ namespace SBPKCS12
 
 		public static int BufToInt(byte[] Buffer)
 		{
-			int num;
+			int Length;
 			if (Buffer != null)
 			{
-				num = ((Array)Buffer).Length;
+				Length = Buffer.Length;
 			}
 			else
 			{
-				num = 0;
+				Length = 0;
 			}
-			int num2 = num;
-			int num3 = 0;
-			if (num2 > 4)
+			int Result = 0;
+			if (Length > 4)
 			{
-				return num3;
+				return Result;
 			}
-			int num4 = 1;
-			int num5 = 0;
-			int num6 = num2 - 1;
-			if (num6 >= num5)
+			int Factor = 1;
+			int Stop = 0;
+			int i = Length - 1;
+			if (i >= Stop)
 			{
-				num5--;
+				Stop--;
 				do
 				{
-					num3 += Buffer[num6] * num4;
-					num4 <<= 8;
-					num6--;
+					Result += Buffer[i] * Factor;
+					Factor <<= 8;
+					i--;
 				}
-				while (num6 != num5);
+				while (i != Stop);
 			}
-			return num3;
+			return Result;
 		}
 
 		public static byte[] IntToBuf(int Number)
 		{
-			byte[] array;
+			byte[] Bytes;
 			byte[] Result = null;
-			int num;
+			int Start;
 			if (Number != 0)
 			{
-				num = 5;
-				array = new byte[num];
+				Start = 5;
+				Bytes = new byte[Start];
 				while (Number > 0)
 				{
-					num--;
-					array[num] = (byte)(Number & 0xFF);
+					Start--;
+					Bytes[Start] = (byte)(Number & 0xFF);
 					Number >>= 8;
 				}
-				if (array[num] >= 128u)
+				if (Bytes[Start] >= 128u)
 				{
-					num--;
-					array[num] = 0;
+					Start--;
+					Bytes[Start] = 0;
 				}
-				SBUtils.__Global.SetLength(ref Result, ((Array)array).Length - num);
-				SBUtils.__Global.Move((Array)array, num, (Array)Result, 0, ((Array)Result).Length);
+				SBUtils.__Global.SetLength(ref Result, Bytes.Length - Start);
+				SBUtils.__Global.Move(Bytes, Start, Result, 0, Result.Length);
 			}
 			else
 			{
@@ -268,41 +266,37 @@ namespace SBPKCS12
 		internal static bool CompareLongIntMem(byte[] Buffer1, byte[] Buffer2)
 		{
 			bool result = false;
-			byte[] array = Buffer1;
-			int num;
+			int Length1;
 			if (Buffer1 != null)
 			{
-				num = ((Array)array).Length;
+				Length1 = Buffer1.Length;
 			}
 			else
 			{
-				num = 0;
+				Length1 = 0;
 			}
-			int num2 = num;
-			byte[] array3 = Buffer2;
-			int num3;
+			int Length2;
 			if (Buffer2 != null)
 			{
-				num3 = ((Array)array3).Length;
+				Length2 = Buffer2.Length;
 			}
 			else
 			{
-				num3 = 0;
+				Length2 = 0;
 			}
-			int num4 = num3;
-			if (num2 != num4 && num2 + 1 != num4 && num2 - 1 != num4)
+			if (Length1 != Length2 && Length1 + 1 != Length2 && Length1 - 1 != Length2)
 			{
 				return result;
 			}
-			if (num2 == num4)
+			if (Length1 == Length2)
 			{
 				result = SBUtils.__Global.CompareMem(Buffer1, 0, Buffer2, 0);
 			}
-			else if (num2 + 1 == num4)
+			else if (Length1 + 1 == Length2)
 			{
 				result = (Buffer2[0] == 0 && SBUtils.__Global.CompareMem(Buffer1, 0, Buffer2, 1));
 			}
-			else if (num2 - 1 == num4)
+			else if (Length1 - 1 == Length2)
 			{
 				result = (Buffer1[0] == 0 && SBUtils.__Global.CompareMem(Buffer1, 1, Buffer2, 0));
 			}
