@@ -1211,30 +1211,30 @@ namespace SBPKCS10
 			if (FSignatureAlgorithmIdentifier == null)
 				return false;
 
-			int THA;
+			int HashAlgorithm;
 			if (FSignatureAlgorithmIdentifier is TElRSAAlgorithmIdentifier)
-				THA = (FSignatureAlgorithmIdentifier as TElRSAAlgorithmIdentifier).HashAlgorithm;
+				HashAlgorithm = (FSignatureAlgorithmIdentifier as TElRSAAlgorithmIdentifier).HashAlgorithm;
 			else
 				if (FSignatureAlgorithmIdentifier is TElRSAPSSAlgorithmIdentifier)
-					THA = (FSignatureAlgorithmIdentifier as TElRSAPSSAlgorithmIdentifier).HashAlgorithm;
+					HashAlgorithm = (FSignatureAlgorithmIdentifier as TElRSAPSSAlgorithmIdentifier).HashAlgorithm;
 				else
 					if (FSignatureAlgorithmIdentifier is TElDSAAlgorithmIdentifier)
-						THA = SB_ALGORITHM_DGST_SHA1;
+						HashAlgorithm = SB_ALGORITHM_DGST_SHA1;
 					else
 						if (FSignatureAlgorithmIdentifier is TElECDSAAlgorithmIdentifier)
 							if (FSignatureAlgorithmIdentifier.Algorithm == 16)
-								THA = (FKeyMaterial as TElECKeyMaterial).RecommendedHashAlgorithm;
+								HashAlgorithm = (FKeyMaterial as TElECKeyMaterial).RecommendedHashAlgorithm;
 							else
-								THA = (FSignatureAlgorithmIdentifier as TElECDSAAlgorithmIdentifier).HashAlgorithm;
+								HashAlgorithm = (FSignatureAlgorithmIdentifier as TElECDSAAlgorithmIdentifier).HashAlgorithm;
 						else
-							THA = SB_ALGORITHM_UNKNOWN;
+							HashAlgorithm = SB_ALGORITHM_UNKNOWN;
 
 			// Returns false, rather than throwing, when the hash algorithm is unknown or
 			// unsupported. This covers signature algorithm types not matched above.
-			if (!TElHashFunction.IsAlgorithmSupported(THA, (TElCustomCryptoProvider)null))
+			if (!TElHashFunction.IsAlgorithmSupported(HashAlgorithm, (TElCustomCryptoProvider)null))
 				return false;
 
-			TElHashFunction HF = new TElHashFunction(THA, (TElCustomCryptoProvider)null);
+			TElHashFunction HF = new TElHashFunction(HashAlgorithm, (TElCustomCryptoProvider)null);
 			byte[] Hash;
 			try
 			{
@@ -1248,33 +1248,33 @@ namespace SBPKCS10
 				HF = (TElHashFunction)TempObj;
 			}
 
-			TElPublicKeyCryptoFactory Crypto = new TElPublicKeyCryptoFactory(null);
-			TElPublicKeyCrypto Crypt;
+			TElPublicKeyCryptoFactory CryptoFactory = new TElPublicKeyCryptoFactory(null);
+			TElPublicKeyCrypto Crypto;
 			try
 			{
-				Crypt = Crypto.CreateInstance(FSignatureAlgorithmIdentifier.Algorithm);
+				Crypto = CryptoFactory.CreateInstance(FSignatureAlgorithmIdentifier.Algorithm);
 			}
 			finally
 			{
-				object TempObj = (Object)(Crypto);
+				object TempObj = (Object)(CryptoFactory);
 				FreeAndNil(ref TempObj);
-				Crypto = (TElPublicKeyCryptoFactory)TempObj;
+				CryptoFactory = (TElPublicKeyCryptoFactory)TempObj;
 			}
 
 			bool Result;
 			try
 			{
-				if (Crypt != null)
+				if (Crypto != null)
 				{
 					// The hash is computed here, so the crypto object verifies a precomputed
 					// digest. Sign, by contrast, passes the raw data with InputIsHash false.
-					Crypt.InputIsHash = true;
-					if (Crypt is TElRSAPublicKeyCrypto)
-						(Crypt as TElRSAPublicKeyCrypto).UseAlgorithmPrefix = true;
-					Crypt.KeyMaterial = FKeyMaterial;
+					Crypto.InputIsHash = true;
+					if (Crypto is TElRSAPublicKeyCrypto)
+						(Crypto as TElRSAPublicKeyCrypto).UseAlgorithmPrefix = true;
+					Crypto.KeyMaterial = FKeyMaterial;
 					if (FSignatureAlgorithmIdentifier is TElRSAPSSAlgorithmIdentifier)
 						FKeyMaterial.LoadParameters(FSignatureAlgorithmIdentifier);
-					Result = Crypt.VerifyDetached(Hash, 0, Hash != null ? Hash.Length : 0, FSignature, 0, FSignature != null ? FSignature.Length : 0) == TSBPublicKeyVerificationResult.pkvrSuccess;
+					Result = Crypto.VerifyDetached(Hash, 0, Hash != null ? Hash.Length : 0, FSignature, 0, FSignature != null ? FSignature.Length : 0) == TSBPublicKeyVerificationResult.pkvrSuccess;
 				}
 				else
 				{
@@ -1283,9 +1283,9 @@ namespace SBPKCS10
 			}
 			finally
 			{
-				object TempObj = (Object)(Crypt);
+				object TempObj = (Object)(Crypto);
 				FreeAndNil(ref TempObj);
-				Crypt = (TElPublicKeyCrypto)TempObj;
+				Crypto = (TElPublicKeyCrypto)TempObj;
 			}
 
 			return Result;
