@@ -88,7 +88,7 @@ namespace SBPKCS10
 		{
 			byte[][] ResBuf = new byte[4][];
 
-			ResBuf[0] = SBASN1.__Global.WriteInteger(FVersion, 2);
+			ResBuf[0] = SBASN1.__Global.WriteInteger(FVersion, SB_ASN1_INTEGER);
 			ResBuf[1] = WriteName(FName);
 			ResBuf[2] = WriteSubjectPublicKeyInfo();
 			ResBuf[3] = WriteAttributes();
@@ -135,9 +135,9 @@ namespace SBPKCS10
 				for (i = 0; i <= Name.Count - 1; i++)
 				{
 					if (CompareContent(Name.get_OIDs(i), SB_CERT_OID_EMAIL))
-						Name.set_Tags(i, 22);
+						Name.set_Tags(i, SB_ASN1_IA5STRING);
 					else
-						Name.set_Tags(i, 19);
+						Name.set_Tags(i, SB_ASN1_PRINTABLESTRING);
 				}
 
 			}
@@ -1222,7 +1222,7 @@ namespace SBPKCS10
 						HashAlgorithm = SB_ALGORITHM_DGST_SHA1;
 					else
 						if (FSignatureAlgorithmIdentifier is TElECDSAAlgorithmIdentifier)
-							if (FSignatureAlgorithmIdentifier.Algorithm == 16)
+							if (FSignatureAlgorithmIdentifier.Algorithm == SB_CERT_ALGORITHM_RECOMMENDED_ECDSA)
 								HashAlgorithm = (FKeyMaterial as TElECKeyMaterial).RecommendedHashAlgorithm;
 							else
 								HashAlgorithm = (FSignatureAlgorithmIdentifier as TElECDSAAlgorithmIdentifier).HashAlgorithm;
