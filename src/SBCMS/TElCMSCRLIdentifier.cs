@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCMS
 {
 	/// <summary>
@@ -20,9 +22,9 @@ namespace SBCMS
 
 		protected internal void LoadFromTag(SBASN1Tree.TElASN1ConstrainedTag Tag)
 		{
-			if (Tag.TagId != 48 || Tag.Count < 2 || Tag.Count > 3 || !Tag.GetField(0).CheckType(48, true) ||
+			if (Tag.TagId != SB_ASN1_SEQUENCE || Tag.Count < 2 || Tag.Count > 3 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true) ||
 				!(Tag.GetField(1).CheckType(0x17, false) || Tag.GetField(1).CheckType(0x18, false)) ||
-				(Tag.Count == 3 && !Tag.GetField(2).CheckType(2, false)))
+				(Tag.Count == 3 && !Tag.GetField(2).CheckType(SB_ASN1_INTEGER, false)))
 				throw new EElCMSError(__Global.SInvalidCRLIdentifier);
 			FIssuer.LoadFromTag((SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(0), false);
 			string Time = SBUtils.__Global.StringOfBytes(((SBASN1Tree.TElASN1SimpleTag)Tag.GetField(1)).Content);
@@ -32,7 +34,7 @@ namespace SBCMS
 
 		protected internal void SaveToTag(SBASN1Tree.TElASN1ConstrainedTag Tag)
 		{
-			Tag.TagId = 48;
+			Tag.TagId = SB_ASN1_SEQUENCE;
 			FIssuer.SaveToTag((SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(Tag.AddField(true)));
 			SBASN1Tree.TElASN1SimpleTag Field = (SBASN1Tree.TElASN1SimpleTag)Tag.GetField(Tag.AddField(false));
 			Field.TagId = 0x17;

@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCMS
 {
 	//type
@@ -38,9 +40,9 @@ namespace SBCMS
 				Tag = new SBASN1Tree.TElASN1ConstrainedTag();
 				try
 				{
-					// 48 is the SEQUENCE tag; each reference is written headerless so its own
-					// saved encoding becomes the element bytes.
-					Tag.TagId = 48;
+					// Each reference is written headerless so its own saved encoding becomes the
+					// element bytes.
+					Tag.TagId = SB_ASN1_SEQUENCE;
 					for ( i = 0; (i <= (GetCertIDCount() - 1)); i++ )
 					{
 						SimpleTag = Tag.GetField(Tag.AddField(false)) as SBASN1Tree.TElASN1SimpleTag;
@@ -92,7 +94,7 @@ namespace SBCMS
 					throw new EElCMSError("Invalid certificate references");
 				// The input must be exactly one constructed SEQUENCE; any other count or type is
 				// rejected.
-				if ( (Tag.Count == 1) ? ! Tag.GetField(0).CheckType(48,true) : true )
+				if ( (Tag.Count == 1) ? ! Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE,true) : true )
 					throw new EElCMSError("Invalid certificate references");
 				SubTag = Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag;
 				for ( i = 0; (i <= (SubTag.Count - 1)); i++ )

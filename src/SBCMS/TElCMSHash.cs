@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCMS
 {
 	/// <summary>
@@ -11,17 +13,17 @@ namespace SBCMS
 
 		public TElCMSHash() : base()
 		{
-			FHashAlgorithm = 28929;
+			FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
 			FHashAlgorithmParams = SBUtils.__Global.EmptyBuffer;
 			FHashValue = SBUtils.__Global.EmptyBuffer;
 		}
 
 		protected internal void LoadFromTag(SBASN1Tree.TElASN1ConstrainedTag Tag)
 		{
-			if (Tag == null || Tag.TagId != 48 || Tag.Count != 2 || !Tag.GetField(0).CheckType(48, true) || !Tag.GetField(1).CheckType(4, false))
+			if (Tag == null || Tag.TagId != SB_ASN1_SEQUENCE || Tag.Count != 2 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true) || !Tag.GetField(1).CheckType(SB_ASN1_OCTETSTRING, false))
 				throw new EElCMSError(__Global.SInvalidOtherHash);
 			SBASN1Tree.TElASN1ConstrainedTag AlgId = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(0);
-			if (AlgId.Count < 1 || AlgId.Count > 2 || !AlgId.GetField(0).CheckType(6, false))
+			if (AlgId.Count < 1 || AlgId.Count > 2 || !AlgId.GetField(0).CheckType(SB_ASN1_OBJECT, false))
 				throw new EElCMSError(__Global.SInvalidOtherHash);
 			FHashAlgorithm = SBUtils.__Global.GetAlgorithmByOID(((SBASN1Tree.TElASN1SimpleTag)AlgId.GetField(0)).Content, false);
 			FHashAlgorithmParams = SBUtils.__Global.EmptyBuffer;
@@ -37,11 +39,11 @@ namespace SBCMS
 
 		protected internal void SaveToTag(SBASN1Tree.TElASN1ConstrainedTag Tag)
 		{
-			Tag.TagId = 48;
+			Tag.TagId = SB_ASN1_SEQUENCE;
 			SBASN1Tree.TElASN1ConstrainedTag AlgId = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(Tag.AddField(true));
-			AlgId.TagId = 48;
+			AlgId.TagId = SB_ASN1_SEQUENCE;
 			SBASN1Tree.TElASN1SimpleTag Field = (SBASN1Tree.TElASN1SimpleTag)AlgId.GetField(AlgId.AddField(false));
-			Field.TagId = 6;
+			Field.TagId = SB_ASN1_OBJECT;
 			Field.Content = SBUtils.__Global.GetOIDByAlgorithm(FHashAlgorithm);
 			// Parameters are kept as whole DER elements, so they are written without a header.
 			if (FHashAlgorithmParams != null && FHashAlgorithmParams.Length > 0)
@@ -51,7 +53,7 @@ namespace SBCMS
 				Field.Content = FHashAlgorithmParams;
 			}
 			Field = (SBASN1Tree.TElASN1SimpleTag)Tag.GetField(Tag.AddField(false));
-			Field.TagId = 4;
+			Field.TagId = SB_ASN1_OCTETSTRING;
 			Field.Content = FHashValue;
 		}
 	}

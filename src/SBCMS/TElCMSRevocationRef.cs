@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCMS
 {
 	/// <summary>
@@ -22,16 +24,16 @@ namespace SBCMS
 			FCRLs.Clear();
 			FOCSPRefs = SBUtils.__Global.EmptyBuffer;
 			FOtherRefs = SBUtils.__Global.EmptyBuffer;
-			if (Tag.TagId != 48)
+			if (Tag.TagId != SB_ASN1_SEQUENCE)
 				throw new EElCMSError(__Global.SInvalidRevocationRefs);
 			int i = 0;
-			if (i < Tag.Count && Tag.GetField(i).CheckType(0xA0, true))
+			if (i < Tag.Count && Tag.GetField(i).CheckType(SB_ASN1_A0, true))
 			{
 				SBASN1Tree.TElASN1ConstrainedTag List = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(i);
-				if (List.Count != 1 || !List.GetField(0).CheckType(48, true))
+				if (List.Count != 1 || !List.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElCMSError(__Global.SInvalidRevocationRefs);
 				List = (SBASN1Tree.TElASN1ConstrainedTag)List.GetField(0);
-				if (List.Count != 1 || !List.GetField(0).CheckType(48, true))
+				if (List.Count != 1 || !List.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElCMSError(__Global.SInvalidRevocationRefs);
 				List = (SBASN1Tree.TElASN1ConstrainedTag)List.GetField(0);
 				for (int j = 0; j < List.Count; j++)
@@ -54,15 +56,15 @@ namespace SBCMS
 
 		protected internal void SaveToTag(SBASN1Tree.TElASN1ConstrainedTag Tag)
 		{
-			Tag.TagId = 48;
+			Tag.TagId = SB_ASN1_SEQUENCE;
 			if (FCRLs.Count > 0)
 			{
 				SBASN1Tree.TElASN1ConstrainedTag List = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(Tag.AddField(true));
-				List.TagId = 0xA0;
+				List.TagId = SB_ASN1_A0;
 				List = (SBASN1Tree.TElASN1ConstrainedTag)List.GetField(List.AddField(true));
-				List.TagId = 48;
+				List.TagId = SB_ASN1_SEQUENCE;
 				List = (SBASN1Tree.TElASN1ConstrainedTag)List.GetField(List.AddField(true));
-				List.TagId = 48;
+				List.TagId = SB_ASN1_SEQUENCE;
 				for (int j = 0; j < FCRLs.Count; j++)
 					((TElCMSCRLValidatedID)FCRLs[j]).SaveToTag((SBASN1Tree.TElASN1ConstrainedTag)List.GetField(List.AddField(true)));
 			}

@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCMS
 {
 	public enum TSBCMSSignerIdentifierType
@@ -31,11 +33,11 @@ namespace SBCMS
 			SBASN1Tree.TElASN1ConstrainedTag Tag = new SBASN1Tree.TElASN1ConstrainedTag();
 			try
 			{
-				Tag.TagId = 48;
-				if (FHash.FHashAlgorithm == 28929 && (FHash.FHashAlgorithmParams == null || FHash.FHashAlgorithmParams.Length == 0))
+				Tag.TagId = SB_ASN1_SEQUENCE;
+				if (FHash.FHashAlgorithm == SBConstants.__Global.SB_ALGORITHM_DGST_SHA1 && (FHash.FHashAlgorithmParams == null || FHash.FHashAlgorithmParams.Length == 0))
 				{
 					SBASN1Tree.TElASN1SimpleTag Hash = (SBASN1Tree.TElASN1SimpleTag)Tag.GetField(Tag.AddField(false));
-					Hash.TagId = 4;
+					Hash.TagId = SB_ASN1_OCTETSTRING;
 					Hash.Content = FHash.FHashValue;
 				}
 				else
@@ -64,18 +66,18 @@ namespace SBCMS
 			SBASN1Tree.TElASN1ConstrainedTag Tag = new SBASN1Tree.TElASN1ConstrainedTag();
 			try
 			{
-				if (!Tag.LoadFromBuffer(Data) || Tag.Count != 1 || !Tag.GetField(0).CheckType(48, true))
+				if (!Tag.LoadFromBuffer(Data) || Tag.Count != 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElCMSError(__Global.SInvalidSignerID);
 				SBASN1Tree.TElASN1ConstrainedTag Seq = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(0);
-				if (Seq.Count < 1 || Seq.Count > 2 || (Seq.Count == 2 && !Seq.GetField(1).CheckType(48, true)))
+				if (Seq.Count < 1 || Seq.Count > 2 || (Seq.Count == 2 && !Seq.GetField(1).CheckType(SB_ASN1_SEQUENCE, true)))
 					throw new EElCMSError(__Global.SInvalidSignerID);
-				if (Seq.GetField(0).CheckType(4, false))
+				if (Seq.GetField(0).CheckType(SB_ASN1_OCTETSTRING, false))
 				{
-					FHash.FHashAlgorithm = 28929;
+					FHash.FHashAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA1;
 					FHash.FHashAlgorithmParams = SBUtils.__Global.EmptyBuffer;
 					FHash.FHashValue = ((SBASN1Tree.TElASN1SimpleTag)Seq.GetField(0)).Content;
 				}
-				else if (Seq.GetField(0).CheckType(48, true))
+				else if (Seq.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					FHash.LoadFromTag((SBASN1Tree.TElASN1ConstrainedTag)Seq.GetField(0));
 				else
 					throw new EElCMSError(__Global.SInvalidSignerID);

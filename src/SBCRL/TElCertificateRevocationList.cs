@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBCRL
 {
 	/// <summary>
@@ -25,15 +27,15 @@ namespace SBCRL
 			SBASN1Tree.TElASN1ConstrainedTag Tag = new SBASN1Tree.TElASN1ConstrainedTag();
 			try
 			{
-				if (!Tag.LoadFromBuffer(Buffer) || Tag.Count != 1 || !Tag.GetField(0).CheckType(48, true))
+				if (!Tag.LoadFromBuffer(Buffer) || Tag.Count != 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					return InvalidFormat;
 				SBASN1Tree.TElASN1ConstrainedTag CRL = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(0);
-				if (CRL.Count != 3 || !CRL.GetField(0).CheckType(48, true))
+				if (CRL.Count != 3 || !CRL.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					return InvalidFormat;
 				SBASN1Tree.TElASN1ConstrainedTag TBS = (SBASN1Tree.TElASN1ConstrainedTag)CRL.GetField(0);
 				// The version is optional; the signature algorithm and the issuer come next.
-				int i = TBS.Count > 0 && TBS.GetField(0).CheckType(2, false) ? 1 : 0;
-				if (TBS.Count < i + 3 || !TBS.GetField(i).CheckType(48, true) || !TBS.GetField(i + 1).CheckType(48, true))
+				int i = TBS.Count > 0 && TBS.GetField(0).CheckType(SB_ASN1_INTEGER, false) ? 1 : 0;
+				if (TBS.Count < i + 3 || !TBS.GetField(i).CheckType(SB_ASN1_SEQUENCE, true) || !TBS.GetField(i + 1).CheckType(SB_ASN1_SEQUENCE, true))
 					return InvalidFormat;
 				SBASN1Tree.TElASN1CustomTag Time = TBS.GetField(i + 2);
 				if (!Time.CheckType(0x17, false) && !Time.CheckType(0x18, false))

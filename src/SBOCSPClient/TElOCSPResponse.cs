@@ -1,3 +1,5 @@
+using static SBASN1.__Global;
+
 namespace SBOCSPClient
 {
 	/// <summary>
@@ -22,12 +24,12 @@ namespace SBOCSPClient
 			try
 			{
 				// tbsResponseData, signatureAlgorithm, signature and the optional [0] certificates.
-				if (!Tag.LoadFromBuffer(Buffer, StartIndex, Size) || Tag.Count != 1 || !Tag.GetField(0).CheckType(48, true))
+				if (!Tag.LoadFromBuffer(Buffer, StartIndex, Size) || Tag.Count != 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new SBUtils.ESecureBlackboxError("Invalid OCSP response");
 				SBASN1Tree.TElASN1ConstrainedTag Response = (SBASN1Tree.TElASN1ConstrainedTag)Tag.GetField(0);
-				if (Response.Count < 3 || Response.Count > 4 || !Response.GetField(0).CheckType(48, true) ||
-					!Response.GetField(1).CheckType(48, true) || !Response.GetField(2).CheckType(3, false) ||
-					(Response.Count == 4 && !Response.GetField(3).CheckType(0xA0, true)))
+				if (Response.Count < 3 || Response.Count > 4 || !Response.GetField(0).CheckType(SB_ASN1_SEQUENCE, true) ||
+					!Response.GetField(1).CheckType(SB_ASN1_SEQUENCE, true) || !Response.GetField(2).CheckType(SB_ASN1_BITSTRING, false) ||
+					(Response.Count == 4 && !Response.GetField(3).CheckType(SB_ASN1_A0, true)))
 					throw new SBUtils.ESecureBlackboxError("Invalid OCSP response");
 				FSource = SBUtils.__Global.CloneBuffer(Buffer, StartIndex, Size);
 			}
