@@ -2,8 +2,6 @@ using static SBASN1.__Global;
 
 namespace SBCMS
 {
-	//type
-	
 	public class TElCMSCertificateRefs : TElCMSProperty
 	{
 		
@@ -142,7 +140,6 @@ namespace SBCMS
 			return FList.Count;
 		}
 		
-		//destructor Destroy;
 		protected override void  Dispose(bool Disposing)
 		{
 			if ( ! IsDisposed )
