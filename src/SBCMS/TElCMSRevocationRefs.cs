@@ -26,17 +26,17 @@ namespace SBCMS
 					// child, in list order. With no references the loop is skipped and an empty
 					// sequence is written.
 					tag.TagId = 0x30;
-					int tempVar = RefCount - 1;
+					int Stop = RefCount - 1;
 					i = 0;
-					if (i <= tempVar)
+					if (i <= Stop)
 					{
-						tempVar++;
+						Stop++;
 						do
 						{
 							child = tag.GetField(tag.AddField(true)) as SBASN1Tree.TElASN1ConstrainedTag;
 							this[i].SaveToTag(child);
 							i++;
-						} while (!(i == tempVar));
+						} while (!(i == Stop));
 					}
 
 					size = 0;
@@ -81,11 +81,11 @@ namespace SBCMS
 					throw new EElCMSError("Invalid revocation references");
 				SBASN1Tree.TElASN1ConstrainedTag seq = tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag;
 				int i, index;
-				int tempVar = seq.Count - 1;
+				int Stop = seq.Count - 1;
 				i = 0;
-				if (i <= tempVar)
+				if (i <= Stop)
 				{
-					tempVar++;
+					Stop++;
 					do
 					{
 						// Primitive children are skipped silently; only constructed ones become
@@ -97,7 +97,7 @@ namespace SBCMS
 						}
 
 						i++;
-					} while (!(i == tempVar));
+					} while (!(i == Stop));
 				}
 			}
 			finally

@@ -227,16 +227,16 @@ namespace SBPKCS12
 		internal static bool ProcessPBEAlgorithmParams(byte[] Buffer, ref byte[] Salt, ref int Iterations)
 		{
 			bool result = false;
-			TElASN1ConstrainedTag tElASN1ConstrainedTag = new TElASN1ConstrainedTag();
+			TElASN1ConstrainedTag Tag = new TElASN1ConstrainedTag();
 			try
 			{
-				if (tElASN1ConstrainedTag.LoadFromBuffer(Buffer) && tElASN1ConstrainedTag.Count == 1 && tElASN1ConstrainedTag.GetField(0).IsConstrained && tElASN1ConstrainedTag.GetField(0).TagId == 48)
+				if (Tag.LoadFromBuffer(Buffer) && Tag.Count == 1 && Tag.GetField(0).IsConstrained && Tag.GetField(0).TagId == 48)
 				{
-					TElASN1ConstrainedTag sequence = (object)tElASN1ConstrainedTag.GetField(0) as TElASN1ConstrainedTag;
+					TElASN1ConstrainedTag sequence = Tag.GetField(0) as TElASN1ConstrainedTag;
 					if (sequence.Count == 2 && !sequence.GetField(0).IsConstrained && sequence.GetField(0).TagId == 4 && !sequence.GetField(1).IsConstrained && sequence.GetField(1).TagId == 2)
 					{
-						Salt = ((object)sequence.GetField(0) as TElASN1SimpleTag).Content;
-						byte[] buffer = ((object)sequence.GetField(1) as TElASN1SimpleTag).Content;
+						Salt = (sequence.GetField(0) as TElASN1SimpleTag).Content;
+						byte[] buffer = (sequence.GetField(1) as TElASN1SimpleTag).Content;
 						Iterations = BufToInt(buffer);
 						result = true;
 					}
@@ -244,9 +244,9 @@ namespace SBPKCS12
 			}
 			finally
 			{
-				object obj = tElASN1ConstrainedTag;
+				object obj = Tag;
 				SBUtils.__Global.FreeAndNil(ref obj);
-				tElASN1ConstrainedTag = (obj as TElASN1ConstrainedTag);
+				Tag = (obj as TElASN1ConstrainedTag);
 			}
 			return result;
 		}
@@ -254,12 +254,12 @@ namespace SBPKCS12
 		internal static bool SavePBEAlgorithmParams(byte[] Salt, int Iterations, TElASN1ConstrainedTag Tag)
 		{
 			Tag.TagId = 48;
-			TElASN1SimpleTag tElASN1SimpleTag = (object)Tag.GetField(Tag.AddField(false)) as TElASN1SimpleTag;
-			tElASN1SimpleTag.TagId = 4;
-			tElASN1SimpleTag.Content = SBUtils.__Global.CloneBuffer(Salt);
-			tElASN1SimpleTag = ((object)Tag.GetField(Tag.AddField(false)) as TElASN1SimpleTag);
-			tElASN1SimpleTag.TagId = 2;
-			tElASN1SimpleTag.Content = IntToBuf(Iterations);
+			TElASN1SimpleTag Field = Tag.GetField(Tag.AddField(false)) as TElASN1SimpleTag;
+			Field.TagId = 4;
+			Field.Content = SBUtils.__Global.CloneBuffer(Salt);
+			Field = (Tag.GetField(Tag.AddField(false)) as TElASN1SimpleTag);
+			Field.TagId = 2;
+			Field.Content = IntToBuf(Iterations);
 			return true;
 		}
 
