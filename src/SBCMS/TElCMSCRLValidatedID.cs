@@ -12,12 +12,12 @@ namespace SBCMS
 		{
 			if (Tag.TagId != 48 || Tag.Count < 1 || Tag.Count > 2 || !Tag.GetField(0).IsConstrained)
 			{
-				throw (EElCMSError)(new EElCMSError("Invalid CRL validated ID"));
+				throw new EElCMSError("Invalid CRL validated ID");
 			}
-			FCRLHash.LoadFromTag((object)Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag);
+			FCRLHash.LoadFromTag(Tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag);
 			if (Tag.Count > 1 && Tag.GetField(1).CheckType(48, true))
 			{
-				FCRLIdentifier.LoadFromTag((object)Tag.GetField(1) as SBASN1Tree.TElASN1ConstrainedTag);
+				FCRLIdentifier.LoadFromTag(Tag.GetField(1) as SBASN1Tree.TElASN1ConstrainedTag);
 			}
 		}
 
@@ -25,11 +25,11 @@ namespace SBCMS
 		{
 			Tag.TagId = 48;
 			SBASN1Tree.TElASN1ConstrainedTag Tag2 = null;
-			Tag2 = (object)Tag.GetField(Tag.AddField(true)) as SBASN1Tree.TElASN1ConstrainedTag;
+			Tag2 = Tag.GetField(Tag.AddField(true)) as SBASN1Tree.TElASN1ConstrainedTag;
 			FCRLHash.SaveToTag(Tag2);
 			if (FCRLIdentifier.FIssuer.Count > 0)
 			{
-				Tag2 = (object)Tag.GetField(Tag.AddField(true)) as SBASN1Tree.TElASN1ConstrainedTag;
+				Tag2 = Tag.GetField(Tag.AddField(true)) as SBASN1Tree.TElASN1ConstrainedTag;
 				FCRLIdentifier.SaveToTag(Tag2);
 			}
 		}

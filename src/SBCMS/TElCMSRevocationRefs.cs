@@ -7,7 +7,7 @@ namespace SBCMS
 
 		protected internal override byte[] GetObjectID()
 		{
-			return (byte[])SBConstants.__Global.SB_OID_REVOCATION_REFS;
+			return SBConstants.__Global.SB_OID_REVOCATION_REFS;
 		}
 
 		protected internal override byte[] GetValue()

@@ -23,7 +23,7 @@ namespace SBCMS
 
         protected internal override byte[] GetObjectID()
         {
-            return (byte[]) (SBConstants.__Global.SB_OID_REVOCATION_VALUES);
+            return SBConstants.__Global.SB_OID_REVOCATION_VALUES;
         }
 
 
@@ -139,10 +139,10 @@ namespace SBCMS
 
                 // The cache keeps its own copy so that callers changing the returned array cannot
                 // alter FValue.
-                FValue = (byte[])(SBUtils.__Global.CloneBuffer(ElValue));
+                FValue = SBUtils.__Global.CloneBuffer(ElValue);
             }
             else
-                ElValue = (byte[])(SBUtils.__Global.CloneBuffer(FValue));
+                ElValue = SBUtils.__Global.CloneBuffer(FValue);
 
             return ElValue;
         }
@@ -263,7 +263,7 @@ namespace SBCMS
                         // and starts with an OID; otherwise it is silently ignored.
                         if (Tag1.Count == 2 && Tag1.GetField(0).CheckType(6, false))
                         {
-                            FOtherRevType = ((TElASN1SimpleTag)(Tag1.GetField(0) as TElASN1SimpleTag)).Content;
+                            FOtherRevType = (Tag1.GetField(0) as TElASN1SimpleTag).Content;
                             S = 0;
                             Tag1.GetField(1).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
@@ -292,13 +292,13 @@ namespace SBCMS
         /// </summary>
         protected internal void SetOtherRevType(byte[] Value)
         {
-            FOtherRevType = (byte[])(SBUtils.__Global.CloneBuffer(Value));
+            FOtherRevType = SBUtils.__Global.CloneBuffer(Value);
             FRecalculateValue = true;
         }
 
         protected internal void SetOtherRevValues(byte[] Value)
         {
-            FOtherRevValues = (byte[])(SBUtils.__Global.CloneBuffer(Value));
+            FOtherRevValues = SBUtils.__Global.CloneBuffer(Value);
             FRecalculateValue = true;
         }
 			
@@ -338,7 +338,7 @@ namespace SBCMS
         [EditorBrowsable(EditorBrowsableState.Never)]
         public TElCertificateRevocationList GetCRL(int Index)
         {
-            return ((TElCertificateRevocationList)(FCRLs[Index] as TElCertificateRevocationList));
+            return FCRLs[Index] as TElCertificateRevocationList;
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace SBCMS
         [EditorBrowsable(EditorBrowsableState.Never)]
         public TElOCSPResponse GetOCSPResponse(int Index)
         {
-            return ((TElOCSPResponse)(FOCSPResponses[Index] as TElOCSPResponse));
+            return FOCSPResponses[Index] as TElOCSPResponse;
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace SBCRL
 					return Result;
 				if (C.GetField(0).IsConstrained || C.GetField(0).TagId != 6)
 					return Result;
-				OID = (byte[]) ((TElASN1SimpleTag) (C.GetField(0) as TElASN1SimpleTag)).Content;
+				OID = (C.GetField(0) as TElASN1SimpleTag).Content;
 				// With three fields the middle one must be the BOOLEAN critical flag; with two the
 				// extension is non-critical.
 				if (C.Count == 3)
@@ -86,7 +86,7 @@ namespace SBCRL
 						return Result;
 					// Critical is true only when the boolean content has a first byte that is not
 					// zero.
-					Critical = (byte[]) ((TElASN1SimpleTag) (C.GetField(1) as TElASN1SimpleTag)).Content != null && ((byte[]) ((TElASN1SimpleTag) (C.GetField(1) as TElASN1SimpleTag)).Content).Length != 0 && ((TElASN1SimpleTag) (C.GetField(1) as TElASN1SimpleTag)).Content[0] != 0;
+					Critical = (C.GetField(1) as TElASN1SimpleTag).Content != null && (C.GetField(1) as TElASN1SimpleTag).Content.Length != 0 && (C.GetField(1) as TElASN1SimpleTag).Content[0] != 0;
 					j = 2;
 				}
 				else
@@ -98,7 +98,7 @@ namespace SBCRL
 				// The extension value must be an OCTET STRING (tag 4).
 				if (C.GetField(j).IsConstrained || C.GetField(j).TagId != 4)
 					return Result;
-				AddExtension(OID, Critical, (byte[]) ((TElASN1SimpleTag) (C.GetField(j) as TElASN1SimpleTag)).Content);
+				AddExtension(OID, Critical, (C.GetField(j) as TElASN1SimpleTag).Content);
 			}
 
 			return 0;
@@ -123,7 +123,7 @@ namespace SBCRL
 				Field = Tag.GetField(Tag.AddField(true)) as TElASN1ConstrainedTag;
 				// The OID is set before saving because the alternative name object is also used
 				// for names other than the issuer.
-				FIssuerAlternativeName.OID = (byte[]) (__Global.SB_OID_EXT_ISSUERALTERNATIVENAME);
+				FIssuerAlternativeName.OID = __Global.SB_OID_EXT_ISSUERALTERNATIVENAME;
 				FIssuerAlternativeName.SaveToTag(Field);
 			}
 
@@ -185,9 +185,9 @@ namespace SBCRL
 
 			// OID and value are copied so that later changes to the caller's arrays do not affect
 			// the stored extension.
-			Extension.OID = (byte[])(SBUtils.__Global.CloneBuffer(OID));
+			Extension.OID = SBUtils.__Global.CloneBuffer(OID);
 			Extension.Critical = Critical;
-			Extension.Value = (byte[])(SBUtils.__Global.CloneBuffer(Value));
+			Extension.Value = SBUtils.__Global.CloneBuffer(Value);
 			return 0;
 		}
 
@@ -197,7 +197,7 @@ namespace SBCRL
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public TElCustomExtension GetOther(int Index)
 		{
-			return ((TElCustomExtension)(FOtherExtensions[Index] as TElCustomExtension));
+			return FOtherExtensions[Index] as TElCustomExtension;
 		}
 
 		protected override void Dispose(bool Disposing)
