@@ -16,7 +16,7 @@ namespace SBOCSPServer
 			SBUtils.__Global.SetLength(ref Elements, 2);
 			// The nonce is an OID-plus-octet-string pair, then wrapped once more in an outer
 			// SEQUENCE so the result is a one-element list holding that pair.
-			Elements[0] = SBASN1.__Global.WriteOID((byte[])SBOCSPCommon.__Global.SB_OCSP_OID_NONCE);
+			Elements[0] = SBASN1.__Global.WriteOID(SBOCSPCommon.__Global.SB_OCSP_OID_NONCE);
 			Elements[1] = SBASN1.__Global.WriteOctetString(value);
 			ReturnValue = SBASN1.__Global.WriteSequence(Elements);
 			// Elements is reused for the outer wrapper; shrinking it to one slot drops the octet
@@ -79,7 +79,7 @@ namespace SBOCSPServer
 			// one gives a reply holding just the status.
 			if (BasicResponseLength > 0)
 			{
-				Elements[0] = SBASN1.__Global.WriteOID((byte[])SBOCSPCommon.__Global.SB_OCSP_OID_BASIC_RESPONSE);
+				Elements[0] = SBASN1.__Global.WriteOID(SBOCSPCommon.__Global.SB_OCSP_OID_BASIC_RESPONSE);
 				Elements[1] = SBASN1.__Global.WriteOctetString(BasicResponse);
 				ResponseBytes = SBASN1.__Global.WriteExplicit(SBASN1.__Global.WriteSequence(Elements));
 				// Emptying Elements before resizing to one slot keeps the OID from surviving into

@@ -324,12 +324,12 @@ namespace SBPKCS10
 						// silently skipped, not rejected.
 						if (Tag.LoadFromBuffer(Buffer1) && Tag.Count == 1 && Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 						{
-							ExtsTag = (TElASN1ConstrainedTag)(Tag.GetField(0) as TElASN1ConstrainedTag);
+							ExtsTag = Tag.GetField(0) as TElASN1ConstrainedTag;
 							for (j = 0; j <= ExtsTag.Count - 1; j++)
 							{
 								if (ExtsTag.GetField(j).CheckType(SB_ASN1_SEQUENCE, true))
 								{
-									ItemTag = (TElASN1ConstrainedTag)(ExtsTag.GetField(j) as TElASN1ConstrainedTag);
+									ItemTag = ExtsTag.GetField(j) as TElASN1ConstrainedTag;
 									int idx = 0;
 									if (idx < ItemTag.Count && ItemTag.GetField(idx).CheckType(SB_ASN1_OBJECT, false))
 									{
@@ -337,7 +337,7 @@ namespace SBPKCS10
 										idx++;
 										if (idx < ItemTag.Count && ItemTag.GetField(idx).CheckType(SB_ASN1_BOOLEAN, false))
 										{
-											TElASN1SimpleTag booltag = (TElASN1SimpleTag)(ItemTag.GetField(idx) as TElASN1SimpleTag);
+											TElASN1SimpleTag booltag = ItemTag.GetField(idx) as TElASN1SimpleTag;
 											// The extension is treated as critical only when the
 											// BOOLEAN is a single 0xFF byte; any other encoding
 											// reads as non-critical. A missing BOOLEAN also means
@@ -1506,7 +1506,7 @@ namespace SBPKCS10
 				RaiseInvalidData();
 			}
 
-			TElASN1ConstrainedTag CRI = (TElASN1ConstrainedTag)(Root.GetField(0) as TElASN1ConstrainedTag);
+			TElASN1ConstrainedTag CRI = Root.GetField(0) as TElASN1ConstrainedTag;
 			if (CRI.Count < 3 || !CRI.GetField(0).CheckType(SB_ASN1_INTEGER, false) ||
 				!CRI.GetField(1).CheckType(SB_ASN1_SEQUENCE, true) ||
 				!CRI.GetField(2).CheckType(SB_ASN1_SEQUENCE, true))
@@ -1532,7 +1532,7 @@ namespace SBPKCS10
 			else
 				FVersion = 0;
 			FName.LoadFromTag(CRI.GetField(1) as TElASN1ConstrainedTag, false);
-			Tmp = (TElASN1ConstrainedTag)(CRI.GetField(2) as TElASN1ConstrainedTag);
+			Tmp = CRI.GetField(2) as TElASN1ConstrainedTag;
 			if (Tmp.Count != 2)
 				RaiseInvalidData();
 			if (!Tmp.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
