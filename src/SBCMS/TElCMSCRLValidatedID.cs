@@ -96,16 +96,16 @@ namespace SBCMS
 			bool result = false;
 			try
 			{
-				int Position = 0;
+				int Size = 0;
 				byte[] Buffer = default(byte[]);
-				CRL.SaveToBuffer(ref Buffer, ref Position);
-				SBUtils.__Global.SetLength(ref Buffer, Position);
-				CRL.SaveToBuffer(ref Buffer, ref Position);
+				CRL.SaveToBuffer(ref Buffer, ref Size);
+				SBUtils.__Global.SetLength(ref Buffer, Size);
+				CRL.SaveToBuffer(ref Buffer, ref Size);
 				SBHashFunction.TElHashFunction HashFunction = new SBHashFunction.TElHashFunction(FCRLHash.FHashAlgorithm, (SBCryptoProv.TElCustomCryptoProvider)null);
 				byte[] Hash;
 				try
 				{
-					HashFunction.Update(Buffer, 0, Position);
+					HashFunction.Update(Buffer, 0, Size);
 					Hash = HashFunction.Finish();
 				}
 				finally

@@ -1607,9 +1607,9 @@ namespace SBPKCS10
 
 		private void WriteExtensions(byte[][] TmpLst, byte[][] SetLst, byte[][] Lst)
 		{
-			TElExtensionWriter Extensions;
+			TElExtensionWriter Writer;
 
-			Extensions = new TElExtensionWriter(FExtensions, false);
+			Writer = new TElExtensionWriter(FExtensions, false);
 			try
 			{
 				// Option bit 2 selects the alternate extension request OID,
@@ -1619,15 +1619,15 @@ namespace SBPKCS10
 					TmpLst[0] = SBASN1.__Global.WriteOID(SB_OID_CERT_EXTENSIONS_MS);
 				else
 					TmpLst[0] = SBASN1.__Global.WriteOID(SB_OID_CERT_EXTENSIONS);
-				SetLst[0] = Extensions.WriteExtensions();
+				SetLst[0] = Writer.WriteExtensions();
 				TmpLst[1] = SBASN1.__Global.WriteSet(SetLst);
 				Lst[(Lst != null ? Lst.Length : 0) - 1] = SBASN1.__Global.WriteSequence(TmpLst);
 			}
 			finally
 			{
-				object TempObj = Extensions;
+				object TempObj = Writer;
 				FreeAndNil(ref TempObj);
-				Extensions = (TElExtensionWriter)TempObj;
+				Writer = (TElExtensionWriter)TempObj;
 			}
 		}
 
