@@ -23,7 +23,7 @@ namespace SBCMS
 
         protected internal override byte[] GetObjectID()
         {
-            return (byte[]) (SBConstants.__Global.SB_OID_REVOCATION_VALUES);
+            return SBConstants.__Global.SB_OID_REVOCATION_VALUES;
         }
 
 
@@ -132,17 +132,17 @@ namespace SBCMS
                 }
                 finally
                 {
-					object tempRef_Wrapper = Wrapper;
-                    SBUtils.__Global.FreeAndNil(ref tempRef_Wrapper);
-					Wrapper = tempRef_Wrapper as TElASN1ConstrainedTag;
+					object TempObject = Wrapper;
+                    SBUtils.__Global.FreeAndNil(ref TempObject);
+					Wrapper = TempObject as TElASN1ConstrainedTag;
                 }
 
                 // The cache keeps its own copy so that callers changing the returned array cannot
                 // alter FValue.
-                FValue = (byte[])(SBUtils.__Global.CloneBuffer(ElValue));
+                FValue = SBUtils.__Global.CloneBuffer(ElValue);
             }
             else
-                ElValue = (byte[])(SBUtils.__Global.CloneBuffer(FValue));
+                ElValue = SBUtils.__Global.CloneBuffer(FValue);
 
             return ElValue;
         }
@@ -194,21 +194,21 @@ namespace SBCMS
                             Tag1.GetField(I).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
 
-                            int tempVar = AddCRL();
-							bool tempVar2;
+                            int Index = AddCRL();
+							bool Failed;
                             try
                             {
                                 // A non-zero load result or an exception counts as failure, and
                                 // the entry just added is removed, so bad CRLs are skipped rather
                                 // than failing the whole attribute.
-                                tempVar2 = this[tempVar].LoadFromBuffer(Buffer) != 0;
+                                Failed = this[Index].LoadFromBuffer(Buffer) != 0;
                             }
                             catch
                             {
-                                tempVar2 = true;
+                                Failed = true;
                             }
-                            if (tempVar2)
-                                RemoveCRL(tempVar);
+                            if (Failed)
+                                RemoveCRL(Index);
                         }
                     }
                     // The index advances past [0] even when its inner SEQUENCE is malformed and
@@ -234,16 +234,16 @@ namespace SBCMS
                             Tag1.GetField(I).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
 
-                            int tempVar3 = AddOCSPResponse();
+                            int Index = AddOCSPResponse();
                             try
                             {
                                 // An OCSP response that fails to load is dropped the same way;
                                 // others are still read.
-                                get_OCSPResponses(tempVar3).Load(Buffer, 0, S);
+                                get_OCSPResponses(Index).Load(Buffer, 0, S);
                             }
                             catch
                             {
-                                RemoveOCSPResponse(tempVar3);
+                                RemoveOCSPResponse(Index);
                             }
                         }
                     }
@@ -263,7 +263,7 @@ namespace SBCMS
                         // and starts with an OID; otherwise it is silently ignored.
                         if (Tag1.Count == 2 && Tag1.GetField(0).CheckType(6, false))
                         {
-                            FOtherRevType = ((TElASN1SimpleTag)(Tag1.GetField(0) as TElASN1SimpleTag)).Content;
+                            FOtherRevType = (Tag1.GetField(0) as TElASN1SimpleTag).Content;
                             S = 0;
                             Tag1.GetField(1).SaveToBuffer(ref Buffer, ref S);
                             SBUtils.__Global.SetLength(ref Buffer, S);
@@ -278,9 +278,9 @@ namespace SBCMS
             }
             finally
             {
-                object tempRef_Wrapper = Wrapper;
-                SBUtils.__Global.FreeAndNil(ref tempRef_Wrapper);
-                Wrapper = tempRef_Wrapper as TElASN1ConstrainedTag;
+                object TempObject = Wrapper;
+                SBUtils.__Global.FreeAndNil(ref TempObject);
+                Wrapper = TempObject as TElASN1ConstrainedTag;
             }
             // The parsed input becomes the cached value, so GetValue returns it unchanged until
             // something is modified.
@@ -292,13 +292,13 @@ namespace SBCMS
         /// </summary>
         protected internal void SetOtherRevType(byte[] Value)
         {
-            FOtherRevType = (byte[])(SBUtils.__Global.CloneBuffer(Value));
+            FOtherRevType = SBUtils.__Global.CloneBuffer(Value);
             FRecalculateValue = true;
         }
 
         protected internal void SetOtherRevValues(byte[] Value)
         {
-            FOtherRevValues = (byte[])(SBUtils.__Global.CloneBuffer(Value));
+            FOtherRevValues = SBUtils.__Global.CloneBuffer(Value);
             FRecalculateValue = true;
         }
 			
@@ -317,13 +317,13 @@ namespace SBCMS
                     {
                         ClearCRLs();
                         ClearOCSPResponses();
-                        object tempRef_FCRLs = FCRLs;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FCRLs);
-                        FCRLs = tempRef_FCRLs as ArrayList;
+                        object TempObject = FCRLs;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FCRLs = TempObject as ArrayList;
 
-                        tempRef_FCRLs = FOCSPResponses;
-                        SBUtils.__Global.FreeAndNil(ref tempRef_FCRLs);
-                        FOCSPResponses = tempRef_FCRLs as ArrayList;
+                        TempObject = FOCSPResponses;
+                        SBUtils.__Global.FreeAndNil(ref TempObject);
+                        FOCSPResponses = TempObject as ArrayList;
                     }
                 }
                 finally {
@@ -338,7 +338,7 @@ namespace SBCMS
         [EditorBrowsable(EditorBrowsableState.Never)]
         public TElCertificateRevocationList GetCRL(int Index)
         {
-            return ((TElCertificateRevocationList)(FCRLs[Index] as TElCertificateRevocationList));
+            return FCRLs[Index] as TElCertificateRevocationList;
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace SBCMS
         [EditorBrowsable(EditorBrowsableState.Never)]
         public TElOCSPResponse GetOCSPResponse(int Index)
         {
-            return ((TElOCSPResponse)(FOCSPResponses[Index] as TElOCSPResponse));
+            return FOCSPResponses[Index] as TElOCSPResponse;
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace SBPKCS10
 		{
 			byte[][] ResBuf = new byte[4][];
 
-			ResBuf[0] = SBASN1.__Global.WriteInteger(FVersion, 2);
+			ResBuf[0] = SBASN1.__Global.WriteInteger(FVersion, SB_ASN1_INTEGER);
 			ResBuf[1] = WriteName(FName);
 			ResBuf[2] = WriteSubjectPublicKeyInfo();
 			ResBuf[3] = WriteAttributes();
@@ -135,9 +135,9 @@ namespace SBPKCS10
 				for (i = 0; i <= Name.Count - 1; i++)
 				{
 					if (CompareContent(Name.get_OIDs(i), SB_CERT_OID_EMAIL))
-						Name.set_Tags(i, 22);
+						Name.set_Tags(i, SB_ASN1_IA5STRING);
 					else
-						Name.set_Tags(i, 19);
+						Name.set_Tags(i, SB_ASN1_PRINTABLESTRING);
 				}
 
 			}
@@ -324,12 +324,12 @@ namespace SBPKCS10
 						// silently skipped, not rejected.
 						if (Tag.LoadFromBuffer(Buffer1) && Tag.Count == 1 && Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 						{
-							ExtsTag = (TElASN1ConstrainedTag)(Tag.GetField(0) as TElASN1ConstrainedTag);
+							ExtsTag = Tag.GetField(0) as TElASN1ConstrainedTag;
 							for (j = 0; j <= ExtsTag.Count - 1; j++)
 							{
 								if (ExtsTag.GetField(j).CheckType(SB_ASN1_SEQUENCE, true))
 								{
-									ItemTag = (TElASN1ConstrainedTag)(ExtsTag.GetField(j) as TElASN1ConstrainedTag);
+									ItemTag = ExtsTag.GetField(j) as TElASN1ConstrainedTag;
 									int idx = 0;
 									if (idx < ItemTag.Count && ItemTag.GetField(idx).CheckType(SB_ASN1_OBJECT, false))
 									{
@@ -337,7 +337,7 @@ namespace SBPKCS10
 										idx++;
 										if (idx < ItemTag.Count && ItemTag.GetField(idx).CheckType(SB_ASN1_BOOLEAN, false))
 										{
-											TElASN1SimpleTag booltag = (TElASN1SimpleTag)(ItemTag.GetField(idx) as TElASN1SimpleTag);
+											TElASN1SimpleTag booltag = ItemTag.GetField(idx) as TElASN1SimpleTag;
 											// The extension is treated as critical only when the
 											// BOOLEAN is a single 0xFF byte; any other encoding
 											// reads as non-critical. A missing BOOLEAN also means
@@ -1211,30 +1211,30 @@ namespace SBPKCS10
 			if (FSignatureAlgorithmIdentifier == null)
 				return false;
 
-			int THA;
+			int HashAlgorithm;
 			if (FSignatureAlgorithmIdentifier is TElRSAAlgorithmIdentifier)
-				THA = (FSignatureAlgorithmIdentifier as TElRSAAlgorithmIdentifier).HashAlgorithm;
+				HashAlgorithm = (FSignatureAlgorithmIdentifier as TElRSAAlgorithmIdentifier).HashAlgorithm;
 			else
 				if (FSignatureAlgorithmIdentifier is TElRSAPSSAlgorithmIdentifier)
-					THA = (FSignatureAlgorithmIdentifier as TElRSAPSSAlgorithmIdentifier).HashAlgorithm;
+					HashAlgorithm = (FSignatureAlgorithmIdentifier as TElRSAPSSAlgorithmIdentifier).HashAlgorithm;
 				else
 					if (FSignatureAlgorithmIdentifier is TElDSAAlgorithmIdentifier)
-						THA = SB_ALGORITHM_DGST_SHA1;
+						HashAlgorithm = SB_ALGORITHM_DGST_SHA1;
 					else
 						if (FSignatureAlgorithmIdentifier is TElECDSAAlgorithmIdentifier)
-							if (FSignatureAlgorithmIdentifier.Algorithm == 16)
-								THA = (FKeyMaterial as TElECKeyMaterial).RecommendedHashAlgorithm;
+							if (FSignatureAlgorithmIdentifier.Algorithm == SB_CERT_ALGORITHM_RECOMMENDED_ECDSA)
+								HashAlgorithm = (FKeyMaterial as TElECKeyMaterial).RecommendedHashAlgorithm;
 							else
-								THA = (FSignatureAlgorithmIdentifier as TElECDSAAlgorithmIdentifier).HashAlgorithm;
+								HashAlgorithm = (FSignatureAlgorithmIdentifier as TElECDSAAlgorithmIdentifier).HashAlgorithm;
 						else
-							THA = SB_ALGORITHM_UNKNOWN;
+							HashAlgorithm = SB_ALGORITHM_UNKNOWN;
 
 			// Returns false, rather than throwing, when the hash algorithm is unknown or
 			// unsupported. This covers signature algorithm types not matched above.
-			if (!TElHashFunction.IsAlgorithmSupported(THA, (TElCustomCryptoProvider)null))
+			if (!TElHashFunction.IsAlgorithmSupported(HashAlgorithm, (TElCustomCryptoProvider)null))
 				return false;
 
-			TElHashFunction HF = new TElHashFunction(THA, (TElCustomCryptoProvider)null);
+			TElHashFunction HF = new TElHashFunction(HashAlgorithm, (TElCustomCryptoProvider)null);
 			byte[] Hash;
 			try
 			{
@@ -1248,33 +1248,33 @@ namespace SBPKCS10
 				HF = (TElHashFunction)TempObj;
 			}
 
-			TElPublicKeyCryptoFactory Crypto = new TElPublicKeyCryptoFactory(null);
-			TElPublicKeyCrypto Crypt;
+			TElPublicKeyCryptoFactory CryptoFactory = new TElPublicKeyCryptoFactory(null);
+			TElPublicKeyCrypto Crypto;
 			try
 			{
-				Crypt = Crypto.CreateInstance(FSignatureAlgorithmIdentifier.Algorithm);
+				Crypto = CryptoFactory.CreateInstance(FSignatureAlgorithmIdentifier.Algorithm);
 			}
 			finally
 			{
-				object TempObj = (Object)(Crypto);
+				object TempObj = (Object)(CryptoFactory);
 				FreeAndNil(ref TempObj);
-				Crypto = (TElPublicKeyCryptoFactory)TempObj;
+				CryptoFactory = (TElPublicKeyCryptoFactory)TempObj;
 			}
 
 			bool Result;
 			try
 			{
-				if (Crypt != null)
+				if (Crypto != null)
 				{
 					// The hash is computed here, so the crypto object verifies a precomputed
 					// digest. Sign, by contrast, passes the raw data with InputIsHash false.
-					Crypt.InputIsHash = true;
-					if (Crypt is TElRSAPublicKeyCrypto)
-						(Crypt as TElRSAPublicKeyCrypto).UseAlgorithmPrefix = true;
-					Crypt.KeyMaterial = FKeyMaterial;
+					Crypto.InputIsHash = true;
+					if (Crypto is TElRSAPublicKeyCrypto)
+						(Crypto as TElRSAPublicKeyCrypto).UseAlgorithmPrefix = true;
+					Crypto.KeyMaterial = FKeyMaterial;
 					if (FSignatureAlgorithmIdentifier is TElRSAPSSAlgorithmIdentifier)
 						FKeyMaterial.LoadParameters(FSignatureAlgorithmIdentifier);
-					Result = Crypt.VerifyDetached(Hash, 0, Hash != null ? Hash.Length : 0, FSignature, 0, FSignature != null ? FSignature.Length : 0) == TSBPublicKeyVerificationResult.pkvrSuccess;
+					Result = Crypto.VerifyDetached(Hash, 0, Hash != null ? Hash.Length : 0, FSignature, 0, FSignature != null ? FSignature.Length : 0) == TSBPublicKeyVerificationResult.pkvrSuccess;
 				}
 				else
 				{
@@ -1283,9 +1283,9 @@ namespace SBPKCS10
 			}
 			finally
 			{
-				object TempObj = (Object)(Crypt);
+				object TempObj = (Object)(Crypto);
 				FreeAndNil(ref TempObj);
-				Crypt = (TElPublicKeyCrypto)TempObj;
+				Crypto = (TElPublicKeyCrypto)TempObj;
 			}
 
 			return Result;
@@ -1506,7 +1506,7 @@ namespace SBPKCS10
 				RaiseInvalidData();
 			}
 
-			TElASN1ConstrainedTag CRI = (TElASN1ConstrainedTag)(Root.GetField(0) as TElASN1ConstrainedTag);
+			TElASN1ConstrainedTag CRI = Root.GetField(0) as TElASN1ConstrainedTag;
 			if (CRI.Count < 3 || !CRI.GetField(0).CheckType(SB_ASN1_INTEGER, false) ||
 				!CRI.GetField(1).CheckType(SB_ASN1_SEQUENCE, true) ||
 				!CRI.GetField(2).CheckType(SB_ASN1_SEQUENCE, true))
@@ -1532,7 +1532,7 @@ namespace SBPKCS10
 			else
 				FVersion = 0;
 			FName.LoadFromTag(CRI.GetField(1) as TElASN1ConstrainedTag, false);
-			Tmp = (TElASN1ConstrainedTag)(CRI.GetField(2) as TElASN1ConstrainedTag);
+			Tmp = CRI.GetField(2) as TElASN1ConstrainedTag;
 			if (Tmp.Count != 2)
 				RaiseInvalidData();
 			if (!Tmp.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
@@ -1607,9 +1607,9 @@ namespace SBPKCS10
 
 		private void WriteExtensions(byte[][] TmpLst, byte[][] SetLst, byte[][] Lst)
 		{
-			TElExtensionWriter Extensions;
+			TElExtensionWriter Writer;
 
-			Extensions = new TElExtensionWriter(FExtensions, false);
+			Writer = new TElExtensionWriter(FExtensions, false);
 			try
 			{
 				// Option bit 2 selects the alternate extension request OID,
@@ -1619,15 +1619,15 @@ namespace SBPKCS10
 					TmpLst[0] = SBASN1.__Global.WriteOID(SB_OID_CERT_EXTENSIONS_MS);
 				else
 					TmpLst[0] = SBASN1.__Global.WriteOID(SB_OID_CERT_EXTENSIONS);
-				SetLst[0] = Extensions.WriteExtensions();
+				SetLst[0] = Writer.WriteExtensions();
 				TmpLst[1] = SBASN1.__Global.WriteSet(SetLst);
 				Lst[(Lst != null ? Lst.Length : 0) - 1] = SBASN1.__Global.WriteSequence(TmpLst);
 			}
 			finally
 			{
-				object TempObj = Extensions;
+				object TempObj = Writer;
 				FreeAndNil(ref TempObj);
-				Extensions = (TElExtensionWriter)TempObj;
+				Writer = (TElExtensionWriter)TempObj;
 			}
 		}
 
