@@ -1,7 +1,5 @@
 namespace SBBzip2
 {
-	public delegate bool TSBBzip2OutputFunc(byte[] Buffer, int Offset, int Count, object Param);
-
 	public struct TBzip2Context
 	{
 		public SBBzip2Types.bz_stream strm;

@@ -1,0 +1,4 @@
+namespace SBZCommonUnit
+{
+	public delegate void TFree(byte[] AppData, byte[] Block);
+}

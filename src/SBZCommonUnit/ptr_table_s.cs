@@ -1,0 +1,6 @@
+namespace SBZCommonUnit
+{
+	public struct ptr_table_s
+	{
+	}
+}
