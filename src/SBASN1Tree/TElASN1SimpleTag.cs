@@ -1,7 +1,5 @@
 namespace SBASN1Tree
 {
-	//type
-	
 	public class TElASN1SimpleTag : TElASN1CustomTag
 	{
 		protected internal TElASN1DataSource FDataSource;
@@ -95,7 +93,6 @@ namespace SBASN1Tree
 			return Result;
 		}
 		
-		//destructor Destroy;
 		protected override void  Dispose(bool Disposing)
 		{
 			if ( ! IsDisposed )

@@ -1,7 +1,5 @@
 namespace SBBzip2
 {
-	//type
-	
 	public class EElBzip2Error : System.Exception
 	{
 		public EElBzip2Error() : base()

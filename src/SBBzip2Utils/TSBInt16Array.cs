@@ -1,7 +1,5 @@
 namespace SBBzip2Utils
 {
-	//type
-	
 	public class TSBInt16Array : TSBDataArray
 	{
 		public short GetData(int Index)

@@ -1,7 +1,5 @@
 namespace SBBzip2Utils
 {
-	//type
-	
 	public class TSBUInt32ArrayPointer : TSBArrayPointer
 	{
 		public void  SetData(uint Data, int Index)

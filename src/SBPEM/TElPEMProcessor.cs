@@ -1,7 +1,5 @@
 namespace SBPEM
 {
-	//type
-	
 	public class TElPEMProcessor : SBUtils.TSBComponentBase
 	{
 		

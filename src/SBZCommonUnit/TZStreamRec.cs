@@ -1,7 +1,5 @@
 namespace SBZCommonUnit
 {
-	//type
-	
 	public class TZStreamRec
 	{
 		
