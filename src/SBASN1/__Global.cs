@@ -44,12 +44,12 @@ namespace SBASN1
 		
 		public static byte[] WritePrimitive(byte TagId, byte[] Data)
 		{
-			int Len = Data == null ? 0 : ((Array) Data).Length;
+			int Len = Data == null ? 0 : Data.Length;
 			byte[] Size = WriteSize((uint) Len);
-			byte[] Result = new byte[1 + ((Array) Size).Length + Len];
+			byte[] Result = new byte[1 + Size.Length + Len];
 			Result[0] = TagId;
-			SBUtils.__Global.Move(Size, 0, Result, 1, ((Array) Size).Length);
-			SBUtils.__Global.Move(Data, 0, Result, 1 + ((Array) Size).Length, Len);
+			SBUtils.__Global.Move(Size, 0, Result, 1, Size.Length);
+			SBUtils.__Global.Move(Data, 0, Result, 1 + Size.Length, Len);
 			return Result;
 		}
 		
@@ -57,15 +57,15 @@ namespace SBASN1
 		{
 			int Len = 0;
 			foreach (byte[] Item in Items)
-				Len += Item == null ? 0 : ((Array) Item).Length;
+				Len += Item == null ? 0 : Item.Length;
 			byte[] Data = new byte[Len];
 			Len = 0;
 			foreach (byte[] Item in Items)
 			{
 				if ( Item == null )
 					continue;
-				SBUtils.__Global.Move(Item, 0, Data, Len, ((Array) Item).Length);
-				Len += ((Array) Item).Length;
+				SBUtils.__Global.Move(Item, 0, Data, Len, Item.Length);
+				Len += Item.Length;
 			}
 			return WritePrimitive(TagId, Data);
 		}
@@ -104,7 +104,7 @@ namespace SBASN1
 		/// </summary>
 		public static byte[] WriteInteger(byte[] Data, byte TagId)
 		{
-			int Len = Data == null ? 0 : ((Array) Data).Length;
+			int Len = Data == null ? 0 : Data.Length;
 			int Start = 0;
 			while ( ( Start < Len - 1 ) && ( Data[Start] == 0 ) )
 				Start++;
@@ -134,7 +134,7 @@ namespace SBASN1
 		/// </summary>
 		public static byte[] WriteBitString(byte[] Data)
 		{
-			int Len = Data == null ? 0 : ((Array) Data).Length;
+			int Len = Data == null ? 0 : Data.Length;
 			byte[] Content = new byte[Len + 1];
 			SBUtils.__Global.Move(Data, 0, Content, 1, Len);
 			return WritePrimitive(SB_ASN1_BITSTRING, Content);

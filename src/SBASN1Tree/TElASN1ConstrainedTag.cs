@@ -26,7 +26,7 @@ namespace SBASN1Tree
 				return Len;
 			if ( FUndefSize )
 				return Len + 4;
-			return ((System.Array) ComposeHeader(Len)).Length + Len;
+			return ComposeHeader(Len).Length + Len;
 		}
 		
 		/// <summary>
@@ -135,7 +135,7 @@ namespace SBASN1Tree
 		
 		public override bool LoadFromBuffer(byte[] Buffer)
 		{
-			return LoadFromBuffer(Buffer, 0, Buffer == null ? 0 : ((System.Array) Buffer).Length);
+			return LoadFromBuffer(Buffer, 0, Buffer == null ? 0 : Buffer.Length);
 		}
 		
 		/// <summary>
@@ -144,7 +144,7 @@ namespace SBASN1Tree
 		public bool LoadFromBuffer(byte[] Buffer, int Start, int Size)
 		{
 			Clear();
-			if ( ( Size <= 0 ) || ( Start < 0 ) || ( Start + Size > ((System.Array) Buffer).Length ) )
+			if ( ( Size <= 0 ) || ( Start < 0 ) || ( Start + Size > Buffer.Length ) )
 				return false;
 			if ( ParseContent(Buffer, Start, Start + Size, false) < 0 )
 			{
@@ -163,7 +163,7 @@ namespace SBASN1Tree
 				return false;
 			}
 			Size = Need;
-			if ( (Buffer == null ? 0 : ((System.Array) Buffer).Length) != Size )
+			if ( (Buffer == null ? 0 : Buffer.Length) != Size )
 				Buffer = new byte[Size];
 			int Pos = 0;
 			if ( FWriteHeader )
@@ -173,8 +173,8 @@ namespace SBASN1Tree
 					Header = new byte[] { FTagId, 128 };
 				else
 					Header = ComposeHeader(GetContentLen());
-				SBUtils.__Global.Move(Header, 0, Buffer, 0, ((System.Array) Header).Length);
-				Pos = ((System.Array) Header).Length;
+				SBUtils.__Global.Move(Header, 0, Buffer, 0, Header.Length);
+				Pos = Header.Length;
 			}
 			byte[] Child = null;
 			foreach (TElASN1CustomTag Tag in FList)

@@ -42,9 +42,9 @@ namespace SBASN1Tree
 		protected byte[] ComposeHeader(long Len)
 		{
 			byte[] Size = SBASN1.__Global.WriteSize((uint) Len);
-			byte[] Result = new byte[1 + ((System.Array) Size).Length];
+			byte[] Result = new byte[1 + Size.Length];
 			Result[0] = FTagId;
-			SBUtils.__Global.Move(Size, 0, Result, 1, ((System.Array) Size).Length);
+			SBUtils.__Global.Move(Size, 0, Result, 1, Size.Length);
 			return Result;
 		}
 		

@@ -30,7 +30,7 @@ namespace SBASN1Tree
 		{
 			get
 			{
-				return FValue == null ? 0 : ((System.Array) FValue).Length;
+				return FValue == null ? 0 : FValue.Length;
 			}
 		}
 	}

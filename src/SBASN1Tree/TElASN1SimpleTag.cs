@@ -18,24 +18,24 @@ namespace SBASN1Tree
 				Data = new byte[0];
 			// If the buffer is too small, Size is set to the needed length and false is returned
 			// so the caller can retry.
-			if ( (4 + ((System.Array) Data).Length) > Size )
+			if ( (4 + Data.Length) > Size )
 			{
-				Size = (4 + ((System.Array) Data).Length);
+				Size = (4 + Data.Length);
 				Result = false;
 			}
 			else
 			{
 				// The buffer is reallocated whenever its length differs from Size, so it always
 				// matches Size exactly.
-				if ( (Buffer == null ? 0 : ((System.Array) Buffer).Length) != Size )
+				if ( (Buffer == null ? 0 : Buffer.Length) != Size )
 					Buffer = new byte[Size];
 				Buffer[0] = this.FTagId;
 				Buffer[1] = 128;
-				SBUtils.__Global.Move(Data, 0, Buffer, 2, ((System.Array) Data).Length);
-				Buffer[2 + ((System.Array) Data).Length] = 0;
-				Buffer[3 + ((System.Array) Data).Length] = 0;
+				SBUtils.__Global.Move(Data, 0, Buffer, 2, Data.Length);
+				Buffer[2 + Data.Length] = 0;
+				Buffer[3 + Data.Length] = 0;
 				Result = true;
-				Size = (((System.Array) Data).Length + 4);
+				Size = (Data.Length + 4);
 			}
 			return Result;
 		}
@@ -144,18 +144,18 @@ namespace SBASN1Tree
 				Data = new byte[0];
 			if ( ! FWriteHeader )
 			{
-				if ( Size < ((System.Array) Data).Length )
+				if ( Size < Data.Length )
 				{
-					Size = ((System.Array) Data).Length;
+					Size = Data.Length;
 					Result = false;
 				}
 				else
 				{
-					Size = ((System.Array) Data).Length;
-					if ( (Buffer == null ? 0 : ((System.Array) Buffer).Length) != Size )
+					Size = Data.Length;
+					if ( (Buffer == null ? 0 : Buffer.Length) != Size )
 						Buffer = new byte[Size];
 					SBUtils.__Global.Move(Data, 0, Buffer, 0, Size);
-					Size = ((System.Array) Data).Length;
+					Size = Data.Length;
 					Result = true;
 				}
 				return Result;
@@ -165,7 +165,7 @@ namespace SBASN1Tree
 				Result = SaveToBufferUndefSize(ref Buffer,ref Size);
 				return Result;
 			}
-			Len = ((System.Array) Data).Length;
+			Len = Data.Length;
 			// i counts length-header bytes: 1 for short form, else 1 plus the bytes needed for the
 			// length.
 			if ( Len <= 127 )
@@ -179,19 +179,19 @@ namespace SBASN1Tree
 					i = (i + 1);
 				}
 			}
-			if ( (1 + i) + ((System.Array) Data).Length > Size )
+			if ( (1 + i) + Data.Length > Size )
 			{
-				Size = (1 + i) + ((System.Array) Data).Length;
+				Size = (1 + i) + Data.Length;
 				Result = false;
 			}
 			else
 			{
-				Size = ((System.Array) Data).Length + i + 1;
-				if ( (Buffer == null ? 0 : ((System.Array) Buffer).Length) != Size )
+				Size = Data.Length + i + 1;
+				if ( (Buffer == null ? 0 : Buffer.Length) != Size )
 					Buffer = new byte[Size];
 				Buffer[0] = this.FTagId;
 				if ( i == 1 )
-					Buffer[1] = (byte)((System.Array) Data).Length;
+					Buffer[1] = (byte)Data.Length;
 				else
 				{
 					// Long form: 0x80 plus the number of length bytes, followed by those bytes
@@ -207,13 +207,13 @@ namespace SBASN1Tree
 						{
 							// For P from 2 to i the shift is (i-P)*8, so the most significant byte
 							// comes first.
-							Buffer[P] = (byte)((((System.Array) Data).Length >> ((i - P) * 8)) & 0xFF);
+							Buffer[P] = (byte)((Data.Length >> ((i - P) * 8)) & 0xFF);
 							P++;
 						}
 						while ( P != O );
 					}
 				}
-				SBUtils.__Global.Move(Data, 0, Buffer, i + 1, ((System.Array) Data).Length);
+				SBUtils.__Global.Move(Data, 0, Buffer, i + 1, Data.Length);
 				Result = true;
 			}
 			return Result;
@@ -242,7 +242,7 @@ namespace SBASN1Tree
 				}
 				else
 					buffer = ComposeHeader(i);
-				Stream.Write(buffer, 0, ((System.Array) buffer).Length);
+				Stream.Write(buffer, 0, buffer.Length);
 			}
 			
 			buffer = null;

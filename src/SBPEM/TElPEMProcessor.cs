@@ -19,7 +19,7 @@ namespace SBPEM
 			if ( Result )
 			{
 				// truncate buffer to correct size
-				if ( (OutBuffer == null ? 0 : ((System.Array) OutBuffer).Length) != OB )
+				if ( (OutBuffer == null ? 0 : OutBuffer.Length) != OB )
 					SBUtils.__Global.SetLength(ref OutBuffer, OB);
 			}
 			else
@@ -45,7 +45,7 @@ namespace SBPEM
 				// no partial data is left.
 				if ( Result == 0 )
 				{
-					if ( (OutBuffer == null ? 0 : ((System.Array) OutBuffer).Length) != OB )
+					if ( (OutBuffer == null ? 0 : OutBuffer.Length) != OB )
 						SBUtils.__Global.SetLength(ref OutBuffer, OB);
 				}
 				else
