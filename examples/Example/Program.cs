@@ -19,7 +19,7 @@ class Program
 		using (TElPEMProcessor Pem = new TElPEMProcessor())
 		{
 			int Res = Pem.PEMDecode(Data, ref Der);
-			if ( Res == 0 )
+			if ( Res == SBPEM.__Global.PEM_DECODE_RESULT_OK )
 				Console.WriteLine("PEM block: " + Pem.Header);
 			else if ( Res == SBPEM.__Global.PEM_DECODE_RESULT_NOT_PEM )
 				Der = Data;

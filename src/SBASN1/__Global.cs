@@ -85,7 +85,7 @@ namespace SBASN1
 		/// </summary>
 		public static byte[] WriteSet(byte[][] Items)
 		{
-			return WriteList(0x31, Items);
+			return WriteList(SB_ASN1_SET, Items);
 		}
 		
 		public static byte[] WriteA0(byte[][] Items)

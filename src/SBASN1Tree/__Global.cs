@@ -14,7 +14,7 @@ namespace SBASN1Tree
 		
 		public static void  ASN1WriteInteger(TElASN1SimpleTag Tag, int Value)
 		{
-			Tag.TagId = 0x02;
+			Tag.TagId = SBASN1.__Global.SB_ASN1_INTEGER;
 			Tag.Content = new BigInteger(Value).ToByteArray(false, true);
 		}
 	}

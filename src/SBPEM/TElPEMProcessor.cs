@@ -37,7 +37,7 @@ namespace SBPEM
 			Result = __Global.Decode(InBuffer, ref OutBuffer, FPassphrase, ref OB, ref FHeader);
 			// This code means the buffer was too small and OB holds the needed size; any other
 			// code is returned at once with an empty output.
-			if ( Result == 7427 )
+			if ( Result == __Global.PEM_DECODE_RESULT_NOT_ENOUGH_SPACE )
 			{
 				SBUtils.__Global.SetLength(ref OutBuffer, OB);
 				Result = __Global.Decode(InBuffer, ref OutBuffer, FPassphrase, ref OB, ref FHeader);
