@@ -227,10 +227,10 @@ namespace SBASN1Tree
 		
 		public override void  SaveToStream(System.IO.Stream Stream)
 		{
-			long i = FDataSource.Size;
-			long j;
+			long Len = FDataSource.Size;
+			long Read;
 			byte[] buffer = default(byte[]);
-			long J = 0;
+			long Pos = 0;
 			
 			if ( FWriteHeader )
 			{
@@ -241,7 +241,7 @@ namespace SBASN1Tree
 					buffer[1] = 128;
 				}
 				else
-					buffer = ComposeHeader(i);
+					buffer = ComposeHeader(Len);
 				Stream.Write(buffer, 0, buffer.Length);
 			}
 			
@@ -249,11 +249,11 @@ namespace SBASN1Tree
 			// The content is copied in 32 KB chunks so large data sources need not fit in one
 			// array.
 			SBUtils.__Global.SetLength(ref buffer, 32768);
-			while ( J < i )
+			while ( Pos < Len )
 			{
-				j = FDataSource.Read(buffer, 0, (int) SBUtils.__Global.Min(32768, i - J), J);
-				Stream.Write(buffer, 0, (int) j);
-				J = J + j;
+				Read = FDataSource.Read(buffer, 0, (int) SBUtils.__Global.Min(32768, Len - Pos), Pos);
+				Stream.Write(buffer, 0, (int) Read);
+				Pos = Pos + Read;
 			}
 			
 			// Indefinite length needs the two-byte end-of-content marker after the data.
