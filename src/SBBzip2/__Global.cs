@@ -33,8 +33,8 @@ namespace SBBzip2 {
 
 
 		public static void Compress(ref TBzip2Context Context, byte[] InBuffer, int InStartIndex, UInt32 InSize, SBBzip2.TSBBzip2OutputFunc OutputFunc, object Param) {
-			SBBzip2Utils.TSBByteArray dest = new SBBzip2Utils.TSBByteArray((int)InSize);
-			SBBzip2Utils.TSBByteArray source;
+			SBBzip2Utils.TSBByteArray source = new SBBzip2Utils.TSBByteArray((int)InSize);
+			SBBzip2Utils.TSBByteArray dest;
 			SBBzip2Utils.TSBByteArrayPointer src, dst;
 			byte[] Buffer = null;
 			int ret;
@@ -48,13 +48,13 @@ namespace SBBzip2 {
 			// The output window is the same size as the input chunk, so large output is drained
 			// over several passes of the loop below.
 			OutSize = (int)InSize;
-			source = new SBBzip2Utils.TSBByteArray(OutSize);
+			dest = new SBBzip2Utils.TSBByteArray(OutSize);
 
-			src = new SBBzip2Utils.TSBByteArrayPointer(dest, "source");
-			dst = new SBBzip2Utils.TSBByteArrayPointer(source, "dest");
+			src = new SBBzip2Utils.TSBByteArrayPointer(source, "source");
+			dst = new SBBzip2Utils.TSBByteArrayPointer(dest, "dest");
 			try {
 				for(n = 0; n <= (int)(InSize - 1); n++)
-					dest.SetData(InBuffer[n + InStartIndex], n);
+					source.SetData(InBuffer[n + InStartIndex], n);
 			
 				Context.strm.next_in = src;
 				Context.strm.avail_in = (int)InSize;
@@ -77,7 +77,7 @@ namespace SBBzip2 {
 						if(OutSize - Context.strm.avail_out > 0)  {
 							SBUtils.__Global.SetLength(ref Buffer, OutSize - Context.strm.avail_out);
 							for(int NIdx = 0; NIdx < (OutSize - Context.strm.avail_out); NIdx++)
-								Buffer[NIdx] = source.GetData(NIdx);
+								Buffer[NIdx] = dest.GetData(NIdx);
 							// A false return from OutputFunc stops draining; output the library
 							// still holds stays in the stream for later calls.
 							if(!OutputFunc(Buffer, 0, OutSize - Context.strm.avail_out, Param)) {
@@ -97,12 +97,12 @@ namespace SBBzip2 {
 				object prog_temp1 = dst;
 				SBUtils.__Global.FreeAndNil(ref prog_temp1);
 				dst = prog_temp1 as SBBzip2Utils.TSBByteArrayPointer;
-				object prog_temp2 = dest;
+				object prog_temp2 = source;
 				SBUtils.__Global.FreeAndNil(ref prog_temp2);
-				dest = prog_temp2 as SBBzip2Utils.TSBByteArray;
-				object prog_temp3 = source;
+				source = prog_temp2 as SBBzip2Utils.TSBByteArray;
+				object prog_temp3 = dest;
 				SBUtils.__Global.FreeAndNil(ref prog_temp3);
-				source = prog_temp3 as SBBzip2Utils.TSBByteArray;
+				dest = prog_temp3 as SBBzip2Utils.TSBByteArray;
 
 			}
 
