@@ -80,10 +80,9 @@ namespace SBSocket
 			byte[] Buf = null;
 			byte[] Base64Buf = null;
 			byte[] RemBuf = null;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			// If a local interface is set, the socket is bound to it before dialling the proxy.
 			// This is skipped if the socket is already bound (state 3).
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				HTTPConnectRet = Bind(true);
 			else
 				HTTPConnectRet = 0;
@@ -113,8 +112,7 @@ namespace SBSocket
 				int AuthMode = 0;
 				if (FWebTunnelAuthentication == 1)
 				{
-					string tmpWebTunnelUserId = FWebTunnelUserId;
-					if ((((tmpWebTunnelUserId != null) ? tmpWebTunnelUserId.Length : 0) != 0) && (((FWebTunnelPassword != null) ? FWebTunnelPassword.Length : 0) != 0))
+					if ((((FWebTunnelUserId != null) ? FWebTunnelUserId.Length : 0) != 0) && (((FWebTunnelPassword != null) ? FWebTunnelPassword.Length : 0) != 0))
 						AuthMode = 1;
 				}
 
@@ -251,8 +249,7 @@ namespace SBSocket
 		{
 			int SocksConnectRet = 0;
 			byte[] Bufr = null;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				SocksConnectRet = Bind(true);
 			else
 				SocksConnectRet = 0;
@@ -303,14 +300,12 @@ namespace SBSocket
 						// user, plen, pass. A nonzero status in the reply means login was refused.
 						if ((Bufr[0] == 5) && (Bufr[1] == 2))
 						{
-							string tmpSocksUserCode = FSocksUserCode;
-							i = (((tmpSocksUserCode != null) ? tmpSocksUserCode.Length : 0));
+							i = (((FSocksUserCode != null) ? FSocksUserCode.Length : 0));
 							Bufr[0] = 1;
 							Bufr[1] = (byte)i;
 							if (i > 0)
 								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 2, i);
-							string tmpSocksPassword = FSocksPassword;
-							BufLen = (((tmpSocksPassword != null) ? tmpSocksPassword.Length : 0));
+							BufLen = (((FSocksPassword != null) ? FSocksPassword.Length : 0));
 							Bufr[0 + i + 2] = (byte)BufLen;
 							if (BufLen > 0)
 								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksPassword), 0, Bufr, 0 + i + 3, BufLen);
@@ -375,23 +370,22 @@ namespace SBSocket
 						// other value is returned as the error.
 						SocksConnectRet = Bufr[1];
 						int ReplyLen;
-						byte tmpBufr3 = Bufr[3];
 						// The reply length depends on the bound address type. For IPv4 it is 4 + 4
 						// + 2 = 10. For a domain name it is 4 + length byte + name + 2. For IPv6
 						// it is 4 + 16 + 2 = 22. Bytes past that length are early stream data.
-						if (tmpBufr3 == 1)
+						if (Bufr[3] == 1)
 						{
 							ReplyLen = 10;
 						}
 						else
 						{
-							if (tmpBufr3 == 3)
+							if (Bufr[3] == 3)
 							{
 								ReplyLen = 4 + (1 + Bufr[4]) + 2;
 							}
 							else
 							{
-								if (tmpBufr3 == 4)
+								if (Bufr[3] == 4)
 								{
 									ReplyLen = 22;
 								}
@@ -414,8 +408,7 @@ namespace SBSocket
 						Bufr[1] = 1;
 						Bufr[2] = (byte)(Port >> 8 & 0xff);
 						Bufr[3] = (byte)(Port & 0xff);
-						string tmpSocksUserCode1 = FSocksUserCode;
-						i = (((tmpSocksUserCode1 != null) ? tmpSocksUserCode1.Length : 0));
+						i = (((FSocksUserCode != null) ? FSocksUserCode.Length : 0));
 						if (i > 0)
 							SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 8, i);
 						int BufLen = i + 8 + 1;
@@ -766,8 +759,7 @@ namespace SBSocket
 			try
 			{
 				IPAddress Addr;
-				string tmpBindAddr = BindAddr;
-				if ((((tmpBindAddr != null) ? tmpBindAddr.Length : 0) == 0))
+				if ((((BindAddr != null) ? BindAddr.Length : 0) == 0))
 					Addr = IPAddress.Any;
 				else
 					Addr = IPAddress.Parse(BindAddr);
@@ -927,9 +919,8 @@ namespace SBSocket
 		public int AsyncConnect(int Timeout)
 		{
 			FProxyResult = 0;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			int AsyncConnectRet = 0;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				AsyncConnectRet = Bind(true);
 			else
 				AsyncConnectRet = 0;
@@ -1323,8 +1314,7 @@ namespace SBSocket
 			string BindAddr;
 			try
 			{
-				string tmpBindAddress = BindAddress;
-				if (((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0)))
+				if (((((BindAddress != null) ? BindAddress.Length : 0) == 0)))
 					BindAddr = "0.0.0.0";
 				else
 					BindAddr = BindAddress;
@@ -1354,8 +1344,7 @@ namespace SBSocket
 					LoopOpt = 1;
 				else
 					LoopOpt = 0;
-				string tmpBindAddress = BindAddress;
-				if ((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0))
+				if ((((BindAddress != null) ? BindAddress.Length : 0) == 0))
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse("0.0.0.0").Address);
 				else
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse(BindAddress).Address);
@@ -1585,9 +1574,8 @@ namespace SBSocket
 		/// </summary>
 		public int AsyncConnectEx(int Timeout, TElSocket SecondarySocket, bool SecSend, bool SecRecv, TElSocketSecondaryEvent SecEvent)
 		{
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			int AsyncConnectExRet;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				AsyncConnectExRet = Bind(true);
 			else
 				AsyncConnectExRet = 0;
