@@ -1627,21 +1627,21 @@ namespace SBSocket
 				{
 					Cancel = false;
 					// If the main socket shows up in the error list, the connect has failed.
-					if (ft(FSocket, R))
+					if (IsInSet(FSocket, R))
 					{
 						AsyncConnectExRet = __Global.LastNetError;
 						FState = 2;
 						Close(true);
 						return AsyncConnectExRet;
 					}
-					if ((SecondarySocket != null) && (ft(SecondarySocket.FSocket, C) || ft(SecondarySocket.FSocket, W)))
+					if ((SecondarySocket != null) && (IsInSet(SecondarySocket.FSocket, C) || IsInSet(SecondarySocket.FSocket, W)))
 					{
 						ConnectSecCond = 0;
-						if (ft(SecondarySocket.FSocket, C))
+						if (IsInSet(SecondarySocket.FSocket, C))
 							ConnectSecCond = 0;
 						// ConnectSecCond is 2 when the secondary socket is writable and 0 when it
 						// is only readable.
-						if (ft(SecondarySocket.FSocket, W))
+						if (IsInSet(SecondarySocket.FSocket, W))
 							if (ConnectSecCond == 0)
 								ConnectSecCond = 2;
 							else
@@ -1652,7 +1652,7 @@ namespace SBSocket
 					}
 					// Once the main socket is writable, the loop goes around again. The state
 					// check then ends the loop after the callback sets state 4.
-					if (ft(FSocket, W))
+					if (IsInSet(FSocket, W))
 						continue;
 					if (Cancel)
 					{
@@ -1858,7 +1858,7 @@ namespace SBSocket
 			get { return FProxyResult;}
 		}
 
-		bool ft(Socket ASocket, ArrayList ASet)
+		bool IsInSet(Socket ASocket, ArrayList ASet)
 		{
 			return ASet.Contains(ASocket);
 		}
