@@ -1060,7 +1060,7 @@ namespace SBSocket
 			}
 			else
 			{
-				int Delay;
+				int ToRead;
 				int Tick;
 				// Bandwidth policy 1 allows at most the limit in bytes per 1000 ms window. When
 				// the window's quota is used up, it sleeps in 100 ms steps until the window rolls
@@ -1069,21 +1069,21 @@ namespace SBSocket
 				if (FIncomingSpeedLimit > 0)
 					if (FBandwidthPolicy == 1)
 					{
-						Delay = 0;
+						ToRead = 0;
 						Tick = SBUtils.__Global.GetTickCount();
 						for (;;)
 						{
 							if (SBUtils.__Global.TickDiff((UInt32)FblLastRecvTime, (UInt32)Tick) >= 1000)
 							{
 								FblLastRecvSize = 0;
-								Delay = (int)SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit);
+								ToRead = SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit);
 								FblLastRecvTime = Tick;
 								break;
 							}
 							else
 							{
-								Delay = (int)SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit - FblLastRecvSize);
-								if (Delay <= 0)
+								ToRead = SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit - FblLastRecvSize);
+								if (ToRead <= 0)
 								{
 									Thread.Sleep(100);
 									Tick = SBUtils.__Global.GetTickCount();
@@ -1094,26 +1094,26 @@ namespace SBSocket
 						}
 					}
 					else
-						Delay = DataLen;
+						ToRead = DataLen;
 				else
-				Delay = DataLen;
+				ToRead = DataLen;
 				try
 				{
 					// Large requests read straight into Data, capped at what is already available.
 					// Smaller ones fill FBuffer and then recurse to copy out of it. With no limit
 					// set, the recursion can read a full FBuffer (16 KB) at once.
-					if (Delay > (((FBuffer != null) ? FBuffer.Length : 0)))
+					if (ToRead > (((FBuffer != null) ? FBuffer.Length : 0)))
 					{
 						if (FSocket.Available > 0)
-							Delay = (int)SBUtils.__Global.Min(FSocket.Available, Delay);
-						ReceiveRet = FSocket.Receive(Data, Delay, SocketFlags.None);
+							ToRead = SBUtils.__Global.Min(FSocket.Available, ToRead);
+						ReceiveRet = FSocket.Receive(Data, ToRead, SocketFlags.None);
 						FblLastRecvSize += ReceiveRet;
 					}
 					else
 					{
 						if (FIncomingSpeedLimit == 0)
-							Delay = (((FBuffer != null) ? FBuffer.Length : 0));
-						ReceiveRet = FSocket.Receive(FBuffer, Delay, SocketFlags.None);
+							ToRead = (((FBuffer != null) ? FBuffer.Length : 0));
+						ReceiveRet = FSocket.Receive(FBuffer, ToRead, SocketFlags.None);
 						FblLastRecvSize += ReceiveRet;
 						FBufLen = ReceiveRet;
 						if (FBufLen > 0)
@@ -1158,7 +1158,7 @@ namespace SBSocket
 			if (State != 4)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Send"), 0x17802, 0);
 			int SendRet;
-			int Delay, Remain;
+			int ToSend, Remain;
 			int Tick;
 			Remain = Len;
 			// Outgoing data uses the same per-second window as Receive. A Send can therefore write
@@ -1166,21 +1166,21 @@ namespace SBSocket
 			if (FOutgoingSpeedLimit > 0)
 				if (FBandwidthPolicy == 1)
 				{
-					Delay = 0;
+					ToSend = 0;
 					Tick = SBUtils.__Global.GetTickCount();
 					for (;;)
 					{
 						if (SBUtils.__Global.TickDiff((UInt32)FblLastSentTime, (UInt32)Tick) >= 1000)
 						{
 							FblLastSentSize = 0;
-							Delay = (int)SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit);
+							ToSend = SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit);
 							FblLastSentTime = Tick;
 							break;
 						}
 						else
 						{
-							Delay = (int)SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit - FblLastSentSize);
-							if (Delay <= 0)
+							ToSend = SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit - FblLastSentSize);
+							if (ToSend <= 0)
 							{
 								Thread.Sleep(100);
 								Tick = SBUtils.__Global.GetTickCount();
@@ -1191,12 +1191,12 @@ namespace SBSocket
 					}
 				}
 				else
-					Delay = Remain;
+					ToSend = Remain;
 			else
-				Delay = Remain;
+				ToSend = Remain;
 			try
 			{
-				SendRet = FSocket.Send(Data, Start, Delay, SocketFlags.None);
+				SendRet = FSocket.Send(Data, Start, ToSend, SocketFlags.None);
 			}
 			catch (SocketException E)
 			{
