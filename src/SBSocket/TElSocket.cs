@@ -771,14 +771,14 @@ namespace SBSocket
 					if ((FListenPort != 0) || ((FListenPortRangeFrom == 0) && (FListenPortRangeTo == 0)))
 						Port = FListenPort;
 					else
-						Port = (int)SBUtils.__Global.Max(FListenPortRangeFrom, 1);
+						Port = SBUtils.__Global.Max(FListenPortRangeFrom, 1);
 				}
 				else
 				{
 					if ((FLocalBinding.Port != 0) || ((FLocalBinding.PortRangeFrom == 0) && (FLocalBinding.PortRangeTo == 0)))
 						Port = FLocalBinding.Port;
 					else
-						Port = (int)SBUtils.__Global.Max(FLocalBinding.PortRangeFrom, 1);
+						Port = SBUtils.__Global.Max(FLocalBinding.PortRangeFrom, 1);
 				}
 				BindRet = 0;
 				for (;;)
@@ -1348,7 +1348,7 @@ namespace SBSocket
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse("0.0.0.0").Address);
 				else
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse(BindAddress).Address);
-				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, (Int32)TTL);
+				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, TTL);
 				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, LoopOpt);
 				return 0;
 			}
