@@ -639,7 +639,7 @@ namespace SBSocket
 					Dest = Dns.Resolve(Address).AddressList[0];
 				// A host name resolves to its first address only. Literal IPs skip DNS.
 				// Set first: the callback may fail and record its error before BeginConnect returns.
-				__Global.LastNetError = 10035;
+				__Global.LastNetError = (int)SocketError.WouldBlock;
 				FSocket.BeginConnect(new IPEndPoint(Dest, Port), OnSocketConnectCallback, this);
 				StartAsyncConnectRet = -1;
 			}
@@ -662,17 +662,17 @@ namespace SBSocket
 				// (pending).
 				Monitor.Enter(this);
 				InProgressCond = __Global.LastNetError;
-				// 0x2733 (10035, set above after BeginConnect), 0x2734 and 0x2748 are WinSock
+				// 0x2733 (10035, set above before BeginConnect), 0x2734 and 0x2748 are WinSock
 				// codes for a connect that is pending, in progress or already connected. Any other
 				// code is a real failure and returns the socket to state 2.
-				if ((InProgressCond != 0x2733) && (InProgressCond != 0x2748) && (InProgressCond != 0x2734))
+				if ((InProgressCond != (int)SocketError.WouldBlock) && (InProgressCond != (int)SocketError.IsConnected) && (InProgressCond != (int)SocketError.InProgress))
 				{
 					FState = 2;
 					StartAsyncConnectRet = InProgressCond;
 				}
 				else
 				{
-					if (InProgressCond == 0x2748)
+					if (InProgressCond == (int)SocketError.IsConnected)
 						FState = 4;
 					else
 					{
@@ -793,7 +793,7 @@ namespace SBSocket
 						// 0x2740 is the WinSock "address in use" code. Only that error, and only
 						// in range mode, moves on to the next port. Any other error, or a fixed
 						// port, is rethrown and becomes the return code.
-						if ((int)E.SocketErrorCode == 0x2740)
+						if (E.SocketErrorCode == SocketError.AddressAlreadyInUse)
 						{
 							if (!Outgoing)
 							{
@@ -1679,7 +1679,7 @@ namespace SBSocket
 			{
 				// 0x274C is the WinSock timed-out code. It is returned when the loop ends with the
 				// connect still pending; a connect that failed returns the error its callback recorded.
-				AsyncConnectExRet = (FState == 6) ? 0x274c : __Global.LastNetError;
+				AsyncConnectExRet = (FState == 6) ? (int)SocketError.TimedOut : __Global.LastNetError;
 				FState = 2;
 			}
 			else
