@@ -89,16 +89,16 @@ namespace SBSocket
 			if (HTTPConnectRet != 0)
 				return HTTPConnectRet;
 			int BufSize = 1024;
-			string FRemoteAddr = FRemoteAddress;
+			string TargetAddress = FRemoteAddress;
 			// The target is saved before the proxy is connected because AsyncConnect dials
 			// whatever FRemoteAddress/FRemotePort hold. Those fields are swapped to the proxy and
 			// restored right after, so Address and Port keep showing the real destination.
-			ushort FRemPort = (ushort)FRemotePort;
+			ushort TargetPort = (ushort)FRemotePort;
 			FRemoteAddress = FWebTunnelAddress;
 			FRemotePort = FWebTunnelPort;
 			AsyncConnect(Timeout);
-			FRemoteAddress = FRemoteAddr;
-			FRemotePort = FRemPort;
+			FRemoteAddress = TargetAddress;
+			FRemotePort = TargetPort;
 			SBUtils.__Global.SetLength(ref Buf, BufSize);
 			try
 			{
@@ -127,11 +127,11 @@ namespace SBSocket
 						SBUtils.__Global.Base64Encode(Encoding.ASCII.GetBytes(Tmp), ref Base64Buf, ref BufSize, false);
 						SBUtils.__Global.SetLength(ref Base64Buf, BufSize);
 					}
-					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000aProxy-Authorization: Basic {2}\x000d\x000a\x000d\x000a", FRemoteAddress, FRemPort.ToString(), Encoding.ASCII.GetString(Base64Buf, 0, ((Base64Buf != null) ? Base64Buf.Length : 0)));
+					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000aProxy-Authorization: Basic {2}\x000d\x000a\x000d\x000a", FRemoteAddress, TargetPort.ToString(), Encoding.ASCII.GetString(Base64Buf, 0, ((Base64Buf != null) ? Base64Buf.Length : 0)));
 				}
 				else
 				{
-					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000a\x000d\x000a", FRemoteAddress, FRemPort.ToString());
+					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000a\x000d\x000a", FRemoteAddress, TargetPort.ToString());
 				}
 				byte[] TmpB = Encoding.ASCII.GetBytes(Tmp);
 				int BufLen = ((TmpB != null) ? TmpB.Length : 0);
@@ -258,12 +258,12 @@ namespace SBSocket
 			byte[] DstAddr;
 			SocksConnectRet = -1;
 			DstAddr = Encoding.ASCII.GetBytes(FRemoteAddress);
-			string FRemoteAddr = FRemoteAddress;
+			string TargetAddress = FRemoteAddress;
 			ushort Port = (ushort)FRemotePort;
 			FRemoteAddress = FSocksServer;
 			FRemotePort = FSocksPort;
 			AsyncConnect(Timeout);
-			FRemoteAddress = FRemoteAddr;
+			FRemoteAddress = TargetAddress;
 			FRemotePort = Port;
 			IPAddress Destination = null;
 			if (State == 4)
@@ -319,7 +319,7 @@ namespace SBSocket
 						Destination = null;
 						try
 						{
-							Destination = IPAddress.Parse(FRemoteAddr);
+							Destination = IPAddress.Parse(TargetAddress);
 						}
 						catch (FormatException E)
 						{
@@ -341,7 +341,7 @@ namespace SBSocket
 						{
 							try
 							{
-								Destination = Dns.GetHostByName(FRemoteAddr).AddressList[0];
+								Destination = Dns.GetHostByName(TargetAddress).AddressList[0];
 								SBUtils.__Global.PlaceIntToByteArray(ref Bufr, 4, (UInt32)Destination.Address);
 							}
 							catch
@@ -416,7 +416,7 @@ namespace SBSocket
 						Destination = null;
 						try
 						{
-							Destination = IPAddress.Parse(FRemoteAddr);
+							Destination = IPAddress.Parse(TargetAddress);
 						}
 						catch (FormatException E)
 						{
@@ -436,7 +436,7 @@ namespace SBSocket
 						{
 							try
 							{
-								Destination = Dns.GetHostByName(FRemoteAddr).AddressList[0];
+								Destination = Dns.GetHostByName(TargetAddress).AddressList[0];
 							}
 							catch
 							{
