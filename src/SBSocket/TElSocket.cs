@@ -1511,14 +1511,14 @@ namespace SBSocket
 			if (State != 5)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Accept"), 0x17802, 0);
 			int AcceptRet;
-			Socket Clone;
+			Socket Accepted;
 			try
 			{
-				Clone = FSocket.Accept();
-				if (Clone == null)
+				Accepted = FSocket.Accept();
+				if (Accepted == null)
 					throw new Exception("");
 				FSocket.Close();
-				FSocket = Clone;
+				FSocket = Accepted;
 				FBoundAddress = (FSocket.LocalEndPoint as IPEndPoint).Address.ToString();
 				FBoundPort = (FSocket.LocalEndPoint as IPEndPoint).Port;
 				FRemoteAddress = (FSocket.RemoteEndPoint as IPEndPoint).Address.ToString();
@@ -1549,21 +1549,21 @@ namespace SBSocket
 			Socket = null;
 			if ((FSocket == null) && !(Init(0) == 0))
 				throw new EElSocketError("Not a socket", 0x17803, 0);
-			Socket Clone;
+			Socket Accepted;
 			if (State != 5)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Accept"), 0x17802, 0);
 			if (FSocket.Poll(Timeout * 1000, SelectMode.SelectRead))
 			{
-				Clone = FSocket.Accept();
-				if (Clone == null)
+				Accepted = FSocket.Accept();
+				if (Accepted == null)
 					throw new Exception("");
 				Socket = new TElSocket();
 				Socket.FState = 4;
-				Socket.FSocket = Clone;
-				Socket.FBoundAddress = (Clone.LocalEndPoint as IPEndPoint).Address.ToString();
-				Socket.FBoundPort = (Clone.LocalEndPoint as IPEndPoint).Port;
-				Socket.FRemoteAddress = (Clone.RemoteEndPoint as IPEndPoint).Address.ToString();
-				Socket.FRemotePort = (Clone.RemoteEndPoint as IPEndPoint).Port;
+				Socket.FSocket = Accepted;
+				Socket.FBoundAddress = (Accepted.LocalEndPoint as IPEndPoint).Address.ToString();
+				Socket.FBoundPort = (Accepted.LocalEndPoint as IPEndPoint).Port;
+				Socket.FRemoteAddress = (Accepted.RemoteEndPoint as IPEndPoint).Address.ToString();
+				Socket.FRemotePort = (Accepted.RemoteEndPoint as IPEndPoint).Port;
 			}
 		}
 		
