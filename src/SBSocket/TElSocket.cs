@@ -306,9 +306,9 @@ namespace SBSocket
 							if (i > 0)
 								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 2, i);
 							BufLen = (((FSocksPassword != null) ? FSocksPassword.Length : 0));
-							Bufr[0 + i + 2] = (byte)BufLen;
+							Bufr[i + 2] = (byte)BufLen;
 							if (BufLen > 0)
-								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksPassword), 0, Bufr, 0 + i + 3, BufLen);
+								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksPassword), 0, Bufr, i + 3, BufLen);
 							BufLen = BufLen + i + 3;
 							if (!SocksSendReceive(Timeout, ref Bufr, BufLen, out i, ref Bufr, 0x400, out i, false))
 								return SocksConnectRet;
@@ -361,8 +361,8 @@ namespace SBSocket
 						Bufr[1] = 1;
 						// The port goes in network byte order (high byte first) right after the
 						// address.
-						Bufr[0 + BufLen] = (byte)(Port >> 8 & 0xff);
-						Bufr[0 + BufLen + 1] = (byte)(Port & 0xff);
+						Bufr[BufLen] = (byte)(Port >> 8 & 0xff);
+						Bufr[BufLen + 1] = (byte)(Port & 0xff);
 						BufLen = BufLen + 2;
 						if (!SocksSendReceive(Timeout, ref Bufr, BufLen, out i, ref Bufr, 0x400, out i, false))
 							return SocksConnectRet;
@@ -412,7 +412,7 @@ namespace SBSocket
 						if (i > 0)
 							SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 8, i);
 						int BufLen = i + 8 + 1;
-						Bufr[0 + BufLen - 1] = 0x00;
+						Bufr[BufLen - 1] = 0x00;
 						Destination = null;
 						try
 						{
@@ -428,9 +428,9 @@ namespace SBSocket
 							// SOCKS4a form: a placeholder address in the IP field, and the host
 							// name added as a second zero-terminated string after the user id.
 							SBUtils.__Global.PlaceIntToByteArray(ref Bufr, 4, 0xff000000);
-							SBUtils.__Global.Move(DstAddr, 0, Bufr, 0 + BufLen, i);
+							SBUtils.__Global.Move(DstAddr, 0, Bufr, BufLen, i);
 							BufLen = BufLen + i + 1;
-							Bufr[0 + BufLen - 1] = 0x00;
+							Bufr[BufLen - 1] = 0x00;
 						}
 						else
 						{
