@@ -80,26 +80,25 @@ namespace SBSocket
 			byte[] Buf = null;
 			byte[] Base64Buf = null;
 			byte[] RemBuf = null;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			// If a local interface is set, the socket is bound to it before dialling the proxy.
 			// This is skipped if the socket is already bound (state 3).
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				HTTPConnectRet = Bind(true);
 			else
 				HTTPConnectRet = 0;
 			if (HTTPConnectRet != 0)
 				return HTTPConnectRet;
 			int BufSize = 1024;
-			string FRemoteAddr = FRemoteAddress;
+			string TargetAddress = FRemoteAddress;
 			// The target is saved before the proxy is connected because AsyncConnect dials
 			// whatever FRemoteAddress/FRemotePort hold. Those fields are swapped to the proxy and
 			// restored right after, so Address and Port keep showing the real destination.
-			ushort FRemPort = (ushort)FRemotePort;
+			ushort TargetPort = (ushort)FRemotePort;
 			FRemoteAddress = FWebTunnelAddress;
 			FRemotePort = FWebTunnelPort;
 			AsyncConnect(Timeout);
-			FRemoteAddress = FRemoteAddr;
-			FRemotePort = FRemPort;
+			FRemoteAddress = TargetAddress;
+			FRemotePort = TargetPort;
 			SBUtils.__Global.SetLength(ref Buf, BufSize);
 			try
 			{
@@ -113,8 +112,7 @@ namespace SBSocket
 				int AuthMode = 0;
 				if (FWebTunnelAuthentication == 1)
 				{
-					string tmpWebTunnelUserId = FWebTunnelUserId;
-					if ((((tmpWebTunnelUserId != null) ? tmpWebTunnelUserId.Length : 0) != 0) && (((FWebTunnelPassword != null) ? FWebTunnelPassword.Length : 0) != 0))
+					if ((((FWebTunnelUserId != null) ? FWebTunnelUserId.Length : 0) != 0) && (((FWebTunnelPassword != null) ? FWebTunnelPassword.Length : 0) != 0))
 						AuthMode = 1;
 				}
 
@@ -129,11 +127,11 @@ namespace SBSocket
 						SBUtils.__Global.Base64Encode(Encoding.ASCII.GetBytes(Tmp), ref Base64Buf, ref BufSize, false);
 						SBUtils.__Global.SetLength(ref Base64Buf, BufSize);
 					}
-					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000aProxy-Authorization: Basic {2}\x000d\x000a\x000d\x000a", FRemoteAddress, FRemPort.ToString(), Encoding.ASCII.GetString(Base64Buf, 0, ((Base64Buf != null) ? Base64Buf.Length : 0)));
+					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000aProxy-Authorization: Basic {2}\x000d\x000a\x000d\x000a", FRemoteAddress, TargetPort.ToString(), Encoding.ASCII.GetString(Base64Buf, 0, ((Base64Buf != null) ? Base64Buf.Length : 0)));
 				}
 				else
 				{
-					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000a\x000d\x000a", FRemoteAddress, FRemPort.ToString());
+					Tmp = String.Format("CONNECT {0}:{1} HTTP/1.1\x000d\x000aHost: {0}:{1}\x000d\x000aUser-agent: SecureBlackbox\x000d\x000a\x000d\x000a", FRemoteAddress, TargetPort.ToString());
 				}
 				byte[] TmpB = Encoding.ASCII.GetBytes(Tmp);
 				int BufLen = ((TmpB != null) ? TmpB.Length : 0);
@@ -251,8 +249,7 @@ namespace SBSocket
 		{
 			int SocksConnectRet = 0;
 			byte[] Bufr = null;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				SocksConnectRet = Bind(true);
 			else
 				SocksConnectRet = 0;
@@ -261,12 +258,12 @@ namespace SBSocket
 			byte[] DstAddr;
 			SocksConnectRet = -1;
 			DstAddr = Encoding.ASCII.GetBytes(FRemoteAddress);
-			string FRemoteAddr = FRemoteAddress;
+			string TargetAddress = FRemoteAddress;
 			ushort Port = (ushort)FRemotePort;
 			FRemoteAddress = FSocksServer;
 			FRemotePort = FSocksPort;
 			AsyncConnect(Timeout);
-			FRemoteAddress = FRemoteAddr;
+			FRemoteAddress = TargetAddress;
 			FRemotePort = Port;
 			IPAddress Destination = null;
 			if (State == 4)
@@ -303,17 +300,15 @@ namespace SBSocket
 						// user, plen, pass. A nonzero status in the reply means login was refused.
 						if ((Bufr[0] == 5) && (Bufr[1] == 2))
 						{
-							string tmpSocksUserCode = FSocksUserCode;
-							i = (((tmpSocksUserCode != null) ? tmpSocksUserCode.Length : 0));
+							i = (((FSocksUserCode != null) ? FSocksUserCode.Length : 0));
 							Bufr[0] = 1;
 							Bufr[1] = (byte)i;
 							if (i > 0)
 								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 2, i);
-							string tmpSocksPassword = FSocksPassword;
-							BufLen = (((tmpSocksPassword != null) ? tmpSocksPassword.Length : 0));
-							Bufr[0 + i + 2] = (byte)BufLen;
+							BufLen = (((FSocksPassword != null) ? FSocksPassword.Length : 0));
+							Bufr[i + 2] = (byte)BufLen;
 							if (BufLen > 0)
-								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksPassword), 0, Bufr, 0 + i + 3, BufLen);
+								SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksPassword), 0, Bufr, i + 3, BufLen);
 							BufLen = BufLen + i + 3;
 							if (!SocksSendReceive(Timeout, ref Bufr, BufLen, out i, ref Bufr, 0x400, out i, false))
 								return SocksConnectRet;
@@ -324,7 +319,7 @@ namespace SBSocket
 						Destination = null;
 						try
 						{
-							Destination = IPAddress.Parse(FRemoteAddr);
+							Destination = IPAddress.Parse(TargetAddress);
 						}
 						catch (FormatException E)
 						{
@@ -346,7 +341,7 @@ namespace SBSocket
 						{
 							try
 							{
-								Destination = Dns.GetHostByName(FRemoteAddr).AddressList[0];
+								Destination = Dns.GetHostByName(TargetAddress).AddressList[0];
 								SBUtils.__Global.PlaceIntToByteArray(ref Bufr, 4, (UInt32)Destination.Address);
 							}
 							catch
@@ -366,8 +361,8 @@ namespace SBSocket
 						Bufr[1] = 1;
 						// The port goes in network byte order (high byte first) right after the
 						// address.
-						Bufr[0 + BufLen] = (byte)(Port >> 8 & 0xff);
-						Bufr[0 + BufLen + 1] = (byte)(Port & 0xff);
+						Bufr[BufLen] = (byte)(Port >> 8 & 0xff);
+						Bufr[BufLen + 1] = (byte)(Port & 0xff);
 						BufLen = BufLen + 2;
 						if (!SocksSendReceive(Timeout, ref Bufr, BufLen, out i, ref Bufr, 0x400, out i, false))
 							return SocksConnectRet;
@@ -375,23 +370,22 @@ namespace SBSocket
 						// other value is returned as the error.
 						SocksConnectRet = Bufr[1];
 						int ReplyLen;
-						byte tmpBufr3 = Bufr[3];
 						// The reply length depends on the bound address type. For IPv4 it is 4 + 4
 						// + 2 = 10. For a domain name it is 4 + length byte + name + 2. For IPv6
 						// it is 4 + 16 + 2 = 22. Bytes past that length are early stream data.
-						if (tmpBufr3 == 1)
+						if (Bufr[3] == 1)
 						{
 							ReplyLen = 10;
 						}
 						else
 						{
-							if (tmpBufr3 == 3)
+							if (Bufr[3] == 3)
 							{
 								ReplyLen = 4 + (1 + Bufr[4]) + 2;
 							}
 							else
 							{
-								if (tmpBufr3 == 4)
+								if (Bufr[3] == 4)
 								{
 									ReplyLen = 22;
 								}
@@ -414,16 +408,15 @@ namespace SBSocket
 						Bufr[1] = 1;
 						Bufr[2] = (byte)(Port >> 8 & 0xff);
 						Bufr[3] = (byte)(Port & 0xff);
-						string tmpSocksUserCode1 = FSocksUserCode;
-						i = (((tmpSocksUserCode1 != null) ? tmpSocksUserCode1.Length : 0));
+						i = (((FSocksUserCode != null) ? FSocksUserCode.Length : 0));
 						if (i > 0)
 							SBUtils.__Global.Move(Encoding.ASCII.GetBytes(FSocksUserCode), 0, Bufr, 8, i);
 						int BufLen = i + 8 + 1;
-						Bufr[0 + BufLen - 1] = 0x00;
+						Bufr[BufLen - 1] = 0x00;
 						Destination = null;
 						try
 						{
-							Destination = IPAddress.Parse(FRemoteAddr);
+							Destination = IPAddress.Parse(TargetAddress);
 						}
 						catch (FormatException E)
 						{
@@ -435,15 +428,15 @@ namespace SBSocket
 							// SOCKS4a form: a placeholder address in the IP field, and the host
 							// name added as a second zero-terminated string after the user id.
 							SBUtils.__Global.PlaceIntToByteArray(ref Bufr, 4, 0xff000000);
-							SBUtils.__Global.Move(DstAddr, 0, Bufr, 0 + BufLen, i);
+							SBUtils.__Global.Move(DstAddr, 0, Bufr, BufLen, i);
 							BufLen = BufLen + i + 1;
-							Bufr[0 + BufLen - 1] = 0x00;
+							Bufr[BufLen - 1] = 0x00;
 						}
 						else
 						{
 							try
 							{
-								Destination = Dns.GetHostByName(FRemoteAddr).AddressList[0];
+								Destination = Dns.GetHostByName(TargetAddress).AddressList[0];
 							}
 							catch
 							{
@@ -646,7 +639,7 @@ namespace SBSocket
 					Dest = Dns.Resolve(Address).AddressList[0];
 				// A host name resolves to its first address only. Literal IPs skip DNS.
 				// Set first: the callback may fail and record its error before BeginConnect returns.
-				__Global.LastNetError = 10035;
+				__Global.LastNetError = (int)SocketError.WouldBlock;
 				FSocket.BeginConnect(new IPEndPoint(Dest, Port), OnSocketConnectCallback, this);
 				StartAsyncConnectRet = -1;
 			}
@@ -669,17 +662,17 @@ namespace SBSocket
 				// (pending).
 				Monitor.Enter(this);
 				InProgressCond = __Global.LastNetError;
-				// 0x2733 (10035, set above after BeginConnect), 0x2734 and 0x2748 are WinSock
+				// 0x2733 (10035, set above before BeginConnect), 0x2734 and 0x2748 are WinSock
 				// codes for a connect that is pending, in progress or already connected. Any other
 				// code is a real failure and returns the socket to state 2.
-				if ((InProgressCond != 0x2733) && (InProgressCond != 0x2748) && (InProgressCond != 0x2734))
+				if ((InProgressCond != (int)SocketError.WouldBlock) && (InProgressCond != (int)SocketError.IsConnected) && (InProgressCond != (int)SocketError.InProgress))
 				{
 					FState = 2;
 					StartAsyncConnectRet = InProgressCond;
 				}
 				else
 				{
-					if (InProgressCond == 0x2748)
+					if (InProgressCond == (int)SocketError.IsConnected)
 						FState = 4;
 					else
 					{
@@ -766,8 +759,7 @@ namespace SBSocket
 			try
 			{
 				IPAddress Addr;
-				string tmpBindAddr = BindAddr;
-				if ((((tmpBindAddr != null) ? tmpBindAddr.Length : 0) == 0))
+				if ((((BindAddr != null) ? BindAddr.Length : 0) == 0))
 					Addr = IPAddress.Any;
 				else
 					Addr = IPAddress.Parse(BindAddr);
@@ -779,14 +771,14 @@ namespace SBSocket
 					if ((FListenPort != 0) || ((FListenPortRangeFrom == 0) && (FListenPortRangeTo == 0)))
 						Port = FListenPort;
 					else
-						Port = (int)SBUtils.__Global.Max(FListenPortRangeFrom, 1);
+						Port = SBUtils.__Global.Max(FListenPortRangeFrom, 1);
 				}
 				else
 				{
 					if ((FLocalBinding.Port != 0) || ((FLocalBinding.PortRangeFrom == 0) && (FLocalBinding.PortRangeTo == 0)))
 						Port = FLocalBinding.Port;
 					else
-						Port = (int)SBUtils.__Global.Max(FLocalBinding.PortRangeFrom, 1);
+						Port = SBUtils.__Global.Max(FLocalBinding.PortRangeFrom, 1);
 				}
 				BindRet = 0;
 				for (;;)
@@ -801,7 +793,7 @@ namespace SBSocket
 						// 0x2740 is the WinSock "address in use" code. Only that error, and only
 						// in range mode, moves on to the next port. Any other error, or a fixed
 						// port, is rethrown and becomes the return code.
-						if ((int)E.SocketErrorCode == 0x2740)
+						if (E.SocketErrorCode == SocketError.AddressAlreadyInUse)
 						{
 							if (!Outgoing)
 							{
@@ -927,9 +919,8 @@ namespace SBSocket
 		public int AsyncConnect(int Timeout)
 		{
 			FProxyResult = 0;
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			int AsyncConnectRet = 0;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				AsyncConnectRet = Bind(true);
 			else
 				AsyncConnectRet = 0;
@@ -1069,7 +1060,7 @@ namespace SBSocket
 			}
 			else
 			{
-				int Delay;
+				int ToRead;
 				int Tick;
 				// Bandwidth policy 1 allows at most the limit in bytes per 1000 ms window. When
 				// the window's quota is used up, it sleeps in 100 ms steps until the window rolls
@@ -1078,21 +1069,21 @@ namespace SBSocket
 				if (FIncomingSpeedLimit > 0)
 					if (FBandwidthPolicy == 1)
 					{
-						Delay = 0;
+						ToRead = 0;
 						Tick = SBUtils.__Global.GetTickCount();
 						for (;;)
 						{
 							if (SBUtils.__Global.TickDiff((UInt32)FblLastRecvTime, (UInt32)Tick) >= 1000)
 							{
 								FblLastRecvSize = 0;
-								Delay = (int)SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit);
+								ToRead = SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit);
 								FblLastRecvTime = Tick;
 								break;
 							}
 							else
 							{
-								Delay = (int)SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit - FblLastRecvSize);
-								if (Delay <= 0)
+								ToRead = SBUtils.__Global.Min(DataLen, FIncomingSpeedLimit - FblLastRecvSize);
+								if (ToRead <= 0)
 								{
 									Thread.Sleep(100);
 									Tick = SBUtils.__Global.GetTickCount();
@@ -1103,26 +1094,26 @@ namespace SBSocket
 						}
 					}
 					else
-						Delay = DataLen;
+						ToRead = DataLen;
 				else
-				Delay = DataLen;
+				ToRead = DataLen;
 				try
 				{
 					// Large requests read straight into Data, capped at what is already available.
 					// Smaller ones fill FBuffer and then recurse to copy out of it. With no limit
 					// set, the recursion can read a full FBuffer (16 KB) at once.
-					if (Delay > (((FBuffer != null) ? FBuffer.Length : 0)))
+					if (ToRead > (((FBuffer != null) ? FBuffer.Length : 0)))
 					{
 						if (FSocket.Available > 0)
-							Delay = (int)SBUtils.__Global.Min(FSocket.Available, Delay);
-						ReceiveRet = FSocket.Receive(Data, Delay, SocketFlags.None);
+							ToRead = SBUtils.__Global.Min(FSocket.Available, ToRead);
+						ReceiveRet = FSocket.Receive(Data, ToRead, SocketFlags.None);
 						FblLastRecvSize += ReceiveRet;
 					}
 					else
 					{
 						if (FIncomingSpeedLimit == 0)
-							Delay = (((FBuffer != null) ? FBuffer.Length : 0));
-						ReceiveRet = FSocket.Receive(FBuffer, Delay, SocketFlags.None);
+							ToRead = (((FBuffer != null) ? FBuffer.Length : 0));
+						ReceiveRet = FSocket.Receive(FBuffer, ToRead, SocketFlags.None);
 						FblLastRecvSize += ReceiveRet;
 						FBufLen = ReceiveRet;
 						if (FBufLen > 0)
@@ -1167,7 +1158,7 @@ namespace SBSocket
 			if (State != 4)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Send"), 0x17802, 0);
 			int SendRet;
-			int Delay, Remain;
+			int ToSend, Remain;
 			int Tick;
 			Remain = Len;
 			// Outgoing data uses the same per-second window as Receive. A Send can therefore write
@@ -1175,21 +1166,21 @@ namespace SBSocket
 			if (FOutgoingSpeedLimit > 0)
 				if (FBandwidthPolicy == 1)
 				{
-					Delay = 0;
+					ToSend = 0;
 					Tick = SBUtils.__Global.GetTickCount();
 					for (;;)
 					{
 						if (SBUtils.__Global.TickDiff((UInt32)FblLastSentTime, (UInt32)Tick) >= 1000)
 						{
 							FblLastSentSize = 0;
-							Delay = (int)SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit);
+							ToSend = SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit);
 							FblLastSentTime = Tick;
 							break;
 						}
 						else
 						{
-							Delay = (int)SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit - FblLastSentSize);
-							if (Delay <= 0)
+							ToSend = SBUtils.__Global.Min(Remain, FOutgoingSpeedLimit - FblLastSentSize);
+							if (ToSend <= 0)
 							{
 								Thread.Sleep(100);
 								Tick = SBUtils.__Global.GetTickCount();
@@ -1200,12 +1191,12 @@ namespace SBSocket
 					}
 				}
 				else
-					Delay = Remain;
+					ToSend = Remain;
 			else
-				Delay = Remain;
+				ToSend = Remain;
 			try
 			{
-				SendRet = FSocket.Send(Data, Start, Delay, SocketFlags.None);
+				SendRet = FSocket.Send(Data, Start, ToSend, SocketFlags.None);
 			}
 			catch (SocketException E)
 			{
@@ -1323,8 +1314,7 @@ namespace SBSocket
 			string BindAddr;
 			try
 			{
-				string tmpBindAddress = BindAddress;
-				if (((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0)))
+				if (((((BindAddress != null) ? BindAddress.Length : 0) == 0)))
 					BindAddr = "0.0.0.0";
 				else
 					BindAddr = BindAddress;
@@ -1354,12 +1344,11 @@ namespace SBSocket
 					LoopOpt = 1;
 				else
 					LoopOpt = 0;
-				string tmpBindAddress = BindAddress;
-				if ((((tmpBindAddress != null) ? tmpBindAddress.Length : 0) == 0))
+				if ((((BindAddress != null) ? BindAddress.Length : 0) == 0))
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse("0.0.0.0").Address);
 				else
 					FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, (Int32)System.Net.IPAddress.Parse(BindAddress).Address);
-				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, (Int32)TTL);
+				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, TTL);
 				FSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, LoopOpt);
 				return 0;
 			}
@@ -1522,14 +1511,14 @@ namespace SBSocket
 			if (State != 5)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Accept"), 0x17802, 0);
 			int AcceptRet;
-			Socket Clone;
+			Socket Accepted;
 			try
 			{
-				Clone = FSocket.Accept();
-				if (Clone == null)
+				Accepted = FSocket.Accept();
+				if (Accepted == null)
 					throw new Exception("");
 				FSocket.Close();
-				FSocket = Clone;
+				FSocket = Accepted;
 				FBoundAddress = (FSocket.LocalEndPoint as IPEndPoint).Address.ToString();
 				FBoundPort = (FSocket.LocalEndPoint as IPEndPoint).Port;
 				FRemoteAddress = (FSocket.RemoteEndPoint as IPEndPoint).Address.ToString();
@@ -1560,21 +1549,21 @@ namespace SBSocket
 			Socket = null;
 			if ((FSocket == null) && !(Init(0) == 0))
 				throw new EElSocketError("Not a socket", 0x17803, 0);
-			Socket Clone;
+			Socket Accepted;
 			if (State != 5)
 				throw new EElSocketError(String.Format("Wrong socket state {0} in {1}", State, "Accept"), 0x17802, 0);
 			if (FSocket.Poll(Timeout * 1000, SelectMode.SelectRead))
 			{
-				Clone = FSocket.Accept();
-				if (Clone == null)
+				Accepted = FSocket.Accept();
+				if (Accepted == null)
 					throw new Exception("");
 				Socket = new TElSocket();
 				Socket.FState = 4;
-				Socket.FSocket = Clone;
-				Socket.FBoundAddress = (Clone.LocalEndPoint as IPEndPoint).Address.ToString();
-				Socket.FBoundPort = (Clone.LocalEndPoint as IPEndPoint).Port;
-				Socket.FRemoteAddress = (Clone.RemoteEndPoint as IPEndPoint).Address.ToString();
-				Socket.FRemotePort = (Clone.RemoteEndPoint as IPEndPoint).Port;
+				Socket.FSocket = Accepted;
+				Socket.FBoundAddress = (Accepted.LocalEndPoint as IPEndPoint).Address.ToString();
+				Socket.FBoundPort = (Accepted.LocalEndPoint as IPEndPoint).Port;
+				Socket.FRemoteAddress = (Accepted.RemoteEndPoint as IPEndPoint).Address.ToString();
+				Socket.FRemotePort = (Accepted.RemoteEndPoint as IPEndPoint).Port;
 			}
 		}
 		
@@ -1585,9 +1574,8 @@ namespace SBSocket
 		/// </summary>
 		public int AsyncConnectEx(int Timeout, TElSocket SecondarySocket, bool SecSend, bool SecRecv, TElSocketSecondaryEvent SecEvent)
 		{
-			string tmpLocalIntfAddress = FLocalBinding.LocalIntfAddress;
 			int AsyncConnectExRet;
-			if ((((tmpLocalIntfAddress != null) ? tmpLocalIntfAddress.Length : 0) > 0) && !(FState == 3))
+			if ((((FLocalBinding.LocalIntfAddress != null) ? FLocalBinding.LocalIntfAddress.Length : 0) > 0) && !(FState == 3))
 				AsyncConnectExRet = Bind(true);
 			else
 				AsyncConnectExRet = 0;
@@ -1639,21 +1627,21 @@ namespace SBSocket
 				{
 					Cancel = false;
 					// If the main socket shows up in the error list, the connect has failed.
-					if (ft(FSocket, R))
+					if (IsInSet(FSocket, R))
 					{
 						AsyncConnectExRet = __Global.LastNetError;
 						FState = 2;
 						Close(true);
 						return AsyncConnectExRet;
 					}
-					if ((SecondarySocket != null) && (ft(SecondarySocket.FSocket, C) || ft(SecondarySocket.FSocket, W)))
+					if ((SecondarySocket != null) && (IsInSet(SecondarySocket.FSocket, C) || IsInSet(SecondarySocket.FSocket, W)))
 					{
 						ConnectSecCond = 0;
-						if (ft(SecondarySocket.FSocket, C))
+						if (IsInSet(SecondarySocket.FSocket, C))
 							ConnectSecCond = 0;
 						// ConnectSecCond is 2 when the secondary socket is writable and 0 when it
 						// is only readable.
-						if (ft(SecondarySocket.FSocket, W))
+						if (IsInSet(SecondarySocket.FSocket, W))
 							if (ConnectSecCond == 0)
 								ConnectSecCond = 2;
 							else
@@ -1664,7 +1652,7 @@ namespace SBSocket
 					}
 					// Once the main socket is writable, the loop goes around again. The state
 					// check then ends the loop after the callback sets state 4.
-					if (ft(FSocket, W))
+					if (IsInSet(FSocket, W))
 						continue;
 					if (Cancel)
 					{
@@ -1691,7 +1679,7 @@ namespace SBSocket
 			{
 				// 0x274C is the WinSock timed-out code. It is returned when the loop ends with the
 				// connect still pending; a connect that failed returns the error its callback recorded.
-				AsyncConnectExRet = (FState == 6) ? 0x274c : __Global.LastNetError;
+				AsyncConnectExRet = (FState == 6) ? (int)SocketError.TimedOut : __Global.LastNetError;
 				FState = 2;
 			}
 			else
@@ -1870,7 +1858,7 @@ namespace SBSocket
 			get { return FProxyResult;}
 		}
 
-		bool ft(Socket ASocket, ArrayList ASet)
+		bool IsInSet(Socket ASocket, ArrayList ASet)
 		{
 			return ASet.Contains(ASocket);
 		}

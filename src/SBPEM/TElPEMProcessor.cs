@@ -1,7 +1,5 @@
 namespace SBPEM
 {
-	//type
-	
 	public class TElPEMProcessor : SBUtils.TSBComponentBase
 	{
 		
@@ -21,7 +19,7 @@ namespace SBPEM
 			if ( Result )
 			{
 				// truncate buffer to correct size
-				if ( (OutBuffer == null ? 0 : ((System.Array) OutBuffer).Length) != OB )
+				if ( (OutBuffer == null ? 0 : OutBuffer.Length) != OB )
 					SBUtils.__Global.SetLength(ref OutBuffer, OB);
 			}
 			else
@@ -39,7 +37,7 @@ namespace SBPEM
 			Result = __Global.Decode(InBuffer, ref OutBuffer, FPassphrase, ref OB, ref FHeader);
 			// This code means the buffer was too small and OB holds the needed size; any other
 			// code is returned at once with an empty output.
-			if ( Result == 7427 )
+			if ( Result == __Global.PEM_DECODE_RESULT_NOT_ENOUGH_SPACE )
 			{
 				SBUtils.__Global.SetLength(ref OutBuffer, OB);
 				Result = __Global.Decode(InBuffer, ref OutBuffer, FPassphrase, ref OB, ref FHeader);
@@ -47,7 +45,7 @@ namespace SBPEM
 				// no partial data is left.
 				if ( Result == 0 )
 				{
-					if ( (OutBuffer == null ? 0 : ((System.Array) OutBuffer).Length) != OB )
+					if ( (OutBuffer == null ? 0 : OutBuffer.Length) != OB )
 						SBUtils.__Global.SetLength(ref OutBuffer, OB);
 				}
 				else
