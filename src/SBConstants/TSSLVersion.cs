@@ -1,0 +1,8 @@
+namespace SBConstants {
+public struct TSSLVersion
+{
+	public  byte Major;
+	
+	public  byte Minor;
+}
+}
