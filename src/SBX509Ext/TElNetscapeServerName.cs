@@ -1,0 +1,6 @@
+namespace SBX509Ext
+{
+	public class TElNetscapeServerName : TElNetscapeString
+	{
+	}
+}
