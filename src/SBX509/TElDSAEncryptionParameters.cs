@@ -22,7 +22,7 @@ namespace SBX509
 		/// </summary>
 		protected internal override void LoadPublicKey(TElASN1ConstrainedTag Tag)
 		{
-			if (Tag.Count == 1 && Tag.GetField(0).CheckType(2, false))
+			if (Tag.Count == 1 && Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 				FY = (byte[])((TElASN1SimpleTag)(Tag.GetField(0) as TElASN1SimpleTag)).Content;
 			else
 				throw new EElCertificateError("Invalid certificate data");

@@ -9,10 +9,10 @@ namespace SBX509
 		{
 			// Expects exactly one SEQUENCE holding two INTEGERs, modulus then exponent; any other
 			// shape throws.
-			if (Tag.Count == 1 && Tag.GetField(0).CheckType(0x30, true))
+			if (Tag.Count == 1 && Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			{
 				TElASN1ConstrainedTag Sequence = (TElASN1ConstrainedTag)Tag.GetField(0);
-				if (Sequence.Count == 2 && Sequence.GetField(0).CheckType(0x02, false) && Sequence.GetField(1).CheckType(0x02, false))
+				if (Sequence.Count == 2 && Sequence.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false) && Sequence.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 				{
 					// Raw INTEGER content is stored as is, so a leading zero byte for sign stays
 					// in the array.

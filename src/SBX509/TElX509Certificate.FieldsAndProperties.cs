@@ -15,7 +15,7 @@ namespace SBX509
 		{
 			// Each element of the Name SEQUENCE must be a SET (0x31), and each SET member must be
 			// a SEQUENCE (0x30) of exactly OID and value.
-			if (!Seq.GetField(i).CheckType(0x31, true))
+			if (!Seq.GetField(i).CheckType(SBASN1.__Global.SB_ASN1_SET, true))
 				throw new EElCertificateError("Invalid certificate data");
 
 			SBASN1Tree.TElASN1ConstrainedTag rdn =
@@ -23,13 +23,13 @@ namespace SBX509
 			
 			for (int k = 0; k < rdn.Count; k++)
 			{
-				if (!rdn.GetField(k).CheckType(0x30, true))
+				if (!rdn.GetField(k).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 					throw new EElCertificateError("Invalid certificate data");
 
 				SBASN1Tree.TElASN1ConstrainedTag attr = 
 					rdn.GetField(k) as SBASN1Tree.TElASN1ConstrainedTag;
 
-				if ((attr.Count != 2 || !attr.GetField(0).CheckType(0x06, false)))
+				if ((attr.Count != 2 || !attr.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
 					throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 				
 				byte[] oid = (attr.GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content;
@@ -83,7 +83,7 @@ namespace SBX509
 	
 	private void ReadSubjectPublicKeyInfo(SBASN1Tree.TElASN1ConstrainedTag Tag)
 	{
-		if (Tag.Count == 2 && (Tag.GetField(0).CheckType(0x30, true)) && (Tag.GetField(1).CheckType(0x03, false)))
+		if (Tag.Count == 2 && (Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)) && (Tag.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_BITSTRING, false)))
 		{
             try
             {
@@ -420,11 +420,11 @@ namespace SBX509
 	/// </summary>
 	public byte[] WriteSerialNumber()
 	{
-		// A null or empty serial is written as INTEGER 0; 2 is the ASN.1 INTEGER tag.
+		// A null or empty serial is written as INTEGER 0.
 		if (FtbsCertificate.FSerialNumber != null && FtbsCertificate.FSerialNumber.Length > 0)
-			return SBASN1.__Global.WriteInteger(FtbsCertificate.FSerialNumber, (byte)2);
+			return SBASN1.__Global.WriteInteger(FtbsCertificate.FSerialNumber, SBASN1.__Global.SB_ASN1_INTEGER);
 
-		return SBASN1.__Global.WriteInteger(0, (byte)2);
+		return SBASN1.__Global.WriteInteger(0, SBASN1.__Global.SB_ASN1_INTEGER);
 	}
 
    	public byte[] WriteSubject()

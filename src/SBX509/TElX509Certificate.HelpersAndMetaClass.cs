@@ -18,7 +18,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		FCertificateSize = (int)(Tag.TagSize);
 		
 		/* check for version tag */
-		if (Tag.GetField(curTag).CheckType((2 << 6) | (1 << 5), true) && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1 && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(2, false))
+		if (Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_A0, true) && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1 && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 		{
 			byte[] ver = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content;
 			// Only the first content byte is used, stored one higher. An encoded 2 becomes
@@ -35,7 +35,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* serial number */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType(2, false))
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		byte[] sn = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1SimpleTag).Content);
 		FtbsCertificate.FSerialNumber = sn;
@@ -68,9 +68,8 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* check signature algorithm identifier */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		// 0x30 is a constructed SEQUENCE. The algorithm, both names, validity and key info must
-		// all be sequences.
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
+		// The algorithm, both names, validity and key info must all be sequences.
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		FtbsCertificate.FSignatureIdentifier = SBAlgorithmIdentifier.TElAlgorithmIdentifier.CreateFromTag(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 		FtbsCertificate.FSignature = TElEncryptionParameters.CreateFromAlgorithmIdentifier(FtbsCertificate.FSignatureIdentifier);
@@ -80,7 +79,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* issuer name */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FIssuerRDN);
 		for (int i = 0, stop_ = FIssuerRDN.Count - 1; i <= stop_; i++)
@@ -93,7 +92,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* validity */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		// Validity must hold exactly two times, notBefore first and notAfter second.
 		if ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count != 2)
@@ -106,7 +105,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* subject name */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FSubjectRDN);
 		for (int i = 0, stop_1 = FSubjectRDN.Count - 1; i <= stop_1; i++)
@@ -119,7 +118,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* key material */
 		if (curTag >= Tag.Count)
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
 		ReadSubjectPublicKeyInfo(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 
@@ -166,7 +165,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* extensions */
 		if (Tag.GetField(curTag).CheckType((2 << 6) | (1 << 5) | 3, true))
 		{
-			if (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1) && ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType((0<<6) | (1<<5) | 0x10, true)))
+			if (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1) && ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)))
 			{
 				// The parser is freed in the finally block even when a malformed extension throws
 				// midway.
@@ -176,7 +175,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 					/* parse extensions */
 					for (int i = 0, stop_2 = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).Count - 1; i <= stop_2; i++)
 					{
-						if (!((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i).CheckType((0<<6) | (1<<5) | 0x10, true))
+						if (!((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 
 						byte[] OID;
@@ -184,7 +183,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 						SBASN1Tree.TElASN1ConstrainedTag EXT_TAG = (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i) as SBASN1Tree.TElASN1ConstrainedTag);
 						// Each extension is an OID, then an optional BOOLEAN, then an OCTET STRING
 						// value, in that order.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(6, false)))
+						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
 							OID = ((EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content);
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
@@ -193,7 +192,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 						bool Critical;
 						// A missing BOOLEAN means not critical. Critical is true only for exactly
 						// one content byte equal to 0xFF.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(1, false)))
+						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_BOOLEAN, false)))
 						{
 							SBASN1Tree.TElASN1SimpleTag CRITICAL_TAG = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag);
 							Critical = ((CRITICAL_TAG.Content != null)?((CRITICAL_TAG.Content.Length)):(0))
@@ -204,7 +203,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 							Critical = false;
 
 						byte[] Value;
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(4, false)))
+						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OCTETSTRING, false)))
 							Value = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content;
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");

@@ -11,6 +11,7 @@ using static SBUtils.__Global;
 using static SBPEM.__Global;
 using static SBConstants.__Global;
 using static SBASN1Tree.__Global;
+using static SBASN1.__Global;
 
 namespace SBX509
 {
@@ -267,31 +268,30 @@ namespace SBX509
 				if (!Root.LoadFromBuffer(Buffer))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				// Tag numbers follow ASN.1 DER: 48 SEQUENCE, 49 SET, 6 OID, 2 INTEGER, 4 OCTET
-				// STRING, and 160..163 context-specific [0]..[3] constructed.
-				if (Root.Count != 1 || !Root.GetField(0).CheckType(48, true))
+				// 161..163 are the constructed context-specific tags [1]..[3], 128 the primitive [0].
+				if (Root.Count != 1 || !Root.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Root.GetField(0);
-				if (Tag.Count != 2 || !Tag.GetField(0).CheckType(6, false) || !CompareContent(SB_OID_PKCS15, ((TElASN1SimpleTag) Tag.GetField(0)).Content) || !Tag.GetField(1).CheckType(160, true))
+				if (Tag.Count != 2 || !Tag.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(SB_OID_PKCS15, ((TElASN1SimpleTag) Tag.GetField(0)).Content) || !Tag.GetField(1).CheckType(SB_ASN1_A0, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Tag.GetField(1);
-				if (Tag.Count != 1 || !Tag.GetField(0).CheckType(48, true))
+				if (Tag.Count != 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Tag.GetField(0);
-				if (Tag.Count < 2 || !Tag.GetField(0).CheckType(2, false))
+				if (Tag.Count < 2 || !Tag.GetField(0).CheckType(SB_ASN1_INTEGER, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (!Tag.GetField(1).CheckType(48, true))
+				if (!Tag.GetField(1).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Tag.GetField(1);
 				B = false;
 				// The first [0] element at each level is taken. Later ones are ignored.
 				for (i = 0; i <= Tag.Count - 1; i++) {
-					if (Tag.GetField(i).CheckType(160, true)) {
+					if (Tag.GetField(i).CheckType(SB_ASN1_A0, true)) {
 						Tag = (TElASN1ConstrainedTag) Tag.GetField(i);
 						B = true;
 						break;
@@ -303,7 +303,7 @@ namespace SBX509
 
 				B = false;
 				for (i = 0; i <= Tag.Count - 1; i++) {
-					if (Tag.GetField(i).CheckType(160, true)) {
+					if (Tag.GetField(i).CheckType(SB_ASN1_A0, true)) {
 						Tag = (TElASN1ConstrainedTag) Tag.GetField(i);
 						B = true;
 						break;
@@ -312,7 +312,7 @@ namespace SBX509
 				if (!B)
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (Tag.Count < 1 || !Tag.GetField(0).CheckType(48, true))
+				if (Tag.Count < 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Tag.GetField(0);
@@ -328,7 +328,7 @@ namespace SBX509
 				if (!B)
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (Tag.Count < 1 || !Tag.GetField(0).CheckType(48, true))
+				if (Tag.Count < 1 || !Tag.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Tag = (TElASN1ConstrainedTag) Tag.GetField(0);
@@ -343,7 +343,7 @@ namespace SBX509
 				if (!B)
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (Tag.Count < 3 || !Tag.GetField(0).CheckType(2, false) || !Tag.GetField(1).CheckType(49, true) || !Tag.GetField(2).CheckType(48, true))
+				if (Tag.Count < 3 || !Tag.GetField(0).CheckType(SB_ASN1_INTEGER, false) || !Tag.GetField(1).CheckType(SB_ASN1_SET, true) || !Tag.GetField(2).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				TElASN1ConstrainedTag SeqA, Seq;
@@ -356,7 +356,7 @@ namespace SBX509
 				if (SeqA.Count != 4)
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (!SeqA.GetField(0).CheckType(2, false) || !SeqA.GetField(1).CheckType(160, true) || !SeqA.GetField(2).CheckType(48, true) || !SeqA.GetField(3).CheckType(4, false))
+				if (!SeqA.GetField(0).CheckType(SB_ASN1_INTEGER, false) || !SeqA.GetField(1).CheckType(SB_ASN1_A0, true) || !SeqA.GetField(2).CheckType(SB_ASN1_SEQUENCE, true) || !SeqA.GetField(3).CheckType(SB_ASN1_OCTETSTRING, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				TElASN1ConstrainedTag SeqB, SeqC;
@@ -369,33 +369,33 @@ namespace SBX509
 				if (Nn == null || Nn.Length < 32 || Nn.Length % 8 != 0)
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
-				if (SeqB.Count != 2 || !SeqB.GetField(0).CheckType(6, false) || !CompareContent(((TElASN1SimpleTag) SeqB.GetField(0)).Content, SB_OID_PBKDF2) || !SeqB.GetField(1).CheckType(48, true))
+				if (SeqB.Count != 2 || !SeqB.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(((TElASN1SimpleTag) SeqB.GetField(0)).Content, SB_OID_PBKDF2) || !SeqB.GetField(1).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				SeqB = (TElASN1ConstrainedTag) SeqB.GetField(1);
-				if (SeqB.Count != 2 || !SeqB.GetField(0).CheckType(4, false) || !SeqB.GetField(1).CheckType(2, false))
+				if (SeqB.Count != 2 || !SeqB.GetField(0).CheckType(SB_ASN1_OCTETSTRING, false) || !SeqB.GetField(1).CheckType(SB_ASN1_INTEGER, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Salt = ((TElASN1SimpleTag) SeqB.GetField(0)).Content;
 				// The PBKDF2 parameters hold a salt (OCTET STRING) and an iteration count
 				// (INTEGER). Salt and t are read here and used only after Root is freed.
 				t = ASN1ReadInteger((TElASN1SimpleTag) SeqB.GetField(1));
-				if (SeqC.Count != 2 || !SeqC.GetField(0).CheckType(6, false) || !CompareContent(((TElASN1SimpleTag) SeqC.GetField(0)).Content, SB_OID_PWRI_KEK) || !SeqC.GetField(1).CheckType(48, true))
+				if (SeqC.Count != 2 || !SeqC.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(((TElASN1SimpleTag) SeqC.GetField(0)).Content, SB_OID_PWRI_KEK) || !SeqC.GetField(1).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				SeqC = (TElASN1ConstrainedTag) SeqC.GetField(1);
-				if (SeqC.Count != 2 || !SeqC.GetField(0).CheckType(6, false) || !CompareContent(((TElASN1SimpleTag) SeqC.GetField(0)).Content, SB_OID_DES_EDE3_CBC) || !SeqC.GetField(1).CheckType(4, false))
+				if (SeqC.Count != 2 || !SeqC.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(((TElASN1SimpleTag) SeqC.GetField(0)).Content, SB_OID_DES_EDE3_CBC) || !SeqC.GetField(1).CheckType(SB_ASN1_OCTETSTRING, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Iv = ((TElASN1SimpleTag) SeqC.GetField(1)).Content;
 				// Field 2 is a primitive [0] that holds the encrypted content, and field 1 carries
 				// the content cipher and its IV (Vn).
-				if (Seq.Count != 3 || !Seq.GetField(0).CheckType(6, false) || !CompareContent(((TElASN1SimpleTag) Seq.GetField(0)).Content, SB_OID_DATA) || !Seq.GetField(1).CheckType(48, true) || !Seq.GetField(2).CheckType(128, false))
+				if (Seq.Count != 3 || !Seq.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(((TElASN1SimpleTag) Seq.GetField(0)).Content, SB_OID_DATA) || !Seq.GetField(1).CheckType(SB_ASN1_SEQUENCE, true) || !Seq.GetField(2).CheckType(128, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				OctetStr = ((TElASN1SimpleTag) Seq.GetField(2)).Content;
 				Seq = (TElASN1ConstrainedTag) Seq.GetField(1);
-				if (Seq.Count != 2 || !Seq.GetField(0).CheckType(6, false) || !CompareContent(((TElASN1SimpleTag) Seq.GetField(0)).Content, SB_OID_DES_EDE3_CBC) || !Seq.GetField(1).CheckType(4, false))
+				if (Seq.Count != 2 || !Seq.GetField(0).CheckType(SB_ASN1_OID, false) || !CompareContent(((TElASN1SimpleTag) Seq.GetField(0)).Content, SB_OID_DES_EDE3_CBC) || !Seq.GetField(1).CheckType(SB_ASN1_OCTETSTRING, false))
 					throw new EElX509Error("Invalid PKCS#15 ASN.1 data");
 
 				Vn = ((TElASN1SimpleTag) Seq.GetField(1)).Content;
@@ -444,7 +444,7 @@ namespace SBX509
 				if (!Root.LoadFromBuffer(Content))
 					throw new EElX509Error("No private key found");
 
-				if (Root.Count != 1 || !Root.GetField(0).CheckType(48, true))
+				if (Root.Count != 1 || !Root.GetField(0).CheckType(SB_ASN1_SEQUENCE, true))
 					throw new EElX509Error("No private key found");
 
 				Tag = (TElASN1ConstrainedTag) Root.GetField(0);

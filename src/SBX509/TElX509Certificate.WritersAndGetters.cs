@@ -113,20 +113,20 @@ namespace SBX509
                 {
                     try {
                         tag = new TElASN1ConstrainedTag();
-                        tag.TagId = (byte) 48;
+                        tag.TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                         tag.AddField(false);
                         SBASN1Tree.__Global.ASN1WriteInteger(tag.GetField(0) as TElASN1SimpleTag, 1);
                         tag.AddField(true);
                         curveTag = tag.GetField(1) as TElASN1ConstrainedTag;
-                        curveTag.TagId = (byte) 48;
+                        curveTag.TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                         curveTag.AddField(false);
-                        (curveTag.GetField(0) as TElASN1SimpleTag).TagId = (byte) 6;
+                        (curveTag.GetField(0) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_OID;
                         if (keymat.FieldType == 24577)
                         {
                         
                             (curveTag.GetField(0) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_TYPE_FP;
                             curveTag.AddField(false);
-                            (curveTag.GetField(1) as TElASN1SimpleTag).TagId = (byte) 2;
+                            (curveTag.GetField(1) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_INTEGER;
                             (curveTag.GetField(1) as TElASN1SimpleTag).Content = keymat.P;
                         }
                         else if (keymat.FieldType == 24578)
@@ -163,7 +163,7 @@ namespace SBX509
                             return result;
                         
                         tag.AddField(true);
-                        tag.GetField(2).TagId = (byte) 48;
+                        tag.GetField(2).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                         curveTag = tag.GetField(2) as TElASN1ConstrainedTag;
                         curveTag.AddField(false);
                         curveTag.GetField(0).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;

@@ -41,13 +41,13 @@ namespace SBX509Ext
 			try
 			{
 				if (Tag.LoadFromBuffer(Value))
-					if ((Tag.Count == 1) && Tag.GetField(0).CheckType(0x30, true))
+					if ((Tag.Count == 1) && Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 					{
 						int I = 0;
 						byte[] Data;
 						// The CA BOOLEAN is optional; when it is absent the index stays 0 and the
 						// next field is read as the path length.
-						if ((((TElASN1ConstrainedTag)(Tag.GetField(0))).Count > I) && ((TElASN1ConstrainedTag)(Tag.GetField(0))).GetField(I).CheckType(0x01, false))
+						if ((((TElASN1ConstrainedTag)(Tag.GetField(0))).Count > I) && ((TElASN1ConstrainedTag)(Tag.GetField(0))).GetField(I).CheckType(SBASN1.__Global.SB_ASN1_BOOLEAN, false))
 						{
 							Data = ((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(0)))).GetField(I)).Content;
 							// True only for a content byte of 0xFF; 0x01 or empty content gives
@@ -57,7 +57,7 @@ namespace SBX509Ext
 						}
 						else
 							FCA = false;
-						if ((((TElASN1ConstrainedTag)(Tag.GetField(0))).Count > I) && ((TElASN1ConstrainedTag)(Tag.GetField(0))).GetField(I).CheckType(0x02, false))
+						if ((((TElASN1ConstrainedTag)(Tag.GetField(0))).Count > I) && ((TElASN1ConstrainedTag)(Tag.GetField(0))).GetField(I).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 						{
 							Data = ((TElASN1SimpleTag)(((TElASN1ConstrainedTag)(Tag.GetField(0)))).GetField(I)).Content;
 							FPathLenConstraint = 0;
