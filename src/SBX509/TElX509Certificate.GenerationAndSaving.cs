@@ -419,10 +419,10 @@ namespace SBX509
             SaveToBuffer(ref cert, ref vSize);
 
             // The PEM output is encrypted only when a non-empty passphrase is given.
-            bool bitIsSet = !(PassPhrase == null || (PassPhrase.Length == 0));
+            bool Encrypt = !(PassPhrase == null || (PassPhrase.Length == 0));
 
             int size = Size;
-            bool result = SBPEM.__Global.Encode(cert, ref Buffer, ref size, "CERTIFICATE", bitIsSet, PassPhrase);
+            bool result = SBPEM.__Global.Encode(cert, ref Buffer, ref size, "CERTIFICATE", Encrypt, PassPhrase);
             Size = size;
             return result;
         }
@@ -436,23 +436,23 @@ namespace SBX509
             byte[] key;
             SaveKeyToBuffer(out key);
 
-            bool bitIsSet = !(PassPhrase == null || (PassPhrase.Length == 0));
-            string ketType;
+            bool Encrypt = !(PassPhrase == null || (PassPhrase.Length == 0));
+            string KeyType;
             // The PEM label is chosen from the certificate's key algorithm; unlisted algorithms
             // get the generic label.
             if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 0)
-                ketType = "RSA PRIVATE KEY";
+                KeyType = "RSA PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 4)
-                ketType = "DSA PRIVATE KEY";
+                KeyType = "DSA PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 6)
-                ketType = "DH PRIVATE KEY";
+                KeyType = "DH PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 21)
-                ketType = "EC PRIVATE KEY";
+                KeyType = "EC PRIVATE KEY";
             else
-                ketType = "PRIVATE KEY";
+                KeyType = "PRIVATE KEY";
 
             int size = -1;
-            return SBPEM.__Global.Encode(key, ref Buffer, ref size, ketType, bitIsSet, PassPhrase);
+            return SBPEM.__Global.Encode(key, ref Buffer, ref size, KeyType, Encrypt, PassPhrase);
         }
 
         /// <summary>
@@ -476,23 +476,23 @@ namespace SBX509
                 return false;
             }
 
-            bool bitIsSet = !(PassPhrase == null || (PassPhrase.Length == 0));
-            string ketType;
+            bool Encrypt = !(PassPhrase == null || (PassPhrase.Length == 0));
+            string KeyType;
             if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 0
                 || FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 11
                 || FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 12)
-                ketType = "RSA PRIVATE KEY";
+                KeyType = "RSA PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 4)
-                ketType = "DSA PRIVATE KEY";
+                KeyType = "DSA PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 6)
-                ketType = "DH PRIVATE KEY";
+                KeyType = "DH PRIVATE KEY";
             else if (FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm == 21)
-                ketType = "EC PRIVATE KEY";
+                KeyType = "EC PRIVATE KEY";
             else
-                ketType = "PRIVATE KEY";
+                KeyType = "PRIVATE KEY";
 
             int vSize = Size;
-            bool Result = SBPEM.__Global.Encode(key, ref Buffer, ref vSize, ketType, bitIsSet, PassPhrase);
+            bool Result = SBPEM.__Global.Encode(key, ref Buffer, ref vSize, KeyType, Encrypt, PassPhrase);
             Size = vSize;
             return Result;
         }
@@ -684,7 +684,7 @@ namespace SBX509
         public unsafe int SaveKeyToBufferPVK(ref byte[] Buffer, ref int Size, string Password, [DefaultParameterValue(true)] bool UseStrongEncryption)
 		{
 		    byte[] SecretKey = null;
-		    byte[] NetKey = new byte[0];
+		    byte[] KeyBlob = new byte[0];
 			int KeyLen = 0;
 			// The first call only measures the DER key; a length of 0 means there is no key to
 			// write.
@@ -711,9 +711,9 @@ namespace SBX509
 			int MsKeyLen = 0;
 			// The first call only measures the key blob; the second writes it into the resized
 			// buffer.
-			WriteMSKeyBlob(SecretKey, ref NetKey, ref MsKeyLen, SbKeyType);
-            SetLength(ref NetKey, MsKeyLen);
-			if (!WriteMSKeyBlob(SecretKey, ref NetKey, ref MsKeyLen, SbKeyType))
+			WriteMSKeyBlob(SecretKey, ref KeyBlob, ref MsKeyLen, SbKeyType);
+            SetLength(ref KeyBlob, MsKeyLen);
+			if (!WriteMSKeyBlob(SecretKey, ref KeyBlob, ref MsKeyLen, SbKeyType))
 				return 20485;
 			// The first 8 bytes of the blob stay unencrypted, so a shorter blob cannot be stored.
 			if (MsKeyLen < 8)
@@ -739,10 +739,10 @@ namespace SBX509
 			    // Only the part after the first 8 bytes of the blob is RC4-encrypted and written
 			    // back in place.
 			    SetLength(ref TmpBuff, MsKeyLen - 8);
-                Move(NetKey, 8, TmpBuff, 0, TmpBuff.Length);
+                Move(KeyBlob, 8, TmpBuff, 0, TmpBuff.Length);
 
 				RC4Crypt(Key, ref TmpBuff);
-                Move(TmpBuff, 0, NetKey, 8, MsKeyLen - 8);
+                Move(TmpBuff, 0, KeyBlob, 8, MsKeyLen - 8);
 
 				Header.encrypted = 1;
 				Header.saltlen = 16;
@@ -771,7 +771,7 @@ namespace SBX509
             Move(StructureToByteArray(Header), 0, Buffer, 0, sizeof(TPVKHeader));
             // Without a password saltlen is 0, so nothing is copied from the empty salt.
             Move(EncSalt, 0, Buffer, sizeof(TPVKHeader), (int)Header.saltlen);
-            Move(NetKey, 0, Buffer, (int)(sizeof(TPVKHeader) + Header.saltlen), MsKeyLen);
+            Move(KeyBlob, 0, Buffer, (int)(sizeof(TPVKHeader) + Header.saltlen), MsKeyLen);
 
 			// Size returns the bytes written: header, salt and key blob.
 			Size = (int)(sizeof(TPVKHeader) + Header.saltlen + MsKeyLen);
