@@ -19,7 +19,7 @@ namespace SBX509
 		public int LoadFromBufferSPC(byte[] Buffer, int StartIndex, int Count) {
 			TElPKCS7Message Msg;
 			byte[] F = null, Data = null;
-			int L, i, Offs;
+			int L, i, Result;
 			bool B;
 			object Obj;
 
@@ -47,14 +47,14 @@ namespace SBX509
 			SetLength(ref Data, L);
 			Msg = new TElPKCS7Message();
 			try {
-				Offs = Msg.LoadFromBuffer(Data);
+				Result = Msg.LoadFromBuffer(Data);
 				// A zero from LoadFromBuffer is mapped to 20488, so that either value leads into
 				// certificate selection. The method returns 0 only when a certificate was cloned
 				// into this object.
-				if (Offs == 0)
-					Offs = 20488;
+				if (Result == 0)
+					Result = 20488;
 
-				if (Offs == 20488 && Msg.SignedData.Certificates != null && Msg.SignedData.Certificates.Count >= 1) {
+				if (Result == 20488 && Msg.SignedData.Certificates != null && Msg.SignedData.Certificates.Count >= 1) {
 					if (Msg.SignedData.Certificates.Count > 1) {
 						TElCertificateLookup Lp;
 
@@ -70,13 +70,13 @@ namespace SBX509
 							B = Msg.SignedData.Certificates.FindFirst(Lp) != -1;
 							if (!B) {
 								Msg.SignedData.Certificates[i].Clone(this, false);
-								Offs = 0;
+								Result = 0;
 								break;
 							}
 						}
 					} else {
 						Msg.SignedData.Certificates[0].Clone(this, false);
-						Offs = 0;
+						Result = 0;
 					}
 				}
 			} finally {
@@ -84,7 +84,7 @@ namespace SBX509
 				FreeAndNil(ref Obj);
 				Msg = Obj as TElPKCS7Message;
 			}
-			return Offs;
+			return Result;
 		}
 
 		public int LoadKeyFromBufferMS(byte[] Buffer) {
@@ -92,18 +92,18 @@ namespace SBX509
 		}
 
 		public int LoadKeyFromBufferMS(byte[] Buffer, int StartIndex, int Count) {
-			int Offs, Sz, Result;
+			int Size, Sz, Result;
 			byte[] F = null, S = null;
 
 			SetLength(ref F, Count);
 			Move(Buffer, StartIndex, F, 0, Count);
-			Offs = 0;
-			// This first call only measures. Offs comes back as the size S needs before the real
+			Size = 0;
+			// This first call only measures. Size comes back as the size S needs before the real
 			// parse.
-			SBMSKeyBlob.__Global.ParseMSKeyBlob(F, ref S, ref Offs, out Sz);
-			SetLength(ref S, Offs);
-			Result = SBMSKeyBlob.__Global.ParseMSKeyBlob(F, ref S, ref Offs, out Sz);
-			SetLength(ref S, Offs);
+			SBMSKeyBlob.__Global.ParseMSKeyBlob(F, ref S, ref Size, out Sz);
+			SetLength(ref S, Size);
+			Result = SBMSKeyBlob.__Global.ParseMSKeyBlob(F, ref S, ref Size, out Sz);
+			SetLength(ref S, Size);
 			if (Result == 0)
 				LoadKeyFromBuffer(S);
 			return Result;
@@ -132,31 +132,31 @@ namespace SBX509
 			int KL, KeylenBits;
 			int Result;
 
-			byte[] PVKHeader = null;
+			byte[] PVKData = null;
 			int bufferLen;
 
 			unsafe {
 				if (StartIndex != 0 || Count < (Buffer == null ? 0 : (int)(Buffer.Length))) {
-					SetLength(ref PVKHeader, Count);
-					Move(Buffer, StartIndex, PVKHeader, 0, Count);
+					SetLength(ref PVKData, Count);
+					Move(Buffer, StartIndex, PVKData, 0, Count);
 				} else {
-					PVKHeader = Buffer;
+					PVKData = Buffer;
 				}
 
 				bufferLen = Count;
-				if (IsBase64UnicodeSequence(PVKHeader)) {
+				if (IsBase64UnicodeSequence(PVKData)) {
 					SetLength(ref F, Count);
-					Base64UnicodeDecode(PVKHeader, ref F, ref Count);
-				} else if (IsBase64Sequence(PVKHeader)) {
+					Base64UnicodeDecode(PVKData, ref F, ref Count);
+				} else if (IsBase64Sequence(PVKData)) {
 					SetLength(ref F, Count);
-					Base64Decode(PVKHeader, ref F, ref Count);
+					Base64Decode(PVKData, ref F, ref Count);
 				} else
-					F = PVKHeader;
+					F = PVKData;
 
 				SetLength(ref F, Count);
 				// Decoded text is parsed again through the full-buffer overload. Only raw binary
 				// reaches the header parsing below.
-				if (F != PVKHeader) {
+				if (F != PVKData) {
 					Result = LoadKeyFromBufferPVK(F, Password);
 					return Result;
 				} else {
@@ -164,17 +164,17 @@ namespace SBX509
 					if (bufferLen < sizeof(TPVKHeader))
 						return Result;
 
-					Header.magic = (uint) BitConverter.ToInt32(PVKHeader, 0);
+					Header.magic = (uint) BitConverter.ToInt32(PVKData, 0);
 
-					Header.reserved = (uint) BitConverter.ToInt32(PVKHeader, 4);
+					Header.reserved = (uint) BitConverter.ToInt32(PVKData, 4);
 
-					Header.keytype = (uint) BitConverter.ToInt32(PVKHeader, 8);
+					Header.keytype = (uint) BitConverter.ToInt32(PVKData, 8);
 
-					Header.encrypted = (uint) BitConverter.ToInt32(PVKHeader, 12);
+					Header.encrypted = (uint) BitConverter.ToInt32(PVKData, 12);
 
-					Header.saltlen = (uint) BitConverter.ToInt32(PVKHeader, 16);
+					Header.saltlen = (uint) BitConverter.ToInt32(PVKData, 16);
 
-					Header.keylen = (uint) BitConverter.ToInt32(PVKHeader, 20);
+					Header.keylen = (uint) BitConverter.ToInt32(PVKData, 20);
 
 
 					if (Header.magic != 0xB0B5F11E || Header.reserved != 0 || (Header.keytype != 1 && Header.keytype != 2) || (Header.encrypted != 0 && Header.encrypted != 1) || (Header.saltlen != 0 && Header.saltlen != 16)) return Result;
@@ -190,12 +190,12 @@ namespace SBX509
 					Offs = sizeof(TPVKHeader) + (int) Header.saltlen;
 					bufferLen -= sizeof(TPVKHeader) + (int) Header.saltlen;
 					// The first 8 bytes of the key blob are always stored unencrypted.
-					Move(PVKHeader, Offs, K, 0, 8);
+					Move(PVKData, Offs, K, 0, 8);
 					Offs += 8;
 					bufferLen -= 8;
 					if (Header.encrypted == 1 && Header.saltlen == 16) {
 						SetLength(ref Salt, 16);
-						Move(PVKHeader, sizeof(TPVKHeader), Salt, 0, Salt.Length);
+						Move(PVKData, sizeof(TPVKHeader), Salt, 0, Salt.Length);
 						// Four bytes after the plain blob header are consumed by the key check.
 						if (bufferLen < 4)
 							return Result;
@@ -203,11 +203,11 @@ namespace SBX509
 						Buf = __Global.PVK_DeriveKey(BytesOfString(Password), Salt, false);
 						// The RC4 context returned by the check is continued by the decrypt below,
 						// so the check must run first and Context must not be reset between them.
-						if (!__Global.PVK_CheckKey(Buf, PVKHeader, Offs, ref K, 8, ref Context)) {
+						if (!__Global.PVK_CheckKey(Buf, PVKData, Offs, ref K, 8, ref Context)) {
 							// If the first derivation fails the check, the other variant is tried.
 							// 20482 is returned only when both fail.
 							Buf = __Global.PVK_DeriveKey(BytesOfString(Password), Salt, true);
-							if (!__Global.PVK_CheckKey(Buf, PVKHeader, Offs, ref K, 8, ref Context)) {
+							if (!__Global.PVK_CheckKey(Buf, PVKData, Offs, ref K, 8, ref Context)) {
 								Result = 20482;
 								return Result;
 							}
@@ -216,14 +216,14 @@ namespace SBX509
 						Offs += 4;
 						bufferLen -= 4;
 						SetLength(ref F, bufferLen);
-						Move(PVKHeader, Offs, F, 0, bufferLen);
+						Move(PVKData, Offs, F, 0, bufferLen);
 						SBRC4.__Global.Decrypt(ref Context, F, ref F, (uint) bufferLen);
 						// Bytes 8..11 of K are handed to PVK_CheckKey with offset 8, and the 4
 						// checked bytes are skipped in the input, so the rest of the decrypted
 						// blob lands at offset 12.
 						Move(F, 0, K, 12, bufferLen);
 					} else {
-						Move(PVKHeader, Offs, K, 8, K.Length - 8);
+						Move(PVKData, Offs, K, 8, K.Length - 8);
 					}
 
 					KL = 0;
