@@ -145,14 +145,14 @@ namespace SBX509
 				}
 				else
 				{
-					SBASN1Tree.TElASN1ConstrainedTag DNTag =
+					SBASN1Tree.TElASN1ConstrainedTag KeyTag =
 						new SBASN1Tree.TElASN1ConstrainedTag();
 					try
 					{
 						// Unparsable or empty key content is tolerated only when the algorithm is
 						// 65535 (parameters of no known type). The blob is then still copied, and
 						// LoadPublicKey gets an unloaded tag.
-						if ((buf == null || buf.Length == 0 || !DNTag.LoadFromBuffer(buf)) &&
+						if ((buf == null || buf.Length == 0 || !KeyTag.LoadFromBuffer(buf)) &&
 							FtbsCertificate.FSubjectPublicKeyInfo.FPublicKeyAlgorithm != 65535)
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
                         
@@ -161,13 +161,13 @@ namespace SBX509
 						SBUtils.__Global.Move(buf, 0, FPublicKeyBlob, 0, FPublicKeyBlob == null ? 0 : FPublicKeyBlob.Length);
 
 						if (FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters != null)
-							FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters.LoadPublicKey(DNTag);
+							FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters.LoadPublicKey(KeyTag);
 					}
 					finally
 					{
-					  object obj = DNTag;
+					  object obj = KeyTag;
 					  SBUtils.__Global.FreeAndNil(ref obj);
-					  DNTag = obj as SBASN1Tree.TElASN1ConstrainedTag;
+					  KeyTag = obj as SBASN1Tree.TElASN1ConstrainedTag;
 					}
 				} // else
 			}
@@ -205,28 +205,28 @@ namespace SBX509
 	/// </summary>
 	public SBUtils.TMessageDigest160 GetKeyHashSHA1()
 	{
-		int leadzeros = default(int);
-		int len = default(int);
-		byte[] p = default(byte[]);
-		byte[] q = default(byte[]);
+		int ExponentSize = default(int);
+		int ModulusSize = default(int);
+		byte[] Modulus = default(byte[]);
+		byte[] Exponent = default(byte[]);
 
 		if (PublicKeyAlgorithm == 0)
 		{
-			leadzeros = 0;
-			// GetRSAParams is called twice. The lengths from the first call size p and q, and the
-			// second call fills them.
-			GetRSAParams(ref p, ref len, ref q, ref leadzeros);
-			SBUtils.__Global.SetLength(ref p, len); SBUtils.__Global.SetLength(ref q, leadzeros);
-			GetRSAParams(ref p, ref len, ref q, ref leadzeros);
+			ExponentSize = 0;
+			// GetRSAParams is called twice. The lengths from the first call size Modulus and
+			// Exponent, and the second call fills them.
+			GetRSAParams(ref Modulus, ref ModulusSize, ref Exponent, ref ExponentSize);
+			SBUtils.__Global.SetLength(ref Modulus, ModulusSize); SBUtils.__Global.SetLength(ref Exponent, ExponentSize);
+			GetRSAParams(ref Modulus, ref ModulusSize, ref Exponent, ref ExponentSize);
 			int j = 0;
 			// Leading zero bytes are skipped so the digest covers only significant bytes. For
 			// example, a 257-byte buffer 00 C3 ... is hashed from index 1, over 256 bytes.
-			for (j = 0; j < len && p[j] == 0; j++)
+			for (j = 0; j < ModulusSize && Modulus[j] == 0; j++)
 			{
 			}
-			// If every byte is zero, or len is 0, the digest of an empty buffer is returned.
-			if (j < len)
-				return SBSHA.__Global.HashSHA1(SBUtils.__Global.CloneBuffer(p, j, len - j));
+			// If every byte is zero, or ModulusSize is 0, the digest of an empty buffer is returned.
+			if (j < ModulusSize)
+				return SBSHA.__Global.HashSHA1(SBUtils.__Global.CloneBuffer(Modulus, j, ModulusSize - j));
 			else
 				return SBSHA.__Global.HashSHA1(SBUtils.__Global.EmptyBuffer);
 		}

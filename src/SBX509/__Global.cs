@@ -393,9 +393,9 @@ public class __Global : SBUtils.__Global
 						throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 					
 					EncParams = new TElDSAEncryptionParameters();
-					((EncParams as TElDSAEncryptionParameters)).P = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
-					((EncParams as TElDSAEncryptionParameters)).Q = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
-					((EncParams as TElDSAEncryptionParameters)).G = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).P = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).Q = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).G = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
 				}
 				else
 				if (Tag.Count != 1)
@@ -421,9 +421,9 @@ public class __Global : SBUtils.__Global
 					throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 				
 				EncParams = new TElDHEncryptionParameters();
-				((EncParams as TElDHEncryptionParameters)).P = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
-				((EncParams as TElDHEncryptionParameters)).G = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
-				((EncParams as TElDHEncryptionParameters)).Q = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).P = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).G = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).Q = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
 				break;
 			case 15:
 			case 16:
@@ -499,8 +499,8 @@ public class __Global : SBUtils.__Global
 							if (!CurveTag.GetField(1).CheckType((int)SBASN1.__Global.SB_ASN1_INTEGER, false))
 								throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 
-							Params.P = gp(((CurveTag.GetField(1) as TElASN1SimpleTag).Content));
-							// A prime field keeps P with its leading zero stripped by gp.
+							Params.P = StripSignByte(((CurveTag.GetField(1) as TElASN1SimpleTag).Content));
+							// A prime field keeps P with its leading zero stripped by StripSignByte.
 							Params.FieldType = 0x6001; // prime field
 						}
 						else if (SBUtils.Unit.CompareContent(Params.FieldID, SBConstants.__Global.SB_OID_FLD_TYPE_F2M))
@@ -583,7 +583,7 @@ public class __Global : SBUtils.__Global
 						
 						CurveTag = ((Tag.GetField(1) as TElASN1ConstrainedTag));
 						Params.Base = ((CurveTag.GetField(3) as TElASN1SimpleTag).Content);
-						Params.N = gp(((CurveTag.GetField(4) as TElASN1SimpleTag).Content));
+						Params.N = StripSignByte(((CurveTag.GetField(4) as TElASN1SimpleTag).Content));
 
 						// Each trailing field is read in order. An INTEGER sets the cofactor H,
 						// and a SEQUENCE whose first field is an OID sets the hash. Any other tag
@@ -625,7 +625,7 @@ public class __Global : SBUtils.__Global
 	/// 80, 01} becomes {80, 01}. Only one byte is removed, and any other input, including empty or
 	/// null, is cloned as it is.
 	/// </summary>
-	private static byte[] gp(byte[] IntBuf)
+	private static byte[] StripSignByte(byte[] IntBuf)
 	{
 		byte[]  Result = null;
 		if (((IntBuf != null ? IntBuf.Length : 0) > 0) && (IntBuf[0] == 0))
