@@ -393,14 +393,14 @@ namespace SBX509
 
         protected DateTime GetValidFrom()
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            return Pom.NotBefore;
+            TValidity Validity = FtbsCertificate.Validity;
+            return Validity.NotBefore;
         }
 
         protected DateTime GetValidTo()
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            return Pom.NotAfter;
+            TValidity Validity = FtbsCertificate.Validity;
+            return Validity.NotAfter;
         }
 
         /// <summary>
@@ -409,16 +409,16 @@ namespace SBX509
         /// </summary>
         protected void SetValidFrom(DateTime Value)
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            Pom.NotBefore = Value;
-            FtbsCertificate.Validity = Pom;
+            TValidity Validity = FtbsCertificate.Validity;
+            Validity.NotBefore = Value;
+            FtbsCertificate.Validity = Validity;
         }
 
         protected void SetValidTo(DateTime Value)
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            Pom.NotAfter = Value;
-            FtbsCertificate.Validity = Pom;
+            TValidity Validity = FtbsCertificate.Validity;
+            Validity.NotAfter = Value;
+            FtbsCertificate.Validity = Validity;
         }
 
         protected int GetPublicKeyAlgorithm() => FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm;
@@ -727,12 +727,12 @@ namespace SBX509
                     else
                         FPSSParams.CopyTo(FGenSignatureAlgorithm);
             }
-            int Pom = 0;
+            int Size = 0;
             byte[] SAlg = null;
-            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Pom);
-            SBUtils.__Global.SetLength(ref SAlg, Pom);
-            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Pom);
-            SBUtils.__Global.SetLength(ref SAlg, Pom);
+            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Size);
+            SBUtils.__Global.SetLength(ref SAlg, Size);
+            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Size);
+            SBUtils.__Global.SetLength(ref SAlg, Size);
             return SAlg;
         }
 
@@ -864,12 +864,12 @@ namespace SBX509
 
         protected internal byte[] WriteSignature()
         {
-            int Pom = 0;
+            int Size = 0;
             byte[] Sig = null;
-            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Pom);
-            SBUtils.__Global.SetLength(ref Sig, Pom);
-            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Pom);
-            SBUtils.__Global.SetLength(ref Sig, Pom);
+            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Size);
+            SBUtils.__Global.SetLength(ref Sig, Size);
+            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Size);
+            SBUtils.__Global.SetLength(ref Sig, Size);
             return Sig;
         }
 
@@ -894,11 +894,11 @@ namespace SBX509
         {
             byte[][] TBSCertificateFields = null;
             byte[] PubInfo = null;
-            int Pom = 0;
-            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Pom);
-            SBUtils.__Global.SetLength(ref PubInfo, Pom);
-            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Pom);
-            SBUtils.__Global.SetLength(ref PubInfo, Pom);
+            int Size = 0;
+            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
+            SBUtils.__Global.SetLength(ref PubInfo, Size);
+            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
+            SBUtils.__Global.SetLength(ref PubInfo, Size);
             SBUtils.__Global.SetLength(ref TBSCertificateFields, 2);
             TBSCertificateFields[0] = PubInfo;
             TBSCertificateFields[1] = WriteSubjectPublicKey();
