@@ -45,9 +45,9 @@ namespace SBX509
             SBUtils.__Global.SetLength(ref buffers, 3);
             p = ((FKeyMaterial as SBPublicKeyCrypto.TElDHKeyMaterial).P);
             g = ((FKeyMaterial as SBPublicKeyCrypto.TElDHKeyMaterial).G);
-            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
-            buffers[1] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
-            buffers[2] = SBASN1.__Global.WriteInteger(SBUtils.__Global.GetByteArrayFromByte(2), (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[0] = SBASN1.__Global.WriteInteger(p, SBASN1.__Global.SB_ASN1_INTEGER);
+            buffers[1] = SBASN1.__Global.WriteInteger(g, SBASN1.__Global.SB_ASN1_INTEGER);
+            buffers[2] = SBASN1.__Global.WriteInteger(SBUtils.__Global.GetByteArrayFromByte(2), SBASN1.__Global.SB_ASN1_INTEGER);
             return SBASN1.__Global.WriteSequence(buffers);
         }
 
@@ -78,9 +78,9 @@ namespace SBX509
             q = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).Q);
             g = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).G);
             buffers = new byte[3][];
-            buffers[0] = SBASN1.__Global.WriteInteger(p, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
-            buffers[1] = SBASN1.__Global.WriteInteger(q, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
-            buffers[2] = SBASN1.__Global.WriteInteger(g, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            buffers[0] = SBASN1.__Global.WriteInteger(p, SBASN1.__Global.SB_ASN1_INTEGER);
+            buffers[1] = SBASN1.__Global.WriteInteger(q, SBASN1.__Global.SB_ASN1_INTEGER);
+            buffers[2] = SBASN1.__Global.WriteInteger(g, SBASN1.__Global.SB_ASN1_INTEGER);
             return SBASN1.__Global.WriteSequence(buffers);
         }
 
@@ -95,7 +95,7 @@ namespace SBX509
             }
             
             y = ((FKeyMaterial as SBPublicKeyCrypto.TElDSAKeyMaterial).Y);
-            result = SBASN1.__Global.WriteInteger(y, (byte) ((byte)SBASN1.__Global.SB_ASN1_INTEGER));
+            result = SBASN1.__Global.WriteInteger(y, SBASN1.__Global.SB_ASN1_INTEGER);
             return SBASN1.__Global.WriteBitString(result);
         }
 
@@ -133,12 +133,12 @@ namespace SBX509
                         {
                             (curveTag.GetField(0) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_TYPE_F2M;
                             curveTag.AddField(true);
-                            curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
+                            curveTag.GetField(1).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                             curveTag = curveTag.GetField(1) as TElASN1ConstrainedTag;
                             curveTag.AddField(false);
                             SBASN1Tree.__Global.ASN1WriteInteger(curveTag.GetField(0) as TElASN1SimpleTag, keymat.M);
                             curveTag.AddField(false);
-                            curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_OID;
+                            curveTag.GetField(1).TagId = SBASN1.__Global.SB_ASN1_OID;
                             if (keymat.K2 == 0 || keymat.K3 == 0)
                             {
                                 (curveTag.GetField(1) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_BASIS_T;                            
@@ -149,7 +149,7 @@ namespace SBX509
                             {
                                 (curveTag.GetField(1) as TElASN1SimpleTag).Content = SBConstants.__Global.SB_OID_FLD_BASIS_P;
                                 curveTag.AddField(true);
-                                curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
+                                curveTag.GetField(2).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                                 curveTag = curveTag.GetField(2) as TElASN1ConstrainedTag;
                                 curveTag.AddField(false);
                                 curveTag.AddField(false);
@@ -166,25 +166,25 @@ namespace SBX509
                         tag.GetField(2).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                         curveTag = tag.GetField(2) as TElASN1ConstrainedTag;
                         curveTag.AddField(false);
-                        curveTag.GetField(0).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
+                        curveTag.GetField(0).TagId = SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (curveTag.GetField(0) as TElASN1SimpleTag).Content = keymat.A;
                         curveTag.AddField(false);
-                        curveTag.GetField(1).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
+                        curveTag.GetField(1).TagId = SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (curveTag.GetField(1) as TElASN1SimpleTag).Content = keymat.B;
                         if (FECParams.Seed != null && FECParams.Seed.Length > 0)
                         {
                             curveTag.AddField(false);
-                            curveTag.GetField(2).TagId = (byte)SBASN1.__Global.SB_ASN1_BITSTRING;
+                            curveTag.GetField(2).TagId = SBASN1.__Global.SB_ASN1_BITSTRING;
                             // The seed is a BIT STRING, whose content opens with its count of unused bits.
                             byte[] seed = new byte[keymat.Seed.Length + 1];
                             SBUtils.__Global.Move(keymat.Seed, 0, seed, 1, keymat.Seed.Length);
                             (curveTag.GetField(2) as TElASN1SimpleTag).Content = seed;
                         }
                         tag.AddField(false);
-                        (tag.GetField(3) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_OCTETSTRING;
+                        (tag.GetField(3) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_OCTETSTRING;
                         (tag.GetField(3) as TElASN1SimpleTag).Content = keymat.Base;
                         tag.AddField(false);
-                        (tag.GetField(4) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_INTEGER;
+                        (tag.GetField(4) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_INTEGER;
                         (tag.GetField(4) as TElASN1SimpleTag).Content = keymat.N;
                         if (keymat.H > 0)
                         {
@@ -194,12 +194,12 @@ namespace SBX509
                         if (keymat.HashAlgorithm != 32767)
                         {
                             int hashIdx = tag.AddField(true);
-                            (tag.GetField(hashIdx) as TElASN1ConstrainedTag).TagId = (byte)SBASN1.__Global.SB_ASN1_SEQUENCE;
+                            (tag.GetField(hashIdx) as TElASN1ConstrainedTag).TagId = SBASN1.__Global.SB_ASN1_SEQUENCE;
                             (tag.GetField(hashIdx) as TElASN1ConstrainedTag).AddField(false);
                             (tag.GetField(hashIdx) as TElASN1ConstrainedTag).AddField(false);
-                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_OID;
+                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_OID;
                             ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(0) as TElASN1SimpleTag).Content = SBUtils.__Global.CloneBuffer(SBUtils.__Global.GetOIDByHashAlgorithm(keymat.HashAlgorithm));
-                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(1) as TElASN1SimpleTag).TagId = (byte)SBASN1.__Global.SB_ASN1_NULL;
+                            ((tag.GetField(hashIdx) as TElASN1ConstrainedTag).GetField(1) as TElASN1SimpleTag).TagId = SBASN1.__Global.SB_ASN1_NULL;
                         }
                         int size = 0;
                         tag.SaveToBuffer(ref result, ref size);
@@ -241,7 +241,7 @@ namespace SBX509
             }
 
             y = (FKeyMaterial as TElDHKeyMaterial).Y;
-            result = SBASN1.__Global.WriteInteger(y, (byte)SBASN1.__Global.SB_ASN1_INTEGER);
+            result = SBASN1.__Global.WriteInteger(y, SBASN1.__Global.SB_ASN1_INTEGER);
             return SBASN1.__Global.WriteBitString(result);
         }
 
@@ -274,7 +274,7 @@ namespace SBX509
             if (P.CPSURI != null && P.CPSURI.Length > 0)
             {
                 cpsText.Add(SBASN1.__Global.WriteOID(SBConstants.__Global.SB_POLQUAL_CPSURI));
-                cpsText.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.CPSURI));
+                cpsText.Add(SBASN1.__Global.WriteStringPrimitive(SBASN1.__Global.SB_ASN1_IA5STRING, P.CPSURI));
                 qualifiers.Add(SBASN1.__Global.WriteSequence(cpsText));
             }
             
@@ -287,10 +287,10 @@ namespace SBX509
                 // RFC 5280: noticeRef needs an organization, and both parts of a notice are optional.
                 if (P.UserNotice.Organization != null && P.UserNotice.Organization.Length > 0)
                 {
-                    noticeRef.Add(SBASN1.__Global.WriteStringPrimitive((byte)SBASN1.__Global.SB_ASN1_IA5STRING, P.UserNotice.Organization));
+                    noticeRef.Add(SBASN1.__Global.WriteStringPrimitive(SBASN1.__Global.SB_ASN1_IA5STRING, P.UserNotice.Organization));
                     for (int i = 0; i <= P.UserNotice.NoticeNumbersCount - 1; i++)
                     {
-                        nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], (byte)SBASN1.__Global.SB_ASN1_INTEGER));
+                        nums.Add(SBASN1.__Global.WriteInteger(P.UserNotice[i], SBASN1.__Global.SB_ASN1_INTEGER));
                     }
                     
                     noticeRef.Add(SBASN1.__Global.WriteSequence(nums));
@@ -523,14 +523,14 @@ namespace SBX509
             result = tag.LoadFromBuffer(ss);
             if (result)
             {
-                if ((tag.Count != 1 || !(tag.GetField(0).IsConstrained)) || tag.GetField(0).TagId != (ushort) SBASN1.__Global.SB_ASN1_SEQUENCE)
+                if ((tag.Count != 1 || !(tag.GetField(0).IsConstrained)) || tag.GetField(0).TagId != SBASN1.__Global.SB_ASN1_SEQUENCE)
                 {
                     result = false;
                 }
                 else
                 {
                     SBASN1Tree.TElASN1ConstrainedTag tmpSeq = tag.GetField(0) as SBASN1Tree.TElASN1ConstrainedTag;
-                    if ((tmpSeq.Count != 2 || tmpSeq.GetField(0).IsConstrained || tmpSeq.GetField(1).IsConstrained) || (tmpSeq.GetField(0).TagId != (ushort)SBASN1.__Global.SB_ASN1_INTEGER) || tmpSeq.GetField(1).TagId != (ushort)SBASN1.__Global.SB_ASN1_INTEGER)
+                    if ((tmpSeq.Count != 2 || tmpSeq.GetField(0).IsConstrained || tmpSeq.GetField(1).IsConstrained) || (tmpSeq.GetField(0).TagId != SBASN1.__Global.SB_ASN1_INTEGER) || tmpSeq.GetField(1).TagId != SBASN1.__Global.SB_ASN1_INTEGER)
                     {
                         result = false;
                     }

@@ -922,7 +922,7 @@ namespace SBX509
             // The OID TLV is assembled by hand: the tag byte, then the encoded length, then the
             // content bytes. For example, a 9-byte OID with a 1-byte length gives 11 bytes.
             byte[] OIDBuf = new byte[1 + SizeBuf.Length + AlgorithmLength];
-            OIDBuf[0] = (byte)SBASN1.__Global.SB_ASN1_OBJECT;
+            OIDBuf[0] = SBASN1.__Global.SB_ASN1_OBJECT;
             Array.Copy(SizeBuf, 0, OIDBuf, 1, SizeBuf.Length);
             if (AlgorithmLength > 0)
                 Array.Copy(Algorithm, 0, OIDBuf, 1 + SizeBuf.Length, AlgorithmLength);
