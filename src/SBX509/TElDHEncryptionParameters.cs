@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 
 namespace SBX509
@@ -61,23 +60,23 @@ namespace SBX509
                 SBUtils.__Global.SetLength(ref FP, 
                     (Source as TElDHEncryptionParameters).FP != null ? ((Source as TElDHEncryptionParameters).FP).Length : 0);
                 if ((FP!=null ? FP.Length : 0) > 0)
-                    SBUtils.__Global.Move((Array)(Source as TElDHEncryptionParameters).FP, 0, (Array)FP, 0, FP!=null ? FP.Length : 0);
+                    SBUtils.__Global.Move((Source as TElDHEncryptionParameters).FP, 0, FP, 0, FP!=null ? FP.Length : 0);
                 SBUtils.__Global.SetLength(ref FQ, 
                     (Source as TElDHEncryptionParameters).FQ != null ? ((Source as TElDHEncryptionParameters).FQ).Length : 0);
                 if ((FQ!=null ? FQ.Length : 0) > 0)
-                    SBUtils.__Global.Move((Array)(Source as TElDHEncryptionParameters).FQ, 0, (Array)FQ, 0, FQ!=null ? FQ.Length : 0);
+                    SBUtils.__Global.Move((Source as TElDHEncryptionParameters).FQ, 0, FQ, 0, FQ!=null ? FQ.Length : 0);
                 SBUtils.__Global.SetLength(ref FG, 
                     (Source as TElDHEncryptionParameters).FG != null ? ((Source as TElDHEncryptionParameters).FG).Length : 0);
                 if ((FG!=null ? FG.Length : 0) > 0)
-                    SBUtils.__Global.Move((Array)(Source as TElDHEncryptionParameters).FG, 0, (Array)FG, 0, FG!=null ? FG.Length : 0);
+                    SBUtils.__Global.Move((Source as TElDHEncryptionParameters).FG, 0, FG, 0, FG!=null ? FG.Length : 0);
                 SBUtils.__Global.SetLength(ref FY, 
                     (Source as TElDHEncryptionParameters).FY != null ? ((Source as TElDHEncryptionParameters).FY).Length : 0);
                 if ((FY!=null ? FY.Length : 0) > 0)
-                    SBUtils.__Global.Move((Array)(Source as TElDHEncryptionParameters).FY, 0, (Array)FY, 0, FY!=null ? FY.Length : 0);
+                    SBUtils.__Global.Move((Source as TElDHEncryptionParameters).FY, 0, FY, 0, FY!=null ? FY.Length : 0);
                 SBUtils.__Global.SetLength(ref FX, 
                     (Source as TElDHEncryptionParameters).FX != null ? ((Source as TElDHEncryptionParameters).FX).Length : 0);
                 if ((FX!=null ? FX.Length : 0) > 0)
-                    SBUtils.__Global.Move((Array)(Source as TElDHEncryptionParameters).FX, 0, (Array)FX, 0, FX!=null ? FX.Length : 0);
+                    SBUtils.__Global.Move((Source as TElDHEncryptionParameters).FX, 0, FX, 0, FX!=null ? FX.Length : 0);
             }
         }
 

@@ -1,6 +1,5 @@
 namespace SBX509
 {
-	using System;
 	using System.Runtime.InteropServices;
 
 	using SBASN1Tree;
@@ -23,7 +22,7 @@ namespace SBX509
 		protected internal override void LoadPublicKey(TElASN1ConstrainedTag Tag)
 		{
 			if (Tag.Count == 1 && Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
-				FY = (byte[])((TElASN1SimpleTag)(Tag.GetField(0) as TElASN1SimpleTag)).Content;
+				FY = (Tag.GetField(0) as TElASN1SimpleTag).Content;
 			else
 				throw new EElCertificateError("Invalid certificate data");
 		}
@@ -36,21 +35,21 @@ namespace SBX509
 			base.Assign(Source);
 			if (Source is TElDSAEncryptionParameters)
 			{
-				SBUtils.__Global.SetLength(ref FP, ((byte[])((TElDSAEncryptionParameters)Source).FP) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FP).Length : 0);
-				if (((byte[])FP != null ? ((byte[])FP).Length : 0) > 0)
-					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FP), 0, (Array)FP, 0, (byte[])FP != null ? ((byte[])FP).Length : 0);
-				SBUtils.__Global.SetLength(ref FQ, ((byte[])((TElDSAEncryptionParameters)Source).FQ) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FQ).Length : 0);
-				if (((byte[])FQ != null ? ((byte[])FQ).Length : 0) > 0)
-					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FQ), 0, (Array)FQ, 0, (byte[])FQ != null ? ((byte[])FQ).Length : 0);
-				SBUtils.__Global.SetLength(ref FG, ((byte[])((TElDSAEncryptionParameters)Source).FG) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FG).Length : 0);
-				if (((byte[])FG != null ? ((byte[])FG).Length : 0) > 0)
-					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FG), 0, (Array)FG, 0, (byte[])FG != null ? ((byte[])FG).Length : 0);
-				SBUtils.__Global.SetLength(ref FY, ((byte[])((TElDSAEncryptionParameters)Source).FY) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FY).Length : 0);
-				if (((byte[])FY != null ? ((byte[])FY).Length : 0) > 0)
-					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FY), 0, (Array)FY, 0, (byte[])FY != null ? ((byte[])FY).Length : 0);
-				SBUtils.__Global.SetLength(ref FX, ((byte[])((TElDSAEncryptionParameters)Source).FX) != null ? ((byte[])((TElDSAEncryptionParameters)Source).FX).Length : 0);
-				if (((byte[])FX != null ? ((byte[])FX).Length : 0) > 0)
-					SBUtils.__Global.Move((Array)((byte[])((TElDSAEncryptionParameters)Source).FX), 0, (Array)FX, 0, (byte[])FX != null ? ((byte[])FX).Length : 0);
+				SBUtils.__Global.SetLength(ref FP, ((TElDSAEncryptionParameters)Source).FP != null ? ((TElDSAEncryptionParameters)Source).FP.Length : 0);
+				if ((FP != null ? FP.Length : 0) > 0)
+					SBUtils.__Global.Move(((TElDSAEncryptionParameters)Source).FP, 0, FP, 0, FP != null ? FP.Length : 0);
+				SBUtils.__Global.SetLength(ref FQ, ((TElDSAEncryptionParameters)Source).FQ != null ? ((TElDSAEncryptionParameters)Source).FQ.Length : 0);
+				if ((FQ != null ? FQ.Length : 0) > 0)
+					SBUtils.__Global.Move(((TElDSAEncryptionParameters)Source).FQ, 0, FQ, 0, FQ != null ? FQ.Length : 0);
+				SBUtils.__Global.SetLength(ref FG, ((TElDSAEncryptionParameters)Source).FG != null ? ((TElDSAEncryptionParameters)Source).FG.Length : 0);
+				if ((FG != null ? FG.Length : 0) > 0)
+					SBUtils.__Global.Move(((TElDSAEncryptionParameters)Source).FG, 0, FG, 0, FG != null ? FG.Length : 0);
+				SBUtils.__Global.SetLength(ref FY, ((TElDSAEncryptionParameters)Source).FY != null ? ((TElDSAEncryptionParameters)Source).FY.Length : 0);
+				if ((FY != null ? FY.Length : 0) > 0)
+					SBUtils.__Global.Move(((TElDSAEncryptionParameters)Source).FY, 0, FY, 0, FY != null ? FY.Length : 0);
+				SBUtils.__Global.SetLength(ref FX, ((TElDSAEncryptionParameters)Source).FX != null ? ((TElDSAEncryptionParameters)Source).FX.Length : 0);
+				if ((FX != null ? FX.Length : 0) > 0)
+					SBUtils.__Global.Move(((TElDSAEncryptionParameters)Source).FX, 0, FX, 0, FX != null ? FX.Length : 0);
 			}
 		}
 

@@ -37,7 +37,7 @@ namespace SBX509
 		{
 			if (Value != 28929 && Value != 28935 && Value != 28932 && Value != 28933 && Value != 28934)
 			{
-				throw (EElX509Error)(new EElX509Error("Invalid algorithm identifier"));
+				throw new EElX509Error("Invalid algorithm identifier");
 			}
 			FHashAlgorithm = Value;
 		}
@@ -135,7 +135,7 @@ namespace SBX509
 				((TElECAlgorithmIdentifier)Dest).ImplicitCurve = ImplicitCurve;
 				return;
 			}
-			throw (EElX509Error)(new EElX509Error("Invalid parameter"));
+			throw new EElX509Error("Invalid parameter");
 		}
 
 		public int Version
