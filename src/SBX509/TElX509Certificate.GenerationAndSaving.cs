@@ -68,19 +68,19 @@ namespace SBX509
 
                 // Identifiers from an earlier generation are freed before
                 // SetupAlgorithmIdentifiers creates new ones.
-                object vTemp;
+                object Obj;
                 if (FGenPublicKeyAlgorithm != null)
                 {
-                    vTemp = FGenPublicKeyAlgorithm;
-                    FreeAndNil(ref vTemp);
-                    FGenPublicKeyAlgorithm = vTemp as TElAlgorithmIdentifier;
+                    Obj = FGenPublicKeyAlgorithm;
+                    FreeAndNil(ref Obj);
+                    FGenPublicKeyAlgorithm = Obj as TElAlgorithmIdentifier;
                 }
 
                 if (FGenSignatureAlgorithm != null)
                 {
-                    vTemp = FGenSignatureAlgorithm;
-                    FreeAndNil(ref vTemp);
-                    FGenSignatureAlgorithm = vTemp as TElAlgorithmIdentifier;
+                    Obj = FGenSignatureAlgorithm;
+                    FreeAndNil(ref Obj);
+                    FGenSignatureAlgorithm = Obj as TElAlgorithmIdentifier;
                 }
 
                 SetupAlgorithmIdentifiers(vPublicKeyAlgorithm, vSignatureAlgorithm);
@@ -226,16 +226,16 @@ namespace SBX509
             if (FGenerationToken == null)
                 throw new EElX509Error("Certificate is not being generated (use BeginGenerate() method)");
 
-            object vTemp;
+            object Obj;
             try
             {
                 // Key material left from an earlier run is freed before the generated key is
                 // loaded.
                 if (FGenKeyMaterial != null)
                 {
-                    vTemp = FGenKeyMaterial;
-                    FreeAndNil(ref vTemp);
-                    FGenKeyMaterial = vTemp as TElPublicKeyMaterial;
+                    Obj = FGenKeyMaterial;
+                    FreeAndNil(ref Obj);
+                    FGenKeyMaterial = Obj as TElPublicKeyMaterial;
                 }
                     
                 if (FGenPublicKeyAlgorithm is TElRSAAlgorithmIdentifier
@@ -252,9 +252,9 @@ namespace SBX509
                 // reports that no generation is running.
                 if (FGenerationToken != null)
                 {
-                    vTemp = FGenerationToken;
-                    FreeAndNil(ref vTemp);
-                    FGenerationToken = vTemp as TElPublicKeyComputationToken;
+                    Obj = FGenerationToken;
+                    FreeAndNil(ref Obj);
+                    FGenerationToken = Obj as TElPublicKeyComputationToken;
                 }
             }
             
@@ -273,22 +273,22 @@ namespace SBX509
                 }
                 finally
                 {
-                    object vTemp = FGenerationToken;
-                    FreeAndNil(ref vTemp);
-                    FGenerationToken = vTemp as TElPublicKeyComputationToken;
+                    object Obj = FGenerationToken;
+                    FreeAndNil(ref Obj);
+                    FGenerationToken = Obj as TElPublicKeyComputationToken;
 
                     if (FGenPublicKeyAlgorithm != null)
                     {
-                        vTemp = FGenPublicKeyAlgorithm;
-                        FreeAndNil(ref vTemp);
-                        FGenPublicKeyAlgorithm = vTemp as TElAlgorithmIdentifier;
+                        Obj = FGenPublicKeyAlgorithm;
+                        FreeAndNil(ref Obj);
+                        FGenPublicKeyAlgorithm = Obj as TElAlgorithmIdentifier;
                     }
 
                     if (FGenSignatureAlgorithm != null)
                     {
-                        vTemp = FGenSignatureAlgorithm;
-                        FreeAndNil(ref vTemp);
-                        FGenSignatureAlgorithm = vTemp as TElAlgorithmIdentifier;
+                        Obj = FGenSignatureAlgorithm;
+                        FreeAndNil(ref Obj);
+                        FGenSignatureAlgorithm = Obj as TElAlgorithmIdentifier;
                     }
                 }
             }
@@ -540,8 +540,8 @@ namespace SBX509
 			}
 			finally
 			{
-				object vTemp = Message;
-				FreeAndNil(ref vTemp);
+				object Obj = Message;
+				FreeAndNil(ref Obj);
 			}
         }
 
@@ -607,8 +607,8 @@ namespace SBX509
             }
             finally
             {
-                object vTemp = Message;
-                FreeAndNil(ref vTemp);
+                object Obj = Message;
+                FreeAndNil(ref Obj);
             }
         }
 

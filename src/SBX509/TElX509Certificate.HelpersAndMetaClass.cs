@@ -213,9 +213,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar_ = parser;
-					SBUtils.__Global.FreeAndNil(ref tmpvar_);
-					parser = (tmpvar_ as SBX509Ext.TElExtensionReader);
+					object Obj = parser;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					parser = (Obj as SBX509Ext.TElExtensionReader);
 				}
 			}
 			else
@@ -232,22 +232,22 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 
 	private void ReadSignatureAlgorithm(SBASN1Tree.TElASN1ConstrainedTag Tag)
 	{
-		object tmpvar;
+		object Obj;
 		
 		// Any previously read objects are freed before being replaced. The field goes through an
 		// object variable because FreeAndNil takes ref object, and the result is written back.
 		if (FSignatureAlgorithm != null)
 		{
-			tmpvar = FSignatureAlgorithm;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			FSignatureAlgorithm = (tmpvar as TElEncryptionParameters);
+			Obj = FSignatureAlgorithm;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			FSignatureAlgorithm = (Obj as TElEncryptionParameters);
 		}
 		
 		if (FSignatureAlgorithmIdentifier != null)
 		{
-			tmpvar = FSignatureAlgorithmIdentifier;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			FSignatureAlgorithmIdentifier = (tmpvar as SBAlgorithmIdentifier.TElAlgorithmIdentifier);
+			Obj = FSignatureAlgorithmIdentifier;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			FSignatureAlgorithmIdentifier = (Obj as SBAlgorithmIdentifier.TElAlgorithmIdentifier);
 		}
 
 		FSignatureAlgorithmIdentifier = SBAlgorithmIdentifier.TElAlgorithmIdentifier.CreateFromTag(Tag);
@@ -314,12 +314,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		hf = new SBHashFunction.TElHashFunction(29441, keyMat);
 		hf.Update(Salt, 0, (Salt != null)?((Salt.Length)):(0));
 		m = hf.Finish();
-		object tmpvar = hf;
-		SBUtils.__Global.FreeAndNil(ref tmpvar);
-		hf = (tmpvar as SBHashFunction.TElHashFunction);
-		tmpvar = keyMat;
-		SBUtils.__Global.FreeAndNil(ref tmpvar);
-		keyMat = (tmpvar as SBHashFunction.TElHMACKeyMaterial);
+		object Obj = hf;
+		SBUtils.__Global.FreeAndNil(ref Obj);
+		hf = (Obj as SBHashFunction.TElHashFunction);
+		Obj = keyMat;
+		SBUtils.__Global.FreeAndNil(ref Obj);
+		keyMat = (Obj as SBHashFunction.TElHMACKeyMaterial);
 		return m;
 	}
 
@@ -385,12 +385,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		}
 		finally
 		{
-			object tmpvar = dec;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			dec = (tmpvar as SBSymmetricCrypto.TEl3DESSymmetricCrypto);
-			tmpvar = keyMat;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			keyMat = (tmpvar as SBSymmetricCrypto.TElSymmetricKeyMaterial);
+			object Obj = dec;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			dec = (Obj as SBSymmetricCrypto.TEl3DESSymmetricCrypto);
+			Obj = keyMat;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			keyMat = (Obj as SBSymmetricCrypto.TElSymmetricKeyMaterial);
 		}
 	}
 
@@ -515,9 +515,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar = Cert;
-					SBUtils.__Global.FreeAndNil(ref tmpvar);
-					Cert = (tmpvar as TElX509Certificate);
+					object Obj = Cert;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					Cert = (Obj as TElX509Certificate);
 				}
 			}
 			finally
@@ -632,9 +632,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar = Cert;
-					SBUtils.__Global.FreeAndNil(ref tmpvar);
-					Cert = (tmpvar as TElX509Certificate);
+					object Obj = Cert;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					Cert = (Obj as TElX509Certificate);
 				}
 			}
 			finally
