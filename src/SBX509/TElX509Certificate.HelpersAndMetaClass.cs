@@ -34,9 +34,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* serial number */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		byte[] sn = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1SimpleTag).Content);
 		FtbsCertificate.FSerialNumber = sn;
 
@@ -67,10 +67,10 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* check signature algorithm identifier */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		// The algorithm, both names, validity and key info must all be sequences.
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		FtbsCertificate.FSignatureIdentifier = SBAlgorithmIdentifier.TElAlgorithmIdentifier.CreateFromTag(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 		FtbsCertificate.FSignature = TElEncryptionParameters.CreateFromAlgorithmIdentifier(FtbsCertificate.FSignatureIdentifier);
 
@@ -78,9 +78,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 			
 		/* issuer name */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FIssuerRDN);
 		for (int i = 0, stop_ = FIssuerRDN.Count - 1; i <= stop_; i++)
 		{
@@ -91,12 +91,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* validity */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		// Validity must hold exactly two times, notBefore first and notAfter second.
 		if ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count != 2)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		FtbsCertificate.Validity.NotBefore = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0));
 		FtbsCertificate.Validity.NotAfter = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1));
 
@@ -104,9 +104,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* subject name */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FSubjectRDN);
 		for (int i = 0, stop_1 = FSubjectRDN.Count - 1; i <= stop_1; i++)
 		{
@@ -117,9 +117,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* key material */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadSubjectPublicKeyInfo(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 
 		curTag++;
