@@ -875,34 +875,34 @@ namespace SBX509
 
         protected internal byte[] WriteValidity()
         {
-            byte[][] TBSCertificateFields = null;
-            SBUtils.__Global.SetLength(ref TBSCertificateFields, 2);
+            byte[][] ValidityFields = null;
+            SBUtils.__Global.SetLength(ref ValidityFields, 2);
             // Years before 2050 are written as UTCTime, and from 2050 on as GeneralizedTime, since
             // UTCTime has only a two-digit year.
             if (FtbsCertificate.Validity.NotBefore.Year < 2050)
-                TBSCertificateFields[0] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotBefore, false));
+                ValidityFields[0] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotBefore, false));
             else
-                TBSCertificateFields[0] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotBefore);
+                ValidityFields[0] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotBefore);
             if (FtbsCertificate.Validity.NotAfter.Year < 2050)
-                TBSCertificateFields[1] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotAfter, false));
+                ValidityFields[1] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotAfter, false));
             else
-                TBSCertificateFields[1] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotAfter);
-            return SBASN1.__Global.WriteSequence(TBSCertificateFields);
+                ValidityFields[1] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotAfter);
+            return SBASN1.__Global.WriteSequence(ValidityFields);
         }
 
         protected internal byte[] WriteSubjectPublicKeyInfo()
         {
-            byte[][] TBSCertificateFields = null;
+            byte[][] KeyInfoFields = null;
             byte[] PubInfo = null;
             int Size = 0;
             FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
             SBUtils.__Global.SetLength(ref PubInfo, Size);
             FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
             SBUtils.__Global.SetLength(ref PubInfo, Size);
-            SBUtils.__Global.SetLength(ref TBSCertificateFields, 2);
-            TBSCertificateFields[0] = PubInfo;
-            TBSCertificateFields[1] = WriteSubjectPublicKey();
-            return SBASN1.__Global.WriteSequence(TBSCertificateFields);
+            SBUtils.__Global.SetLength(ref KeyInfoFields, 2);
+            KeyInfoFields[0] = PubInfo;
+            KeyInfoFields[1] = WriteSubjectPublicKey();
+            return SBASN1.__Global.WriteSequence(KeyInfoFields);
         }
 
         /// <summary>
