@@ -180,11 +180,11 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 
 						byte[] OID;
 						j = 0;
-						SBASN1Tree.TElASN1ConstrainedTag EXT_TAG = (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i) as SBASN1Tree.TElASN1ConstrainedTag);
+						SBASN1Tree.TElASN1ConstrainedTag ExtensionTag = (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i) as SBASN1Tree.TElASN1ConstrainedTag);
 						// Each extension is an OID, then an optional BOOLEAN, then an OCTET STRING
 						// value, in that order.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
-							OID = ((EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content);
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
+							OID = ((ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content);
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 						j++;
@@ -192,19 +192,19 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 						bool Critical;
 						// A missing BOOLEAN means not critical. Critical is true only for exactly
 						// one content byte equal to 0xFF.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_BOOLEAN, false)))
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_BOOLEAN, false)))
 						{
-							SBASN1Tree.TElASN1SimpleTag CRITICAL_TAG = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag);
-							Critical = ((CRITICAL_TAG.Content != null)?((CRITICAL_TAG.Content.Length)):(0))
-							== 1 && CRITICAL_TAG.Content[0] == 0xFF;
+							SBASN1Tree.TElASN1SimpleTag CriticalTag = (ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag);
+							Critical = ((CriticalTag.Content != null)?((CriticalTag.Content.Length)):(0))
+							== 1 && CriticalTag.Content[0] == 0xFF;
 							j++;
 						}
 						else
 							Critical = false;
 
 						byte[] Value;
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OCTETSTRING, false)))
-							Value = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content;
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OCTETSTRING, false)))
+							Value = (ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content;
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 
