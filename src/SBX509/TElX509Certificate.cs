@@ -393,14 +393,14 @@ namespace SBX509
 
         protected DateTime GetValidFrom()
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            return Pom.NotBefore;
+            TValidity Validity = FtbsCertificate.Validity;
+            return Validity.NotBefore;
         }
 
         protected DateTime GetValidTo()
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            return Pom.NotAfter;
+            TValidity Validity = FtbsCertificate.Validity;
+            return Validity.NotAfter;
         }
 
         /// <summary>
@@ -409,16 +409,16 @@ namespace SBX509
         /// </summary>
         protected void SetValidFrom(DateTime Value)
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            Pom.NotBefore = Value;
-            FtbsCertificate.Validity = Pom;
+            TValidity Validity = FtbsCertificate.Validity;
+            Validity.NotBefore = Value;
+            FtbsCertificate.Validity = Validity;
         }
 
         protected void SetValidTo(DateTime Value)
         {
-            TValidity Pom = FtbsCertificate.Validity;
-            Pom.NotAfter = Value;
-            FtbsCertificate.Validity = Pom;
+            TValidity Validity = FtbsCertificate.Validity;
+            Validity.NotAfter = Value;
+            FtbsCertificate.Validity = Validity;
         }
 
         protected int GetPublicKeyAlgorithm() => FtbsCertificate.FSubjectPublicKeyInfo.PublicKeyAlgorithm;
@@ -727,12 +727,12 @@ namespace SBX509
                     else
                         FPSSParams.CopyTo(FGenSignatureAlgorithm);
             }
-            int Pom = 0;
+            int Size = 0;
             byte[] SAlg = null;
-            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Pom);
-            SBUtils.__Global.SetLength(ref SAlg, Pom);
-            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Pom);
-            SBUtils.__Global.SetLength(ref SAlg, Pom);
+            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Size);
+            SBUtils.__Global.SetLength(ref SAlg, Size);
+            FGenSignatureAlgorithm.SaveToBuffer(ref SAlg, ref Size);
+            SBUtils.__Global.SetLength(ref SAlg, Size);
             return SAlg;
         }
 
@@ -864,45 +864,45 @@ namespace SBX509
 
         protected internal byte[] WriteSignature()
         {
-            int Pom = 0;
+            int Size = 0;
             byte[] Sig = null;
-            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Pom);
-            SBUtils.__Global.SetLength(ref Sig, Pom);
-            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Pom);
-            SBUtils.__Global.SetLength(ref Sig, Pom);
+            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Size);
+            SBUtils.__Global.SetLength(ref Sig, Size);
+            FGenSignatureAlgorithm.SaveToBuffer(ref Sig, ref Size);
+            SBUtils.__Global.SetLength(ref Sig, Size);
             return Sig;
         }
 
         protected internal byte[] WriteValidity()
         {
-            byte[][] TBSCertificateFields = null;
-            SBUtils.__Global.SetLength(ref TBSCertificateFields, 2);
+            byte[][] ValidityFields = null;
+            SBUtils.__Global.SetLength(ref ValidityFields, 2);
             // Years before 2050 are written as UTCTime, and from 2050 on as GeneralizedTime, since
             // UTCTime has only a two-digit year.
             if (FtbsCertificate.Validity.NotBefore.Year < 2050)
-                TBSCertificateFields[0] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotBefore, false));
+                ValidityFields[0] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotBefore, false));
             else
-                TBSCertificateFields[0] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotBefore);
+                ValidityFields[0] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotBefore);
             if (FtbsCertificate.Validity.NotAfter.Year < 2050)
-                TBSCertificateFields[1] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotAfter, false));
+                ValidityFields[1] = SBASN1.__Global.WriteUTCTime(SBUtils.__Global.DateTimeToUTCTime(FtbsCertificate.Validity.NotAfter, false));
             else
-                TBSCertificateFields[1] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotAfter);
-            return SBASN1.__Global.WriteSequence(TBSCertificateFields);
+                ValidityFields[1] = SBASN1.__Global.WriteGeneralizedTime(FtbsCertificate.Validity.NotAfter);
+            return SBASN1.__Global.WriteSequence(ValidityFields);
         }
 
         protected internal byte[] WriteSubjectPublicKeyInfo()
         {
-            byte[][] TBSCertificateFields = null;
+            byte[][] KeyInfoFields = null;
             byte[] PubInfo = null;
-            int Pom = 0;
-            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Pom);
-            SBUtils.__Global.SetLength(ref PubInfo, Pom);
-            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Pom);
-            SBUtils.__Global.SetLength(ref PubInfo, Pom);
-            SBUtils.__Global.SetLength(ref TBSCertificateFields, 2);
-            TBSCertificateFields[0] = PubInfo;
-            TBSCertificateFields[1] = WriteSubjectPublicKey();
-            return SBASN1.__Global.WriteSequence(TBSCertificateFields);
+            int Size = 0;
+            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
+            SBUtils.__Global.SetLength(ref PubInfo, Size);
+            FGenPublicKeyAlgorithm.SaveToBuffer(ref PubInfo, ref Size);
+            SBUtils.__Global.SetLength(ref PubInfo, Size);
+            SBUtils.__Global.SetLength(ref KeyInfoFields, 2);
+            KeyInfoFields[0] = PubInfo;
+            KeyInfoFields[1] = WriteSubjectPublicKey();
+            return SBASN1.__Global.WriteSequence(KeyInfoFields);
         }
 
         /// <summary>
@@ -922,7 +922,7 @@ namespace SBX509
             // The OID TLV is assembled by hand: the tag byte, then the encoded length, then the
             // content bytes. For example, a 9-byte OID with a 1-byte length gives 11 bytes.
             byte[] OIDBuf = new byte[1 + SizeBuf.Length + AlgorithmLength];
-            OIDBuf[0] = (byte)SBASN1.__Global.SB_ASN1_OBJECT;
+            OIDBuf[0] = SBASN1.__Global.SB_ASN1_OBJECT;
             Array.Copy(SizeBuf, 0, OIDBuf, 1, SizeBuf.Length);
             if (AlgorithmLength > 0)
                 Array.Copy(Algorithm, 0, OIDBuf, 1 + SizeBuf.Length, AlgorithmLength);

@@ -393,9 +393,9 @@ public class __Global : SBUtils.__Global
 						throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 					
 					EncParams = new TElDSAEncryptionParameters();
-					((EncParams as TElDSAEncryptionParameters)).P = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
-					((EncParams as TElDSAEncryptionParameters)).Q = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
-					((EncParams as TElDSAEncryptionParameters)).G = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).P = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).Q = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
+					((EncParams as TElDSAEncryptionParameters)).G = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
 				}
 				else
 				if (Tag.Count != 1)
@@ -421,9 +421,9 @@ public class __Global : SBUtils.__Global
 					throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 				
 				EncParams = new TElDHEncryptionParameters();
-				((EncParams as TElDHEncryptionParameters)).P = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
-				((EncParams as TElDHEncryptionParameters)).G = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
-				((EncParams as TElDHEncryptionParameters)).Q = gp(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).P = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(0)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).G = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(1)) as TElASN1SimpleTag).Content));
+				((EncParams as TElDHEncryptionParameters)).Q = StripSignByte(((((Tag.GetField(1) as TElASN1ConstrainedTag).GetField(2)) as TElASN1SimpleTag).Content));
 				break;
 			case 15:
 			case 16:
@@ -499,8 +499,8 @@ public class __Global : SBUtils.__Global
 							if (!CurveTag.GetField(1).CheckType((int)SBASN1.__Global.SB_ASN1_INTEGER, false))
 								throw new EElCertificateError(__Global.SInvalidAlgorithmIdentifier);
 
-							Params.P = gp(((CurveTag.GetField(1) as TElASN1SimpleTag).Content));
-							// A prime field keeps P with its leading zero stripped by gp.
+							Params.P = StripSignByte(((CurveTag.GetField(1) as TElASN1SimpleTag).Content));
+							// A prime field keeps P with its leading zero stripped by StripSignByte.
 							Params.FieldType = 0x6001; // prime field
 						}
 						else if (SBUtils.Unit.CompareContent(Params.FieldID, SBConstants.__Global.SB_OID_FLD_TYPE_F2M))
@@ -583,7 +583,7 @@ public class __Global : SBUtils.__Global
 						
 						CurveTag = ((Tag.GetField(1) as TElASN1ConstrainedTag));
 						Params.Base = ((CurveTag.GetField(3) as TElASN1SimpleTag).Content);
-						Params.N = gp(((CurveTag.GetField(4) as TElASN1SimpleTag).Content));
+						Params.N = StripSignByte(((CurveTag.GetField(4) as TElASN1SimpleTag).Content));
 
 						// Each trailing field is read in order. An INTEGER sets the cofactor H,
 						// and a SEQUENCE whose first field is an OID sets the hash. Any other tag
@@ -625,7 +625,7 @@ public class __Global : SBUtils.__Global
 	/// 80, 01} becomes {80, 01}. Only one byte is removed, and any other input, including empty or
 	/// null, is cloned as it is.
 	/// </summary>
-	private static byte[] gp(byte[] IntBuf)
+	private static byte[] StripSignByte(byte[] IntBuf)
 	{
 		byte[]  Result = null;
 		if (((IntBuf != null ? IntBuf.Length : 0) > 0) && (IntBuf[0] == 0))
@@ -706,123 +706,5 @@ public class __Global : SBUtils.__Global
 [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
 public class Unit : __Global
 {
-}
-}
-
-namespace SBUMAC {
-internal struct TNHContext
-{
-	internal  byte[] NH_Key;
-	
-	internal  byte[] Data;
-	
-	internal  Int32 Next_Data_Empty;
-	
-	internal  Int32 Bytes_Hashed;
-	
-	internal  UInt64[] State;
-}
-}
-
-namespace SBConstants {
-public struct TSSLVersion
-{
-	public  byte Major;
-	
-	public  byte Minor;
-}
-}
-
-namespace SBPKCS7 {
-[StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
-public class TElPKCS7EncryptedData : IDisposable
-{
-	
-	internal  int FVersion;
-	
-	internal  TElPKCS7EncryptedContent FEncryptedContent;
-	
-	internal  bool FDisposed;
-	
-	///  <summary>
-	///   The version of the encrypted data structure.
-	///   </summary>
-	
-	public int Version
-	{
-		get
-		{
-			return FVersion;
-		}
-		set { FVersion = value; }
-	}
-	
-	///  <summary>
-	///   Contains the encrypted content and the information about the algorithms.
-	///   </summary>
-	
-	public TElPKCS7EncryptedContent EncryptedContent
-	{
-		get
-		{
-			return FEncryptedContent;
-		}
-	}
-	
-	/// <summary>
-	/// The content object is owned by this instance and freed by Dispose.
-	/// </summary>
-	public TElPKCS7EncryptedData()
-	{
-		FEncryptedContent = new TElPKCS7EncryptedContent();
-		FDisposed = false;
-	}
-	
-	/// <summary>
-	/// Frees the encrypted content once. Later calls do nothing because FDisposed stays true, and
-	/// EncryptedContent is null after that.
-	/// </summary>
-	public virtual void Dispose()
-	{
-		if (!FDisposed)
-		{
-			object tempRefObject = FEncryptedContent;
-			SBUtils.Unit.FreeAndNil(ref tempRefObject);
-			FEncryptedContent = tempRefObject as TElPKCS7EncryptedContent;
-			FDisposed = true;
-		}
-	}
-}
-}
-
-namespace SBCryptoProvBuiltIn {
-[StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
-public class EElBuiltInCryptoProviderError : SBCryptoProv.EElCryptoProviderError
-{
-	public EElBuiltInCryptoProviderError(string Message) : base(Message)
-	{
-	}
-	
-	/// <summary>
-	/// Fake defaults to 0 and is only passed on to the base constructor.
-	/// </summary>
-	public EElBuiltInCryptoProviderError(string Message, int Code, [System.Runtime.InteropServices.DefaultParameterValue(0)]  int Fake) : base(Message,Code,Fake)
-	{
-	}
-}
-}
-
-namespace SBZCompressUnit {
-public struct config_s
-{
-	public  UInt16 good_length;
-	
-	public  UInt16 max_lazy;
-	
-	public  UInt16 nice_length;
-	
-	public  UInt16 max_chain;
-	
-	public  compress_func func;
 }
 }

@@ -15,7 +15,7 @@ namespace SBX509
 		{
 			// Each element of the Name SEQUENCE must be a SET (0x31), and each SET member must be
 			// a SEQUENCE (0x30) of exactly OID and value.
-			if (!Seq.GetField(i).CheckType(0x31, true))
+			if (!Seq.GetField(i).CheckType(SBASN1.__Global.SB_ASN1_SET, true))
 				throw new EElCertificateError("Invalid certificate data");
 
 			SBASN1Tree.TElASN1ConstrainedTag rdn =
@@ -23,13 +23,13 @@ namespace SBX509
 			
 			for (int k = 0; k < rdn.Count; k++)
 			{
-				if (!rdn.GetField(k).CheckType(0x30, true))
+				if (!rdn.GetField(k).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 					throw new EElCertificateError("Invalid certificate data");
 
 				SBASN1Tree.TElASN1ConstrainedTag attr = 
 					rdn.GetField(k) as SBASN1Tree.TElASN1ConstrainedTag;
 
-				if ((attr.Count != 2 || !attr.GetField(0).CheckType(0x06, false)))
+				if ((attr.Count != 2 || !attr.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
 					throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 				
 				byte[] oid = (attr.GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content;
@@ -83,7 +83,7 @@ namespace SBX509
 	
 	private void ReadSubjectPublicKeyInfo(SBASN1Tree.TElASN1ConstrainedTag Tag)
 	{
-		if (Tag.Count == 2 && (Tag.GetField(0).CheckType(0x30, true)) && (Tag.GetField(1).CheckType(0x03, false)))
+		if (Tag.Count == 2 && (Tag.GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)) && (Tag.GetField(1).CheckType(SBASN1.__Global.SB_ASN1_BITSTRING, false)))
 		{
             try
             {
@@ -145,14 +145,14 @@ namespace SBX509
 				}
 				else
 				{
-					SBASN1Tree.TElASN1ConstrainedTag DNTag =
+					SBASN1Tree.TElASN1ConstrainedTag KeyTag =
 						new SBASN1Tree.TElASN1ConstrainedTag();
 					try
 					{
 						// Unparsable or empty key content is tolerated only when the algorithm is
 						// 65535 (parameters of no known type). The blob is then still copied, and
 						// LoadPublicKey gets an unloaded tag.
-						if ((buf == null || buf.Length == 0 || !DNTag.LoadFromBuffer(buf)) &&
+						if ((buf == null || buf.Length == 0 || !KeyTag.LoadFromBuffer(buf)) &&
 							FtbsCertificate.FSubjectPublicKeyInfo.FPublicKeyAlgorithm != 65535)
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
                         
@@ -161,13 +161,13 @@ namespace SBX509
 						SBUtils.__Global.Move(buf, 0, FPublicKeyBlob, 0, FPublicKeyBlob == null ? 0 : FPublicKeyBlob.Length);
 
 						if (FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters != null)
-							FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters.LoadPublicKey(DNTag);
+							FtbsCertificate.FSubjectPublicKeyInfo.FEncryptionParameters.LoadPublicKey(KeyTag);
 					}
 					finally
 					{
-					  object obj = DNTag;
+					  object obj = KeyTag;
 					  SBUtils.__Global.FreeAndNil(ref obj);
-					  DNTag = obj as SBASN1Tree.TElASN1ConstrainedTag;
+					  KeyTag = obj as SBASN1Tree.TElASN1ConstrainedTag;
 					}
 				} // else
 			}
@@ -205,28 +205,28 @@ namespace SBX509
 	/// </summary>
 	public SBUtils.TMessageDigest160 GetKeyHashSHA1()
 	{
-		int leadzeros = default(int);
-		int len = default(int);
-		byte[] p = default(byte[]);
-		byte[] q = default(byte[]);
+		int ExponentSize = default(int);
+		int ModulusSize = default(int);
+		byte[] Modulus = default(byte[]);
+		byte[] Exponent = default(byte[]);
 
 		if (PublicKeyAlgorithm == 0)
 		{
-			leadzeros = 0;
-			// GetRSAParams is called twice. The lengths from the first call size p and q, and the
-			// second call fills them.
-			GetRSAParams(ref p, ref len, ref q, ref leadzeros);
-			SBUtils.__Global.SetLength(ref p, len); SBUtils.__Global.SetLength(ref q, leadzeros);
-			GetRSAParams(ref p, ref len, ref q, ref leadzeros);
+			ExponentSize = 0;
+			// GetRSAParams is called twice. The lengths from the first call size Modulus and
+			// Exponent, and the second call fills them.
+			GetRSAParams(ref Modulus, ref ModulusSize, ref Exponent, ref ExponentSize);
+			SBUtils.__Global.SetLength(ref Modulus, ModulusSize); SBUtils.__Global.SetLength(ref Exponent, ExponentSize);
+			GetRSAParams(ref Modulus, ref ModulusSize, ref Exponent, ref ExponentSize);
 			int j = 0;
 			// Leading zero bytes are skipped so the digest covers only significant bytes. For
 			// example, a 257-byte buffer 00 C3 ... is hashed from index 1, over 256 bytes.
-			for (j = 0; j < len && p[j] == 0; j++)
+			for (j = 0; j < ModulusSize && Modulus[j] == 0; j++)
 			{
 			}
-			// If every byte is zero, or len is 0, the digest of an empty buffer is returned.
-			if (j < len)
-				return SBSHA.__Global.HashSHA1(SBUtils.__Global.CloneBuffer(p, j, len - j));
+			// If every byte is zero, or ModulusSize is 0, the digest of an empty buffer is returned.
+			if (j < ModulusSize)
+				return SBSHA.__Global.HashSHA1(SBUtils.__Global.CloneBuffer(Modulus, j, ModulusSize - j));
 			else
 				return SBSHA.__Global.HashSHA1(SBUtils.__Global.EmptyBuffer);
 		}
@@ -420,11 +420,11 @@ namespace SBX509
 	/// </summary>
 	public byte[] WriteSerialNumber()
 	{
-		// A null or empty serial is written as INTEGER 0; 2 is the ASN.1 INTEGER tag.
+		// A null or empty serial is written as INTEGER 0.
 		if (FtbsCertificate.FSerialNumber != null && FtbsCertificate.FSerialNumber.Length > 0)
-			return SBASN1.__Global.WriteInteger(FtbsCertificate.FSerialNumber, (byte)2);
+			return SBASN1.__Global.WriteInteger(FtbsCertificate.FSerialNumber, SBASN1.__Global.SB_ASN1_INTEGER);
 
-		return SBASN1.__Global.WriteInteger(0, (byte)2);
+		return SBASN1.__Global.WriteInteger(0, SBASN1.__Global.SB_ASN1_INTEGER);
 	}
 
    	public byte[] WriteSubject()

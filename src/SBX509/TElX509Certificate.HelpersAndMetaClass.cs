@@ -18,7 +18,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		FCertificateSize = (int)(Tag.TagSize);
 		
 		/* check for version tag */
-		if (Tag.GetField(curTag).CheckType((2 << 6) | (1 << 5), true) && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1 && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(2, false))
+		if (Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_A0, true) && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1 && (Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
 		{
 			byte[] ver = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1SimpleTag).Content;
 			// Only the first content byte is used, stored one higher. An encoded 2 becomes
@@ -34,9 +34,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* serial number */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType(2, false))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_INTEGER, false))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		byte[] sn = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1SimpleTag).Content);
 		FtbsCertificate.FSerialNumber = sn;
 
@@ -67,11 +67,10 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* check signature algorithm identifier */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		// 0x30 is a constructed SEQUENCE. The algorithm, both names, validity and key info must
-		// all be sequences.
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		// The algorithm, both names, validity and key info must all be sequences.
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		FtbsCertificate.FSignatureIdentifier = SBAlgorithmIdentifier.TElAlgorithmIdentifier.CreateFromTag(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 		FtbsCertificate.FSignature = TElEncryptionParameters.CreateFromAlgorithmIdentifier(FtbsCertificate.FSignatureIdentifier);
 
@@ -79,9 +78,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 			
 		/* issuer name */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FIssuerRDN);
 		for (int i = 0, stop_ = FIssuerRDN.Count - 1; i <= stop_; i++)
 		{
@@ -92,12 +91,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* validity */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		// Validity must hold exactly two times, notBefore first and notAfter second.
 		if ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count != 2)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		FtbsCertificate.Validity.NotBefore = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0));
 		FtbsCertificate.Validity.NotAfter = ReadTime((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(1));
 
@@ -105,9 +104,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* subject name */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadRDN(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag, FSubjectRDN);
 		for (int i = 0, stop_1 = FSubjectRDN.Count - 1; i <= stop_1; i++)
 		{
@@ -118,9 +117,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		
 		/* key material */
 		if (curTag >= Tag.Count)
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
-		if (!Tag.GetField(curTag).CheckType((0<<6) | (1<<5) | 0x10, true))
-			throw new SBX509Ext.EElCertificateError("Invalid certificate data");;
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
+		if (!Tag.GetField(curTag).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
+			throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 		ReadSubjectPublicKeyInfo(Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag);
 
 		curTag++;
@@ -166,7 +165,7 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		/* extensions */
 		if (Tag.GetField(curTag).CheckType((2 << 6) | (1 << 5) | 3, true))
 		{
-			if (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1) && ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType((0<<6) | (1<<5) | 0x10, true)))
+			if (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).Count == 1) && ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true)))
 			{
 				// The parser is freed in the finally block even when a malformed extension throws
 				// midway.
@@ -176,16 +175,16 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 					/* parse extensions */
 					for (int i = 0, stop_2 = ((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).Count - 1; i <= stop_2; i++)
 					{
-						if (!((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i).CheckType((0<<6) | (1<<5) | 0x10, true))
+						if (!((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i).CheckType(SBASN1.__Global.SB_ASN1_SEQUENCE, true))
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 
 						byte[] OID;
 						j = 0;
-						SBASN1Tree.TElASN1ConstrainedTag EXT_TAG = (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i) as SBASN1Tree.TElASN1ConstrainedTag);
+						SBASN1Tree.TElASN1ConstrainedTag ExtensionTag = (((Tag.GetField(curTag) as SBASN1Tree.TElASN1ConstrainedTag).GetField(0) as SBASN1Tree.TElASN1ConstrainedTag).GetField(i) as SBASN1Tree.TElASN1ConstrainedTag);
 						// Each extension is an OID, then an optional BOOLEAN, then an OCTET STRING
 						// value, in that order.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(6, false)))
-							OID = ((EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content);
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OID, false)))
+							OID = ((ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content);
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 						j++;
@@ -193,19 +192,19 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 						bool Critical;
 						// A missing BOOLEAN means not critical. Critical is true only for exactly
 						// one content byte equal to 0xFF.
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(1, false)))
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_BOOLEAN, false)))
 						{
-							SBASN1Tree.TElASN1SimpleTag CRITICAL_TAG = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag);
-							Critical = ((CRITICAL_TAG.Content != null)?((CRITICAL_TAG.Content.Length)):(0))
-							== 1 && CRITICAL_TAG.Content[0] == 0xFF;
+							SBASN1Tree.TElASN1SimpleTag CriticalTag = (ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag);
+							Critical = ((CriticalTag.Content != null)?((CriticalTag.Content.Length)):(0))
+							== 1 && CriticalTag.Content[0] == 0xFF;
 							j++;
 						}
 						else
 							Critical = false;
 
 						byte[] Value;
-						if ((j < EXT_TAG.Count) && (EXT_TAG.GetField(j).CheckType(4, false)))
-							Value = (EXT_TAG.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content;
+						if ((j < ExtensionTag.Count) && (ExtensionTag.GetField(j).CheckType(SBASN1.__Global.SB_ASN1_OCTETSTRING, false)))
+							Value = (ExtensionTag.GetField(j) as SBASN1Tree.TElASN1SimpleTag).Content;
 						else
 							throw new SBX509Ext.EElCertificateError("Invalid certificate data");
 
@@ -214,9 +213,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar_ = parser;
-					SBUtils.__Global.FreeAndNil(ref tmpvar_);
-					parser = (tmpvar_ as SBX509Ext.TElExtensionReader);
+					object Obj = parser;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					parser = (Obj as SBX509Ext.TElExtensionReader);
 				}
 			}
 			else
@@ -233,22 +232,22 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 
 	private void ReadSignatureAlgorithm(SBASN1Tree.TElASN1ConstrainedTag Tag)
 	{
-		object tmpvar;
+		object Obj;
 		
 		// Any previously read objects are freed before being replaced. The field goes through an
 		// object variable because FreeAndNil takes ref object, and the result is written back.
 		if (FSignatureAlgorithm != null)
 		{
-			tmpvar = FSignatureAlgorithm;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			FSignatureAlgorithm = (tmpvar as TElEncryptionParameters);
+			Obj = FSignatureAlgorithm;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			FSignatureAlgorithm = (Obj as TElEncryptionParameters);
 		}
 		
 		if (FSignatureAlgorithmIdentifier != null)
 		{
-			tmpvar = FSignatureAlgorithmIdentifier;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			FSignatureAlgorithmIdentifier = (tmpvar as SBAlgorithmIdentifier.TElAlgorithmIdentifier);
+			Obj = FSignatureAlgorithmIdentifier;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			FSignatureAlgorithmIdentifier = (Obj as SBAlgorithmIdentifier.TElAlgorithmIdentifier);
 		}
 
 		FSignatureAlgorithmIdentifier = SBAlgorithmIdentifier.TElAlgorithmIdentifier.CreateFromTag(Tag);
@@ -315,12 +314,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		hf = new SBHashFunction.TElHashFunction(29441, keyMat);
 		hf.Update(Salt, 0, (Salt != null)?((Salt.Length)):(0));
 		m = hf.Finish();
-		object tmpvar = hf;
-		SBUtils.__Global.FreeAndNil(ref tmpvar);
-		hf = (tmpvar as SBHashFunction.TElHashFunction);
-		tmpvar = keyMat;
-		SBUtils.__Global.FreeAndNil(ref tmpvar);
-		keyMat = (tmpvar as SBHashFunction.TElHMACKeyMaterial);
+		object Obj = hf;
+		SBUtils.__Global.FreeAndNil(ref Obj);
+		hf = (Obj as SBHashFunction.TElHashFunction);
+		Obj = keyMat;
+		SBUtils.__Global.FreeAndNil(ref Obj);
+		keyMat = (Obj as SBHashFunction.TElHMACKeyMaterial);
 		return m;
 	}
 
@@ -386,12 +385,12 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 		}
 		finally
 		{
-			object tmpvar = dec;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			dec = (tmpvar as SBSymmetricCrypto.TEl3DESSymmetricCrypto);
-			tmpvar = keyMat;
-			SBUtils.__Global.FreeAndNil(ref tmpvar);
-			keyMat = (tmpvar as SBSymmetricCrypto.TElSymmetricKeyMaterial);
+			object Obj = dec;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			dec = (Obj as SBSymmetricCrypto.TEl3DESSymmetricCrypto);
+			Obj = keyMat;
+			SBUtils.__Global.FreeAndNil(ref Obj);
+			keyMat = (Obj as SBSymmetricCrypto.TElSymmetricKeyMaterial);
 		}
 	}
 
@@ -516,9 +515,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar = Cert;
-					SBUtils.__Global.FreeAndNil(ref tmpvar);
-					Cert = (tmpvar as TElX509Certificate);
+					object Obj = Cert;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					Cert = (Obj as TElX509Certificate);
 				}
 			}
 			finally
@@ -633,9 +632,9 @@ public partial class TElX509Certificate : SBUtils.TSBControlBase
 				}
 				finally
 				{
-					object tmpvar = Cert;
-					SBUtils.__Global.FreeAndNil(ref tmpvar);
-					Cert = (tmpvar as TElX509Certificate);
+					object Obj = Cert;
+					SBUtils.__Global.FreeAndNil(ref Obj);
+					Cert = (Obj as TElX509Certificate);
 				}
 			}
 			finally
